@@ -1,0 +1,11 @@
+/*
+ * Names the three outcomes of an import; NoChange is zero, so it is the default.
+ */
+namespace NasSync.Core;
+
+public enum ImportChange
+{
+    NoChange,
+    New,
+    Replaces
+}
