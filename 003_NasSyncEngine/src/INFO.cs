@@ -4,7 +4,7 @@
 namespace NasSync.Engine;
 
 /// <summary>What an entry is: a file, a folder, a link, or something else.</summary>
-public enum Kind : byte { File = 1, Dir = 2, Link = 3, Special = 4 }
+public enum Kind : byte { File = 1, Dir = 2, Link = 3, Special = 4, Missing = 5, Unresolvable = 6, Folder = Dir, Directory = Dir }
 
 /// <summary>What is to be done about one difference.</summary>
 internal enum ActionKind
