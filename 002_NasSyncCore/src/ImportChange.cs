@@ -7,5 +7,8 @@ public enum ImportChange
 {
     NoChange,
     New,
-    Replaces
+    Replaces,
+    Added = New,
+    Same = NoChange,
+    Changed = Replaces
 }

@@ -242,6 +242,10 @@ public sealed class FileSyncSettings
 
     /// <summary>The free pair's folder on the NAS.</summary>
     public string FreePair { get; set; } = "";
+
+    /// <summary>Whether a pair mode is one NAS Sync Basic leaves alone: Move and Never Delete are
+    /// Pro, so a pair with such a mode can't be the free pair.</summary>
+    public bool Touched(string mode) => PairModes.IsMoveMode(mode) || PairModes.KeepsDestination(mode);
 }
 
 /// <summary>One-way PC notes backup.</summary>

@@ -544,6 +544,286 @@ public static class SettingsBackup
     }
 
     /// <summary>
+    /// What importing a settings file would do to <paramref name="current"/>: the settings it
+    /// holds, the parts and setting groups it brings (the Holds keys Apply reads), each setting as
+    /// it is here and as the file would make it, and the pairs with what lives beside them in
+    /// PairFiles. A pair that names the same folders on the same drives under other letters takes
+    /// over this PC's folders first, and a pair that can't run from here is described as paused.
+    /// Null when the text isn't a settings file this program can import: not JSON, the Mac's
+    /// file, a schedule or days that aren't valid (<see cref="Refusal(string)"/>), or nothing it
+    /// knows.
+    /// </summary>
+    public static ImportPlan? Plan(AppSettings current, string json, BrowserLook? browser = null,
+        Machine? machine = null, PairFiles? files = null)
+    {
+        JsonObject root;
+        try
+        {
+            if (JsonNode.Parse(json, null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) is not JsonObject o)
+            {
+                return null;
+            }
+            root = o;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+        if (IsTheMacs(root) || Refusal(root) != null || SettingsStore.FromJson(json) is not { } from)
+        {
+            return null;
+        }
+        var nasNode = root[Nas] as JsonObject;
+        var drivesNode = root["driveMount"] as JsonObject;
+        var notesNode = root[Notes] as JsonObject;
+        var syncNode = root["fileSync"] as JsonObject;
+        var pairNodes = syncNode?["pairs"] as JsonArray;
+        // Each group the file carries, under the key Apply reads it by.
+        var holds = new HashSet<string>(StringComparer.Ordinal);
+        void Hold(string key, bool there)
+        {
+            if (there)
+            {
+                holds.Add(key);
+            }
+        }
+        Hold(Nas, nasNode is not null && (HasKey(nasNode, "host") || HasKey(nasNode, "user")));
+        Hold("shares", nasNode?["shares"] is JsonArray);
+        Hold("mount-schedule", nasNode is not null && (HasKey(nasNode, "autoConnect") || HasKey(nasNode, "mountIntervalSeconds")));
+        Hold("encryption", nasNode is not null && HasKey(nasNode, "encryptConnection"));
+        Hold("encryption-require", nasNode is not null && HasKey(nasNode, "requireEncryption"));
+        Hold("storage", HasKey(root, "storage"));
+        Hold(Drives, drivesNode?[Drives] is JsonArray);
+        Hold("drives-schedule", drivesNode is not null && (HasKey(drivesNode, "intervalSeconds") || HasKey(drivesNode, "on")));
+        Hold("notes-folders", notesNode is not null && (HasKey(notesNode, "vault") || HasKey(notesNode, Nas)));
+        Hold("notes-schedule", notesNode is not null && (HasKey(notesNode, "enabled") || HasKey(notesNode, "intervalSeconds")));
+        Hold("pairs", pairNodes is not null);
+        Hold("filesync-schedule", syncNode is not null && HasKey(syncNode, "enabled"));
+        Hold("parallel", syncNode is not null && HasKey(syncNode, "parallelPairs"));
+        Hold("instant", syncNode is not null && HasKey(syncNode, "instantSync"));
+        Hold("power", syncNode is not null && (HasKey(syncNode, "pauseOnBattery") || HasKey(syncNode, "pauseOnMetered")));
+        Hold("hash-list", HasKey(root, "protect"));
+        Hold("safety", HasKey(root, "safety"));
+        Hold("alerts", HasKey(root, "alerts"));
+        Hold("startAtSignIn", HasKey(root, "startAtSignIn"));
+        Hold("notifications", HasKey(root, "notifications"));
+        Hold("appearance", HasKey(root, "appearance"));
+        Hold("pairSort", HasKey(root, "pairSort"));
+        Hold("pairOrder", HasKey(root, "pairOrder"));
+        Hold("shareOrder", HasKey(root, "shareOrder"));
+        Hold("autoUpdateCheck", HasKey(root, "autoUpdateCheck"));
+        Hold("bastions", root["bastions"] is JsonArray);
+        BrowserLook? look = LookIn(root["browser"]);
+        if (holds.Count == 0 && look is null)
+        {
+            return null;
+        }
+        int? fileEvery = syncNode?["intervalSeconds"] is JsonValue ev && ev.TryGetValue<int>(out int usual) && usual > 0 ? usual : null;
+
+        // What lives beside each pair, by its place in the file.
+        var pairs = new List<ImportedPair>();
+        var drives = new List<(string, string)>();
+        for (int i = 0; i < from.FileSync.Pairs.Count; i++)
+        {
+            JsonNode? node = pairNodes is not null && i < pairNodes.Count ? pairNodes[i] : null;
+            drives.Add((DriveIn(node, PcDrive), DriveIn(node, OtherDrive)));
+        }
+        if (files is not null && holds.Contains("pairs"))
+        {
+            AtTheirDrives(current, from, drives, files);
+        }
+        for (int i = 0; i < from.FileSync.Pairs.Count; i++)
+        {
+            JsonNode? node = pairNodes is not null && i < pairNodes.Count ? pairNodes[i] : null;
+            pairs.Add(new ImportedPair(from.FileSync.Pairs[i], IgnoredIn(node)!, drives[i].Item1, drives[i].Item2, MovedIn(node)));
+        }
+        IReadOnlyList<string>? notesIgnored = IgnoredIn(notesNode);
+
+        // The exporting PC's profile folder goes with Bastions: a Bastion folder under it lands
+        // under this PC's profile.
+        if (holds.Contains("bastions") && root["home"] is JsonValue hv && hv.TryGetValue<string>(out string? home) && home.Trim().Length > 0)
+        {
+            string theirs = home.Trim().TrimEnd('\\'), mine = Home();
+            foreach (NasSync.Core.Bastion.BastionInfo b in from.Bastions)
+            {
+                if (b.PcFolder.Equals(theirs, StringComparison.OrdinalIgnoreCase))
+                {
+                    b.PcFolder = mine;
+                }
+                else if (b.PcFolder.StartsWith(theirs + "\\", StringComparison.OrdinalIgnoreCase))
+                {
+                    b.PcFolder = mine + b.PcFolder[theirs.Length..];
+                }
+            }
+        }
+
+        var items = new List<ImportItem>();
+        NasSettings nas = current.Nas, fromNas = from.Nas;
+        if (holds.Contains(Nas))
+        {
+            static string Who(NasSettings n) => n.Host.Trim().Length == 0 ? "" : n.User.Length > 0 ? $"{n.User}@{n.Host.Trim()}" : n.Host.Trim();
+            items.Add(Value(Nas, "Address and username", Who(nas), Who(fromNas), "None"));
+        }
+        if (holds.Contains("shares"))
+        {
+            foreach (ShareSetting x in fromNas.Shares)
+            {
+                string host = fromNas.HostOf(x);
+                ShareSetting? have = nas.Find(host, x.Name);
+                items.Add(Value("mount", NasSettings.SameHost(host, fromNas.Host) ? x.Name : $"{x.Name} on {host}",
+                    have is null ? "" : ShareWords(have), ShareWords(x), "None"));
+            }
+        }
+        if (holds.Contains("mount-schedule"))
+        {
+            items.Add(Value("mount", "Mount schedule", Schedule(nas.MountIntervalSeconds, nas.AutoConnect), Schedule(fromNas.MountIntervalSeconds, fromNas.AutoConnect)));
+        }
+        if (holds.Contains("encryption"))
+        {
+            items.Add(Value("mount", "Encrypt Connection", HostsWords(nas.EncryptConnection), HostsWords(fromNas.EncryptConnection)));
+        }
+        if (holds.Contains("encryption-require"))
+        {
+            items.Add(Value("mount", "Require Encryption", HostsWords(nas.RequireEncryption), HostsWords(fromNas.RequireEncryption)));
+        }
+        if (holds.Contains("storage"))
+        {
+            items.Add(Value("mount", "Storage scans", NasSync.Core.Storage.StorageStore.SettingsText(current.Storage), NasSync.Core.Storage.StorageStore.SettingsText(from.Storage)));
+        }
+        if (holds.Contains(Drives))
+        {
+            foreach (ChosenDrive d in from.DriveMount.Drives)
+            {
+                ChosenDrive? have = current.DriveMount.Drives.FirstOrDefault(x => x.Id == d.Id);
+                items.Add(Value(Drives, DriveName(d), have is null ? "" : DriveWords(have), DriveWords(d), "None"));
+            }
+        }
+        if (holds.Contains("drives-schedule"))
+        {
+            items.Add(Value(Drives, "Drive schedule", Schedule(current.DriveMount.IntervalSeconds, current.DriveMount.On), Schedule(from.DriveMount.IntervalSeconds, from.DriveMount.On)));
+        }
+        if (holds.Contains("notes-folders"))
+        {
+            items.Add(Value(Notes, "Vault and NAS folder", NotesWords(current.Notes, true),
+                NotesWords(from.Notes, true) + (from.Notes.Configured ? IgnoredWords(notesIgnored) : ""), "None"));
+        }
+        if (holds.Contains("notes-schedule"))
+        {
+            items.Add(Value(Notes, "Notes schedule", Schedule(current.Notes.IntervalSeconds, current.Notes.Enabled), Schedule(from.Notes.IntervalSeconds, from.Notes.Enabled)));
+        }
+        if (holds.Contains("pairs"))
+        {
+            Dictionary<int, string> clashed = ImportedClashes(current, from, holds, machine);
+            (List<Pair> all, List<Pair> became) = ImportedPairs(current.FileSync.Pairs, from.FileSync.Pairs);
+            for (int i = 0; i < from.FileSync.Pairs.Count; i++)
+            {
+                Pair p = from.FileSync.Pairs[i];
+                Pair? have = FindPair(current, p);
+                // A pair with no schedule of its own runs at the file's usual interval, else at the
+                // matching pair's here, as Apply gives it.
+                int every = p.IntervalSeconds > 0 ? p.IntervalSeconds
+                    : fileEvery ?? (have is not null ? Sync.Schedule.Every(have, current.FileSync) : Sync.Schedule.Every(p, from.FileSync));
+                int everyHere = have is null ? 0 : Sync.Schedule.Every(have, current.FileSync);
+                bool stillPaused = have is not null && have.Protect && !p.Protect && files is not null
+                    && NasSync.Core.Protect.Protection.Paused(files, have.Id) is not null;
+                string after = PairWords(p, have, every, stillPaused) + Waits(On(became[i]), all)
+                    + IgnoredWords(pairs[i].Ignored)
+                    + (clashed.TryGetValue(i, out string? why) ? ". Paused: " + why : "");
+                ImportChange change = have is null ? ImportChange.Added
+                    : PairKey(have) == PairKey(p) && everyHere == every && !clashed.ContainsKey(i) ? ImportChange.Same
+                    : ImportChange.Changed;
+                items.Add(new ImportItem(FileSync, p.DisplayName, after, change, have is null ? "" : PairWords(have, p, everyHere)));
+            }
+        }
+        FileSyncSettings f = current.FileSync, ff = from.FileSync;
+        if (holds.Contains("filesync-schedule"))
+        {
+            items.Add(Value(FileSync, "File Sync schedule", OwnSchedules(f.Enabled), OwnSchedules(ff.Enabled)));
+        }
+        if (holds.Contains("parallel"))
+        {
+            items.Add(Value(FileSync, "Pairs at once", Parallel(f.ParallelPairs), Parallel(ff.ParallelPairs)));
+        }
+        if (holds.Contains("hash-list"))
+        {
+            items.Add(Value(Protection, "Hash list", ListWords(current.Protect), ListWords(from.Protect)));
+            items.Add(Value(Protection, "Ransomware guard", RansomWords(current.Protect), RansomWords(from.Protect)));
+        }
+        if (holds.Contains("safety"))
+        {
+            items.Add(Value(Protection, "Mass-change guard", SafetyWords(current.Safety), SafetyWords(from.Safety)));
+        }
+        if (holds.Contains("alerts"))
+        {
+            items.Add(Value(General, "Alerts", AlertWords(current.Alerts), AlertWords(from.Alerts)));
+        }
+        if (holds.Contains("power"))
+        {
+            items.Add(Value(General, "Battery and metered networks", PowerText(f.PauseOnBattery, f.PauseOnMetered), PowerText(ff.PauseOnBattery, ff.PauseOnMetered)));
+        }
+        if (holds.Contains("startAtSignIn"))
+        {
+            items.Add(Value(General, "Notification area at sign-in", OnOff(current.StartAtSignIn), OnOff(from.StartAtSignIn)));
+        }
+        if (holds.Contains("notifications"))
+        {
+            items.Add(Value(General, "Notifications", OnOff(current.Notifications.Enabled), OnOff(from.Notifications.Enabled)));
+        }
+        if (holds.Contains("appearance"))
+        {
+            items.Add(Value(General, "Appearance", Title(current.Appearance), Title(from.Appearance)));
+        }
+        if (holds.Contains("instant"))
+        {
+            items.Add(Value(General, "File Change Sync", OnOff(f.InstantSync), OnOff(ff.InstantSync)));
+        }
+        if (holds.Contains("pairSort"))
+        {
+            items.Add(Value(General, "Order of the pairs", SortWords(current.PairSort), SortWords(from.PairSort)));
+        }
+        if (holds.Contains("shareOrder"))
+        {
+            items.Add(Value(General, "Order of NAS Mount's shares", ShareOrderWords(current.ShareOrder.Count > 0), ShareOrderWords(from.ShareOrder.Count > 0)));
+        }
+        if (holds.Contains("autoUpdateCheck"))
+        {
+            items.Add(Value(General, "Daily update check", OnOff(current.AutoUpdateCheck), OnOff(from.AutoUpdateCheck)));
+        }
+        if (look is not null)
+        {
+            items.Add(Value(General, "File Browser", browser?.Words ?? "", look.Words));
+        }
+        if (holds.Contains("bastions"))
+        {
+            foreach (NasSync.Core.Bastion.BastionInfo b in from.Bastions)
+            {
+                NasSync.Core.Bastion.BastionInfo? have = current.Bastions.FirstOrDefault(c => c.Id == b.Id ||
+                    string.Equals(c.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+                static string Where(NasSync.Core.Bastion.BastionInfo x) => x.PcFolder + (x.NasFolder.Length > 0 ? " ⇄ " + x.NasFolder : "");
+                items.Add(new ImportItem(General, b.Name, Where(b),
+                    have is null ? ImportChange.Added : BastionKey(have) == BastionKey(b) ? ImportChange.Same : ImportChange.Changed,
+                    have is null ? "" : Where(have)));
+            }
+        }
+        var parts = items.Select(i => i.Part).ToHashSet(StringComparer.Ordinal);
+        return new ImportPlan(from, parts, items, holds, look ?? browser ?? new BrowserLook("", false, false), pairs, notesIgnored!, fileEvery);
+    }
+
+    /// <summary>
+    /// The browser look a file carries, or null when it has none: the layout with both panes'
+    /// hidden-files and tree switches, the second pane's only when set.
+    /// </summary>
+    private static BrowserLook? LookIn(JsonNode? of)
+    {
+        if (of is not JsonObject o || o["layout"] is not JsonValue lv || !lv.TryGetValue<string>(out string? layout))
+        {
+            return null;
+        }
+        static bool? Flag(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue<bool>(out bool b) ? b : null;
+        return new BrowserLook(layout, Flag(o, "hidden") ?? false, Flag(o, "tree") ?? false, Flag(o, "hidden2"), Flag(o, "tree2"));
+    }
+
+    /// <summary>
     /// Copies into s every part that plan.Holds names and returns notes for the user about what had
     /// to be paused or turned off. The clash checks run first, against s before any change, because
     /// once pairs are replaced the old state is gone.

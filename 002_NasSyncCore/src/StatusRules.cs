@@ -374,4 +374,16 @@ public static class StatusRules
         bool On, string State, int Warnings,
         bool Active = true, bool Cleared = false,
         bool ProtectCounted = false);
+
+    /// <summary>Where a group header's caption goes: on the title's line, or on a line of its
+    /// own below it.</summary>
+    public enum Layout { OneLine, TwoLines }
+
+    /// <summary>
+    /// The caption stays on the title's line while its whole width, with the count and the column
+    /// spacing either side, fits in the room the title has; otherwise it goes below. The two
+    /// margins are extra room kept clear before and after the caption.
+    /// </summary>
+    public static Layout WhichLayout(double title, double count, double words, double spacing, double before, double after)
+        => before + words + after + count + 2 * spacing <= title ? Layout.OneLine : Layout.TwoLines;
 }

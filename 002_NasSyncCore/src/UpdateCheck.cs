@@ -164,6 +164,62 @@ public static class UpdateCheck
         }
     }
 
+    /// <summary>When the package's core assembly was built, in Unix seconds: its
+    /// <c>AssemblyMetadata("BuildDate", …)</c> (ISO 8601 or Unix seconds) when it carries one,
+    /// else the time the package gives the file. Null when the package, or a core of at most
+    /// <see cref="MostCore"/> bytes in it, can't be read.</summary>
+    public static double? PackageBuildDate(string package)
+    {
+        try
+        {
+            using var zip = System.IO.Compression.ZipFile.OpenRead(package);
+            var entry = zip.GetEntry(PackagedCore);
+            if (entry is null || entry.Length > MostCore)
+            {
+                return null;
+            }
+            using var bytes = new MemoryStream((int)entry.Length);
+            using (var from = entry.Open())
+            {
+                from.CopyTo(bytes);
+            }
+            bytes.Position = 0;
+            using var pe = new System.Reflection.PortableExecutable.PEReader(bytes);
+            if (!pe.HasMetadata)
+            {
+                return null;
+            }
+            var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+            foreach (var handle in md.GetAssemblyDefinition().GetCustomAttributes())
+            {
+                var attribute = md.GetCustomAttribute(handle);
+                if (!IsAssemblyMetadata(md, attribute.Constructor))
+                {
+                    continue;
+                }
+                // The blob is the prolog (0x0001) and the two string arguments, key then value.
+                var blob = md.GetBlobReader(attribute.Value);
+                if (blob.ReadUInt16() != 1 || blob.ReadSerializedString() != "BuildDate" || blob.ReadSerializedString() is not { } value)
+                {
+                    continue;
+                }
+                if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var unix))
+                {
+                    return unix;
+                }
+                if (DateTimeOffset.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at))
+                {
+                    return at.ToUnixTimeSeconds();
+                }
+            }
+            return entry.LastWriteTime.ToUnixTimeSeconds();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or BadImageFormatException or ArgumentException or NotSupportedException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Whether an attribute constructor is that of
     /// <c>System.Reflection.AssemblyMetadataAttribute</c>, referenced through a member reference.</summary>
     private static bool IsAssemblyMetadata(System.Reflection.Metadata.MetadataReader md, System.Reflection.Metadata.EntityHandle constructor)

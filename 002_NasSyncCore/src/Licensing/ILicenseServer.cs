@@ -8,5 +8,5 @@ namespace NasSync.Core.Licensing;
 // `fields` are the parts of the form, as plain strings.
 public interface ILicenseServer
 {
-    LicenseReply Post(string action, IReadOnlyDictionary<string, string> fields);
+    LicenseReply? Post(string action, IReadOnlyDictionary<string, string> fields);
 }

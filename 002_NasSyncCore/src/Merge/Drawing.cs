@@ -335,7 +335,7 @@ public static class Drawing
             Nonce: Num(e, "versionNonce"),
             Deleted: Bool(e, "isDeleted"),
             Index: Str(e, "index"),
-            Type: Str(e, "type") ?? "",
+            Kind: Str(e, "type") ?? "",
             FileId: Str(e, "fileId"),
             Updated: Num(e, "updated"),
             Text: Text(b, texts[i].From, texts[i].End)));
@@ -454,7 +454,7 @@ public static class Drawing
 		var json = compressed ? LzString.Decompress(coded, 134217728) ?? throw new DrawingError("damaged") : coded;
 		var found = new DrawingFile
 		{
-			Form = compressed ? DrawingForm.Compressed : DrawingForm.Uncompressed,
+			Form = compressed ? DrawingForm.Compressed : DrawingForm.Json,
 			Scene = ReadScene(json),
 			Closing = closing,
 		};

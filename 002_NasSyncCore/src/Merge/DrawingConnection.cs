@@ -87,7 +87,7 @@ public sealed class DrawingJoin
 /// The detail and cause become the base exception's message and inner exception. InCopy marks which
 /// side failed.
 /// </summary>
-public sealed class DrawingProblem(DrawingProblemKind kind, bool inCopy, string? detail = null, Exception? cause = null)
+public sealed class DrawingProblem(DrawingProblemKind kind, bool inCopy = false, string? detail = null, Exception? cause = null)
     : Exception(detail, cause)
 {
     public DrawingProblemKind Kind { get; } = kind;

@@ -13,7 +13,7 @@ public sealed class DrawingScene
     public string BeforeElements { get; set; } = "";
     public List<DrawingPiece> Pieces { get; set; } = new();
     public string BetweenElementsAndFiles { get; set; } = "";
-    public List<(string Name, string Text)> FileEntries { get; set; } = new();
+    public List<(string Key, string Text)> FileEntries { get; set; } = new();
     public bool HasFiles { get; set; }
     public string End { get; set; } = "";
 

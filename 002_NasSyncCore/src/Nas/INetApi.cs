@@ -36,6 +36,6 @@ public interface INetApi
         => null;
 
     /// <summary>Every drive this computer maps to a network name, with that name; none when the system won't say.</summary>
-    IReadOnlyList<(string Drive, string Unc)> Connections()
+    IReadOnlyList<(string Drive, string Share)> Connections()
         => [];
 }

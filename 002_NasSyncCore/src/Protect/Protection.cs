@@ -1223,7 +1223,7 @@ public sealed partial class Protection
     {
         var line = PauseLine(files, id);
         return line is null ? null : new ShownPause(line, ResumeFiles(files, id) ?? [],
-            !pairOn ? Rechecks.Off : o.Ransom ? Rechecks.Slowly : Rechecks.DifferentHash);
+            !pairOn ? Rechecks.PairOff : o.Ransom ? Rechecks.On : Rechecks.GuardOff);
     }
 
     /// <summary>Modified, size, created and path, tab-separated.</summary>
@@ -1403,7 +1403,7 @@ public sealed partial class Protection
 
     /// <summary>Clears the pair's hold when its protection is turned off, if there is none or it
     /// is still the one shown as <c>asked</c>. Returns whether a hold was lifted.</summary>
-    public bool PairTurnedOff(PairFiles files, string id, ShownPause? asked)
+    public bool PairTurnedOff(PairFiles files, string id, ShownPause? asked = null)
     {
         var released = false;
         var stale = PauseLine(files, id);

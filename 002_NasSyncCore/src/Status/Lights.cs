@@ -103,16 +103,15 @@ public static partial class Lights
         var ending = working && agent!.RunningPairs.All(agent.Stopping.Contains);
         // The free trial syncs one pair only.
         string? free = basic ? Licenses.FreePairId(s) : null;
-        // Bases is true for a pair in a cloud drive that has Protect on or a Symbol other than
-        // Mail or Other. A non-empty LastError marks the pair as failed.
+        // Each pair as the light reads it: on or off, its state word (a hold first), its warnings,
+        // whether it runs (on the basic plan only the free pair does), whether it was cleared, and
+        // whether File Protection holds it.
         var pairs = s.FileSync.Pairs
             .Select(p => (p, facts: PairFacts.Of(p, files, safety)))
             .Select(x => new StatusRules.PairLight(
-                x.p,
-                 Bases: CloudDrives.Service(x.p.Local) is not null
-                     && (x.p.Protect || x.p.Symbol is not ("Mail" or "Other")),
-                Conflicts: conflicts?.Invoke(x.p) ?? 0, Registered: x.facts.Registered,
-                static p => !string.IsNullOrEmpty(p.LastError), LimitPaused: x.p.LimitPaused)).ToList();
+                x.p.Enabled, x.facts.Counts, x.facts.Warnings.Count,
+                Active: !basic || x.p.Id == free, Cleared: x.facts.Cleared,
+                ProtectCounted: IsProtected(x.p, files))).ToList();
         // Conflicts are counted over the same pairs the light covers, so the count and the light never disagree.
         int conflictTotal = conflicts is null ? 0 : s.FileSync.Pairs
             .Where(p => p.Enabled && p.Mode == "both" && (!basic || p.Id == free)).Sum(conflicts);

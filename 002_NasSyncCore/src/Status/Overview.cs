@@ -19,5 +19,5 @@ public sealed record Overview(
     public Light FillSpill { get; init; } = new("No cloud drives", Tone.Off);
     public int Conflicts { get; init; }
     public Light Drives { get; init; } = new("No drives yet", Tone.Off);
-    public IReadOnlyList<(string, Light)> Sections { get; init; } = Array.Empty<(string, Light)>();
+    public IReadOnlyList<(string, Light)> Sections { get; set; } = Array.Empty<(string, Light)>();
 }

@@ -1,5 +1,5 @@
 /*
- * PairAct names fifteen actions on a pair; Review is zero, the default.
+ * PairAct names the actions on a pair; Review is zero, the default.
  */
 namespace NasSync.Core.Status;
 
@@ -7,4 +7,6 @@ public enum PairAct
 {
     Review, Choose, Protection, Conflicts, Resolve, Again, Exclude, Ignore, Clear,
     UseDrive, Shares, Drives, Exclusions, Log, Pause,
+    // The window's own: lifting a pause, and making a pair take less room.
+    Resume, ReduceFootprint,
 }

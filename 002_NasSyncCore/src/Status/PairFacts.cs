@@ -1,8 +1,10 @@
 /*
  * Immutable record of one pair's last-run facts, filled through init setters, from which getters
  * derive counts and a label. Counts picks the most pressing held-back fact and falls back to
- * State, and Shown lets that fact replace only the new, ok or stopped states.
+ * State, and Shown lets that fact replace only the new, ok or stopped states. Of gathers the facts
+ * from the pair's files, its safety check and File Protection's pause.
  */
+using NasSync.Core.Protect;
 using NasSync.Core.Sync;
 
 namespace NasSync.Core.Status;
@@ -73,6 +75,43 @@ public sealed record PairFacts
         // Priority order is Protect, then Guarded, then a non-empty Emptied, so several held-back
         // facts still yield one word.
         get { return Protect != null ? "protect" : Guarded != null ? "guarded" : Emptied.Length > 0 ? "emptied" : State; }
+    }
+
+    /// <summary>What the pair's files, its safety check and File Protection say about it now.
+    /// <c>conflicts</c> is counted by the caller; <c>dest</c> names the destination ("NAS",
+    /// "Drive", "USB Drive"), NAS when not given; <c>limit</c> is the SyncLimit in effect.</summary>
+    public static PairFacts Of(Pair p, PairFiles files, SafetyCheck? safety, int conflicts = 0, Func<string?>? dest = null, int limit = 0)
+    {
+        var id = p.Id;
+        var state = PairRunner.StateNow(files, safety, id);
+        var last = files.Last(id);
+        // An emptied side waits until a choice is recorded; Mark keeps the side before the '|'.
+        var emptied = files.Has(id, "emptied") && !files.Has(id, "emptied-choice")
+            ? files.Read(id, "emptied") is { } e && e.IndexOf('|') is > 0 and var bar ? e[..bar] : "nas"
+            : "";
+        var gone = PairDrives.Gone(files, id);
+        return new PairFacts
+        {
+            State = state,
+            LastExit = last?.Exit,
+            Why = files.Read(id, PairFiles.Why) ?? "",
+            Guarded = safety?.Waits(PairRunner.SafetyKey(id)),
+            Limit = limit,
+            OfNotes = id == "notes",
+            Emptied = emptied,
+            Protect = Protection.Paused(files, id)?.Text,
+            Conflicts = conflicts,
+            Warnings = files.Issues(id),
+            Failed = state == "error" ? files.Failures(id).Items : [],
+            Cleared = Attention.ClearedAt(files, safety, id) is not null,
+            Skipped = last is { Exit: 1 },
+            // The away record names the path whose drive went; "another" says a different drive
+            // now holds its letter.
+            DriveGone = gone is { Another: false } g ? g.Path : "",
+            OtherDrive = gone is { Another: true } o && o.Path.Length >= 2 && o.Path[1] == ':' ? o.Path[..2] : "",
+            Dest = dest?.Invoke() ?? "NAS",
+            Cloud = CloudDrives.Service(p.Local) ?? "the cloud",
+        };
     }
 
     public string Shown

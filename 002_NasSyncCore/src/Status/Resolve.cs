@@ -32,6 +32,25 @@ public static class Resolve
     public const string IgnoreText = "Stop saying that these need attention. They aren't copied as long as the same thing keeps them from it; every sync still tries.";
     public const string ExcludeText = "Leave these alone on both sides from now on: never copied, never deleted by themselves.";
 
+    /// <summary>What needs attention in one pair now: its state, whether the last run skipped
+    /// something, whether it was put aside and can be, what it reports and what was ignored,
+    /// and how many more there are. <paramref name="kinds"/> keeps only items of those kinds
+    /// (<see cref="Sync.Attention.Kind"/>); null keeps everything.</summary>
+    public static ResolveInfo Info(Sync.PairFiles files, Sync.SafetyCheck? safety, string id, IReadOnlySet<string>? kinds)
+    {
+        bool Wanted(ResolveItem i) => kinds is null || kinds.Contains(i.Kind);
+        return new ResolveInfo
+        {
+            State = Sync.PairRunner.StateNow(files, safety, id),
+            Skipped = files.Last(id) is { Exit: 1 },
+            Cleared = Sync.Attention.ClearedAt(files, safety, id) is not null,
+            CanClear = Sync.Attention.CanClear(files, safety, id),
+            Items = [.. Sync.Attention.Items(files, id).Select(i => new ResolveItem(i)).Where(Wanted)],
+            Ignored = [.. files.IgnoredItems(id).Select(i => new ResolveItem(i)).Where(Wanted)],
+            More = files.More(id),
+        };
+    }
+
     /// <summary>The same lists, with each item that <paramref name="folder"/> says is a folder marked as one.</summary>
     public static ResolveInfo Seen(ResolveInfo info, System.Func<string, bool> folder)
     {
@@ -230,7 +249,7 @@ public static class Resolve
         {
             if (f.OtherDrive.Length > 0) Add(list, PairAct.UseDrive, "Another drive is " + f.OtherDrive + " now. If it has taken the other one's place, sync with it from now on.");
             var share = f.Drive || f.DriveGone.Length > 0;
-            Add(list, share ? PairAct.Shares : PairAct.Windows,
+            Add(list, share ? PairAct.Drives : PairAct.Shares,
                 share ? "See whether the drive is connected and mounted." : "See whether the share is connected.");
         }
         else if (f.State == "unencrypted")

@@ -4,4 +4,4 @@
 namespace NasSync.Core.Storage;
 
 public enum SpaceState { Learning, Steady, Shrinking, Filling }
-public enum SpaceTone { Primary, Secondary, Warn, Bad }
+public enum SpaceTone { Primary, Secondary, Warn, Bad, Critical = Bad, Warning = Warn }

@@ -336,7 +336,7 @@ public sealed class SpaceHistory(string folder)
         var f = new SpaceForecast
         {
             State = SpaceState.Learning, Span = last.T - first.T, Samples = recent.Count,
-            Total = last.Total, Avail = last.Avail,
+            Total = last.Total, Avail = last.Avail, PerDay = 0, DaysLeft = null,
         };
         // Under six samples, or under two days from first to last, stays Learning, with the newest
         // Total and Avail but no rate.
@@ -418,7 +418,7 @@ public sealed class SpaceHistory(string folder)
         foreach (SpaceSample s in samples.Where(x => x.T >= since && x.T <= t + 3600d))
         {
             DateTime d = DayOf(s.T);
-            if (!byDay.TryGetValue(d, out SpaceSample? hi) || s.T >= hi.T)
+            if (!byDay.TryGetValue(d, out SpaceSample hi) || s.T >= hi.T)
                 byDay[d] = s;
         }
         var days_ = byDay.Keys.Order().ToList();

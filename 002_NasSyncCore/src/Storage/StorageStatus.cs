@@ -289,7 +289,7 @@ public sealed class StorageJob(StorageStore store)
                 },
                 stuckAfter: StuckAfter,
                 // A full scan's run before this one, read off disk only when the scanner asks.
-                previousFull: quick ? null : () => FolderList.Read(index));
+                last: quick ? null : () => FolderList.Read(index));
 
             if (result is var (scan, folders))
             {

@@ -79,6 +79,43 @@ public sealed class StorageStore
     private readonly Dictionary<string, (DateTime At, StorageScan Scan)> _cache = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
+    /// Every saved scan, by share. A result file is read again only when its write time moved
+    /// since the last call; one that can't be read is left out.
+    /// </summary>
+    public Dictionary<string, StorageScan> All()
+    {
+        var all = new Dictionary<string, StorageScan>(StringComparer.OrdinalIgnoreCase);
+        List<string> files;
+        try
+        {
+            files = Directory.Exists(Folder)
+                ? [.. Directory.EnumerateFiles(Folder, "*.json").Where(f =>
+                    f.EndsWith(".json", StringComparison.OrdinalIgnoreCase) && !f.EndsWith(".folders.json", StringComparison.OrdinalIgnoreCase))]
+                : [];
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { files = []; }
+        lock (_cache)
+        {
+            foreach (var file in files)
+            {
+                DateTime at;
+                try { at = File.GetLastWriteTimeUtc(file); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
+                if (!_cache.TryGetValue(file, out var known) || known.At != at)
+                {
+                    if (Read(file) is not { } scan) { _cache.Remove(file); continue; }
+                    _cache[file] = known = (at, scan);
+                }
+                all[known.Scan.Share] = known.Scan;
+            }
+            // Files that went away leave the cache too.
+            foreach (var gone in _cache.Keys.Where(k => !files.Contains(k, StringComparer.OrdinalIgnoreCase)).ToList())
+                _cache.Remove(gone);
+        }
+        return all;
+    }
+
+    /// <summary>
     /// Web defaults give camelCase names and case-insensitive reading. Enums are written as
     /// camelCase strings, and integers are still accepted for them when reading.
     /// </summary>
@@ -93,7 +130,7 @@ public sealed class StorageStore
     /// When each connected share that the schedule isn't skipping is next due: its last scan plus the interval.
     /// A share with no scan yet is left out.
     /// </summary>
-    public static List<(string Share, DateTime At)> Scheduled(
+    public static List<(string Unc, DateTime Due)> Scheduled(
         StorageSettings st, IEnumerable<string> connected, IReadOnlyDictionary<string, StorageScan> scans) =>
         connected.Where(u => !st.IsOff(u))
             .Select(u => (Share: u, At: scans.TryGetValue(u, out var last)
@@ -111,7 +148,7 @@ public sealed class StorageStore
         // schedule.
         var due = Scheduled(st, connected, scans);
         if (due.Count == 0) return null;
-        var at = due.Min(x => x.At);
+        var at = due.Min(x => x.Due);
         // A due time already past is clamped to now. For example, a daily interval with the last
         // scan at 08:00 yesterday gives 08:00 today; at 10:00 now, that becomes 10:00 before the
         // hours check.

@@ -10,7 +10,6 @@
 namespace NasSync.Core.Sync;
 
 using System.Globalization;
-using NasSync.Core.FileSync;
 using NasSync.Core.Protect;
 
 /// Everything NAS Sync must not silently forget: the trouble each pair reports, and what was put aside.

@@ -3,7 +3,6 @@
  * List, record equality compares Excludes by reference, not by contents.
  */
 using System.Collections.Generic;
-using NasSync.Core.Layout;
 
 namespace NasSync.Core.Sync;
 

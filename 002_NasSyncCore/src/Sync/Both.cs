@@ -17,10 +17,10 @@ public enum LetterHas { Nothing, Drive, Unreadable, Other }
 /// <summary>
 /// MirrorLook and TwoWayLook split unreadable items by side; MoveLook has one Unread.
 /// </summary>
-public enum MirrorLook { Counted, Away, UnreadSource, UnreadDest, Skipped }
+public enum MirrorLook { Counted, Away, UnreadSource, UnreadDest, Skipped, DestinationEmpty }
 public enum MoveLook { Counted, Unread, Skipped }
 
-public enum PassStart { Ordinary, Together, Fresh }
+public enum PassStart { Ordinary, Together, Fresh, Same = Ordinary }
 public enum SafetyVerdictKind { Ok, Paused, Unreadable }
 
 public enum TwoWayLook { Counted, Away, UnreadPc, UnreadOther, Skipped }

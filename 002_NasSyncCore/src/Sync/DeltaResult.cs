@@ -4,7 +4,7 @@
  * line.
  */
 using NasSync.Engine;
-using NasSync.Engine.FileOps;
+using static NasSync.Engine.FileOps;
 
 namespace NasSync.Core.Sync;
 

@@ -14,6 +14,7 @@ using Microsoft.Win32.SafeHandles;
 using Microsoft.Win32;
 using NasSync.Core.Nas;
 using NasSync.Engine;
+using IO = System.IO;
 
 namespace NasSync.Core.Sync;
 

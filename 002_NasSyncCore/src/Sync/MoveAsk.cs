@@ -54,7 +54,7 @@ public static class MoveAsk
             // seen is added atomically and read with Volatile.Read by the progress callback, so
             // the reported total stays current across threads.
             Interlocked.Add(ref seen, found.Count);
-        }, threads, stuckAfter, () => progress?.Invoke(Volatile.Read(ref seen)), ct, seenBatch: 0);
+        }, threads, stuckAfter, () => progress?.Invoke(Volatile.Read(ref seen)), ct, only: 0);
 
         // Unknown when the folder can't even be read - told as such, since "0 files" would read
         // as "nothing would move" rather than "we don't know".

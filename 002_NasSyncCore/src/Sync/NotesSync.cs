@@ -6,6 +6,9 @@
  * seen through mapped shares. ForgetFolders hands the old and new folders to
  * PairMemory.NotesMoved.
  */
+using NasSync.Engine;
+using IO = System.IO;
+
 namespace NasSync.Core.Sync;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using NasSync.Core.Config;
 using NasSync.Engine;
 
 namespace NasSync.Core.Sync;

@@ -17,7 +17,7 @@ public static class PairDrives
     /// drive is on exactly one other letter. It gives Another when the letter holds something else,
     /// Away when it holds nothing, and Unknown when there is no letter or the letter can't be read.
     /// </summary>
-    public enum Where { Unknown, Here, Elsewhere, Another, Away }
+    public enum Where { Unknown, Here, Elsewhere, Another, Away, Returned = Another, Back = Away }
     /// <summary>
     /// Letter is where the path was placed. Free is set only when the path's own letter holds
     /// nothing.

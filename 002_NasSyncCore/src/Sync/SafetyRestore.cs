@@ -194,7 +194,7 @@ public static class SafetyRestore
             // than guessed.
             if (mp is null) return (null, "Some of the files can't be read right now, so they can't be compared. Try again in a moment.");
             alike = mp.Value.Same;
-            more = mp.Value.Extra;
+            more = mp.Value.Asked;
         }
         // Each line splits as kind, flag, path. Additions ("A") and malformed lines are always
         // kept. Other changes are dropped when InBoth found the same path in its Same set.
@@ -260,6 +260,54 @@ public static class SafetyRestore
         // restoring them.
         return (new RestorePlan(damaged, source, sourceName, changes, restoring, keeping, gone.Count, more, movedBack, watched[chosen.Side], intact.Count)
         { NotThere = gone }, null);
+    }
+
+    /// <summary>
+    /// Carries out the plan for a paused pair: each deleted or damaged file is put back from
+    /// the side that has a good copy, and each new file with a ransomware-like name goes to the
+    /// Recycle Bin. The restore is noted first, so the pause can't be let through meanwhile, and
+    /// what it did is written to the log. A stop ends it between two files.
+    /// </summary>
+    public static RestoreResult Run(Pair p, SafetyCheck safety, SafetySettings s, string log, CancellationToken ct,
+        Func<string, string?>? toRecycleBin = null, string vault = "", Machine? machine = null, PairFiles? files = null)
+    {
+        toRecycleBin ??= path => RecycleBin.Send(path);
+        var key = PairRunner.SafetyKey(p.Id);
+        using var hold = Begin(safety, key, out var why);
+        if (hold is null) return new RestoreResult(0, 0, 1, why);
+        var (plan, reason) = Plan(p, safety, s, vault, machine, files);
+        if (plan is null) return new RestoreResult(0, 0, 0, reason);
+        int restored = 0, trashed = 0, failed = 0;
+        foreach (var c in plan.Changes)
+        {
+            if (ct.IsCancellationRequested) break;
+            // What's gone from the source as well is only noted, and lines that don't parse stay out.
+            if (plan.NotThere.Contains(c) || Parse(c) is not var (kind, bad, rel)) continue;
+            var damaged = Path.Combine(plan.Damaged!, rel);
+            if (kind is "D" or "M")
+            {
+                if (Put(Path.Combine(plan.Source!, rel), damaged, toRecycleBin, out var problem)) restored++;
+                else
+                {
+                    failed++;
+                    Line(log, $"{rel}: couldn't be restored ({problem.TrimEnd('.')})");
+                }
+            }
+            else if (bad)
+            {
+                if (toRecycleBin(damaged) is { } err)
+                {
+                    failed++;
+                    Line(log, $"{rel}: couldn't go to the Recycle Bin ({err.TrimEnd('.')})");
+                }
+                else trashed++;
+            }
+        }
+        var said = $"Restored {restored} file(s) in {plan.Damaged} from {plan.SourceLabel} after a safety pause; "
+            + $"moved {trashed} file(s) with ransomware-like names to the Recycle Bin"
+            + (failed > 0 ? $"; {failed} couldn't be restored, so syncing stays paused" : "");
+        Line(log, said);
+        return new RestoreResult(restored, trashed, failed, said);
     }
 
     //  The note is laid before anything is put back. A note that can't be laid is the

@@ -14,11 +14,14 @@ using System.Linq;
 
 namespace NasSync.Core.Sync;
 
+// Repeats of SpillDay (Snippets.cs) and SpilledFile (SpilledFile.cs), left out of the build: the callers read those.
+#if SPILL_DATA_RECORDS
 /// <summary>One day of spill.</summary>
 public readonly record struct SpillDay(DateOnly Day, long Spilled, long Files, int Runs, long? Last);
 
 /// <summary>One spilled file of a run log. Ext is the lower-cased file ending without the dot, empty for a file without one.</summary>
 public readonly record struct SpilledFile(string Day, string Time, double Bytes, string Ext);
+#endif
 
 /// <summary>Day totals, size texts and chart marks from the run logs' spill lines.</summary>
 public static class SpillData

@@ -352,9 +352,9 @@ public sealed partial class VersionHistory
         // After the copy naming above this can only trigger on an in-place restore.
         if (Directory.Exists(live))
             return new(false, $"A folder has that file's name now ({target}), so nothing was changed.");
-        // replace: true lets an existing file at that path be replaced; did carries the reason
-        // when Put fails.
-        if (!SafetyRestore.Put(stored, live, toRecycleBin, replace: true, out var did))
+        // datedNow: true dates the restored file now rather than with the version's own dates;
+        // did carries the reason when Put fails.
+        if (!SafetyRestore.Put(stored, live, toRecycleBin, datedNow: true, out var did))
             return new(false, $"Couldn't restore {Path.GetFileName(live)}: {did}");
         Log.Write("filesync",
             $"[{p.DisplayName}] Version History: restored {target}{(asCopy ? " as " + Path.GetFileName(live) : "")}");

@@ -1,0 +1,91 @@
+/*
+ * Tests of the sync record (ArchiveFile): it reads back the tree it wrote, refuses a damaged file,
+ * and is named by the two roots in order whatever their spelling. Also the stamp arithmetic the
+ * record's dates rest on.
+ */
+using NasSync.Engine;
+
+namespace NasSync.Tests;
+
+/// <summary>The record file and the dates in it.</summary>
+public class EngineRecordTests
+{
+    private static ANode Tree()
+    {
+        var root = new ANode(Kind.Dir);
+        var docs = new ANode(Kind.Dir);
+        root.Kids!["docs"] = docs;
+        root.Kids["link"] = new ANode(Kind.Link) { Link = @"..\elsewhere" };
+        docs.Kids!["é.txt"] = new ANode(Kind.File)
+        {
+            Size = 1234,
+            Fp = new FP(0x0102030405060708, 0xF0E0D0C0B0A09080),
+            Times = [1_700_000_000, 1_700_000_001],
+            Stamps = [new Stamp(1_700_000_000, 123_456_700, 42), default],
+        };
+        return root;
+    }
+
+    [Fact]
+    public void ARecordReadsBackAsItWasWritten()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ne0");
+
+        Assert.True(ArchiveFile.Save(Tree(), path));
+        var back = ArchiveFile.Load(path);
+
+        Assert.NotNull(back);
+        Assert.Equal(["docs", "link"], back.Kids!.Keys.Order());
+        Assert.Equal(@"..\elsewhere", back.Kids["link"].Link);
+        var file = back.Kids["docs"].Kids!["é.txt"];
+        Assert.Equal((Kind.File, 1234L, new FP(0x0102030405060708, 0xF0E0D0C0B0A09080)), (file.Kind, file.Size, file.Fp));
+        Assert.Equal([1_700_000_000L, 1_700_000_001L], file.Times);
+        Assert.Equal([new Stamp(1_700_000_000, 123_456_700, 42), default], file.Stamps);
+        Assert.False(File.Exists(path + ".new"));
+    }
+
+    /// <summary>A changed byte, a file too short to hold a tree, or an entry kind that has no place in a record each make the record unreadable.</summary>
+    [Theory]
+    [InlineData("flip")]
+    [InlineData("short")]
+    [InlineData("special")]
+    public void ADamagedRecordIsRefused(string damage)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ne0");
+        var tree = Tree();
+        if (damage == "special") tree.Kids!["dev"] = new ANode(Kind.Special);
+        ArchiveFile.Save(tree, path);
+        var bytes = File.ReadAllBytes(path);
+        if (damage == "flip") bytes[10] ^= 1;
+        if (damage == "short") bytes = bytes[..36];
+        File.WriteAllBytes(path, bytes);
+
+        Assert.Null(ArchiveFile.Load(path));
+    }
+
+    /// <summary>The record is named by both roots in order, whatever their spelling.</summary>
+    [Fact]
+    public void TheRecordIsNamedByBothRootsInOrder()
+    {
+        var name = ArchiveFile.PathFor("r", [@"C:\Sync\Docs", @"\\nas\home\Docs"]);
+
+        Assert.Equal(name, ArchiveFile.PathFor("r", ["c:/sync/docs/", @"\\NAS\home\.\Docs\"]));
+        Assert.NotEqual(name, ArchiveFile.PathFor("r", [@"\\nas\home\Docs", @"C:\Sync\Docs"]));
+        Assert.Matches("^ne[0-9a-f]{16}$", Path.GetFileName(name));
+    }
+
+    /// <summary>File times before 1970 and between whole seconds turn into stamps and back exactly.</summary>
+    [Theory]
+    [InlineData(116444736000000000L, 0L, 0)]           // 1970-01-01
+    [InlineData(116444736000000001L, 0L, 100)]
+    [InlineData(116444735999999999L, -1L, 999_999_900)] // 100 ns before 1970
+    [InlineData(0L, -11644473600L, 0)]                  // 1601-01-01
+    public void StampsKeepFileTimesExactly(long fileTime, long sec, int nsec)
+    {
+        var stamp = Stamp.FromFileTime(fileTime);
+
+        Assert.Equal((sec, nsec), (stamp.Sec, stamp.Nsec));
+        Assert.Equal(fileTime, stamp.FileTime);
+        Assert.True(stamp.SameTime(stamp with { Ino = 9 }));
+    }
+}
