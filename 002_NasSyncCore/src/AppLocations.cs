@@ -11,6 +11,9 @@ public static class AppLocations
     /// <summary>The tray agent's program file.</summary>
     public const string Agent = "NasSync.Agent.exe";
 
+    /// <summary>The window's program file.</summary>
+    public const string App = "NasSync.App.exe";
+
     // One line per program remembered: its file name, a tab, and its full path.
     private static string NotesFile => Path.Combine(AppPaths.DataFolder, "locations.txt");
 

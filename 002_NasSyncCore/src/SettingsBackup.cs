@@ -3,7 +3,8 @@
  * selectable entry with a readable summary. Export serialises the settings through
  * SettingsStore.ToJson, keeps only the chosen subtrees, and adds per-pair data from PairFiles.
  * SaveCurrent writes the whole set to a timestamped file before an import. On the way in,
- * IsTheMacs and Refusal screen pasted text, ImportedClashes and NotesOff decide what must be
+ * IsTheMacs and Refusal screen pasted text, Plan reads a file into an ImportPlan (each setting as
+ * it is here and as the file would make it), ImportedClashes and NotesOff decide what must be
  * paused, Apply copies the parts an ImportPlan holds into the live AppSettings, and ApplyFiles
  * then restores what lives outside the settings.
  */
