@@ -16,7 +16,7 @@ namespace NasSync.Core.Sync;
 /// Fill &amp; Spill keeps a cloud folder on this PC under a size, spilling the rest to the NAS;
 /// Move takes files off this PC to the NAS. What both need from the rest of the program.
 /// </summary>
-public static class FillSpill
+public static partial class FillSpill
 {
     /// <summary>The pair's file listing what was moved off this PC, one relative path a line.</summary>
     public const string MovedFile = "moved";

@@ -1,11 +1,14 @@
 /*
- * Runs one pair's sync from start to end. Before the engine: the share is asked for, the folders
- * must be there and the connection encrypted where that is required, File Protection and the
- * safety check have their look, the pair's memory says how the pass starts, and an emptied folder
- * waits for the owner's choice. Then the engine runs as a process of its own (EngineCommand),
+ * Runs one pair's sync from start to end. Before the engine: the share is asked for, a drive that
+ * took another letter is followed, the folders must be there and the connection encrypted where
+ * that is required, File Protection and the safety check have their look, the pair's memory says
+ * how the pass starts, an emptied folder waits for the owner's choice, the files asked for come
+ * down from the cloud, Move finds which NAS files are its own, and big files go block by block
+ * (Delta). Then the engine runs as a process of its own (EngineCommand),
  * with the arguments built here, and what it says on stdout is read back through EngineHost.Wire
  * into the pair's run log, the live figures and the progress events; stop and the NAS's busy
- * counts go to it on stdin. After it: the exit code, issues, state and reason, the safety
+ * counts go to it on stdin. After it: Move's record and removals, Fill & Spill, the folders this
+ * account may not read left out of a whole-folder pair, the exit code, issues, state and reason, the safety
  * listings, the pair's memory, the run's figures and Version History's tidy-up, and the run log
  * joins the main log. Statics name the keys other parts share with the runner.
  */
@@ -256,14 +259,38 @@ public sealed class PairRunner
         if (PathX.IsNetwork(nas)) EnsureShare?.Invoke(nas);
         if (ct.IsCancellationRequested) return Stopped(p, log);
 
+        // A drive that took another letter is followed there; another drive on its letter makes the pair wait.
+        if (Follow is not null && PairDrives.Note(Files, p, Machine ?? Machine.This) is var (onSide, was, letter))
+        {
+            var noted = PairDrives.Noted(Files, id, onSide, was) ?? "";
+            var found = PairDrives.Look(was, noted, Machine ?? Machine.This);
+            var to = found.Letter + was[2..];
+            if (found.Where != PairDrives.Where.Elsewhere || !PairDrives.MoveRecord(p, onSide == "pc" ? to : local, onSide == "nas" ? to : nas, ArchiveDir, Files)
+                || Follow(id, onSide, was, to) is not { } followed)
+            {
+                Files.Write(id, PairDrives.GoneFile, $"{noted}\n{was}\n{(found.Where == PairDrives.Where.Another ? "another" : onSide)}");
+                var why = $"another drive is at {letter} now, not the one this pair syncs ({was}). Skipping.";
+                Line(log, p, why);
+                return Waits(p, PairStates.Unavailable, FailureReason.Capital(why), "Folder unavailable");
+            }
+            PairDrives.Takes(Files, id, onSide, noted, was, to);
+            Line(log, p, $"its drive is at {found.Letter} now, so the pair follows it to {to}");
+            (p, local, nas) = (followed, followed.Local.Trim(), followed.Nas.Trim());
+        }
+
         // Both folders have to be there: an empty one isn't taken for a folder that was emptied.
         foreach (var folder in new[] { local, nas })
             if (folder.Length == 0 || !Directory.Exists(folder))
             {
                 var why = $"a folder is unavailable ({folder}). Skipping.";
                 Line(log, p, why);
+                // A drive away from its letter is noted, so the pair's card can say which.
+                var away = folder == local ? "pc" : "nas";
+                if (Follow is not null && PairDrives.IsAway(folder, Machine ?? Machine.This) && PairDrives.Noted(Files, id, away, folder) is { } serial)
+                    Files.Write(id, PairDrives.GoneFile, $"{serial}\n{folder}\n{away}");
                 return Waits(p, PairStates.Unavailable, FailureReason.Capital(why), "Folder unavailable");
             }
+        Files.Remove(id, PairDrives.GoneFile);
         if (UnencryptedHost?.Invoke(nas) is { } host)
         {
             var why = $"The connection to {host} isn't encrypted, and Require Encryption is on. Nothing was copied.";
@@ -335,10 +362,40 @@ public sealed class PairRunner
         else if (look.How == PassStart.Fresh) Line(log, p, PairMemory.FreshText);
         PairMemory.Starting(p, p.Mode, Files, leftOut);
 
-        var (switches, profile) = DefaultIgnores.ForEngine(p.Excludes, leftOut, ArchiveDir, id, null);
-        var mine = PairModes.IsMoveMode(p.Mode) && Files.Has(id, MoveKeeper.MineFile) ? Files.FileFor(id, MoveKeeper.MineFile) : null;
-        var moved = Files.Has(id, FillSpill.MovedFile) ? Files.FileFor(id, FillSpill.MovedFile) : null;
+        // Files the owner asked for from the cloud come down first, so this sync copies them.
+        if (Files.Has(id, FillSpill.AskedFile))
+        {
+            Files.SetPhase(id, "downloading");
+            if (SpillPass.Downloads(Files, p, ct) is { } fetched) Line(log, p, fetched);
+            if (ct.IsCancellationRequested) return Stopped(p, log);
+        }
+        // Move replaces no file on the NAS that it didn't put there: which ones it did is looked up first.
+        var blocks = Delta.Default;
+        MoveKeeper? keeper = null;
+        if (PairModes.IsMoveMode(p.Mode))
+        {
+            Files.SetPhase(id, "checking");
+            string l = local, n = nas;
+            keeper = new MoveKeeper(Files, p, local, nas, skips, paths is { Count: > 0 } ? paths : null!, blocks, new KeepBoth(Files, id, local, nas) { Ct = ct })
+            {
+                Record = new Lazy<ANode>(() => ArchiveFile.Load(ArchiveFile.PathFor(ArchiveDir, [l, n]))!),
+            };
+            if (keeper.Keep(() => ct.IsCancellationRequested) is { } unread)
+            {
+                var why = $"{unread} can't be read, so Move can't tell the files it put on the NAS from others. Nothing was copied.";
+                Line(log, p, why);
+                return Waits(p, PairStates.Unavailable, why, "Folder can't be read");
+            }
+            if (ct.IsCancellationRequested) return Stopped(p, log);
+        }
         using var own = new OwnRecord(Safety.RecordFile(key));
+        Files.SetPhase(id, "syncing");
+        var big = Delta.PairOK(p, p.Mode) ? BigFiles(p, blocks, keeper, skips, paths, own, log, live, ct) : null;
+        if (ct.IsCancellationRequested) return Stopped(p, log);
+
+        var (switches, profile) = DefaultIgnores.ForEngine(p.Excludes, leftOut, ArchiveDir, id, big is { Ignore.Count: > 0 } ? Delta.WriteProfile(ArchiveDir, id, big.Ignore, null) : null);
+        var mine = keeper?.Mine ?? (PairModes.IsMoveMode(p.Mode) && Files.Has(id, MoveKeeper.MineFile) ? Files.FileFor(id, MoveKeeper.MineFile) : null);
+        var moved = Files.Has(id, FillSpill.MovedFile) ? Files.FileFor(id, FillSpill.MovedFile) : null;
         own.Begins();
         var args = Arguments(p, ArchiveDir, look.How, switches, profile, Versions?.EngineOptions(id) ?? [], paths,
             mine, moved, own.File, Today, lowPriority: p.Priority == "low", deleteAll: emptied == "empty");
@@ -359,6 +416,8 @@ public sealed class PairRunner
             : null)
             exit = RunEngine(p, args, log, live, said, use, run.Token, out result);
         own.Ended(result?.OwnKept ?? false);
+        result?.Skipped.AddRange(big?.Skipped ?? []);
+        result?.Failed.AddRange(big?.Failed ?? []);
         if (paused is not null && !ct.IsCancellationRequested)
         {
             // What the watch found is what the next look goes by; the run's own record stays for it.
@@ -382,6 +441,13 @@ public sealed class PairRunner
         {
             Files.Remove(id, PairStates.Emptied);
             Files.Remove(id, "emptied-choice");
+        }
+        if (!stopped && result is { Fatal: null, Emptied: false } && rc is 0 or 1 or 2)
+        {
+            keeper?.Done(rc == 0 && paths is null or { Count: 0 } ? [""]
+                : result.Copied.Where(c => c.Side == 1).Select(c => c.Path.Replace('\\', '/')), ArchiveFile.Load(ArchiveFile.PathFor(ArchiveDir, [local, nas]))!);
+            AfterSync(p, s, skips, own, log, ct);
+            LeaveOutDenied(p, result, log, ct);
         }
         // What the run left becomes what the next one goes by, unless it stopped short of it.
         if (!stopped && result is { Fatal: null, Emptied: false } && rc is 0 or 1 or 2)
@@ -456,6 +522,101 @@ public sealed class PairRunner
     {
         Files.SetPhase(id, "settling");
         return !ct.WaitHandle.WaitOne(SettleWait) && Safety.Settles(key, dirs, s, skips, own, sides: sides, ct: ct);
+    }
+
+    /// <summary>
+    /// The big files of a pair that copies to the NAS, updated block by block before the engine,
+    /// which then leaves them alone. Null when the pass couldn't be made.
+    /// </summary>
+    private DeltaResult? BigFiles(Pair p, Delta blocks, MoveKeeper? keeper, IgnoreSet skips, IReadOnlyList<string>? paths, OwnRecord own,
+        string log, LiveTracker live, CancellationToken ct)
+    {
+        own.Begins();
+        var changes = new OwnChanges(own.File);
+        try
+        {
+            var done = blocks.Pass(new DeltaRun
+            {
+                Id = p.Id, Name = p.DisplayName, Local = p.Local.Trim(), Dest = p.Nas.Trim(),
+                Mirror = p.Mode == PairModes.ToNas, Ignores = skips, Within = paths is { Count: > 0 } ? paths : null!,
+                Flow = new NasFlow(), Moved = FillSpill.MovedKeys(Files, p.Id), Ours = keeper is null ? null! : keeper.MayReplace,
+                Versions = Versions!, Stop = ct, Own = changes,
+                Raw = line => { Write(log, line); live.Line(line); },
+                Note = text => Write(log, $"{Stamp(Now)} {text}"),
+                Progress = live.Blocks, Done = live.BlocksDone,
+            });
+            if (done.Words(p.DisplayName) is { } words) Write(log, $"{Stamp(Now)} {words}");
+            return done;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Line(log, p, "big files are left to the usual copy: " + FileOps.Clean(e.Message));
+            return null;
+        }
+        finally
+        {
+            own.Ended(changes.Kept);
+        }
+    }
+
+    /// <summary>
+    /// After a sync: Move takes this PC's copies of the files old enough off it, and Fill &amp;
+    /// Spill measures a limited folder and spills its oldest files to the NAS.
+    /// </summary>
+    private void AfterSync(Pair p, AppSettings s, IgnoreSet skips, OwnRecord own, string log, CancellationToken ct)
+    {
+        bool move = PairModes.IsMoveMode(p.Mode), spill = p.Limit.Length > 0 && !p.LimitPaused && FillSpill.WritesNas(p.Mode);
+        if (!move && !spill) return;
+        own.Begins();
+        var changes = new OwnChanges(own.File);
+        try
+        {
+            if (move)
+            {
+                Files.SetPhase(p.Id, "moving");
+                if (SpillPass.Move(Files, p, skips, changes, ct) is { } moved) Line(log, p, moved);
+            }
+            if (spill && !ct.IsCancellationRequested)
+            {
+                Files.SetPhase(p.Id, "spilling");
+                var run = _spills[p.Id] = new SpillRun();
+                try
+                {
+                    var pairs = (Current?.Invoke() ?? s).FileSync.Pairs;
+                    if (SpillPass.Spill(Files, p, skips, pairs, run, changes, FillSpill.RunsFile(Path.Combine(AppPaths.DataFolder, "Stats")), ct) is { } spilled)
+                        Line(log, p, spilled);
+                }
+                finally
+                {
+                    _spills.TryRemove(p.Id, out _);
+                }
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            Line(log, p, "files couldn't be taken off this PC: " + FileOps.Clean(e.Message));
+        }
+        finally
+        {
+            own.Ended(changes.Kept);
+        }
+    }
+
+    /// <summary>
+    /// A folder that holds the user folder, the Windows drive or a system folder leaves out the
+    /// folders in it this account may not read, once they still refuse it after the sync.
+    /// </summary>
+    private void LeaveOutDenied(Pair p, SyncResult result, string log, CancellationToken ct)
+    {
+        string local = p.Local.Trim();
+        if (LeaveOut is not { } leave || result.ScanErrors.Count == 0
+            || WholeFolders.Kind(local, Machine) is not (FolderKind.HoldsHome or FolderKind.Startup or FolderKind.System)) return;
+        var denied = result.ScanErrors.Select(e => e.Replace('\\', '/').Trim('/')).Where(e => e.Length > 0 && !Path.IsPathRooted(e))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Where(e => SafetyCheck.StillDenied(local, [e], () => ct.IsCancellationRequested))
+            .Select(DefaultIgnores.Exact).OfType<string>().ToList();
+        if (denied.Count > 0 && leave(p.Id, denied) is not null)
+            Line(log, p, $"left out {StatusRules.Count(denied.Count, "folder")} this account may not read: {string.Join(", ", denied)}");
     }
 
     /// <summary>
