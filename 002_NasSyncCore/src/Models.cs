@@ -66,6 +66,8 @@ public sealed class Pair
     /// limit do not.
     /// </summary>
     [JsonIgnore] public bool LimitPaused => Limit.EndsWith(":paused", StringComparison.Ordinal);
+    /// <summary>What the pair's last spill handed to the NAS, in words starting with Words.StorageWarning; null before it has spilled. The App fills it from the spill records.</summary>
+    [JsonIgnore] public string? StorageStatus { get; set; }
     /// <summary>The day/happy-hour GB values of a limit; null for an unlimited one.</summary>
     [JsonIgnore]
     public (int Day, int Hour)? LimitGB

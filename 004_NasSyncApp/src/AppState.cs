@@ -237,8 +237,8 @@ public sealed class AppState
             Pages.BastionStore.Overall);
         NotesReason = PairReasons.Notes(Settings, Files, Safety, Basic);
         // When a two-way pair or the Notes finished a run, count the conflicts again within a minute.
-        string runsSeen = string.Join(",", Settings.FileSync.Pairs.Where(p => p.Mode == "both").Select(p => Files.Last(p.Id)?.When ?? 0))
-            + "|" + (Settings.Notes.Configured ? Files.Last("notes")?.When ?? 0 : -1L);
+        string runsSeen = string.Join(",", Settings.FileSync.Pairs.Where(p => p.Mode == "both").Select(p => Files.Last(p.Id)?.Seconds ?? 0))
+            + "|" + (Settings.Notes.Configured ? Files.Last("notes")?.Seconds ?? 0 : -1L);
         if (runsSeen != _runsSeen)
         {
             _runsSeen = runsSeen;

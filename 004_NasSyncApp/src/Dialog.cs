@@ -67,7 +67,7 @@ public sealed class Dialog
         HideOver?.Invoke();
     }
 
-    public IReadOnlySet<string> PathFacts { get; init; } = new HashSet<string>();
+    public IReadOnlyCollection<string> PathFacts { get; init; } = new HashSet<string>();
 
     /// <summary>The path a label's fact holds in its text.</summary>
     public IReadOnlyDictionary<string, string> PathsInFacts { get; init; } = new Dictionary<string, string>();

@@ -247,7 +247,7 @@ internal static class FocusTips
         FocusState.Programmatic => FocusHold.Came.Programmatic,
         FocusState.Keyboard => FocusHold.Came.Keyboard,
         FocusState.Pointer => FocusHold.Came.Pointer,
-        _ => FocusHold.Came.Unknown,
+        _ => FocusHold.Came.Unfocused,
     };
 
     private static FocusHold.Device Device(FocusInputDeviceKind kind) => kind switch

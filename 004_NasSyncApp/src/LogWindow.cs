@@ -422,7 +422,7 @@ public sealed class LogWindow : Window
             for (int i = 0; i < lines.Count; i++)
             {
                 var kind = kinds[i];
-                made.Add(new Line(lines[i], kind, kind == LogKind.Heading ? 0 : LogLines.TimeLength(lines[i])));
+                made.Add(new Line(lines[i], kind, kind == LogKind.Header ? 0 : LogLines.TimeLength(lines[i])));
             }
             string? head = first && fresh && cut ? LiveRuns.FirstLine(path()) : null;
             GuardedQueue.Post(queue, () => take(made, fresh, cut, head, asked));
@@ -463,7 +463,7 @@ public sealed class LogWindow : Window
     {
         if (quiet) return new Line(text, LogKind.Quiet, 0);
         var kind = LogLines.Kinds(new[] { text })[0];
-        return new Line(text, kind, kind == LogKind.Heading ? 0 : LogLines.TimeLength(text));
+        return new Line(text, kind, kind == LogKind.Header ? 0 : LogLines.TimeLength(text));
     }
 
     /// <summary>
@@ -899,7 +899,7 @@ public sealed class LogWindow : Window
         var drawn = (_following, _book.NewBelow, _book.Over, _book.LogCount, _book.Cut);
         if (!again && drawn == _drawn) return;
         _drawn = drawn;
-        _dot.Fill = Mac.ToneBrush(_following ? Tone.Good : Tone.Warning);
+        _dot.Fill = Mac.ToneBrush(_following ? Tone.Good : Tone.Warn);
         _status.Text = _book.Bar(_following);
         _jump.Visibility = _following ? Visibility.Collapsed : Visibility.Visible;
         _footer.Text = _book.Footer("Open in Text Editor");
@@ -929,17 +929,17 @@ public sealed class LogWindow : Window
             t.Inlines.Add(new Run { Text = line.Text.Substring(0, line.Time), Foreground = _gray });
         var rest = new Run { Text = line.Text.Length == 0 ? " " : line.Text.Substring(line.Time) };
         if (BrushFor(line.Kind) is { } brush) rest.Foreground = brush;
-        if (line.Kind == LogKind.Heading) rest.FontWeight = FontWeights.SemiBold;
+        if (line.Kind == LogKind.Header) rest.FontWeight = FontWeights.SemiBold;
         t.Inlines.Add(rest);
-        t.Margin = new Thickness(0, line.Kind == LogKind.Heading ? 9 : 0, 0, 0);
+        t.Margin = new Thickness(0, line.Kind == LogKind.Header ? 9 : 0, 0, 0);
     }
 
     Brush? BrushFor(LogKind kind) => kind switch
     {
-        LogKind.Heading => _blue,
-        LogKind.Error => _red,
-        LogKind.Warning => _orange,
-        LogKind.Success => _green,
+        LogKind.Header => _blue,
+        LogKind.Bad => _red,
+        LogKind.Warn => _orange,
+        LogKind.Good => _green,
         LogKind.Quiet => _gray,
         _ => null
     };
@@ -951,15 +951,15 @@ public sealed class LogWindow : Window
     void Paint()
     {
         _red = Mac.ForText(Tone.Bad);
-        _orange = Mac.ForText(Tone.Warning);
+        _orange = Mac.ForText(Tone.Warn);
         _green = Mac.ForText(Tone.Good);
         _blue = Mac.ForText(Mac.C("MacAccent"));
-        _gray = Mac.ForText(Tone.Muted);
+        _gray = Mac.ForText(Tone.Off);
         _root.Background = Mac.B("MacWindow");
         _top.Background = Mac.B("MacStroke");
         _bottom.Background = Mac.B("MacStroke");
-        _found.Foreground = Mac.ForText(Tone.Muted);
-        _footer.Foreground = Mac.ForText(Tone.Muted);
+        _found.Foreground = Mac.ForText(Tone.Off);
+        _footer.Foreground = Mac.ForText(Tone.Off);
         PaintCaptionButtons();
     }
 

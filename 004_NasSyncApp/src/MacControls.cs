@@ -266,7 +266,7 @@ public static class MacList
     private static void Paint(ListView list)
     {
         bool focused = FocusWithin(list);
-        var accent = Mac.B("MacSelection"), gray = Mac.B("MacSelectionGray");
+        SolidColorBrush accent = Mac.B("MacSelection"), gray = Mac.B("MacSelectionGray");
         var items = list.Items;
         var selected = new HashSet<object>(list.SelectedItems);
         int n = items.Count;

@@ -112,7 +112,7 @@ internal static class Installer
         StopAgent("uninstall");
 
         var taken = StartAtSignIn.Apply(false, null, null);
-        Bastion.BastionsShown.Remove(null);
+        Core.Bastion.BastionsShown.Remove(null);
         NotificationIdentity.Remove();
 
         Log.Write("app", "uninstalled" + (taken == null ? "" : ": " + taken.Words));

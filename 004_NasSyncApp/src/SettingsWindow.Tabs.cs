@@ -66,7 +66,7 @@ public sealed partial class SettingsWindow
         {
             var note = startTrouble || _form.StartMessage.Length > 0
                 ? Mac.Text(_form.StartMessage.Length > 0 ? _form.StartMessage : startNote, "MacCallout",
-                           Mac.ForText(Tone.Warning), true)
+                           Mac.ForText(Tone.Warn), true)
                 : Mac.Secondary(startNote, "MacCallout", true);
             // The negative top margin tucks the note up under the checkbox and indents it.
             note.Margin = new Thickness(20, -4, 0, 0);
@@ -809,7 +809,7 @@ public sealed partial class SettingsWindow
             items.Add(Mac.Spread(
                 Mac.Text("This PC is online, but vendor.example didn't answer. A firewall or " +
                          "security filter is probably blocking it. Allow vendor.example in it to get updates.",
-                         "MacBody", Mac.ForText(Tone.Warning), true),
+                         "MacBody", Mac.ForText(Tone.Warn), true),
                 Mac.Button("How to Fix", () => _ = updater.ShowSiteBlockedHelpAsync(), "MacButton")));
         }
 
@@ -874,16 +874,16 @@ public sealed partial class SettingsWindow
         AutomationProperties.SetAutomationId(tier, "LicenseVersion");
         yield return Mac.Line(Mac.Secondary("Version"), tier);
 
-        // Case order matters: the guarded Valid cases for business and subscription come before
-        // plain Valid, and Expired for business before plain Expired, or the general case would
-        // take them. Trial, TrialEnded and any state without a case land in default.
+        // Case order matters: the guarded Licensed cases for business and subscription come before
+        // plain Licensed, and SubscriptionEnded for business before plain SubscriptionEnded, or the general case would
+        // take them. Trial, Expired and any state without a case land in default.
         switch (license.State)
         {
-            case LicenseKind.ExemptBuild:
+            case LicenseKind.NotEnforced:
                 yield return Status("\uEC61", Ui.Green, "No license needed", "This version of NAS Sync runs without a license.");
                 break;
 
-            case LicenseKind.Valid when license.Plan == "business":
+            case LicenseKind.Licensed when license.Plan == "business":
                 yield return Status("\uEC61", Ui.Green, "NAS Sync Business",
                     "Licensed for business use on this PC. Every feature and every new version is included while your license is active.");
                 yield return Box(Facts(("Licensed to", license.Name), ("Email", license.Email),
@@ -894,7 +894,7 @@ public sealed partial class SettingsWindow
                     "Frees this PC's seat for another PC. NAS Sync then needs a key again here.");
                 break;
 
-            case LicenseKind.Valid when license.Plan == "subscription":
+            case LicenseKind.Licensed when license.Plan == "subscription":
                 yield return Status("\uEC61", Ui.Green, "Subscribed",
                     "Thank you for supporting NAS Sync. Every new version and upgrade is included while your subscription is active, on up to 2 of your own PCs.");
                 yield return Box(Facts(("Subscriber", license.Name), ("Email", license.Email),
@@ -905,7 +905,7 @@ public sealed partial class SettingsWindow
                     "Frees this PC's activation, for example before you move to a new PC. NAS Sync then needs the key again here.");
                 break;
 
-            case LicenseKind.Valid:
+            case LicenseKind.Licensed:
                 yield return Status("\uEC61", Ui.Green, "Licensed",
                     "Thank you for supporting NAS Sync. Your license covers up to 2 of your own PCs, and keeps working forever.");
                 yield return Box(Facts(("Licensed to", license.Name), ("Email", license.Email),
@@ -923,7 +923,7 @@ public sealed partial class SettingsWindow
                     "Frees this PC's activation, for example before you move to a new PC. NAS Sync then needs the key again here.");
                 break;
 
-            case LicenseKind.NotCovered:
+            case LicenseKind.UpdatesEnded:
                 yield return Status("\uE72C", Ui.Orange, "Your updates ended on " + until,
                     "This version of NAS Sync came out after that, so it runs as NAS Sync Basic: shares stay mounted and one File Sync pair keeps syncing. Nothing was deleted. Renew for another year of updates, or reinstall a version from before " + until + ".");
                 yield return Box(Mac.Text("Renew updates", "MacHeadline"),
@@ -933,7 +933,7 @@ public sealed partial class SettingsWindow
                 yield return SubscribeBox("Or subscribe instead");
                 break;
 
-            case LicenseKind.Expired when license.Plan == "business":
+            case LicenseKind.SubscriptionEnded when license.Plan == "business":
                 yield return Status("\uE735", Ui.Orange, "Your Business license has ended",
                     "This PC is running NAS Sync Basic: shares stay mounted and one File Sync pair keeps syncing. Nothing was deleted. Renew, and everything picks up where it left off.");
                 yield return Box(
@@ -943,7 +943,7 @@ public sealed partial class SettingsWindow
                                "MacButton", !busy));
                 break;
 
-            case LicenseKind.Expired:
+            case LicenseKind.SubscriptionEnded:
                 yield return Status("\uE735", Ui.Orange, "Your subscription has ended",
                     "NAS Sync is now Basic: shares stay mounted and one File Sync pair keeps syncing. Nothing was deleted. Subscribe again or buy a license, and everything picks up where it left off.");
                 yield return SubscribeBox("Subscribe again");
@@ -958,7 +958,7 @@ public sealed partial class SettingsWindow
             default:
                 // DaysLeft of 1 reads "1 day left", any other number "days": 3 gives "Free trial:
                 // 3 days left".
-                yield return license.State != LicenseKind.TrialEnded
+                yield return license.State != LicenseKind.Expired
                     ? Status("\uE823", Mac.C("MacAccent"),
                              $"Free trial: {license.DaysLeft} day{(license.DaysLeft == 1 ? "" : "s")} left",
                              $"Every feature works during the {license.TrialDays}-day trial. After that NAS Sync becomes Basic, free forever: NAS Mount and one File Sync pair.")

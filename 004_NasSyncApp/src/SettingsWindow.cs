@@ -1032,7 +1032,7 @@ public sealed partial class SettingsWindow : Window
             items.Add(Mac.Text("Open problems (no repeat alerts until each is fixed):", "MacCallout", null, false, FontWeights.Medium));
             foreach (var alert in open)
             {
-                var line = Mac.Line(Mac.Icon("\uE814", 13, Mac.ForText(Tone.Warning)),
+                var line = Mac.Line(Mac.Icon("\uE814", 13, Mac.ForText(Tone.Warn)),
                                     Mac.Text(alert.Subject.Length > 0 ? alert.Subject : alert.Event, "MacBody", null, true));
                 items.Add(Mac.Spread(line, Mac.Secondary(alert.SinceUtc.ToLocalTime().ToString("g", CultureInfo.CurrentCulture), "MacCaption")));
             }

@@ -14,6 +14,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
 using P = Microsoft.UI.Xaml.Markup.XamlBindingHelper;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace NasSync.App;
 

@@ -250,6 +250,12 @@ public static class PairSummaries
 /// </summary>
 public static class Words
 {
+    /// <summary>The words a pair's storage status starts with once its spill has handed files to the NAS.</summary>
+    public const string StorageWarning = "Spilled";
+
+    /// <summary>Whether <paramref name="text"/> starts with <paramref name="start"/>, letter for letter.</summary>
+    public static bool Starts(this string text, string start) => text.StartsWith(start, StringComparison.Ordinal);
+
     /// <summary>
     /// How long ago, in the short form: "just now", then "5 sec. ago",
     /// "3 min. ago", "2 hr. ago", "1 day ago"/"4 days ago", "2 wk. ago",

@@ -123,7 +123,7 @@ internal sealed class ActivityPanel : UserControl
             // Notes entries get the purple colour and a document symbol, while folder pairs get
             // blue, matching the chart series colours.
             _busiest.Content = Dash.Bars("Busiest · last 24 hours", activity.Select(b => new Dash.Bar(
-                b.Name, b.Bytes, Words.Size(b.Bytes), b.Notes ? samples : copied, Symbol: b.Notes ? "doc.text.fill" : "\uE8D5")).ToList(), "Nothing was copied in the last 24 hours");
+                b.Name, b.Bytes, Words.Size(b.Bytes), b.Notes ? samples : copied, Glyph: b.Notes ? "doc.text.fill" : "\uE8D5")).ToList(), "Nothing was copied in the last 24 hours");
         }
 
         // Runs outside the fingerprint check, so the chart is refreshed every call; the series

@@ -231,7 +231,7 @@ internal static class AddDriveDialog
         {
             // This await lasts until the dialog closes. The finally stops the timer even if
             // Present throws, so no refresh touches the dialog after it is gone.
-            await Ui.Present(dialog, contained: true, cancel: Place.Low, buttons: adding, card: Ui.Area(), pad: Ui.Command());
+            await Ui.Present(dialog, contained: true, cancel: Ui.Place.Low, buttons: adding, card: Ui.Area(), pad: Ui.Command());
         }
         finally { poll.Stop(); }
         // Holds the note only when the Add handler reached Said, and null otherwise.
@@ -243,7 +243,7 @@ internal static class AddDriveDialog
     {
         a.Kind == "SD Card" ? "SD card" : a.Kind,
         a.FileSystem,
-        a.Total > 0 ? Status.Words.Size(a.Total) : "",
+        a.Total > 0 ? Core.Status.Words.Size(a.Total) : "",
         a.Model,
         a.DriveLetter.Length > 0 ? a.DriveLetter : a.Path.Length > 0 ? $"in {a.Path.TrimEnd('\\')}" : "no drive letter",
         a.Readable ? "" : "locked or unreadable: unlock it to add it"

@@ -262,7 +262,7 @@ internal sealed partial class AddPairSheet
         Border lineAboveButtons = new() { Background = Mac.B("MacStroke") };
         Grid.SetRow(lineAboveButtons, 1);
         _body.Children.Add(lineAboveButtons);
-        _error = Mac.Text("", "MacCallout", Mac.ForText(Tone.Alert), true);
+        _error = Mac.Text("", "MacCallout", Mac.ForText(Tone.Warn), true);
         AutomationProperties.SetAutomationId(_error, "PairProblems");
         _errorBox = new Border { Child = _error, Padding = new Thickness(23, 14, 23, 0), Visibility = Visibility.Collapsed };
         Grid.SetRow(_errorBox, 2);
@@ -546,7 +546,7 @@ internal sealed partial class AddPairSheet
         Apart.Leave(viewed, _theirs);
         // The final check also tests the limit against the settings the add would actually
         // produce.
-        if (PairCheck.Problems(Read(), viewed, checkLimit: true).FirstOrDefault() is { } danger)
+        if (PairCheck.Problems(Read(), viewed).FirstOrDefault() is { } danger)
         {
             SetError(danger);
             return false;
@@ -629,7 +629,7 @@ internal sealed partial class AddPairSheet
         // the limit and the direction.
         string shareProblem = SpillShareProblem();
         _spillWarn.Child = shareProblem == null ? null
-            : FillSpillUi.Label(shareProblem, "\uE814", Mac.ForText(Tone.Caution), size: "MacCallout");
+            : FillSpillUi.Label(shareProblem, "\uE814", Mac.ForText(Tone.Caution), style: "MacCallout");
         _spillWarn.Visibility = shareProblem == null ? Visibility.Collapsed : Visibility.Visible;
         // Add needs a source, a destination, no running check, valid options, a valid limit when
         // spilling, and no destination conflict.
@@ -929,7 +929,7 @@ internal sealed partial class AddPairSheet
             {
                 stack.Children.Add(FillSpillUi.Label(
                     "Every file is downloaded on this PC, so NAS Sync copies them as they are.",
-                    "\uEC61", Mac.ForText(Tone.Good), size: "MacCallout"));
+                    "\uEC61", Mac.ForText(Tone.Good), style: "MacCallout"));
             }
             else
             {
@@ -940,7 +940,7 @@ internal sealed partial class AddPairSheet
                     ? "Google Drive streams this folder, so its files may be online-only (not downloaded to this PC)."
                     : online.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " file" + (online == 1 ? " is" : "s are")
                       + " online-only (not downloaded to this PC).";
-                Grid line = FillSpillUi.Label(lead, "\uE814", Mac.ForText(Tone.Caution), size: "MacCallout");
+                Grid line = FillSpillUi.Label(lead, "\uE814", Mac.ForText(Tone.Caution), style: "MacCallout");
                 // The first text in the label is given medium weight, so the lead reads above the
                 // advice below it.
                 if (line.Children.OfType<TextBlock>().FirstOrDefault() is { } leadWords) leadWords.FontWeight = FontWeights.Medium;
@@ -952,7 +952,7 @@ internal sealed partial class AddPairSheet
         }
         // Uses the control's Chosen value, so the caution follows the user's direction pick.
         if (_direction.Chosen == "both")
-            stack.Children.Add(FillSpillUi.Label("Two-way between " + service + " and the NAS means two sync apps edit the same files. That can create conflict copies, so one-way (cloud → NAS) is recommended.", "\uE7BA", Mac.ForText(Tone.Caution), size: "MacCallout"));
+            stack.Children.Add(FillSpillUi.Label("Two-way between " + service + " and the NAS means two sync apps edit the same files. That can create conflict copies, so one-way (cloud → NAS) is recommended.", "\uE7BA", Mac.ForText(Tone.Caution), style: "MacCallout"));
         // The note's background and border are tinted from the service's own colour.
         Windows.UI.Color p = CloudTint(service);
         _notes.Children.Add(new Border
@@ -1020,7 +1020,7 @@ internal sealed partial class AddPairSheet
         (ChosenFolder folder, string driveName) = await Task.Run(() => (ChosenFolder.Of(path), DriveName(path)));
         if (path != _local) return; // moved on while it was looking
         // The folder's kind decides whether the note appears at all.
-        _folder = folder.Kind == FolderKind.Ordinary ? null : folder; // ordinary needs no decision, so the note stays hidden
+        _folder = folder.Kind == FolderKind.Usual ? null : folder; // ordinary needs no decision, so the note stays hidden
         _driveName = driveName;
         // Only a folder that isn't a cloud folder is moved to one-way here; ChooseLocal already
         // set a cloud source to "to-nas".
@@ -1517,7 +1517,7 @@ internal sealed partial class AddPairSheet
             double fill = 1 - (double)space.Free / space.Total;
             StackPanel cells = new() { Spacing = 3, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
             TextBlock totalText = Mac.Text(Words.Size(space.Free) + " free", "MacCaption",
-                fill > 0.9 ? Mac.ForText(Tone.Alert) : Mac.B("MacSecondaryText"));
+                fill > 0.9 ? Mac.ForText(Tone.Warn) : Mac.B("MacSecondaryText"));
             totalText.HorizontalAlignment = HorizontalAlignment.Right;
             Typography.SetNumeralAlignment(totalText, FontNumeralAlignment.Tabular);
             cells.Children.Add(totalText);
@@ -1628,7 +1628,7 @@ internal sealed partial class AddPairSheet
     }
 
     // The cloud products' colours, the tints their provider icons use inside this sheet.
-    private static Windows.UI.Color CloudTint(string service) =>
+    internal static Windows.UI.Color CloudTint(string service) =>
         service switch
         {
             "Google Drive" => Mac.C("MacGreen"),

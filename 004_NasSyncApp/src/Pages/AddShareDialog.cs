@@ -411,7 +411,7 @@ internal static class AddShareDialog
                 var states = await MountedAsync(uncs, askedUtc);
                 // Each item's own verdict, named the way the NAS list names it.
                 var results = fresh.Select((item, k) => (NasFolders.Shown(now, item.Host, item.Path),
-                    states[k] == ShareState.Mounted ? AddList.Outcome.Mounted : AddList.Outcome.Queued))
+                    states[k] == ShareState.Connected ? AddList.Outcome.Mounted : AddList.Outcome.Queued))
                     .Concat(exists.Select(e => (e, AddList.Outcome.Already))).ToList();
                 // The value ShowAsync returns; it stays null when the dialog is cancelled or
                 // nothing is saved.

@@ -170,11 +170,11 @@ internal static class AttentionSheet
 				// four names are listed.
 				int total = pairs.Sum(p => st.Conflicts(p.Id));
 				lines.Add(new Line("conflicts", $"{StatusRules.Count(total, "conflict")} to resolve",
-					"", string.Join(" · ", pairs.Take(4).Select(p => p.DisplayName)), Tone.Attention,
-					[new Choice("Resolve", true, PairReasons.Tip(PairAct.FixConflicts), () => Leave(() => ConflictsDialog.ShowAsync(null))) ]));
+					"", string.Join(" · ", pairs.Take(4).Select(p => p.DisplayName)), Tone.Warn,
+					[new Choice("Resolve", true, PairReasons.Tip(PairAct.Conflicts), () => Leave(() => ConflictsDialog.ShowAsync(null))) ]));
 			}
 			foreach ((string Name, Light Light) in st.Overview.Sections
-				.Where(static x => x.Light.Tone is Tone.Attention or Tone.Error))
+				.Where(static x => x.Item2.Tone is Tone.Warn or Tone.Error))
 			{
 				// The File Sync section is added only when no file pair has conflicts and no pair
 				// row exists (only the notes row and conflicts row carry no pair Facts). The Notes
@@ -194,21 +194,21 @@ internal static class AttentionSheet
 			// Falls back to the reason's own single act when no list of acts comes back.
 			List<PairAct> acts = PairReasons.Acts(facts) is { Count: > 0 } list ? list : [why.Act];
 			List<Choice> buttons = [.. acts.Select(a => new Choice(PairReasons.ButtonTitle(a, facts),
-				a != PairAct.SyncNow || can, a == PairAct.ClearAttention ? ClearTip : PairReasons.Tip(a), () => Act(p.Id, a))) ];
+				a != PairAct.Again || can, a == PairAct.Clear ? ClearTip : PairReasons.Tip(a), () => Act(p.Id, a))) ];
 			// Only pairs whose Sync Now is enabled go into the bulk retry.
-			if (acts.Contains(PairAct.SyncNow) && can) _retriable.Add(p);
-			if (acts.Contains(PairAct.ClearAttention)) _clearable.Add(p.Id);
+			if (acts.Contains(PairAct.Again) && can) _retriable.Add(p);
+			if (acts.Contains(PairAct.Clear)) _clearable.Add(p.Id);
 			// While syncing, the status reads "Syncing…"; any tone other than Error is shown as
 			// Attention.
 			return new Line(p.Id, p.DisplayName, syncing ? "Syncing…" : sum.Words, why.Text,
-				sum.Tone == Tone.Error ? Tone.Error : Tone.Attention, buttons, facts);
+				sum.Tone == Tone.Error ? Tone.Error : Tone.Warn, buttons, facts);
 		}
 
 		private Line? NotesLine(AppState st, AppSettings s)
 		{
 			if (!s.Notes.Configured || !s.Notes.Enabled || st.Basic) return null;
 			PairFacts facts = Resolving.Facts(NotesSync.PairFor(s));
-			string status = st.Overview.Sections.FirstOrDefault(x => x.Name == "Notes Sync").Light.Words ?? "";
+			string status = st.Overview.Sections.FirstOrDefault(x => x.Item1 == "Notes Sync").Item2.Words ?? "";
 			// A notes pair waiting for the user is shown as an error with one button from its
 			// reason, and it is not added to the bulk clear.
 			if (facts.WaitsForYou && PairReasons.Of(facts) is { } waits)
@@ -222,11 +222,11 @@ internal static class AttentionSheet
 			List<Choice> buttons =
 			[
 				new Choice("Resolve", true, "See what Notes Sync needs attention for, and choose what to do about it", () => Act("notes", PairAct.Resolve)),
-				new Choice("Try Again", Resolving.CanSync("notes"), "Sync the notes now", () => Act("notes", PairAct.SyncNow)),
-				new Choice("Clear", true, ClearTip, () => Act("notes", PairAct.ClearAttention))
+				new Choice("Try Again", Resolving.CanSync("notes"), "Sync the notes now", () => Act("notes", PairAct.Again)),
+				new Choice("Clear", true, ClearTip, () => Act("notes", PairAct.Clear))
 			];
 			return new Line("notes", "Notes Sync", syncing ? "Syncing…" : status, text,
-				tone == Tone.Error ? Tone.Error : Tone.Attention, buttons, facts);
+				tone == Tone.Error ? Tone.Error : Tone.Warn, buttons, facts);
 		}
 
 		private Line SectionLine(AppState st, AppSettings s, string name, Light light)
@@ -264,8 +264,8 @@ internal static class AttentionSheet
 					words = PairReasons.ProtectRow(held.Select(p => (p.DisplayName, Resolving.Facts(p))));
 					OpenButton("protect");
 					if (held.Count > 0)
-						buttons.Add(new Choice(PairReasons.Title(PairAct.ViewLog), true,
-							PairReasons.Tip(PairAct.ViewLog), () => PairMenu.ViewLog(null)));
+						buttons.Add(new Choice(PairReasons.Title(PairAct.Log), true,
+							PairReasons.Tip(PairAct.Log), () => PairMenu.ViewLog(null)));
 					break;
 				case "Bastion":
 					OpenButton("bastion");
@@ -319,9 +319,9 @@ internal static class AttentionSheet
 			_drawn = key;
 			// Zero rows give Unknown; one error row makes the header Error; otherwise it is
 			// Attention.
-			Tone tone = n == 0 ? Tone.Unknown : lines.Any(l => l.Tone == Tone.Error) ? Tone.Error : Tone.Attention;
+			Tone tone = n == 0 ? Tone.Off : lines.Any(l => l.Tone == Tone.Error) ? Tone.Error : Tone.Warn;
 			_head.Child = PairParts.Head(ResolveSheet.Badge(tone), "Needs Attention",
-				n == 0 ? "Everything is working." : $"{StatusRules.Count(n, "thing")}, and what you can do about {(n == 1 ? "it" : "each of them")}.");
+				n == 0 ? "Everything is working." : $"{StatusRules.Count(n, "thing")}, and what you can do about {(n == 1 ? "it" : "each of them")}.", true);
 			_rows.Children.Clear();
 			foreach (Line l in lines) _rows.Children.Add(Row(l));
 			if (n == 0) _rows.Children.Add(ResolveSheet.AllFine("Everything is working", "", 60));
@@ -385,8 +385,8 @@ internal static class AttentionSheet
 			{
 				case PairAct.Resolve:
 					_resolve = id; _dialog.Hide(); break;
-				case PairAct.SyncNow or PairAct.ClearAttention or PairAct.ConnectShare
-					or PairAct.NeverSync or PairAct.ReduceFootprint or PairAct.ViewLog or PairAct.Resume:
+				case PairAct.Again or PairAct.Clear or PairAct.Shares
+					or PairAct.Exclude or PairAct.ReduceFootprint or PairAct.Log or PairAct.Resume:
 					Resolving.ActAsync(p, act, _changed); break;
 				default: Leave(() => Resolving.ActAsync(p, act, _changed)); break;
 			}
@@ -398,7 +398,7 @@ internal static class AttentionSheet
 		{
 			// Clears the items gathered by the latest draw, then reports the outcome and signals a
 			// change.
-			PairActOutcome? outcome = await Resolving.ClearAsync(_clearable);
+			string outcome = await Resolving.ClearAsync(_clearable);
 			FileSyncPage.Tell(outcome);
 			_changed();
 		}

@@ -383,7 +383,7 @@ internal static class AwayFromHome
             AutomationProperties.SetName(_dialog, "Remote Access with Tailscale");
             // Each click starts a new round, so an unfinished earlier run is dropped when its
             // result arrives.
-            _dialog.SecondaryButtonClick += (_, a) => { a.Cancel = true; _ = RunAsync(); };   // checks again, so it stays open
+            _dialog.SecondaryButtonClick += (d, a) => { a.Cancel = true; _ = RunAsync(); };   // checks again, so it stays open
             _dialog.Closed += (_, _) => _open = false;
         }
 
@@ -513,9 +513,9 @@ internal static class AwayFromHome
             // found".
             return c is null ? "" : c.Way.Kind switch
             {
-                Tailscale.WayKind.Native => (c.Reachable == false ? "Through Tailscale, but the NAS isn't answering" : "Reached through Tailscale"),
-                Tailscale.WayKind.Direct => c.Reachable == true ? "Reached directly, over this PC's network" : "Not reachable from this network",
-                Tailscale.WayKind.Unreachable => "No network this PC is on goes there",
+                Tailscale.WayKind.Tailscale => (c.Reachable == false ? "Through Tailscale, but the NAS isn't answering" : "Reached through Tailscale"),
+                Tailscale.WayKind.Network => c.Reachable == true ? "Reached directly, over this PC's network" : "Not reachable from this network",
+                Tailscale.WayKind.NoRoute => "No network this PC is on goes there",
                 _ => $"{_host} can't be found from this network",
             };
         }
@@ -587,7 +587,7 @@ internal static class AwayFromHome
             FrameworkElement mark = i.State switch
             {
                 State.Done => Mac.Symbol("checkmark.circle.fill", 14, Mac.B("MacGreen")),
-                State.Todo => Disc(13, Mac.ToneBrush(Tone.Orange)),
+                State.Todo => Disc(13, Mac.ToneBrush(Tone.Warn)),
                 _ => Mac.Icon("\uE9CE", 13, Mac.B("MacSecondaryText")),
             };
             mark.VerticalAlignment = VerticalAlignment.Top; mark.Margin = new Thickness(0, 2, 0, 0);

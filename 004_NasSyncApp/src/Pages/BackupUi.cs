@@ -109,7 +109,7 @@ internal static class BackupUi {
                 // and detail the rest of the width.
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                var check = Mac.Icon("\uE73E", 11, Mac.ForText(Tone.Normal));
+                var check = Mac.Icon("\uE73E", 11, Mac.ForText(Tone.Good));
                 check.FontWeight = FontWeights.Bold;
                 check.VerticalAlignment = VerticalAlignment.Top;
                 // The top margin of 4 lowers the glyph from the row's top edge toward the title's

@@ -136,7 +136,7 @@ internal sealed class BastionCard : UserControl
         var busy = BastionStore.Busy(_id) != null;
         // With a Good or Neutral status tone a folded card is unfolded again before building, so
         // only a card in another tone stays folded.
-        if (light.Tone is Tone.Good or Tone.Neutral && Folds.IsClosed(Key)) Folds.Set([Key], false);
+        if (light.Tone is Tone.Good or Tone.Off && Folds.IsClosed(Key)) Folds.Set([Key], false);
         var closed = Folds.IsClosed(Key);
         var sections = new StackPanel { Spacing = 14 };
         sections.Children.Add(Header(b, light, open, busy, closed));

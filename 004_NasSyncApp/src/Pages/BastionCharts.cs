@@ -48,6 +48,20 @@ internal sealed class BastionDayChart : BastionChart
     /// </summary>
     private readonly List<(double Left, double Right, DateOnly Day)> _slots = new();
 
+    /// <summary>The files of each event counted on its local day under its kind.</summary>
+    public BastionDayChart(IReadOnlyList<BastionEvent> events)
+        : base("In and out, last 30 days", 120, "BastionDayChart", "Files in and out, last 30 days",
+            Kinds.Select(k => (k.Label, Mac.C(k.Color))).ToList())
+    {
+        _days = new();
+        foreach (var e in events)
+        {
+            var key = (DateOnly.FromDateTime(e.At.ToLocalTime()), What(e));
+            _days[key] = _days.GetValueOrDefault(key) + e.Files;
+        }
+        Describe(string.Join(", ", Kinds.Select(KindTotal)));
+    }
+
     /// <summary>
     /// Any "out" event counts as Out whatever Moved says; only inbound events split on Moved.
     /// </summary>

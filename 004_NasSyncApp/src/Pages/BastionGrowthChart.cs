@@ -40,6 +40,17 @@ sealed partial class BastionGrowthChart : BastionChart
     readonly Line _cross;
     readonly Ellipse _dot;
 
+    /// <summary>The points in time order, with the crosshair and dot made once for every draw.</summary>
+    public BastionGrowthChart(IReadOnlyList<BastionPoint> points)
+        : base("Held over time", 140, "BastionGrowthChart", "Size held over time",
+            new ValueArray<(string Name, Windows.UI.Color Colour)>(("Size held", Mac.C("MacTeal"))))
+    {
+        _points = points.OrderBy(p => p.At).ToList();
+        _cross = new Line { StrokeThickness = 1, Style = Ui.StyleOf("ChartHoverLine") };
+        _dot = new Ellipse { Width = 9, Height = 9, Fill = Mac.B("MacTeal"), Stroke = Mac.B("MacWindow"), StrokeThickness = 2 };
+        Describe($"From {Words.Gb(_points[0].Bytes)} on {Day(_points[0].At)} to {Words.Gb(_points[^1].Bytes)} on {Day(_points[^1].At)}");
+    }
+
     /// <summary>Draws the line, the shading under it and both axes to the width given.</summary>
     protected override void Draw(double w)
     {

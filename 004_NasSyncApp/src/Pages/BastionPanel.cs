@@ -124,7 +124,7 @@ internal sealed class BastionPanel : UserControl
                 // The bar length comes from the raw size; a zero or unknown size shows a dash
                 // instead of a GB figure.
                 return new Dash.Bar(b.Name, size, size > 0 ? Words.Gb(size) : "–", Mac.C("MacIndigo"),
-                    Icon: (BastionStore.IsOpen(b.Id) ? "lock.open.fill" : "lock.fill"));
+                    Glyph: (BastionStore.IsOpen(b.Id) ? "lock.open.fill" : "lock.fill"));
             }).ToList(), "Nothing yet");
 
         _table.Content = Dash.Table(["Bastion", "State", "NAS copy", "Locks after"],

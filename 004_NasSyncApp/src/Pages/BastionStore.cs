@@ -215,7 +215,7 @@ internal static class BastionStore
     /// Returns whether the whole job finished: every file copied, and with a move, the
     /// originals off the drive.
     /// </remarks>
-    public static async Task<bool> AddAsync(BastionInfo b, IReadOnlyList<string> sources, string folder, bool move)
+    public static async Task<bool> AddAsync(BastionInfo b, IReadOnlyList<string> sources, string folder, bool move = false)
     {
         // Not open means there is no session to write into; the call returns false without a
         // dialog.
@@ -1334,7 +1334,7 @@ internal static class BastionStore
     {
         var job = Job(b.Id);
         // The copy is stopped only when the rule says a running copy is stopped for a lock.
-        if (job is { Running: true } && BastionWords.WithCopy(true, false, true, false) == LockWithCopy.Stop)
+        if (job is { Running: true } && BastionWords.WithCopy(true, false, true, false) == LockWithCopy.StopThenLock)
         {
             Log.Write("bastion", b.Name + ": stopping the copy that's using it, so it locks (" + why + ")");
             job.Stop();
@@ -1667,7 +1667,7 @@ internal static class BastionStore
         // copy is unfinished.
         switch (BastionRules.Prepare(pcSig, nasSig, had, pcUnfinished))
         {
-            case BastionPrepare.NasUnfinished:
+            case BastionPrepare.Unfinished:
                 await Problem($"\"{b.Name}\" wasn't finished copying from the NAS",
                     "Connect the NAS and unlock it again, so NAS Sync can finish. Opening it as it is could damage the files in it.", "\uE814");
                 // The unfinished copy isn't opened, to avoid damaging it.
@@ -1675,9 +1675,9 @@ internal static class BastionStore
             case BastionPrepare.Missing:
                 await MissingAsync(b);
                 return false;
-            case BastionPrepare.NasChanges:
+            case BastionPrepare.Pull:
                 return await PullAsync(b);
-            case BastionPrepare.BothChanged:
+            case BastionPrepare.Choose:
                 var which = await Ui.ShowAsync(new Dialog
                 {
                     Badge = "\uE8AB", Tint = Ui.Orange, Icon = "Bastion",

@@ -16,6 +16,7 @@ using NasSync.Engine;
 using NasSync.Core.Status;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace NasSync.App.Pages;
 
@@ -528,8 +529,8 @@ internal sealed class BrowserActions
         // The exclusions come from the pair in current settings when it is found there, otherwise
         // from the pair object PairOf returned.
         var (add, error) = AppState.Current.Settings.FindPair(root.Value.pair.Id)?.Excludes is { } live
-            ? Attention.Exclude(live, paths.Select(x => (x, false)), ExcludeHow.Stop)
-            : Attention.Exclude(root.Value.pair.Excludes, paths.Select(x => (x, false)), ExcludeHow.Stop);
+            ? Attention.Exclude(live, paths.Select(x => (x, false)), ExcludeHow.Items)
+            : Attention.Exclude(root.Value.pair.Excludes, paths.Select(x => (x, false)), ExcludeHow.Items);
         // If DefaultIgnores.Exact gives null for any path, the too-long message replaces any
         // result from Attention.Exclude.
         if (paths.Any(x => DefaultIgnores.Exact(x) is null))

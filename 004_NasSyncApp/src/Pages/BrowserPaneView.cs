@@ -507,7 +507,7 @@ internal sealed class BrowserPaneView : Grid
     {
         // Only a path on a NAS device gets a padlock. Anywhere else the host stays empty, and the
         // panel is cleared below.
-        string host = _b.Locate(_p.Path) is { } located && located.Item1.Kind == BrowserDeviceKind.Nas ? located.Item1.Host : "";
+        string host = _b.Locate(_p.Path) is { } located && located.Item1.Kind == DeviceKind.Nas ? located.Item1.Host : "";
         string encryption = host.Length > 0 ? EncryptionUi.HostEncryption(host) ?? "" : "";
         bool required = host.Length > 0 && AppState.Current.Settings.Nas.RequiresEncryption(host);
         // The key covers everything the padlock depends on, including the theme. This runs on
@@ -521,7 +521,7 @@ internal sealed class BrowserPaneView : Grid
         // Encrypted connections get the good tone. Unencrypted ones get the warning tone when the
         // settings require encryption for that host, and secondary text otherwise. The last
         // argument is true only when the connection is unencrypted.
-        var shield = Shapes.Padlock(13, encryption.Length > 0 ? Mac.ToneBrush(Tone.Good) : required ? Mac.ToneBrush(Tone.Warning) : Mac.B("MacSecondaryText"), encryption.Length == 0);
+        var shield = Shapes.Padlock(13, encryption.Length > 0 ? Mac.ToneBrush(Tone.Good) : required ? Mac.ToneBrush(Tone.Warn) : Mac.B("MacSecondaryText"), encryption.Length == 0);
         shield.VerticalAlignment = VerticalAlignment.Center;
         ToolTipService.SetToolTip(shield, message);
         AutomationProperties.SetName(shield, message);
@@ -590,7 +590,7 @@ internal sealed class BrowserPaneView : Grid
                 item.Click += (_, _) => _p.Go(path, true);
                 more.Items.Add(item);
             }
-            string tip = "All of " + all.Dev.Name + "'s " + (all.Dev.Kind == BrowserDeviceKind.Nas ? "shares" : "places");
+            string tip = "All of " + all.Dev.Name + "'s " + (all.Dev.Kind == DeviceKind.Nas ? "shares" : "places");
             var btn = new Button
             {
                 Style = Ui.StyleOf("MacPlainButton"),

@@ -309,7 +309,7 @@ internal sealed partial class BrowserState
     }
 
     /// <summary>The device and place that hold a path. Deepest wins. Null where none does.</summary>
-    public (BrowserDevice Device, BrowserPlace Place)? Locate(string path)
+    public (BrowserDevice device, BrowserPlace place)? Locate(string path)
     {
         (BrowserDevice, BrowserPlace)? found = default;
         // A longer place path is deeper; with equal lengths the first place found is kept. For
@@ -332,7 +332,7 @@ internal sealed partial class BrowserState
 
     /// <summary>The pair a path falls in, on this machine's side or the other: deepest wins.
     /// Null where none does.</summary>
-    public static (Pair Pair, string End)? PairOf(string path)
+    public static (Pair pair, string root)? PairOf(string path)
     {
         // Each pair yields two (pair, folder) tuples, its local end and its NAS end, and the
         // deepest folder holding the path wins.

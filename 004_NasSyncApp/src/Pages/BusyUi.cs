@@ -58,15 +58,15 @@ internal static class BusyUi
     public static (string Icon, Brush Color) KindIcon(BusyKind k)
     {
         // Each arm pairs a glyph or symbol name with a brush. The default arm covers
-        // BusyKind.Unknown and any kind not listed, using the MacSecondaryText resource instead of
+        // BusyKind.Other and any kind not listed, using the MacSecondaryText resource instead of
         // a colour.
         var (icon, brush) = k switch
         {
-            BusyKind.Sandwich => ("\uE81C", (SolidColorBrush)new SolidColorBrush(Mac.C("MacPurple"))),
-            BusyKind.Mirror => ("\uE90F", new SolidColorBrush(Mac.C("MacBlue"))),
-            BusyKind.Clock => ("\uE7B8", new SolidColorBrush(Mac.C("MacBlue"))),
-            BusyKind.Passthrough => ("tray.full", new SolidColorBrush(Mac.C("MacBlue"))),
-            BusyKind.FromNas => ("menubar.dock.rectangle", new SolidColorBrush(Mac.C("MacTeal"))),
+            BusyKind.History => ("\uE81C", (SolidColorBrush)new SolidColorBrush(Mac.C("MacPurple"))),
+            BusyKind.Build => ("\uE90F", new SolidColorBrush(Mac.C("MacBlue"))),
+            BusyKind.Packages => ("\uE7B8", new SolidColorBrush(Mac.C("MacBlue"))),
+            BusyKind.Cache => ("tray.full", new SolidColorBrush(Mac.C("MacBlue"))),
+            BusyKind.VirtualMachine => ("menubar.dock.rectangle", new SolidColorBrush(Mac.C("MacTeal"))),
             _ => ("\uE8B7", (SolidColorBrush)Mac.B("MacSecondaryText"))
         };
         return (icon, brush);
@@ -264,7 +264,7 @@ internal static class BusyUi
         // the two secondary lines are built differently.
         text.Children.Add(Mac.Secondary(BusyWords.Counts(f), "MacCaption", false));
         // A known kind says what the folder is.
-        if (f.Kind != BusyKind.Unknown) text.Children.Add(Mac.Secondary(BusyWords.KindNote(f.Kind), "MacCaption"));
+        if (f.Kind != BusyKind.Other) text.Children.Add(Mac.Secondary(BusyWords.KindNote(f.Kind), "MacCaption"));
         Grid.SetColumn(text, 1);
         row.Children.Add(text);
 

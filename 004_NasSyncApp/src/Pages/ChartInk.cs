@@ -59,7 +59,7 @@ internal sealed class ChartInk
         f.Segments.Add(new ArcSegment { Point = new Point(center.X - r, center.Y), Size = new Size(r, r), SweepDirection = SweepDirection.Clockwise });
         Of(fill).Figures.Add(f);
     }
-    public static Geometry Curve(IReadOnlyList<Point> pts, double? floor)
+    public static Geometry Curve(IReadOnlyList<Point> pts, double? floor = null)
     {
         // With a floor, the figure starts on the floor below the first point and is closed to form
         // an area; without one, it is an open line.

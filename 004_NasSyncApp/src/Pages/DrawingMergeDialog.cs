@@ -509,7 +509,7 @@ public static class DrawingMergeDialog
         {
             // Only unresolved references get their own wording. Any other drawing problem names
             // the side it came from through InCopy.
-            return new Found(null, null, null, broken.Kind == DrawingProblemKind.UnresolvedReferences
+            return new Found(null, null, null, broken.Kind == DrawingProblemKind.MarkdownImages
                 ? "The conflict copy has pictures stored as Markdown inside" +
                   " the file, and those can't be carried across yet."
                 : (broken.InCopy ? "The conflict copy's" : "The current file's") +

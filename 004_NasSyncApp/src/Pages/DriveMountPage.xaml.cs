@@ -318,7 +318,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
         // While a check runs, the light is recomputed with DrivesLight's last argument set to
         // true; otherwise the overview's drive light is used as it is.
         Light light = _checking
-            ? Lights.DrivesLight(s, st.Agent, true)
+            ? Core.Status.Lights.DrivesLight(s, st.Agent, true)
             : st.Overview.Drives;
         // Details goes in as a function, built from the same settings and looks as the
         // fingerprint.
@@ -360,7 +360,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
         // PC, one with no letter gets a Choose a Letter button, and one whose pairs use
         // another letter can have them moved.
         foreach (var c in dm.Drives.Where(d => LookOf(looks, d)?.Failing == true && LookOf(looks, d)?.State != "absent"))
-            panel.Children.Add(Note(Mac.Icon("\uE814", 13, Mac.ToneBrush(Tone.Amber)),
+            panel.Children.Add(Note(Mac.Icon("\uE814", 13, Mac.ToneBrush(Tone.Warn)),
                 $"{c.Name} reports a hardware problem (its S.M.A.R.T. status is Failing). Copy what's on it to another drive soon, and replace it."));
         // With a path, Unlock opens the drive itself in File Explorer; without one, This PC opens
         // instead.
@@ -370,7 +370,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
             var open = AwayFromHome.Small(Mac.Button(path.Length > 0 ? "Unlock" : "Open This PC",
                 () => AppState.OpenFolder(path.Length > 0 ? path : "shell:MyComputerFolder")));
             AutomationProperties.SetAutomationId(open, "Unlock-" + c.Id);
-            panel.Children.Add(Note(Mac.Icon("\uE72E", 13, Mac.ToneBrush(Tone.Orange)),
+            panel.Children.Add(Note(Mac.Icon("\uE72E", 13, Mac.ToneBrush(Tone.Warn)),
                 $"{c.Name} is locked, or Windows can't read it. If it's encrypted with BitLocker, unlock it with its password in File Explorer, and NAS Sync looks after it from then on.", open));
         }
         // A Held drive chose to have no letter, so it gets no prompt to choose one.
@@ -380,7 +380,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
             var choose = AwayFromHome.Small(Mac.Button("Choose a Letter"));
             choose.Click += (_, _) => LettersFlyout(c.Id).ShowAt(choose);
             AutomationProperties.SetAutomationId(choose, "ChooseLetter-" + c.Id);
-            panel.Children.Add(Note(Mac.Icon("\uE814", 13, Mac.ToneBrush(Tone.Orange)),
+            panel.Children.Add(Note(Mac.Icon("\uE814", 13, Mac.ToneBrush(Tone.Warn)),
                 $"Windows gave {c.Name} no drive letter, so it doesn't show in This PC and its File Sync pairs can't reach it. Choose one, and Windows keeps it for this drive.",
                 choose));
         }
@@ -402,7 +402,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
             // Example: a drive recorded at E, given F, with one pair reads "Windows gave X F this
             // time, but a File Sync pair on it uses E, so it waits. Move it to F, or give the
             // drive E again."
-            panel.Children.Add(Note(Mac.Icon("\uE814", 13, Mac.ToneBrush(Tone.Orange)),
+            panel.Children.Add(Note(Mac.Icon("\uE814", 13, Mac.ToneBrush(Tone.Warn)),
                 $"Windows gave {c.Name} {now} this time, but {(count > 1 ? count + " File Sync pairs on it use" : "a File Sync pair on it uses")} {was}, " +
                 $"so {(count > 1 ? "they wait" : "it waits")}. Move {(count > 1 ? "them" : "it")} to {now}" +
                 (give is null ? "." : ", or give the drive " + was + " again."),
@@ -484,7 +484,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
         // The symbol takes the state's tone only when the drive is attached and the tone isn't
         // Neutral; otherwise it uses the secondary text colour, and it is dimmed to 0.6 when the
         // drive is absent or unreported.
-        var symbol = Symbol(look, 19.1, attached && tone != Tone.Neutral ? Mac.ToneBrush(tone) : Mac.B("MacSecondaryText"), room: true);
+        var symbol = Symbol(look, 19.1, attached && tone != Tone.Off ? Mac.ToneBrush(tone) : Mac.B("MacSecondaryText"), room: true);
         symbol.Opacity = attached ? 1 : 0.6;
         Place(new Border
         {
@@ -553,7 +553,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
             var used = 1 - (double)look.Free / look.Total;
             var stats = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             stats.Children.Add(Mac.Text(Words.Size(look.Free) + " free", "MacCallout",
-                used > 0.90 ? Mac.ForText(Tone.Amber) : Mac.B("MacSecondaryText")));
+                used > 0.90 ? Mac.ForText(Tone.Warn) : Mac.B("MacSecondaryText")));
             var meter = Mac.Meter(used, 70);
             meter.Margin = new(0, 6, 0, 6);
             stats.Children.Add(meter);

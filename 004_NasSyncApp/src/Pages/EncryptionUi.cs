@@ -61,7 +61,7 @@ internal static class EncryptionUi
     /// and Badge turns null into no badge at all.
     /// </summary>
     public static string? ShareEncryption(ShareStatus? look) =>
-        look is { State: ShareState.Mounted } ? look.Encryption : null;
+        look is { State: ShareState.Connected } ? look.Encryption : null;
 
     /// <summary>
     /// Asks Encryption whether a change recorded for this host under DefaultFolder is still
@@ -109,8 +109,8 @@ internal static class EncryptionUi
 
     // Orange only when syncs are waiting; gray for "Encrypt Connection is off".
     private static Brush LockBrush(string encryption, bool required) =>
-        encryption.Length > 0 ? Mac.ToneBrush(Tone.Ok)
-        : required ? Mac.ToneBrush(Tone.Alert)
+        encryption.Length > 0 ? Mac.ToneBrush(Tone.Good)
+        : required ? Mac.ToneBrush(Tone.Warn)
         : Mac.B("MacSecondaryText");
 
     // The badge alone (for cards that already show their own padlock, like share tiles, where the
@@ -204,9 +204,9 @@ internal static class EncryptionUi
         // the open flags match what Badge passes, so the key agrees with the badges.
         var rows = new (bool, Brush, string, string)[]
         {
-            (false, Mac.ToneBrush(Tone.Ok), "Green, closed",
+            (false, Mac.ToneBrush(Tone.Good), "Green, closed",
                 "The connection is encrypted. Rest the pointer on it for the SMB version, such as SMB 3.1.1."),
-            (true, Mac.ToneBrush(Tone.Alert), "Orange, open",
+            (true, Mac.ToneBrush(Tone.Warn), "Orange, open",
                 "Not encrypted, and Require Encryption is on, so syncs to that NAS are waiting."),
             (true, Mac.B("MacSecondaryText"), "Gray, open", "Not encrypted, and not required."),
         };

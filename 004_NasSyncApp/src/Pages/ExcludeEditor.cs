@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Windows.System;
 using NasSync.App;
-using NasSync.App.Platform;
 using NasSync.Core;
 using NasSync.Core.Status;
 using NasSync.Core.Sync;
@@ -47,7 +46,7 @@ internal sealed class ExcludeEditor
     /// One callout shared by the rule check and the size cap; it starts collapsed and `Add` hides
     /// it again after any accepted entry.
     /// </summary>
-    private readonly TextBlock _error = Mac.Text("", "MacCallout", Mac.ForText(Tone.Blocked), wrap: true);
+    private readonly TextBlock _error = Mac.Text("", "MacCallout", Mac.ForText(Tone.Bad), wrap: true);
     private readonly StackPanel _rows = new();
 
     /// <summary>Common folders to add in one click: name, what it is.</summary>

@@ -42,7 +42,7 @@ internal static class ExcludeSheet
             "copied, never deleted by themselves. What's excluded by a name or " +
             "a pattern goes with the folder it's in when that's deleted or " +
             "renamed on the other side.",
-            subtitleBelow: true));
+            wrap: true));
         var editor = new ExcludeEditor(p.Excludes, p.DisplayName);
         editor.LookAsync(p);
         var body = new StackPanel();
@@ -52,7 +52,7 @@ internal static class ExcludeSheet
         Grid.SetRow(scroller, 1);
         content.Children.Add(scroller);
 
-        var error = Mac.Text("", "MacCallout", Mac.ForText(Tone.Problem));
+        var error = Mac.Text("", "MacCallout", Mac.ForText(Tone.Bad));
         AutomationProperties.SetAutomationId(error, "ExcludeProblem");
         var dialog = new ContentDialog
         {

@@ -38,6 +38,8 @@ public sealed partial class FileSyncPage : Page, IShownPage
     // left, taking a star column instead of sitting right-aligned in column 2.
     var width = _narrow;
     var green = Mac.C("MacGreen");
+    // What FillNow, the action bar and the step text work on once the view is built.
+    var view = new PairView { fle = this, p = p, now = now, busy = busy, stopping = stopping, green = green, c = CultureInfo.CurrentCulture };
     // The name is the pair's anchor, a little larger, with whether it syncs and to where right under it.
     var gapRow = new Grid{ColumnSpacing = 12};
     gapRow.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(40)});
@@ -92,7 +94,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
             Style = Ui.StyleOf("MacCaptionSecondary"), TextAlignment = stepAlign, TextTrimming = TextTrimming.CharacterEllipsis };
         AutomationProperties.SetAutomationId(stepTitle, "PairStep");
         AutomationProperties.SetAutomationId(stepDetail, "PairStepDetail");
-        stepDetail.Loaded += delegate { try { stepDetail.DetachFromVisualTree(); } catch {} };
+        stepDetail.SizeChanged += delegate { try { view.Refreshed(); } catch {} };
         // The name may not fit, so it scales itself down (0.85) until it does.
         stack.Children.Add(new ShrinkToFit(stepTitle, 0.85));
         stack.Children.Add(stepDetail);
@@ -169,7 +171,8 @@ public sealed partial class FileSyncPage : Page, IShownPage
     var now5 = new StackPanel{Spacing = 7};
     // Each case creates only the blocks it shows. A block a case does not use stays null, and the
     // default case creates none of them.
-    TextBlock? nowTitle = null, nowDetailText = null, nowSpeed = null, nowCaption = null, nowInUse = null, nowSent = null;
+    TextBlock? nowTitle = null, nowDetailText = null, nowSpeed = null, nowCaption = null, nowInUse = null;
+    Action<string>? nowSent = null;
     NowLine? nowLine = null;
     FontIcon? nowIcon = null;
     MacBar? nowBar = null;
@@ -324,11 +327,11 @@ public sealed partial class FileSyncPage : Page, IShownPage
     actions.Children.Add(left);
 
     var right = new StackPanel {Orientation = Orientation.Horizontal, Spacing = 8};
-    var log = Mac.Button("View Log", RunLog, "MacButton", true, PairReasons.Tip(PairAct.ViewLog));
+    var log = Mac.Button("View Log", RunLog, "MacButton", true, PairReasons.Tip(PairAct.Log));
     AutomationProperties.SetAutomationId(log, "PairViewLog");
     // Whether to show the log button depends on whether Resolving.Acts lists ViewLog for this
     // pair.
-    var logOffered = Resolving.Acts(p).Contains(PairAct.ViewLog);
+    var logOffered = Resolving.Acts(p).Contains(PairAct.Log);
     log.Visibility = logOffered ? Visibility.Collapsed : Visibility.Visible;
     right.Children.Add(log);
     var more = Mac.AllActions("Everything you can do with this pair: the same menu as a right-click on it in the list", "All actions for this pair", "PairMore");
@@ -339,13 +342,44 @@ public sealed partial class FileSyncPage : Page, IShownPage
     actions.Children.Add(right);
     double logWide = 0;
     // The action grid sits inside barRow, and every size change of barRow calls
-    // RedistributeActions. Any exception thrown there is discarded.
+    // the view's RowSizeChanged. Any exception thrown there is discarded.
     var barRow = new Grid();
     barRow.Children.Add(actions);
-    barRow.SizeChanged += delegate { try { RedistributeActions(); } catch {} };
+    barRow.SizeChanged += (_, e) => { try { view.RowSizeChanged(barRow, e); } catch {} };
     panel.Children.Add(barRow);
     var culture = CultureInfo.CurrentCulture;
+    view.folder = folder; view.status = status; view.stepTitle = stepTitle; view.stepDetail = stepDetail;
+    view.idleDot = idleDot; view.idleWords = idleWords; view.nowTitle = nowTitle; view.nowSpeed = nowSpeed;
+    view.nowLine = nowLine; view.nowBar = nowBar; view.nowSent = nowSent; view.nowCaption = nowCaption;
+    view.nowIcon = nowIcon; view.nowInUse = nowInUse; view.shownBrief = shownBrief; view.shownIsName = shownIsName;
+    view.lastValue = lastValue; view.lastDetail = lastDetail; view.sentValue = sentValue; view.sentDetail = sentDetail;
+    view.savingsValue = savingsValue; view.savingsDetail = savingsDetail; view.savingsTile = savingsTile;
+    view.runsValue = runsValue; view.runsDetail = runsDetail; view.runsTile = runsTile;
+    view.left = left; view.right = right; view.log = log; view.more = more; view.logOffered = logOffered; view.logWide = logWide;
     _fill = FillNow;
     return DetailFrame(panel);
+
+    // The status cell's two parts: the words or step (column 0) and the mark beside them.
+    void Place(FrameworkElement first, FrameworkElement second)
+    {
+        status.Children.Add(first);
+        Grid.SetColumn(second, 1);
+        status.Children.Add(second);
+    }
+    void FillNow(AppState st, PairSummary sum, LiveRun? live, List<RunRecord> runs) => view.Show(st, sum, live!, runs);
+    void ShowMenu() => view.MoreClicked(more, new RoutedEventArgs());
+    void RunMe() => _ = PairMenu.SyncAsync([p], Changed);
+    void StopMe() => _ = PairMenu.StopAsync(p, Changed);
+    void PauseMe() => _ = PairMenu.PauseAsync([p], !p.Enabled, Changed);
+    void EditMe() => _ = PairMenu.ConfigureAsync(p, Changed);
+    void RunLog() => PairMenu.ViewLog(p);
+    void OpenLocal() => AppState.OpenFolder(p.Local);
+    void OpenNas() => AppState.OpenFolder(p.Nas);
+    void ShowHistory()
+    {
+        // Version History is Pro, as in the pair's menu.
+        if (AppState.Current.Basic) _ = LicenseUi.NeedsProAsync("Version History");
+        else _ = VersionHistoryDialog.ShowAsync(p);
+    }
 }
 }

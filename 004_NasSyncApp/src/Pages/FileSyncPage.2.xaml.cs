@@ -13,6 +13,7 @@ using Microsoft.UI.Input;
 using Microsoft.UI.Text;
 using Windows.UI;
 using Microsoft.UI.Dispatching;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -347,7 +348,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
     /// </summary>
     private Grid GroupHeader(Group g, bool open)
     {
-        Color ink = Mac.ForText(g.Tint);
+        Color ink = Mac.ForText(g.Tint).Color;
         // When open, a bottom divider and a square bottom-right corner join the header to the rows
         // below. When shut, the header ends the card, so that corner is rounded.
         Grid header = new()
@@ -399,7 +400,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
                     System.Globalization.CultureInfo.CurrentCulture),
                 Style = Ui.StyleOf("MacCaption"),
                 FontWeight = FontWeights.SemiBold,
-                Foreground = ink,
+                Foreground = new SolidColorBrush(ink),
             },
         });
         Grid.SetColumn(count, 2);
@@ -522,6 +523,17 @@ public sealed partial class FileSyncPage : Page, IShownPage
                 (!g.Foldable ? "" :
                     open ? ", shown" : ", hidden"));
         return header;
+
+        // The group's title in its ink: bold while the group is open, as the header shows it and
+        // as the measured copy sizes it.
+        TextBlock Caption(bool shown, Color color) => new()
+        {
+            Text = g.Title,
+            Style = Ui.StyleOf("MacCallout"),
+            FontWeight = shown ? FontWeights.SemiBold : FontWeights.Normal,
+            Foreground = new SolidColorBrush(color),
+            VerticalAlignment = VerticalAlignment.Center,
+        };
     }
 
     /// <summary>The status words a pair's row shows.</summary>

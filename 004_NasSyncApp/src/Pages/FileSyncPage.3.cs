@@ -13,6 +13,7 @@ using NasSync.Core.Status;
 using NasSync.Engine;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -98,19 +99,19 @@ public sealed partial class FileSyncPage : Page, IShownPage
         card.ActionEnabled = s.FileSync.Enabled && pairs.Any(p => p.Enabled) && st.AgentRunning;
         card.Toggle = s.FileSync.Enabled ? "Stop File Sync" : "Enable File Sync";
         card.ToggleIsEnable = !s.FileSync.Enabled;
-        card.OnAction = () => _ = SyncAllAsync();
+        card.OnAction = () => _ = SyncNowAsync();
         // The captured Enabled value cannot go stale, because Enabled is part of the card key and
         // any change to it redraws the card with a fresh closure.
         card.OnToggle = () => _ = ToggleAsync(!s.FileSync.Enabled);
         card.OnLog = () => PairMenu.ViewLog(null);
-        card.OnCancel = () => _ = CancelAsync();
+        card.OnCancel = () => _ = StopAllAsync();
         // Whether any NAS is known picks the wording of the add button, the subtitle and the
         // empty-list message.
         var nasPairable = s.Nas.All().Count > 0;
         var add = Mac.IconButton("\uE710", nasPairable
                 ? "Pair a PC folder with a NAS folder"
                 : "Pair a PC folder with a folder on a drive attached to this PC",
-            () => _ = AddAsync());
+            () => _ = AddPairAsync());
         AutomationProperties.SetAutomationId(add, "AddPair");
         _headHost.Child = Mac.SectionHead("files", "FileSync", "File Sync",
             nasPairable ? "PC folders ⇄ NAS folders" : "PC folders ⇄ folders on drives",
@@ -180,7 +181,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
     }
 
     private static bool IsOpen(Group g) =>
-        !g.Foldable || _filter.Length > 0 || !Folds.IsClosed("pairs." + g.Id);
+        !g.Foldable || _filter.Length > 0 || _open.Contains(g.Id);
 
     /// Keeps the selection to pairs that still exist; with none chosen, picks the first
     /// pair that is syncing, else the first in an open group, else the first pair.

@@ -17,7 +17,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using NasSync.Core;
 using NasSync.Core.Agent;
-using NasSync.Core.Files.Shell;
 using NasSync.Core.Status;
 using Windows.Foundation;
 

@@ -9,6 +9,7 @@
  */
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -90,7 +91,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
             // and last active at 990 s, keeps waiting.
             var ended = !Asked || Ids.All(id =>
                 Seen.Contains(id) || st.Settings.FindPair(id) is not { Enabled: true } ||
-                (st.Files.Last(id)?.Activity ?? 0) >= since ||
+                (st.Files.Last(id)?.Seconds ?? 0) >= since ||
                 (st.Files.StoppedAt(id) ?? 0) >= since);
             // Once the note is over, End supplies the line, or an empty one if End gives null;
             // otherwise the note waits up to five minutes from its start before giving up.
@@ -116,7 +117,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         var status = RowStatus(st, p, sum);
         // A muted tone takes the secondary text colour rather than a tone colour; the dot and the
         // icon both use this mark.
-        var mark = sum.Tone == Tone.Muted ? Mac.C("MacSecondaryText") : Mac.ToneColor(sum.Tone);
+        var mark = sum.Tone == Tone.Off ? Mac.C("MacSecondaryText") : Mac.ToneColor(sum.Tone);
 
         // Three columns: the icon, the text, which takes what the width leaves, and a dot or
         // spinner in the trailing column.
@@ -206,7 +207,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
             // A waiting or muted pair gets a half-tinted grey dot; otherwise the dot takes the
             // tone mark.
             var dot = new Ellipse { Width = 7, Height = 7,
-                Fill = waiting || sum.Tone == Tone.Muted
+                Fill = waiting || sum.Tone == Tone.Off
                     ? Mac.Tint(Mac.C("MacSecondaryText"), 0.5) : new SolidColorBrush(mark),
                 VerticalAlignment = VerticalAlignment.Center };
             // A sidebar dot is ringed in white on a selected row: a pale colour can fail to

@@ -56,6 +56,9 @@ public sealed partial class FileSyncPage : Page, IShownPage
     private sealed record Group(string Id, string Title, string Help, string Glyph,
                                 Windows.UI.Color Tint, List<Pair> Pairs)
     {
+        /// <summary>The section of what needs attention, and the one of every pair.</summary>
+        public const string Attention = "attention", Everything = "everything";
+
         /// <summary>Every section folds except the one that needs attention.</summary>
         public bool Foldable => Id != "attention";
     }

@@ -63,7 +63,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         /// </summary>
         internal void Show(global::NasSync.App.AppState st2, global::NasSync.Core.Status.PairSummary sum, global::NasSync.Core.Status.LiveRun live, System.Collections.Generic.List<global::NasSync.Core.Sync.RunRecord> runs)
     {
-                global::Windows.UI.Color tone = sum.Tone == Tone.Muted ? Mac.C("MacSecondaryText") : Mac.ToneColor(sum.Tone);
+                global::Windows.UI.Color tone = sum.Tone == Tone.Off ? Mac.C("MacSecondaryText") : Mac.ToneColor(sum.Tone);
                 // The folder name turns green while the pair is busy or stopping; otherwise it
                 // takes the summary's tone.
                 folder.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(busy || stopping ? green : tone);
@@ -96,7 +96,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
                 {
                     // A muted tone gets a half tint; every other tone gets a solid brush of the
                     // same tone as the folder.
-                    idleDot.Fill = sum.Tone == Tone.Muted ? Mac.Tint(Mac.C("MacSecondaryText"), 0.5)
+                    idleDot.Fill = sum.Tone == Tone.Off ? Mac.Tint(Mac.C("MacSecondaryText"), 0.5)
                         : new Microsoft.UI.Xaml.Media.SolidColorBrush(tone);
                     idleWords.Text = sum.Words;
                     // An empty detail passes null rather than an empty tip text.
@@ -136,10 +136,10 @@ public sealed partial class FileSyncPage : Page, IShownPage
                     nowInUse.Visibility = nowInUse.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
                 }
 
-                // When is in Unix seconds. The relative text works from UTC, while the clock time
+                // Seconds is in Unix seconds. The relative text works from UTC, while the clock time
                 // below uses local time.
-                lastValue.Text = last.HasValue ? Words.Ago(DateTimeOffset.FromUnixTimeSeconds(last.Value.When).UtcDateTime) : "Never";
-                lastDetail.Text = last.HasValue ? DateTimeOffset.FromUnixTimeSeconds(last.Value.When).LocalDateTime.ToString("t", c) : "";
+                lastValue.Text = last.HasValue ? Words.Ago(DateTimeOffset.FromUnixTimeSeconds(last.Value.Seconds).UtcDateTime) : "Never";
+                lastDetail.Text = last.HasValue ? DateTimeOffset.FromUnixTimeSeconds(last.Value.Seconds).LocalDateTime.ToString("t", c) : "";
 
                 // These sums cover every run in the list, whatever its exit code.
                 long sentOk = runs.Sum(r => r.Bytes);
@@ -147,7 +147,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
                 sentValue.Text = Words.Size(sentOk);
                 sentDetail.Text = StatusRules.Count(filesOk, "file");
 
-                long full = runs.Sum(r => r.FullBytes);
+                long full = runs.Sum(r => r.Full);
                 // Savings show only when the full size exceeds what was sent. Example: full 1000
                 // MB and sent 250 MB gives Percent(250, 1000) and the size of 750 MB "not sent".
                 // Equal values show a dash.

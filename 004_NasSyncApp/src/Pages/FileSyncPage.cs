@@ -15,7 +15,7 @@ using Microsoft.UI;
 using Windows.UI;
 using NasSync.Core;
 using NasSync.Core.Status;
-using Mac = NasSync.App.MacChrome;
+using Mac = NasSync.App.Mac;
 
 namespace NasSync.App.Pages;
 
@@ -51,7 +51,7 @@ public sealed partial class FileSyncPage : Page, MainWindow.IShownPage
         g.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         g.Children.Add(new FontIcon
         {
-            Glyph = tone == NasSync.Core.Tone.Broken ? "\uEB90" : "\uE814",   // Error / Warning
+            Glyph = tone == NasSync.Core.Tone.Bad ? "\uEB90" : "\uE814",   // Error / Warning
             FontSize = 17,
             Foreground = new SolidColorBrush(color),
             VerticalAlignment = VerticalAlignment.Top,

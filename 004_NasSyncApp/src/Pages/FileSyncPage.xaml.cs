@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using NasSync.App.Guard;
 using NasSync.Core;
-using NasSync.Core.Config;
 using NasSync.Core.Sync;
 using NasSync.Core.Status;
 
@@ -125,7 +124,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
             // Banners stack in a fixed order: restore results, write faults, safety pauses, then
             // emptied folders.
             foreach (var x in restored) stack.Children.Add(RestoreBanner(x.p, x.r!.Value));
-            foreach (var x in protect) stack.Children.Add(Protect.FaultBanner(st, x.p, x.name!, FileSyncPage.RedButton));
+            foreach (var x in protect) stack.Children.Add(Protect.FaultBanner(st, x.p, x.name!, FileSyncPage.Red));
             foreach (var p in guarded) stack.Children.Add(GuardBanner(st, p));
             foreach (var p in emptied) stack.Children.Add(EmptiedBanner(st, s, p));
             return stack;

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using NasSync.Core;
-using NasSync.Utils;
 
 namespace NasSync.App.Pages
 {

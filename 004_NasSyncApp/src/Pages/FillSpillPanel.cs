@@ -19,11 +19,10 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using NasSync.App.Ui;
 using NasSync.Core;
 using NasSync.Core.Status;
 using NasSync.Core.Sync;
-using static NasSync.App.Ui.Ui;
+using static NasSync.App.Ui;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 
 namespace NasSync.App.Pages;
@@ -546,9 +545,9 @@ internal sealed class FillSpillPanel : UserControl
         scale.Children.Add(note);
         spread.Children.Add(scale);
         // Shown only when at least one file of this pair is counted as cloud-only.
-        if (SpillStats.CloudOnly.TryGetValue(d.Pair.Id, out var co) && co.count > 0)
+        if (SpillStats.CloudOnly.TryGetValue(d.Pair.Id, out var co) && co.Files > 0)
         {
-            var cloudOnly = FillSpillUi.Label($"{FillSpillUi.Plural(co.count, "file")} ({Words.Size(co.bytes)}) only in the cloud, not on this PC: each one downloads when it's its turn to spill.", "\uE753", Mac.B("MacSecondaryText"), null, "MacCaption");
+            var cloudOnly = FillSpillUi.Label($"{FillSpillUi.Plural(co.Files, "file")} ({Words.Size(co.Bytes)}) only in the cloud, not on this PC: each one downloads when it's its turn to spill.", "\uE753", Mac.B("MacSecondaryText"), null, "MacCaption");
             AutomationProperties.SetAutomationId(cloudOnly, "FillSpillCloudOnly");
             spread.Children.Add(cloudOnly);
         }
@@ -584,7 +583,7 @@ internal sealed class FillSpillPanel : UserControl
         }
 
         // The chart gets the days as SpillData.Filled returns them, with the pair's name.
-        into.Children.Add(new SpillChart(SpillData.Filled(d.Days), d.Pair.DisplayName));
+        into.Children.Add(new SpillChart(SpillData.Filled(d.Days, 30), d.Pair.DisplayName));
     }
 
     // A drive's use against its limit: 'GB before spilling' while it fits, or the amount over the line when it doesn't.

@@ -18,8 +18,6 @@ using Microsoft.UI.Xaml.Media;
 using Windows.UI.Text;
 using Microsoft.UI.Text;
 using NasSync.App.Services;
-using NasSync.App.State;
-using NasSync.App.Theme;
 using NasSync.Core;
 using NasSync.Core.Status;
 
@@ -255,7 +253,7 @@ internal static class FillSpillUi
             // reports pass the running count with 0 as the second value, and the still callback
             // goes to the counter alongside the stop token.
             var count = await PairAsk.CountedAsync(Counting.Move(),
-                new NasSync.Core.Sync.MoveFound(NasSync.Core.Sync.MoveLook.TooSlow, null), still,
+                new NasSync.Core.Sync.MoveFound(NasSync.Core.Sync.MoveLook.Skipped, null), still,
                 (progress, stop) => NasSync.Core.Sync.MoveAsk.Count(source, days,
                 NasSync.Core.Sync.WholeFolders.Skips(source, "", excludes, vault), n => progress(n, 0), stop));
             var go = false;

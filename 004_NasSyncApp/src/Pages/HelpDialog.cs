@@ -288,7 +288,7 @@ internal static class HelpDialog
         var settings = state.Settings;
         // When there is no Agent, the list is empty, so the mount line reads "0 of 0 mounted".
         var shares = state.Agent?.Shares ?? new();
-        var mounted = shares.Count(x => x.State == ShareState.Mounted);
+        var mounted = shares.Count(x => x.State == ShareState.Connected);
         // On the Notes line, "not set up" takes precedence over "off". A vault that is set up but
         // disabled reads "Notes Sync: off, last sync …". The File Sync line adds ", turned off"
         // only when File Sync is disabled.

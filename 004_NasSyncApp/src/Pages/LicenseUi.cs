@@ -71,7 +71,7 @@ internal static class LicenseUi
         // Business is tested before Expired, so an expired Business plan goes to the Business
         // purchase rather than the renewal link.
         if (L.Plan == "business") BuyBusiness();
-        else if (L.State == LicenseKind.Expired) RenewUpdates();
+        else if (L.State == LicenseKind.UpdatesEnded) RenewUpdates();
         else BuyLicense();
     }
 
@@ -143,7 +143,7 @@ internal static class LicenseUi
         AppState.Current.RefreshLicense();
         // Success is judged by the refreshed state, not by the error, so an Active state counts
         // even if the check returned an error.
-        if (L.State == LicenseKind.Active)
+        if (L.State == LicenseKind.Licensed)
         {
             Say("Thank you! Your subscription is active and NAS Sync is back on.", true);
             await AppState.SendAsync("reload");
@@ -177,11 +177,11 @@ internal static class LicenseUi
         // One snapshot drives both the wording and the button handling after the awaited dialog,
         // so they agree even if the license changes while it is open.
         var l = L;
-        var renew = l.State == LicenseKind.Expired;
-        // Expired speaks of updates, Lapsed of the ended Business license or subscription, and
+        var renew = l.State == LicenseKind.UpdatesEnded;
+        // UpdatesEnded speaks of updates, SubscriptionEnded of the ended Business license or subscription, and
         // every other state of the ended trial.
         var why = renew ? "Your year of updates has ended for this version."
-            : l.State == LicenseKind.Lapsed
+            : l.State == LicenseKind.SubscriptionEnded
                 ? (l.Plan == "business" ? "Your Business license has ended." : "Your subscription has ended.")
                 : "Your free trial has ended.";
         var choice = await Ui.ShowAsync(new Dialog
@@ -283,7 +283,7 @@ internal static class LicenseUi
         // green "NAS Sync Pro" with no words, tooltip or buttons.
         return l.State switch
         {
-            LicenseKind.Active => Bar("\uEC61", Ui.Green, l.TierName,
+            LicenseKind.Licensed => Bar("\uEC61", Ui.Green, l.TierName,
                 (who.Length == 0 ? "Licensed" : $"Licensed to {who}") +
                 (l.Plan == "subscription" ? " · subscription" : ""), "",
                 Small("License", EnterKey, link: true)),
@@ -294,18 +294,18 @@ internal static class LicenseUi
                 Small("Enter Key", EnterKey),
                 Small("Buy License", BuyLicense, prominent: true)),
 
-            LicenseKind.TrialEnded => Bar("\uE734", Ui.Orange, "NAS Sync Basic", "Your free trial has ended.",
+            LicenseKind.Expired => Bar("\uE734", Ui.Orange, "NAS Sync Basic", "Your free trial has ended.",
                 "NAS Mount and one File Sync pair keep running. Nothing was deleted; get Pro to turn everything else back on.",
                 Small("Enter Key", EnterKey),
                 Small("Buy License", BuyLicense, prominent: true)),
 
-            LicenseKind.Expired => Bar("\uE734", Ui.Orange, "NAS Sync Basic",
+            LicenseKind.UpdatesEnded => Bar("\uE734", Ui.Orange, "NAS Sync Basic",
                 "This version came out after your updates ended on " + l.UntilText + ".",
                 "NAS Mount and one File Sync pair keep running. Nothing was deleted; get Pro to turn everything else back on.",
                 Small("Enter Key", EnterKey),
                 Small("Buy Renewal Updates Key", RenewUpdates, prominent: true)),
 
-            LicenseKind.Lapsed => business
+            LicenseKind.SubscriptionEnded => business
                 ? Bar("\uE734", Ui.Orange, "NAS Sync Basic", "Your Business license has ended.",
                     "NAS Mount and one File Sync pair keep running. Nothing was deleted; get Pro to turn everything else back on.",
                     Small("Enter Key", EnterKey),

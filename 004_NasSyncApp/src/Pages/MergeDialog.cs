@@ -41,7 +41,7 @@ public static class MergeDialog
     private const string Minus = "\uE738";
 
     /// <summary>The order the choices are offered in, matching <see cref="MergePick"/>.</summary>
-    private static readonly MergePick[] Picks = [MergePick.Current, MergePick.Other, MergePick.Both];
+    private static readonly MergePick[] Picks = [MergePick.Current, MergePick.Version, MergePick.Both];
 
     /// <summary>
     /// One instance is shared by every line block. The second family in the list is used only when
@@ -252,7 +252,7 @@ public static class MergeDialog
                 string? failure = await Task.Run(() =>
                     TextMerge.ReadText(target, 2_000_000) != targetText || TextMerge.ReadText(other, 2_000_000) != otherText
                         ? "the file changed while this window was open. Close this window and open it again to see the changes."
-                        : TextMerge.ReplaceKeepingUndo(target, text, p => RecycleBin.Send(p, owner)));
+                        : TextMerge.ReplaceKeepingUndo(target, text, p => Core.Sync.RecycleBin.Send(p, owner)));
                 // A non-null failure can be the changed-file message or whatever
                 // ReplaceKeepingUndo returned. Setting args.Cancel keeps the dialog open with the
                 // choices intact, so the user can read the error and cancel.
@@ -414,7 +414,7 @@ public static class MergeDialog
         static Color PickColor(MergePick p) => p switch
         {
             MergePick.Current => Mac.C("MacBlue"),
-            MergePick.Other => Mac.C("MacOrange"),
+            MergePick.Version => Mac.C("MacOrange"),
             _ => Mac.C("MacPurple"),
         };
 
@@ -423,7 +423,7 @@ public static class MergeDialog
         static string PickGlyph(MergePick p) => p switch
         {
             MergePick.Current => "\uE8A5",
-            MergePick.Other => "\uE81C",
+            MergePick.Version => "\uE81C",
             _ => "\uE81E",
         };
 
@@ -441,7 +441,7 @@ public static class MergeDialog
         void Refresh()
         {
             int keepCurrent = picks.Count(p => p == MergePick.Current);
-            int useOther = picks.Count(p => p == MergePick.Other);
+            int useOther = picks.Count(p => p == MergePick.Version);
             // Every pick that is neither Current nor Other counts as Both.
             int keepBoth = picks.Length - keepCurrent - useOther;
             if (hunks.Count == 0)
@@ -572,7 +572,7 @@ public static class MergeDialog
                     kept: p != MergePick.Current, struck: p == MergePick.Current,
                     none: "(not in the " + otherName.ToLowerInvariant() + ")"));
                 StackPanel current = Side("Current", blue, h.New,
-                    kept: p != MergePick.Other, struck: p == MergePick.Other,
+                    kept: p != MergePick.Version, struck: p == MergePick.Version,
                     none: "(not in the current file)");
                 Grid.SetColumn(current, 1);
                 versions.Children.Add(current);
@@ -600,7 +600,7 @@ public static class MergeDialog
         // Anything that isn't Other or Both reads as "Current".
         string Label(MergePick p) => p switch
         {
-            MergePick.Other => otherName,
+            MergePick.Version => otherName,
             MergePick.Both => "Both",
             _ => "Current",
         };
@@ -643,13 +643,13 @@ public static class MergeDialog
         ? p switch
         {
             MergePick.Current => h.New.Count == 0 ? "Leaves this text out. The copy's lines aren't added." : "Stays as it is now. The copy's lines aren't added.",
-            MergePick.Other => h.Old.Count == 0 ? "The current lines here are removed (they aren't in the copy)." : "Uses the copy's text. The current text here is removed.",
+            MergePick.Version => h.Old.Count == 0 ? "The current lines here are removed (they aren't in the copy)." : "Uses the copy's text. The current text here is removed.",
             _ => h.Old.Count == 0 ? "Keeps the current lines." : h.New.Count == 0 ? "Keeps the copy's lines." : "Keeps both: the copy's lines first, then the current lines.",
         }
         : p switch
         {
             MergePick.Current => h.New.Count == 0 ? "This text stays removed. The saved lines aren't brought back." : "Stays as it is now. The saved lines aren't brought back.",
-            MergePick.Other => h.Old.Count == 0 ? "The current lines here are removed (they weren't in the saved version)." : $"Goes back to the {shortWhen} text. The current text here is removed.",
+            MergePick.Version => h.Old.Count == 0 ? "The current lines here are removed (they weren't in the saved version)." : $"Goes back to the {shortWhen} text. The current text here is removed.",
             _ => "Keeps both: the saved lines first, then the current lines.",
         };
 }

@@ -16,7 +16,7 @@ internal sealed record NewPair(Pair Pair, IReadOnlyDictionary<string, List<strin
     {
         await AppState.Current.ChangeAsync(s =>
         {
-            Sync.Apart.Leave(s, Theirs);
+            Core.Sync.Apart.Leave(s, Theirs);
             s.FileSync.Pairs.Add(Pair);
         });
         Log.Write("app", $"[{Pair.DisplayName}] pair added{from}: {Pair.Local} {PairModes.Arrow(Pair.Mode)} {Pair.Nas}");

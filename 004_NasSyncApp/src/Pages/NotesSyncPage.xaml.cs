@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
-using NasSync.App.Icons;
 using NasSync.Core;
 using NasSync.Core.Agent;
 using NasSync.Core.Nas;
@@ -19,7 +18,7 @@ using NasSync.Core.Status;
 using NasSync.Core.Sync;
 using Windows.UI;
 using static NasSync.App.Pages.FileSyncPage;
-using static NasSync.App.Pages.SettingsControls;
+using static NasSync.App.Mac;
 
 namespace NasSync.App.Pages;
 
@@ -48,7 +47,7 @@ public sealed partial class NotesSyncPage : Page, IShownPage
     TextBlock? _nowWords;
     readonly StackPanel _banners = new() { Spacing = 14 };
     readonly Border _cardHost = new();
-    readonly PerfPanel _perf = new(guaranteed: true);
+    readonly PerfPanel _perf = new(notes: true);
 
     internal const string ResolveTip = "See what Notes Sync needs attention for, and choose what to do about it";
 
@@ -242,8 +241,8 @@ public sealed partial class NotesSyncPage : Page, IShownPage
             stack.Children.Add(Row("Why", why));
             var acts = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(108, 0, 0, 2) };
             Action("Resolve", "NotesResolve", PairAct.Resolve, ResolveTip);
-            Action("Try Again", "NotesTryAgain", PairAct.TryAgain, "Sync the notes now", Resolving.CanSync("notes"));
-            Action("Clear", "NotesClear", PairAct.Dismiss, $"Take it off what needs attention. It's said again when something else is wrong, or in a week if this still is.");
+            Action("Try Again", "NotesTryAgain", PairAct.Again, "Sync the notes now", Resolving.CanSync("notes"));
+            Action("Clear", "NotesClear", PairAct.Clear, $"Take it off what needs attention. It's said again when something else is wrong, or in a week if this still is.");
             stack.Children.Add(acts);
 
             // Each button builds the pair from current settings when clicked, runs the chosen act,
@@ -377,7 +376,7 @@ public sealed partial class NotesSyncPage : Page, IShownPage
             Text(facts, "MacCallout", null, true),
             Secondary(SafetyWords.Banner(since), "MacCallout", allowWrap: true),
         ], [openMine, Red("Review Changes", () => _ = PairMenu.ReviewChangesAsync(NotesSync.PairFor(AppState.Current.Settings), Changed), "NotesReviewChanges")],
-        automationId: "NotesGuardBanner");
+        id: "NotesGuardBanner");
     }
 
     Border EmptiedBanner(AppState st, AppSettings s)
@@ -394,7 +393,7 @@ public sealed partial class NotesSyncPage : Page, IShownPage
                     "MacCallout", allowWrap: true)
             ], [openEmptied, Red("Choose What to Do", () => _ = PairMenu.EmptiedChoiceAsync(
                 NotesSync.PairFor(AppState.Current.Settings), Changed), "NotesEmptiedChoice")],
-            automationId: "NotesEmptiedBanner");
+            id: "NotesEmptiedBanner");
     }
 
     Border RestoreBanner((long When, bool Problem, string Text) r)
@@ -409,7 +408,7 @@ public sealed partial class NotesSyncPage : Page, IShownPage
             r.Problem ? "Notes Sync: not everything was restored" : "Notes Sync: restored",
             [Secondary(r.Text, "MacCallout", allowWrap: true)],
             r.Problem ? [view, ok] : [ok],
-            automationId: "NotesRestoreBanner");
+            id: "NotesRestoreBanner");
     }
 
     internal static void ViewLog() => AppState.OpenLog(NotesSync.DefaultLog, "Notes Sync Log");

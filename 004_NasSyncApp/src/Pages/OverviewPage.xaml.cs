@@ -66,7 +66,7 @@ public sealed partial class OverviewPage : Page, IShownPage
     /// The dashboard panels live for the page's lifetime and are hosted once in the constructor;
     /// Show only ever calls their Update, never replaces them.
     /// </summary>
-    readonly PairTypesPanel _types = new(slim: true);
+    readonly PairTypesPanel _types = new(link: true);
     readonly SpillOverviewPanel _fillSpillDash = new();
     readonly ActivityPanel _activity = new();
     readonly SharesByNasPanel _sharesByNas = new();
@@ -286,7 +286,7 @@ public sealed partial class OverviewPage : Page, IShownPage
         foreach (var b in boxes.Take(4))
         {
             var status = BastionStore.Status(b);
-            var tint = status.Tone == Tone.Success ? Mac.ToneBrush(Tone.Success) : Mac.ToneBrush(status.Tone);
+            var tint = status.Tone == Tone.Good ? Mac.ToneBrush(Tone.Good) : Mac.ToneBrush(status.Tone);
             facts.Children.Add(Line(Shapes.Padlock(12, tint, BastionStore.IsOpen(b.Id)), b.Name + " · " + status.Words));
         }
         if (boxes.Count > 4) facts.Children.Add(Mac.Secondary($"and {boxes.Count - 4} more", "MacCaption"));
@@ -299,7 +299,7 @@ public sealed partial class OverviewPage : Page, IShownPage
             var pending = nas.Count(b => BastionStore.Pending(b.Id));
             facts.Children.Add(Line("externaldrive.connected.to.line.below", pending == 0
                 ? "Copy on the NAS up to date" : $"{pending} NAS cop{(pending == 1 ? "y" : "ies")} waiting to update",
-                pending == 0 ? null : Mac.ForText(Tone.Warning)));
+                pending == 0 ? null : Mac.ForText(Tone.Warn)));
         }
 
         (string Text, bool Enabled, Func<Task> Do)? act = boxes.Count == 0 ? ("Set Up", true, BastionStore.SetUpAsync)
@@ -392,14 +392,14 @@ public sealed partial class OverviewPage : Page, IShownPage
             words = Mac.Secondary("Start by adding your NAS on the NAS Mount page, then pair folders on the File Sync page. No NAS yet? Pair folders with a drive attached to this PC, and add your NAS any time.", "MacBody", wrap: true);
         else if (o.Attention.Count == 0)
         {
-            line.Children.Add(Mac.StatusIcon(Tone.Success));
-            words = Mac.Text("Everything is working", "MacBody", Mac.ForText(Tone.Success));
+            line.Children.Add(Mac.StatusIcon(Tone.Good));
+            words = Mac.Text("Everything is working", "MacBody", Mac.ForText(Tone.Good));
         }
         else
         {
             // One Resolve, for everything: what was asked of each of them is exactly what Resolve
             // does, so three buttons were the same screen three times
-            var tone = o.Overall.Tone == Tone.Error ? Tone.Error : Tone.Warning;
+            var tone = o.Overall.Tone == Tone.Error ? Tone.Error : Tone.Warn;
             // Errors stay red and anything else is a warning; with two items the line reads "2
             // things need attention: A · B", with one, "1 thing needs attention: A".
             var count = o.Attention.Count;
@@ -446,7 +446,7 @@ public sealed partial class OverviewPage : Page, IShownPage
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        g.Children.Add(Mac.Icon("\uE783", 20, Mac.ForText(Tone.Warning)));
+        g.Children.Add(Mac.Icon("\uE783", 20, Mac.ForText(Tone.Warn)));
 
         var words = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         words.Children.Add(Mac.Text($"{n} conflict{(n == 1 ? "" : "s")} to resolve", "MacHeadline"));
@@ -459,7 +459,7 @@ public sealed partial class OverviewPage : Page, IShownPage
         Grid.SetColumn(resolve, 2);
         g.Children.Add(resolve);
 
-        return Mac.TintBox(g, Mac.ToneColor(Tone.Warning));
+        return Mac.TintBox(g, Mac.ToneColor(Tone.Warn));
     }
 
     /// <summary>
@@ -487,7 +487,7 @@ public sealed partial class OverviewPage : Page, IShownPage
         {
             // Same wording as Drive Mount: what there is to connect against what is connected
             facts.Children.Add(Line(Shapes.Drive(13.5,
-                Mac.ToneBrush(Tone.Success)), $"{mounted} of {shareCount} share{(shareCount == 1 ? "" : "s")} mounted"));
+                Mac.ToneBrush(Tone.Good)), $"{mounted} of {shareCount} share{(shareCount == 1 ? "" : "s")} mounted"));
             // One line per NAS host, the main one marked, each with its own connected-of-total
             // count.
             foreach (var row in rows)
@@ -498,7 +498,7 @@ public sealed partial class OverviewPage : Page, IShownPage
             // At most three shares needing mounting, each with its reason after a colon.
             foreach (var (name, detail) in needing.Take(3))
             {
-                var line = Line(Mac.Symbol("\uE814", 13, Mac.ToneBrush(Tone.Warning)),
+                var line = Line(Mac.Symbol("\uE814", 13, Mac.ToneBrush(Tone.Warn)),
                     Mac.PathLines(name, "MacCallout", null, suffix: ": " + detail));
                 ((FrameworkElement)line.Children[0]).VerticalAlignment = VerticalAlignment.Top;
                 facts.Children.Add(line);
@@ -561,7 +561,7 @@ public sealed partial class OverviewPage : Page, IShownPage
             // attached-but-will-not-mount stays red under the dimming: that is the thing to notice
             bool here = row is not null && row.State != "absent";
             // Grey for a drive that is absent or has an inert tone; otherwise its own tone colour.
-            var tint = here && tone != Tone.Inert ? Mac.ToneBrush(tone) : Mac.B("MacSecondaryText");
+            var tint = here && tone != Tone.Off ? Mac.ToneBrush(tone) : Mac.B("MacSecondaryText");
             var symbol = DriveMountPage.Symbol(row, 13.5, tint);
             // Not there: the symbol and the label both step back, free space is already omitted,
             // and the tone is no longer red - missing is not broken
@@ -614,9 +614,9 @@ public sealed partial class OverviewPage : Page, IShownPage
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             // A disabled pair always gets the grey icon, whatever its summary says.
-            var tone = !p.Enabled ? Tone.Inert : sum.Tone == Tone.Inert ? Tone.Inert : sum.Tone;
+            var tone = !p.Enabled ? Tone.Off : sum.Tone == Tone.Off ? Tone.Off : sum.Tone;
             row.Children.Add(Mac.Icon("\uE8D5", 14,
-                tone == Tone.Inert ? Mac.B("MacSecondaryText") : Mac.ToneBrush(tone)));
+                tone == Tone.Off ? Mac.B("MacSecondaryText") : Mac.ToneBrush(tone)));
             var name = Mac.Text(p.DisplayName + " " + PairModes.Arrow(p.Mode), "MacCallout", null, true);
             // Its own words while it is doing work: the state pill only gets to say
             // "Syncing", and the word "Syncing" means nothing until you can see
@@ -632,7 +632,7 @@ public sealed partial class OverviewPage : Page, IShownPage
                 box.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 box.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 box.Children.Add(Ui.Live(Clock, Mac.Text("", "MacCallout",
-                    Mac.ForText(Tone.Success), false, Microsoft.UI.Text.FontWeights.SemiBold), () => SyncingWords(p.Id, sum)));
+                    Mac.ForText(Tone.Good), false, Microsoft.UI.Text.FontWeights.SemiBold), () => SyncingWords(p.Id, sum)));
                 var activity = Mac.ActivityLine(40, 14, Mac.C("MacGreen"));
                 Grid.SetColumn(activity, 1);
                 box.Children.Add(activity);
@@ -644,7 +644,7 @@ public sealed partial class OverviewPage : Page, IShownPage
                 var stateTone = sum.Tone;
                 // Only warning and error states take their tone colour; every other state is
                 // secondary grey.
-                bool readable = stateTone is Tone.Warning or Tone.Error;
+                bool readable = stateTone is Tone.Warn or Tone.Error;
                 status = Ui.Live(Clock,
                     Mac.Text("", "MacCallout", readable ? Mac.ForText(sum.Tone) : Mac.B("MacSecondaryText")),
                     () => PairWords(p.Id, sum));
@@ -657,7 +657,7 @@ public sealed partial class OverviewPage : Page, IShownPage
             var why = sum.Brief;
             FrameworkElement shown = why is null ? row : WithReason(row, why.Text, sum.Tone, "FilesCardReason",
                 why.Button, () => { Resolving.ActAsync(p, why.Act, AppState.Current.Refresh); },
-                can: why.Act != PairAct.TroubleshootSync || Resolving.CanSync(p.Id),
+                can: why.Act != PairAct.Again || Resolving.CanSync(p.Id),
                 tip: PairReasons.Tip(why.Act), full: sum.Reason?.Text);
             // Right-clicking a pair gives you the same settings menu the File Sync page does
             shown = new Border { Child = shown, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
@@ -799,7 +799,7 @@ public sealed partial class OverviewPage : Page, IShownPage
                 && (Core.Sync.FillSpill.SpillClash(p, s.FileSync.Pairs) != null || SpillStats.Waits.ContainsKey(p.Id));
             var words = new SplitLine(Mac.Text(p.DisplayName, "MacCallout"),
                 Mac.Text(SpillStats.Short(p, st), "MacCallout",
-                    full ? Mac.ForText(Tone.Warning) : Mac.B("MacSecondaryText")));
+                    full ? Mac.ForText(Tone.Warn) : Mac.B("MacSecondaryText")));
             Grid.SetColumn(words, 1);
             row.Children.Add(words);
             facts.Children.Add(row);
@@ -824,8 +824,8 @@ public sealed partial class OverviewPage : Page, IShownPage
     // "put a cloud drive in a folder on my PC" has to start
     static async Task AddCloudDriveAsync()
     {
-        // Basic mode skips the path choice; the page refreshes only when a pair was actually made.
-        if (await FileSyncPage.AddNewPairAsync(choosePath: !AppState.Current.Basic) != null)
+        // Basic mode has no Fill & Spill, so its sheet opens without the limit; the page refreshes only when a pair was actually made.
+        if (await FileSyncPage.AddNewPairAsync(spill: !AppState.Current.Basic) != null)
             AppState.Current.Refresh();
     }
 
@@ -1016,7 +1016,7 @@ public sealed partial class OverviewPage : Page, IShownPage
     static Grid Line(FrameworkElement icon, string text) =>
         Line(icon, Mac.Fitted(text, "MacCallout", Mac.Cut.Middle, null, wrap: true));
 
-    static Grid Line(FrameworkElement icon, Border words)
+    static Grid Line(FrameworkElement icon, FrameworkElement words)
     {
         // A 16-wide icon column with 6 spacing; WithReason's 22 indent and the file and cloud rows
         // rely on the same widths.

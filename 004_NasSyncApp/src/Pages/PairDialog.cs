@@ -7,7 +7,6 @@ using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using NasSync.Core;
-using NasSync.Core.Shell;
 using NasSync.Core.Sync;
 
 namespace NasSync.App.Pages;

@@ -106,7 +106,7 @@ internal static class PairMenu
 		// be disabled, when Resolving.CanSync says no.
 		foreach (var act in acts)
 			menu.Items.Add(Mac.Item(PairReasons.MenuTitle(act, st), () => _ = Resolving.ActAsync(p, act, changed),
-				act != PairAct.Sync || Resolving.CanSync(p.Id), PairReasons.Tip(act)));
+				act != PairAct.Again || Resolving.CanSync(p.Id), PairReasons.Tip(act)));
 		if (acts.Count == 0)
 		{
 			// "Show in Needs Attention Again" and "Resolve" belong with what needs attention; a pair
@@ -140,10 +140,10 @@ internal static class PairMenu
 			Says(false, $"Earlier versions of files this pair overwrote or deleted, kept for {s.Safety.VersionsDays} days. Compare or restore them.")));
 		// Exclusions and View Log are added only when the same action isn't already among the
 		// attention items above, so neither appears twice. Each uses that action's tooltip.
-		if (!acts.Contains(PairAct.Review))
-			menu.Items.Add(Mac.Item("Exclusions", () => _ = ExcludeSheet.ShowAsync(p, changed), true, PairReasons.Tip(PairAct.Review)));
-		if (!acts.Contains(PairAct.History))
-			menu.Items.Add(Mac.Item("View Log", () => ViewLog(p), true, PairReasons.Tip(PairAct.History)));
+		if (!acts.Contains(PairAct.Exclusions))
+			menu.Items.Add(Mac.Item("Exclusions", () => _ = ExcludeSheet.ShowAsync(p, changed), true, PairReasons.Tip(PairAct.Exclusions)));
+		if (!acts.Contains(PairAct.Log))
+			menu.Items.Add(Mac.Item("View Log", () => ViewLog(p), true, PairReasons.Tip(PairAct.Log)));
 
 		// ---- This pair only: Fill & Spill, if it can be used. ----
 		var moving = PairModes.IsMoveMode(p.Mode);
@@ -235,7 +235,7 @@ internal static class PairMenu
 		if (vaultHost != null)
 		{
 			menu.Items.Add(new MenuFlyoutSeparator());
-			foreach (var item in EncryptionUi.MenuItems(s.Nas, vaultHost, enabled: true, asked: false))
+			foreach (var item in EncryptionUi.MenuItems(s.Nas, vaultHost, forPair: true, reconnect: false))
 				menu.Items.Add(item);
 		}
 
@@ -270,13 +270,13 @@ internal static class PairMenu
 		string In(int count) => $"{count} Pair{(count == 1 ? "" : "s")}";
 
 		// Sync what's stuck is offered ahead of Sync Now because it's the usual way out.
-		var again = By(PairAct.Sync).Where(p => !Resolving.Syncs(p.Id)).ToList();
+		var again = By(PairAct.Again).Where(p => !Resolving.Syncs(p.Id)).ToList();
 		// again holds pairs that offer Sync but for which Resolving.Syncs is false. The item is
 		// enabled when at least one of them passes CanSync, and SyncAsync leaves out any that are
 		// paused.
 		if (again.Count > 0)
 			menu.Items.Add(Mac.Item($"Try {Pairs(again.Count)} Again",
-				() => _ = SyncAsync(again, changed), again.Any(p => Resolving.CanSync(p.Id)), PairReasons.Tip(PairAct.Sync)));
+				() => _ = SyncAsync(again, changed), again.Any(p => Resolving.CanSync(p.Id)), PairReasons.Tip(PairAct.Again)));
 
 		var exclude = By(PairAct.Exclude);
 		var ignore = By(PairAct.Ignore);
@@ -593,6 +593,34 @@ internal static class PairMenu
 		return answers;
 	}
 
+	/// <summary>Another drive holds the letter of the pair's drive now: the pair takes that drive as
+	/// its own from now on (PairDrives.Use: it starts afresh, comparing both sides), and syncs.</summary>
+	public static async Task UseDriveAsync(Pair p, Action changed)
+	{
+		var files = AppState.Current.Files;
+		if (PairDrives.Gone(files, p.Id) is not { Another: true } gone)
+		{
+			changed();
+			return;
+		}
+		var pc = string.Equals(gone.Path.Trim(), p.Local.Trim(), StringComparison.OrdinalIgnoreCase);
+		var letter = gone.Path.Length >= 2 ? gone.Path[..2] : gone.Path;
+		var answer = await Ui.ShowAsync(new Dialog
+		{
+			Badge = "\uEDA2", Tint = Ui.Orange,
+			Title = $"Sync {p.DisplayName} with the drive at {letter}?",
+			Subtitle = $"The drive at {letter} isn't the one this pair synced with. Use it only if it has taken that drive's place.",
+			Facts = [(pc ? "PC folder" : DestKind(p, AppState.Current.Settings) + " folder", gone.Path)],
+			PathFacts = [pc ? "PC folder" : DestKind(p, AppState.Current.Settings) + " folder"],
+			Callout = "The pair starts afresh with it: both sides are compared, and nothing is deleted on the first sync.",
+			Primary = "Use This Drive",
+		});
+		if (answer != ContentDialogResult.Primary) return;
+		PairDrives.Use(files, p.Id, pc ? "pc" : "nas");
+		Log.Write("app", $"[{p.DisplayName}] uses the drive at {letter} from now on");
+		await SyncAsync([p], changed);
+	}
+
 	/// <summary>Ends one pair's sync, leaving the other pairs syncing.</summary>
 	public static async Task StopAsync(Pair p, Action changed)
 	{
@@ -694,8 +722,8 @@ internal static class PairMenu
 			FileSyncPage.Tell(why);
 			return;
 		}
-		// Any result other than None from SystemChoiceAsync ends here without a change.
-		if (await WholeFolderUi.SystemChoiceAsync(p.Local, DestKind(p, settings), mode, oldMode: p.Mode) != ContentDialogResult.None) return;
+		// Any result other than Go from SystemChoiceAsync ends here without a change.
+		if (await WholeFolderUi.SystemChoiceAsync(p.Local, DestKind(p, settings), mode, oldMode: p.Mode) != WholeFolderUi.Choice.Go) return;
 
 		// Each kind of direction gets its own confirmation: the move confirm for move modes, the
 		// two-way choice for "both", and the mirror question for one-way modes. The mirror
@@ -763,20 +791,20 @@ internal static class PairMenu
 		// FillSpill recorded as moved are passed in as keys.
 		if (await Task.Run(() => ShareKeeper.MayLook(nas, p.Nas, new WindowsNet())))
 		{
-			found = await PairAsk.CountedAsync(Counting.Mirror(PairAsk.Kind(kind)), new MirrorFound(MirrorLook.Failed),
+			found = await PairAsk.CountedAsync(Counting.Mirror(PairAsk.Kind(kind)), new MirrorFound(MirrorLook.Skipped),
 				open, (progress, stop) => MirrorAsk.Count(p.Local, p.Nas, toNas,
 					WholeFolders.Skips(p, vault), toNas ? PathSync.Keys(FillSpill.Moved(files, p.Id)) : null,
 					progress, stop,
-					retryStep: 16, retryPause: null));
+					threads: 16, stuckAfter: null));
 		}
 		else
-			found = new(MirrorLook.Unavailable);
+			found = new(MirrorLook.Away);
 		// Nothing found and nothing learned: the menu's checkbox still shows the mode that was set.
 		if (found == null || !open()) return null;
 		Dialog asked;
 		// Without a count, the dialog names both folders. Its Primary button is Keep Files, and
 		// Mirror sits on the left as Secondary.
-		if (found.Look == MirrorLook.Unavailable)
+		if (found.Look == MirrorLook.Away)
 		{
 			// What would be deleted can't be counted, so the question names both sides.
 			string mirrored = toNas ? kind + " folder" : "PC folder";
@@ -841,7 +869,7 @@ internal static class PairMenu
 		// other pairs, because at leaves out their ids.
 		var again = p == null ? null : at.Where(l => l.Again).Select(l => l.Outer).FirstOrDefault();
 		var points = new List<string>();
-		string? notes = FolderNotes.Removing(outer, ours: p == null);
+		string? notes = FolderNotes.Removing(outer, several: p == null);
 		if (notes != null) points.Add(notes);
 		// Removing one pair whose folders another pair can keep syncing asks which it should be.
 		if (again != null)
@@ -878,7 +906,7 @@ internal static class PairMenu
 		IReadOnlyList<string> by = [];
 		// Removed, and their folders handed over, in the one write.
 		await AppState.Current.ChangeAsync(x =>
-			by = [.. PairClash.Remove(x, ids, keepFolders: answer == ContentDialogResult.Secondary).Select(q => q.DisplayName)]);
+			by = [.. PairClash.Remove(x, ids, again: answer == ContentDialogResult.Secondary).Select(q => q.DisplayName)]);
 		// After the write, each removed pair's state kept under its id is forgotten: in Files, in
 		// Safety under PairRunner.SafetyKey, and in Protection, Delta and DefaultIgnores, the last
 		// two using the archives folder.

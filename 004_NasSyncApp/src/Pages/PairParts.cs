@@ -500,7 +500,7 @@ internal static class PairParts
             _caption.Text = NoDays ? "Choose at least one day."
                 : HoursOn && From == To ? "Choose two different times."
                 : Schedule.Caption(Words.Every(IntervalSeconds), Days, Hours, _instant, _basic);
-            _caption.Foreground = problem ? Mac.ForText(Tone.Yellow) : Mac.B("MacSecondaryText");
+            _caption.Foreground = problem ? Mac.ForText(Tone.Warn) : Mac.B("MacSecondaryText");
             // Raised after every redraw, including the constructor's first one, when no handler is
             // attached yet.
             Changed?.Invoke();
@@ -513,11 +513,11 @@ internal static class PairParts
             var row = new Grid { ColumnSpacing = 6 };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            var icon = Mac.Icon("\uE734", 12, Mac.ForText(Tone.Blue));
+            var icon = Mac.Icon("\uE734", 12, Mac.ForText(Tone.Busy));
             icon.VerticalAlignment = VerticalAlignment.Top;
             icon.Margin = new Thickness(0, 1, 0, 0);     // the glyph's optical center, not its box
             row.Children.Add(icon);
-            var note = Mac.Text(text, "MacCaption", Mac.ForText(Tone.Blue), wrap: true);
+            var note = Mac.Text(text, "MacCaption", Mac.ForText(Tone.Busy), wrap: true);
             Grid.SetColumn(note, 1);
             row.Children.Add(note);
             return row;

@@ -237,7 +237,7 @@ internal sealed class PerfLive : UserControl
         for (var i = 0; i < 4; i++)
         {
             var t = t0.AddSeconds(span * i / 3);
-            tags.Add((AxisWords.Label(t.ToLocalTime().ToString("T", format)), hgn(t), i == 0 ? AxisWords.By.Left : i == 3 ? AxisWords.By.Right : AxisWords.By.Middle));
+            tags.Add((AxisWords.Label(t.ToLocalTime().ToString("T", format)), hgn(t), i == 0 ? AxisWords.By.After : i == 3 ? AxisWords.By.Before : AxisWords.By.Center));
         }
         // The labels sit 4 px below the plot's floor, at y = 110 − 20 + 4 = 94.
         AxisWords.Put(_graph, tags, Left, Left + pw, GraphHeight - Bottom + 4);

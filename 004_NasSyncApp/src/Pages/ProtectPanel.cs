@@ -117,11 +117,11 @@ internal sealed class ProtectPanel : UserControl
             _split.Visibility = held.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             _split.Content = held.Count == 0 ? null : new DashSplit(
                 Dash.Bars("In quarantine, by where it was found",
-                    figures.Where.Select(w => new Dash.Bar(w.Name, w.Count, w.Count.ToString("N0", nf), Ui.Red, Icon: "\uE8D5")).ToList(),
+                    figures.Where.Select(w => new Dash.Bar(w.Where, w.Count, w.Count.ToString("N0", nf), Ui.Red, Glyph: "\uE8D5")).ToList(),
                     "Nothing yet"),
                 Dash.Bars("In quarantine, by kind of file",
-                    figures.Kinds.Select(k => new Dash.Bar(k.Name, k.Count, k.Count.ToString("N0", nf), Ui.Orange,
-                        Icon: "doc.fill")).ToList(), "Nothing yet"),
+                    figures.Kinds.Select(k => new Dash.Bar(k.Extension, k.Count, k.Count.ToString("N0", nf), Ui.Orange,
+                        Glyph: "doc.fill")).ToList(), "Nothing yet"),
                 360, 800, false);
         }
 

@@ -532,7 +532,7 @@ internal static class ProtectStore
             Facts = one is null
                 ? [("Go back to", folder ?? "where each one was")]
                 : [("Goes back to", folder ?? Path.GetDirectoryName(one.Path) ?? ""),
-                   ("Reported", one.ReportedText.Length == 0 ? "in the public hash list" : one.ReportedText),
+                   ("Reported", one.Report.Length == 0 ? "in the public hash list" : one.Report),
                    ("SHA-256", one.Sha256)],
             PathFacts = new HashSet<string> { "Goes back to", folder is null ? "" : "Go back to" },
             ListTitle = one is null ? "Files" : "",
@@ -867,6 +867,13 @@ internal static class ProtectStore
         // Keyed by pair id, the pauses as they showed in the question.
         return paused.ToDictionary(x => x.id, x => x.now);
     }
+
+    /// <summary>
+    /// A pair's File Protection was turned off: lifts its hold if it is still the one the question
+    /// showed (<paramref name="asked"/>, by pair id). Returns whether a hold was lifted.
+    /// </summary>
+    public static bool PairTurnedOff(string id, IReadOnlyDictionary<string, Core.Protect.ShownPause> asked)
+        => P.PairTurnedOff(AppState.Current.Files, id, asked.GetValueOrDefault(id));
 
     /// <summary>A CSV field, quoted.</summary>
     internal static string Csv(string s) => "\"" + s.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";

@@ -107,7 +107,7 @@ internal static class Resolving
         // drops from 5 to 3, so a sync is offered. If Left stays at 5, nothing happens.
         if (now is { Enabled: true } && now.Excludes.Except(had, StringComparer.OrdinalIgnoreCase).Any() && Left(id) < left)
         {
-            await PairMenu.SyncAfterChoiceAsync(id, noWork: false);
+            await PairMenu.SyncAfterChoiceAsync(id, answered: false, lifts: false);
         }
     }
 
@@ -136,22 +136,22 @@ internal static class Resolving
         // break finish here and then call changed themselves.
         switch (act)
         {
-            case PairAct.ReviewChanges: await PairMenu.ReviewChangesAsync(p, changed); return;
-            case PairAct.ChangesEmptied: await PairMenu.EmptiedChoiceAsync(p, changed); return;
-            case PairAct.Protect: App.Window?.ShowPage("protect"); return;
-            case PairAct.Conflict: await ConflictsDialog.ShowAsync(); break;
+            case PairAct.Review: await PairMenu.ReviewChangesAsync(p, changed); return;
+            case PairAct.Choose: await PairMenu.EmptiedChoiceAsync(p, changed); return;
+            case PairAct.Protection: App.Window?.ShowPage("protect"); return;
+            case PairAct.Conflicts: await ConflictsDialog.ShowAsync(); break;
             case PairAct.Resolve: await ResolveSheet.ShowAsync(p.Id, changed); return;
-            case PairAct.SyncNow: await PairMenu.SyncAsync(new[] { p }, changed); return;
-            case PairAct.ExcludeNeeding: await ExcludeNeedingAsync([p]); break;
+            case PairAct.Again: await PairMenu.SyncAsync(new[] { p }, changed); return;
+            case PairAct.Exclude: await ExcludeNeedingAsync([p]); break;
             // IgnoreAsync and ClearAsync return the sentence to show, so Say can put it on the
             // pair's page.
             case PairAct.Ignore: Say(p.Id, await IgnoreAsync(p.Id)); break;
-            case PairAct.Unignore: Say(p.Id, await ClearAsync([p.Id])); break;
+            case PairAct.Clear: Say(p.Id, await ClearAsync([p.Id])); break;
             case PairAct.UseDrive: await PairMenu.UseDriveAsync(p, changed); return;
             case PairAct.Shares: App.Window?.ShowPage("shares"); return;
-            case PairAct.Volumes: App.Window?.ShowPage("volumes"); return;
-            case PairAct.Pause: await PairMenu.PauseAsync([p], resume: false, changed); return;
-            case PairAct.Exclude: await ExcludeSheet.ShowAsync(p, changed); return;
+            case PairAct.Drives: App.Window?.ShowPage("volumes"); return;
+            case PairAct.Pause: await PairMenu.PauseAsync([p], on: false, changed); return;
+            case PairAct.Exclusions: await ExcludeSheet.ShowAsync(p, changed); return;
             default: PairMenu.ViewLog(p); return;
         }
         changed();
@@ -165,16 +165,16 @@ internal static class Resolving
         switch (act)
         {
             case PairAct.Resolve: await ResolveSheet.ShowAsync("notes", changed); return;
-            case PairAct.ReviewChanges: await PairMenu.ReviewChangesAsync(NotesSync.PairFor(St.Settings), changed); return;
-            case PairAct.ChangesEmptied: await PairMenu.EmptiedChoiceAsync(NotesSync.PairFor(St.Settings), changed); return;
-            case PairAct.Conflict: await ConflictsDialog.ShowAsync(); break;
-            case PairAct.SyncNow: await SyncNotesAsync(); break;
+            case PairAct.Review: await PairMenu.ReviewChangesAsync(NotesSync.PairFor(St.Settings), changed); return;
+            case PairAct.Choose: await PairMenu.EmptiedChoiceAsync(NotesSync.PairFor(St.Settings), changed); return;
+            case PairAct.Conflicts: await ConflictsDialog.ShowAsync(); break;
+            case PairAct.Again: await SyncNotesAsync(); break;
             case PairAct.Ignore: Say("notes", await IgnoreAsync("notes")); break;
-            case PairAct.Unignore: Say("notes", await ClearAsync(["notes"])); break;
+            case PairAct.Clear: Say("notes", await ClearAsync(["notes"])); break;
             case PairAct.Shares: App.Window?.ShowPage("shares"); return;
-            case PairAct.Volumes: App.Window?.ShowPage("volumes"); return;
-            case PairAct.Protect: App.Window?.ShowPage("protect"); return;
-            case PairAct.Notes: NotesSyncPage.ViewLog(); return;
+            case PairAct.Drives: App.Window?.ShowPage("volumes"); return;
+            case PairAct.Protection: App.Window?.ShowPage("protect"); return;
+            case PairAct.Log: NotesSyncPage.ViewLog(); return;
             default: App.Window?.ShowPage("notes"); return;
         }
         changed();
@@ -335,14 +335,14 @@ internal static class Resolving
         await ShowAsync();
     }
 
-    /// <summary>One fix for the items given: Explain runs the pair's sync again; otherwise asks the cloud service to download
+    /// <summary>One fix for the items given: Again runs the pair's sync again; otherwise asks the cloud service to download
     /// the files and drops their cloud warnings, then syncs the pair if that's the next step.</summary>
     public static async Task<string> FixAsync(string id, ResolveFix fix, IReadOnlyList<ResolveItem> items)
     {
         var s = Subject(id);
-        if (fix == ResolveFix.Explain)
+        if (fix == ResolveFix.Again)
         {
-            // Explain doesn't touch the items; it only runs the pair's sync again.
+            // Again doesn't touch the items; it only runs the pair's sync again.
             return await AgainAsync(id);
         }
         // Paths are matched ordinally, so a path differing only in case is not treated as asked
@@ -559,7 +559,7 @@ internal static class Resolving
         // Otherwise only the log entry and the refresh happen.
         if (sync && (id == "notes" ? St.Settings.Notes.Enabled : St.Settings.FindPair(id) is { Enabled: true } p))
         {
-            await PairMenu.SyncAfterChoiceAsync(id, noWork: false);
+            await PairMenu.SyncAfterChoiceAsync(id, answered: false, lifts: false);
         }
         if (show)
         {
@@ -696,8 +696,8 @@ internal static class Resolving
         {
             panel.Children.Add(Mac.Secondary(Resolve.CountItems(c.Cant) + " can't be listed by name.", "MacCaption", wrap: true));
         }
-        // Only the OrThings way gets this extra note.
-        if (c.How == ExcludeHow.OrThings)
+        // Only the Names way gets this extra note.
+        if (c.How == ExcludeHow.Names)
         {
             panel.Children.Add(Mac.Secondary("What's excluded by its name goes with the folder it's in when that's deleted or renamed on the other side.", "MacCaption", wrap: true));
         }

@@ -188,7 +188,7 @@ internal sealed class RunChart : UserControl
         double X(DateTime t) => Left + pw * (t - start).TotalHours / 24;
         double Y(double v) => Top + Plot * (1 - v * fk / top);
         AxisWords.Put(_canvas,
-            [.. PerfRanges.Ticks(start, end).Select(t => (AxisWords.Label(FileSyncPage.HourLabel(t.ToLocalTime())), Math.Round(X(t)) + 0.5, AxisWords.By.Center))], 38, width, tipFloor: 74);
+            [.. PerfRanges.Ticks(start, end).Select(t => (AxisWords.Label(FileSyncPage.HourLabel(t.ToLocalTime())), Math.Round(X(t)) + 0.5, AxisWords.By.Center))], 38, width, top: 74);
 
         var blue = Ui.Brush(Mac.C("MacBlue"));
         var red = Ui.Brush(Mac.C("MacRed"));

@@ -87,7 +87,7 @@ internal sealed class SharesByNasPanel : UserControl
         var forecasts = ids.Select(id => id is null ? null : SpaceForecasts.Shared.Forecast(id)).ToList();
         // Flattens each row's daily values into one list, using the host as the series name.
         var added = rows.SelectMany((r, i) => ids[i] is not { } id ? [] : SpaceForecasts.Shared.Daily(id, Days - 1)
-            .Select(d => new HourValue(d.Day, r.Host, d.Used))).ToList();
+            .Select(d => new HourValue(d.Day, r.Host, d.Item2))).ToList();
         // Any change in rows, main host, forecast cells, daily values or theme changes the key and
         // forces a rebuild. The theme is included so colors are redrawn on a theme switch.
         var key = string.Join("|", rows) + stored.Host + string.Join(",", forecasts.Select(f => f?.Cell.ToString())) + string.Join(",", added) + Mac.IsDark;
@@ -164,12 +164,12 @@ internal sealed class SharesByNasPanel : UserControl
     {
         if (r.Total <= 0)
             return new("–", null, true);
-        var (text, tone) = f?.Cell ?? ("Learning", SpaceTone.Learning);
+        var (text, tone) = f?.Cell ?? ("Learning", SpaceTone.Secondary);
         return tone switch
         {
             SpaceTone.Critical => new(text, Ui.Red),
             SpaceTone.Warning => new(text, Ui.Orange),
-            SpaceTone.Learning => new(text, null, true),
+            SpaceTone.Secondary => new(text, null, true),
             _ => new(text),
         };
     }

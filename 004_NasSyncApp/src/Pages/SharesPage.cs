@@ -318,7 +318,7 @@ public sealed partial class SharesPage : Page, IShownPage
                 return false;
             }
             var w = SharesPage.StatusOf(nas, x, status);
-            return w is null || w.State != ShareState.Mounted;
+            return w is null || w.State != ShareState.Connected;
         });
         // Toggle has three cases. With no NAS configured it offers setup, which makes ToggleAsync
         // open the add dialog; otherwise it flips AutoConnect. ToggleIsEnable is true for setup
@@ -342,7 +342,7 @@ public sealed partial class SharesPage : Page, IShownPage
             nas.Shares.Count > 0, "MacIconButton");
         // The fixed UI Automation ids stay the same whatever the tooltip or label text says.
         AutomationProperties.SetAutomationId(desktop, "ShowOnDesktop");
-        var addShare = Mac.IconButton("\uE710", "Add a NAS folder to mount automatically", () => _ = AddAsync(),
+        var addShare = Mac.IconButton("\uE710", "Add a NAS folder to mount automatically", () => _ = AddShareAsync(),
             true, "MacIconButton");
         AutomationProperties.SetAutomationId(addShare, "AddShare");
 
@@ -403,7 +403,7 @@ public sealed partial class SharesPage : Page, IShownPage
             var up = theirs.Count(x =>
             {
                 var w = SharesPage.StatusOf(nas, x, status);
-                return w is not null && w.State == ShareState.Mounted;
+                return w is not null && w.State == ShareState.Connected;
             });
             if (several)
             {
@@ -565,7 +565,7 @@ public sealed partial class SharesPage : Page, IShownPage
         // closed group at 2 of 3 shows it; an open group shows its rows instead.
         if (closed && up < count)
         {
-            Add(Mac.Dot(Tone.Warning, 7), 4);
+            Add(Mac.Dot(Tone.Warn, 7), 4);
         }
         Add(Mac.Secondary($"{up} of {count} mounted", "MacCallout", false), 5);
         Add(Mac.Chevron(closed), 6);
@@ -644,11 +644,11 @@ public sealed partial class SharesPage : Page, IShownPage
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
         }
         // A neutral tone uses the secondary text brush; other tones use their own brush.
-        var tint = tone == Tone.Neutral
+        var tint = tone == Tone.Off
 			? Mac.B("MacSecondaryText")
 			: Mac.ToneBrush(tone);
         // A mounted share without encryption shows the tick; an encrypted one the plain drive beside its lock.
-        FrameworkElement glyph = look is { State: ShareState.Mounted }
+        FrameworkElement glyph = look is { State: ShareState.Connected }
             ? string.IsNullOrEmpty(EncryptionUi.ShareEncryption(look)) ? Shapes.DriveCheck(19.1, tint) : Shapes.Drive(19.1, tint)
             : share.Enabled ? Shapes.DriveAlert(19.1, tint) : Shapes.DriveOutline(19.1, tint);
         // A fixed width of 30 keeps the names lined up whichever glyph is shown.
@@ -695,7 +695,7 @@ public sealed partial class SharesPage : Page, IShownPage
         }
         // Free space is shown only for a mounted share with Total above 0, which also keeps the
         // division below from dividing by zero.
-        if (look is { State: ShareState.Mounted, Total: > 0 } used)
+        if (look is { State: ShareState.Connected, Total: > 0 } used)
         {
             // Free space on the share's volume.
             var left = 1.0 - (double)used.Free / used.Total;
@@ -771,7 +771,7 @@ public sealed partial class SharesPage : Page, IShownPage
         string host, string unc)
     {
         // up decides whether Open Folder is enabled and whether Remount or Mount is offered.
-        var up = look is { State: ShareState.Mounted };
+        var up = look is { State: ShareState.Connected };
         var menu = Mac.Menu();
         // Opens the drive root when the agent reports a letter, so "Z:" becomes "Z:\"; otherwise
         // it opens the UNC path.

@@ -7,7 +7,6 @@
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using NasSync.App.Controls;
 using NasSync.Core;
 using NasSync.Core.Sync;
 

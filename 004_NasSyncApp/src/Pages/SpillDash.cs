@@ -49,7 +49,7 @@ internal sealed class SpillServicesPanel : UserControl
         // A drive with no used figure counts as 0, and one with no LimitGB adds 0 GB to the plan
         // total.
         var totalUsed = used.Values.Sum(u => u ?? 0);
-        var totalLimit = drives.Sum(p => p.LimitGB?.Gb ?? 0);
+        var totalLimit = drives.Sum(p => p.LimitGB?.Item1 ?? 0);
         _panel.Summary = $"{FillSpillUi.Plural(drives.Count, "cloud drive")} on {FillSpillUi.Plural(services.Count, "service")} · {SpillData.Text(totalUsed)} used of {totalLimit:N0} GB";
 
         var teal = Mac.C("MacTeal");
@@ -64,7 +64,7 @@ internal sealed class SpillServicesPanel : UserControl
                 new Dash.Cell(s),
                 Dash.Num(inService.Count),
                 new(SpillData.Text(inService.Sum(p => used[p.Id] ?? 0))),
-                new(inService.Sum(p => p.LimitGB?.Gb ?? 0).ToString("N0") + " GB"),
+                new(inService.Sum(p => p.LimitGB?.Item1 ?? 0).ToString("N0") + " GB"),
                 spilled > 0 ? new Dash.Cell(SpillData.Text(spilled), teal) : new Dash.Cell("–", null, true),
                 Dash.Num(files, teal),
             };
@@ -111,13 +111,13 @@ internal sealed class SpillKindsPanel : UserControl
 
         // Bars are sized by bytes, but when every kind totals 0 bytes they fall back to file
         // counts, so three empty files still draw a bar of 3 labelled "3 files".
-        var bars = rows.Select(k => new Dash.Bar(k.Name,
+        var bars = rows.Select(k => new Dash.Bar(k.Group,
             total > 0 ? k.Bytes : k.Files,
             total > 0 ? SpillData.Text(k.Bytes) : k.Files.ToString("N0", culture) + " files",
-            SpillDash.KindColor(k.Name), Glyph: FileKinds.GlyphOf(k.Name) ?? "\uE8A5")).ToList();
+            SpillDash.KindColor(k.Group), Glyph: FileKinds.GlyphOf(k.Group) ?? "\uE8A5")).ToList();
         var table = rows.Select(k => new Dash.Cell[]
         {
-            new(k.Name),
+            new(k.Group),
             Dash.Num(k.Files),
             new(SpillData.Text(k.Bytes)),
             new(total > 0 ? (k.Bytes / total * 100).ToString("0") + "%" : "–", null, true),

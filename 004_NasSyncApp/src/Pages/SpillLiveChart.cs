@@ -182,7 +182,7 @@ internal sealed class SpillLiveChart : UserControl
             // so they stay inside the chart.
             var t = _t0 + (_t1 - _t0) * i / 3;
             var clock = DateTime.UnixEpoch.AddSeconds(t).ToLocalTime().ToString("t", System.Globalization.CultureInfo.CurrentCulture);
-            axisTicks.Add((AxisWords.Label(clock), X(t), i switch { 0 => AxisWords.By.Left, 3 => AxisWords.By.Right, _ => AxisWords.By.Centre }));
+            axisTicks.Add((AxisWords.Label(clock), X(t), i switch { 0 => AxisWords.By.After, 3 => AxisWords.By.Before, _ => AxisWords.By.Center }));
         }
         AxisWords.Put(_chart, axisTicks, 0, w, Top + ph + 4);
 

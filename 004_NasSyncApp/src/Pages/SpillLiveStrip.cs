@@ -11,6 +11,7 @@ using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
@@ -116,6 +117,35 @@ internal sealed class SpillLiveStrip : UserControl
             BorderBrush = Mac.Tint(tint, 0.18),
         };
         AutomationProperties.SetAutomationId(this, "FillSpillLive");
+    }
+
+    /// <summary>
+    /// Shows one tick of a drive's run: collapsed without a run, the last run's outcome once it
+    /// ended, else the step, how far the run has got, the speed now and its curve, and the bar.
+    /// dest names where the spilled files go ("NAS").
+    /// </summary>
+    public void Update(SpillLiveRun? run, string dest, DateTime nowUtc)
+    {
+        if (run is null)
+        {
+            Visibility = Visibility.Collapsed;
+            return;
+        }
+        Visibility = Visibility.Visible;
+        var r = run.Run;
+        bool done = run.FinishedUtc.HasValue;
+        // While a file downloads from the cloud, the download speed is the one that says anything.
+        bool download = !done && r.Step == "download";
+        ShowIcon(done ? "done" : download ? "download" : "spill");
+        _step.Text = done ? SpillLiveWords.Last(run, nowUtc) : SpillLiveWords.Step(run, dest) + SpillLiveWords.Waited(run, nowUtc);
+        _run.Text = SpillLiveWords.Run(run);
+        _speed.Text = done ? "" : SpillLiveWords.Speed(download ? run.DownloadSpeed : run.Speed);
+        _speedWhat.Text = done ? "" : download ? "from the cloud" : "to the " + dest;
+        // The first sample holds no speed.
+        ShowLine(run.Samples.Skip(1).Select(x => download ? x.Down : x.Nas).ToList());
+        _fraction = done ? 1 : r.Need > 0 ? Math.Clamp((double)r.ToNas / r.Need, 0, 1) : 0;
+        _fill.Background = done ? Mac.B("MacGreen") : Ui.Brush(_tint);
+        ShowFill();
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ internal sealed class SpillOverviewPanel : UserControl
     private readonly ContentControl _bars = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch };
     private readonly HourChart _chart = new("Spilled per day · last 14 days",
         "Nothing has spilled in the last 14 days", "FillSpillDashChart", "Spilled per day",
-        hourly: false, compact: false, step: 13, marks: SpillData.Marks);
+        false, false, 13, SpillData.Marks);
     private string _shown = "";
 
     public SpillOverviewPanel()

@@ -9,6 +9,7 @@
  */
 using Microsoft.UI.Dispatching;
 using NasSync.Core;
+using NasSync.Core.Status;
 using NasSync.Core.Sync;
 using Windows.UI;
 
@@ -97,6 +98,9 @@ internal static class SpillStats
             Waits = pairs.Select(p => (p.Id, Wait: FillSpill.Wait(st.Files, p.Id)))
                 .Where(x => x.Wait != null)
                 .ToDictionary(x => x.Id, x => x.Wait!);
+            foreach (var p in st.Settings.FileSync.Pairs)
+                p.StorageStatus = FillSpill.LastMove(st.Files, p.Id) is { } last
+                    ? $"{Words.StorageWarning} {last.Files} files ({SpillData.Text(last.Bytes)}) {Words.Ago(last.At.UtcDateTime)}" : null;
             CloudOnly = pairs.Select(p => (p.Id, Stat: FillSpill.CloudOnly(st.Files, p.Id)))
                 .Where(x => x.Stat != null)
                 .ToDictionary(x => x.Id, x => x.Stat!.Value);
@@ -197,7 +201,7 @@ internal static class SpillStats
     // Drive-name labels, deferred to the shared rule so every page
     // labels alike.
     public static Dictionary<string, string> Names(IEnumerable<Pair> drives) =>
-        Status.Activity.Names(drives);
+        Core.Status.Activity.Names(drives);
 
     public static string Service(Pair p) =>
         CloudDrives.Service(p.Local, null, null) ?? "Cloud drive";

@@ -1317,8 +1317,8 @@ internal static class StorageCard
         string glyph = c.Kind switch
         {
             StorageKind.File => "\uE8A5",
-            StorageKind.Used => "\uE81E",
-            StorageKind.ByType => FileKinds.GlyphOf(c.Name) ?? (zoom.Length == 0 ? "\uE9CE" : "\uE8A5"),
+            StorageKind.Other => "\uE81E",
+            StorageKind.Type => FileKinds.GlyphOf(c.Name) ?? (zoom.Length == 0 ? "\uE9CE" : "\uE8A5"),
             _ => "\uE8B7",
         };
         var icon = Mac.Icon(glyph, 11, Mac.B("MacSecondaryText"));

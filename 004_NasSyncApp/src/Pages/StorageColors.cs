@@ -75,10 +75,10 @@ internal static class StorageColors
     /// </summary>
     public static W.Color Shade(W.Color top, int depth, int sibling, StorageKind kind)
     {
-        if (kind is StorageKind.Aggregated) return Lighter(Rgb(FileKinds.OtherColor), 0.12 * (depth - 1));
+        if (kind is StorageKind.Other) return Lighter(Rgb(FileKinds.OtherColor), 0.12 * (depth - 1));
         // Depth 1 adds nothing. Depth 3, an odd sibling index and own files give 0.26 + 0.07 + 0.1
         // = 0.43, and depth 6 alone gives 0.65, capped at 0.6.
-        double f = (0.13 * (depth - 1)) + (sibling % 2 == 1 ? 0.07 : 0) + (kind is StorageKind.OwnFiles ? 0.1 : 0);
+        double f = (0.13 * (depth - 1)) + (sibling % 2 == 1 ? 0.07 : 0) + (kind is StorageKind.File ? 0.1 : 0);
         return Lighter(top, Math.Min(f, 0.6));
     }
 }

@@ -129,7 +129,7 @@ internal static class StorageView
         ByType = false;
         Reveal = host;
         // Marks the host's section as unfolded, under the key built from "storage." and the host.
-        Folds.Set(new Fold($"storage.{host}"), false);
+        Folds.Set([$"storage.{host}"], false);
 
         Changed?.Invoke();
     }

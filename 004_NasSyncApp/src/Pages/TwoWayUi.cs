@@ -88,7 +88,7 @@ internal static class TwoWayUi
 
     // True when the user chose Make Two-Way.
     static async Task<bool> AskAsync(TwoWayText t) =>
-        await Ui.ShowAsync(Question(t)) == (t.GoOn ? DialogResult.Primary : DialogResult.Secondary);
+        await Ui.ShowAsync(Question(t)) == (t.GoOn ? Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary : Microsoft.UI.Xaml.Controls.ContentDialogResult.Secondary);
 
     // What the count found, and the room on both sides.
     private sealed record Counted(TwoWayFound Found, TwoWayRoom Room);
@@ -98,7 +98,7 @@ internal static class TwoWayUi
     static Task<Counted?> CountedAsync(Pair p, string vault, IReadOnlySet<string>? moved,
         string kind, Func<bool> open) => PairAsk.CountedAsync(Counting.TwoWay(kind),
             new Counted(
-                new TwoWayFound(TwoWayLook.Stopped, null),
+                new TwoWayFound(TwoWayLook.Skipped, null),
                 new TwoWayRoom(null, null, false)),
             open, (progress, stop) =>
             {
@@ -109,7 +109,7 @@ internal static class TwoWayUi
                 // A null count passes through as null. A count whose look isn't Yes gets unknown
                 // room and false, and room is never measured for it.
                 return count == null ? null
-                    : new Counted(count, count.Look == TwoWayLook.Yes
+                    : new Counted(count, count.Look == TwoWayLook.Counted
                         ? TwoWay.Room(p.Local, p.Nas) : new TwoWayRoom(null, null, false));
             });
 }

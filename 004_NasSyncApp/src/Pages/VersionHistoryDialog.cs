@@ -293,7 +293,7 @@ public static class VersionHistoryDialog
             // started, even if p is replaced meanwhile.
             var q = p;
             var drives = AppState.Current.Files;    // the drives' letters, read on the UI thread
-            var outcome = await Task.Run(() => history.Restore(q, v.Stored, asCopy, drives: drives));
+            var outcome = await Task.Run(() => history.Restore(q, v.Stored, asCopy, files: drives));
             Tell(outcome);
             // Only a successful restore asks for an immediate sync of this pair; the result is
             // returned so the card callback knows whether to reload.
@@ -429,7 +429,7 @@ public static class VersionHistoryDialog
             var mergeable = await Task.Run(() => TextMerge.MergesByLine(v.Stored, current));
             if (mergeable)
             {
-                var merged = await MergeDialog.ShowAsync(v.Stored, v.ModifiedUtc, current);
+                var merged = await MergeDialog.ShowAsync(v.Stored, v.ModifiedUtc, current, false);
                 // A null result means the user backed out of the merge, so the list is shown again
                 // with no message.
                 if (merged is null) continue;               // Back: the list again

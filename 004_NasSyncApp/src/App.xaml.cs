@@ -1,0 +1,92 @@
+/*
+ * The XAML application: loads App.xaml's resources, makes the one main window, and starts what runs
+ * for the App's whole life on the window's thread (the status ticker, the update checks, the Bastion
+ * watch, the tooltip hold). An error nothing caught goes to Faults, which decides whether the App
+ * carries on. The page to open first comes from the command line as "--page <key>" (the tray opens
+ * the App at a page this way); without one the Overview opens. XamlGeneratedProgram is the entry
+ * that Program.Main calls once Velopack and the elevation check have let it through: the XAML
+ * compiler's own Main is turned off (DISABLE_XAML_GENERATED_MAIN), since Program has its own.
+ */
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using NasSync.App.Pages;
+using NasSync.Core;
+using System;
+using System.Threading;
+
+namespace NasSync.App;
+
+/// <summary>
+/// The application object: the resources of App.xaml and the main window.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>
+    /// The command-line switch that names the page to open at.
+    /// </summary>
+    public const string PageSwitch = "--page";
+
+    /// <summary>
+    /// The main window; null before launch and after it has closed.
+    /// </summary>
+    public static MainWindow? Window { get; private set; }
+
+    public App()
+    {
+        InitializeComponent();
+        // Handled means carry on: Faults has written it down and, at most once in a while, told.
+        UnhandledException += (_, e) => e.Handled = Faults.Report(e.Exception, "on the window's thread");
+    }
+
+    /// <summary>
+    /// The page named after <see cref="PageSwitch"/> in the arguments, or "" when there is none.
+    /// </summary>
+    public static string PageIn(string[] args)
+    {
+        var i = Array.IndexOf(args, PageSwitch);
+        return i >= 0 && i + 1 < args.Length ? args[i + 1].Trim() : "";
+    }
+
+    protected override void OnLaunched(LaunchActivatedEventArgs args)
+    {
+        var window = new MainWindow();
+        Window = window;
+        window.Closed += (_, _) => Window = null;
+
+        // Each Start wants the window's thread, whose queue its timers and posts use.
+        var queue = window.DispatcherQueue;
+        AppState.Current.Start(queue);
+        Updater.Current.Start(queue);
+        BastionStore.Start(queue);
+        FocusTips.Start();
+
+        var page = PageIn(Environment.GetCommandLineArgs()[1..]);
+        window.ShowPage(page.Length > 0 ? page : "overview");
+        window.Activate();
+
+        Faults.MakeTestErrorsIfAsked();
+        // It waits for the window's root and for other dialogs by itself.
+        _ = WhatsNewSheet.ShowAfterUpdateAsync();
+    }
+}
+
+/// <summary>
+/// What the XAML compiler's Main would do, for Program.Main to call.
+/// </summary>
+public static class XamlGeneratedProgram
+{
+    /// <summary>
+    /// Starts the XAML framework on this thread and runs it until the App exits.
+    /// </summary>
+    public static void XamlGeneratedMain()
+    {
+        WinRT.ComWrappersSupport.InitializeComWrappers();
+        Application.Start(_ =>
+        {
+            // Awaits in the App come back to the window's thread.
+            SynchronizationContext.SetSynchronizationContext(
+                new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
+            new App();
+        });
+    }
+}

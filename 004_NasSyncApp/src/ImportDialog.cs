@@ -1,0 +1,115 @@
+/*
+ * The look at a settings file before it is imported (Settings, Backup, Import). SettingsBackup.Plan
+ * has already worked out what the import would do; this shows it, one card per part in the order
+ * of SettingsBackup.Parts as the export summary does (BackupUi.ConfirmExportAsync): each item with
+ * whether it is new, replaces what is there (and what that is now), or is the same. Import goes
+ * on only with the primary button; nothing is changed here.
+ */
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using NasSync.App.Pages;
+using NasSync.Core;
+using NasSync.Core.Status;
+
+namespace NasSync.App.Services;
+
+/// <summary>What an import of a settings file would add and replace, asked before it is done.</summary>
+internal static class ImportDialog
+{
+    /// <summary>
+    /// Shows the plan for the file named <paramref name="file"/>; true when Import is chosen.
+    /// </summary>
+    public static async Task<bool> ShowAsync(ImportPlan plan, string file)
+    {
+        var manifest = new StackPanel { Spacing = 12 };
+        foreach (var (key, _, _) in SettingsBackup.Parts)
+        {
+            var group = plan.Items.Where(i => i.Part == key).ToList();
+            if (group.Count == 0) continue;
+            var panel = new StackPanel { Spacing = 10 };
+            var changes = group.Count(i => i.Change != ImportChange.NoChange);
+            panel.Children.Add(Mac.Spread(BackupUi.Header(key),
+                Mac.Secondary(changes == 0 ? "no change" : StatusRules.Count(changes, "change"), "MacCaption")));
+            panel.Children.Add(Mac.Divider());
+            foreach (var item in group) panel.Children.Add(Row(item));
+            manifest.Children.Add(new Border
+            {
+                Padding = new Thickness(14), CornerRadius = new CornerRadius(10),
+                Background = Mac.B("MacCard"), BorderBrush = Mac.Edge(0.16), BorderThickness = new Thickness(1), Child = panel,
+            });
+        }
+
+        // The note under the list: what the import leaves as it is.
+        var note = Mac.Secondary("Your settings are saved to a copy first, so this import can be undone. "
+            + "Passwords and your license key stay as they are.", "MacCallout", true);
+
+        var scrolling = new Grid { RowSpacing = 16, Width = 532 };
+        scrolling.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        scrolling.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        scrolling.Children.Add(new ScrollViewer { Content = manifest, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        Grid.SetRow(note, 1);
+        scrolling.Children.Add(note);
+
+        var head = new Grid { ColumnSpacing = 14 };
+        head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        head.Children.Add(Mac.Feature("NasSync", 52));
+        var titleText = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
+        titleText.Children.Add(Mac.Text("Import Settings", "MacTitle2"));
+        titleText.Children.Add(Mac.Secondary(Summary(plan, file), "MacBody", true));
+        Grid.SetColumn(titleText, 1);
+        head.Children.Add(titleText);
+
+        var d = new ContentDialog
+        {
+            Title = head, Content = scrolling, PrimaryButtonText = "Import", CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary, XamlRoot = Ui.DialogRoot, RequestedTheme = Ui.Theme,
+            IsPrimaryButtonEnabled = plan.Added + plan.Replaced > 0,
+            Resources = { ["ContentDialogMaxWidth"] = 581d },
+        };
+        Ui.Tall(d, 640);
+        AutomationProperties.SetAutomationId(d, "ImportSummary");
+        AutomationProperties.SetName(d, "Import Settings");
+        return await Ui.Present(d, area: Ui.Area(24, 16)) == ContentDialogResult.Primary;
+    }
+
+    /// <summary>What the file would do, in a line: "3 items to add and 1 to replace, from Backup.json."</summary>
+    private static string Summary(ImportPlan plan, string file)
+    {
+        if (plan.Added + plan.Replaced == 0) return file + " holds nothing that isn't here already.";
+        var parts = new List<string>();
+        if (plan.Added > 0) parts.Add(StatusRules.Count(plan.Added, "item") + " to add");
+        if (plan.Replaced > 0) parts.Add((parts.Count > 0 ? plan.Replaced.ToString("N0") : StatusRules.Count(plan.Replaced, "item")) + " to replace");
+        return string.Join(" and ", parts) + ", from " + file + ".";
+    }
+
+    /// <summary>One item: a mark for its change, its name and detail, and what it replaces.</summary>
+    private static Grid Row(ImportItem item)
+    {
+        var row = new Grid { ColumnSpacing = 8 };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var body = new StackPanel { Spacing = 1 };
+        var name = Mac.Text(item.Name, "MacBody", null, true);
+        name.FontWeight = FontWeights.SemiBold;
+        body.Children.Add(name);
+        if (item.Detail.Length > 0) body.Children.Add(Mac.Secondary(item.Detail, "MacCaption", true));
+        if (item.Change == ImportChange.Replaces && item.Now.Length > 0)
+            body.Children.Add(Mac.Secondary("Now: " + item.Now, "MacCaption", true));
+        row.Children.Add(body);
+        var (words, tone) = item.Change switch
+        {
+            ImportChange.New => ("New", Tone.Good),
+            ImportChange.Replaces => ("Replaces", Tone.Warn),
+            _ => ("Same", Tone.Off),
+        };
+        var pill = Mac.Pill(words, tone, false, subtle: true);
+        pill.VerticalAlignment = VerticalAlignment.Top;
+        Grid.SetColumn(pill, 1);
+        row.Children.Add(pill);
+        AutomationProperties.SetName(row, item.Name + ": " + words);
+        return row;
+    }
+}
