@@ -255,12 +255,12 @@ public static partial class DriveMount
         var answer = new byte[1024];
         if (h.IsInvalid || !DeviceIoControl(h, IoctlStorageQueryProperty, query, query.Length, answer, answer.Length, out int got, 0) || got < 32)
             return ("Other", "");
-        // STORAGE_DEVICE_DESCRIPTOR: the vendor and product texts at offsets 8 and 12, the bus at 24.
+        // STORAGE_DEVICE_DESCRIPTOR: the vendor and product texts at offsets 12 and 16, the bus at 28.
         string Field(int at) => BitConverter.ToInt32(answer, at) is var offset and > 0 and < 1024
             ? System.Text.Encoding.ASCII.GetString(answer, offset, Array.IndexOf(answer, (byte)0, offset) is var end and > 0 ? end - offset : 0).Trim()
             : "";
-        string model = string.Join(" ", new[] { Field(8), Field(12) }.Where(x => x.Length > 0));
-        string kind = BitConverter.ToInt32(answer, 24) switch
+        string model = string.Join(" ", new[] { Field(12), Field(16) }.Where(x => x.Length > 0));
+        string kind = BitConverter.ToInt32(answer, 28) switch
         {
             7 => "USB",
             0xC or 0xD => "SD Card",
@@ -372,16 +372,19 @@ public static partial class DriveMount
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool DeleteVolumeMountPointW(string mountPoint);
 
+    /// <summary>kernel32: the space free to this user and in all on the volume holding a folder, local or on a share.</summary>
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetDiskFreeSpaceExW(string directory, out long freeToCaller, out long total, out long totalFree);
+    internal static extern bool GetDiskFreeSpaceExW(string directory, out long freeToCaller, out long total, out long totalFree);
 
+    /// <summary>kernel32: opens a file, folder, volume or disk; the handle closes when disposed.</summary>
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFileW(string name, uint access, uint share, nint security, uint creation, uint flags, nint template);
+    internal static extern SafeFileHandle CreateFileW(string name, uint access, uint share, nint security, uint creation, uint flags, nint template);
 
+    /// <summary>kernel32: sends a control code to a device and reads its answer.</summary>
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeviceIoControl(SafeFileHandle device, uint code, byte[]? input, int inputSize,
+    internal static extern bool DeviceIoControl(SafeFileHandle device, uint code, byte[]? input, int inputSize,
         [Out] byte[] output, int outputSize, out int returned, nint overlapped);
 
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -81,7 +81,7 @@ public static class PathX
     public static string JoinRel(string rel, string name) => rel.Length == 0 ? name : rel + "/" + name;
 
     /// <summary>A folded relative key and a folded name in it, '/'-joined, the form the ignore patterns match.</summary>
-    public static string JoinKey(string key, string name) => key.Length == 0 ? name : key + "/" + name;
+    public static string JoinKey(string key, string name) => JoinRel(key, name);
 
     /// <summary>
     /// The folder holding a path, in the same form; '\' and '/' both separate. A root, or a name

@@ -1,10 +1,12 @@
 /*
  * Passwords kept in Windows Credential Manager as generic credentials of this user, one per
  * account, under the name "NAS Sync/<account>": read with CredReadW, saved with CredWriteW,
- * forgotten with CredDeleteW. Current is the store the agent and the App use.
+ * forgotten with CredDeleteW, through the calls Nas.Credentials declares. Current is the store the
+ * agent and the App use.
  */
 using System.Runtime.InteropServices;
 using System.Text;
+using NasSync.Core.Nas;
 
 namespace NasSync.Core.Alerts;
 
@@ -13,10 +15,6 @@ namespace NasSync.Core.Alerts;
 /// </summary>
 public sealed class CredentialPasswords : IAlertPasswords
 {
-    private const int CRED_TYPE_GENERIC = 1;
-    private const int CRED_PERSIST_LOCAL_MACHINE = 2;
-    private const int ERROR_NOT_FOUND = 1168;
-
     /// <summary>The store in use.</summary>
     public static IAlertPasswords Current { get; } = new CredentialPasswords();
 
@@ -27,10 +25,10 @@ public sealed class CredentialPasswords : IAlertPasswords
     public string Read(string account)
     {
         if (account.Length == 0 || !OperatingSystem.IsWindows()) return "";
-        if (!CredReadW(Target(account), CRED_TYPE_GENERIC, 0, out nint found)) return "";
+        if (!Credentials.CredReadW(Target(account), Credentials.Generic, 0, out nint found)) return "";
         try
         {
-            var cred = Marshal.PtrToStructure<CREDENTIALW>(found);
+            var cred = Marshal.PtrToStructure<Credentials.CREDENTIALW>(found);
             if (cred.CredentialBlob == 0 || cred.CredentialBlobSize == 0) return "";
             var blob = new byte[cred.CredentialBlobSize];
             Marshal.Copy(cred.CredentialBlob, blob, 0, blob.Length);
@@ -38,7 +36,7 @@ public sealed class CredentialPasswords : IAlertPasswords
         }
         finally
         {
-            CredFree(found);
+            Credentials.CredFree(found);
         }
     }
 
@@ -47,27 +45,14 @@ public sealed class CredentialPasswords : IAlertPasswords
     {
         if (account.Length == 0) return "there's no account to save it for";
         if (!OperatingSystem.IsWindows()) return "Credential Manager is only on Windows";
-        var blob = Encoding.Unicode.GetBytes(password);
-        nint memory = Marshal.AllocHGlobal(Math.Max(1, blob.Length));
         try
         {
-            Marshal.Copy(blob, 0, memory, blob.Length);
-            var cred = new CREDENTIALW
-            {
-                Type = CRED_TYPE_GENERIC,
-                TargetName = Target(account),
-                UserName = account,
-                CredentialBlob = memory,
-                CredentialBlobSize = blob.Length,
-                Persist = CRED_PERSIST_LOCAL_MACHINE,
-            };
-            return CredWriteW(ref cred, 0) ? null! : new System.ComponentModel.Win32Exception(Marshal.GetLastPInvokeError()).Message;
+            Credentials.Write(Target(account), account, password, Credentials.Generic, Credentials.PersistLocalMachine);
+            return null!;
         }
-        finally
+        catch (System.ComponentModel.Win32Exception e)
         {
-            // The password doesn't stay in memory longer than the write.
-            Marshal.Copy(new byte[blob.Length], 0, memory, blob.Length);
-            Marshal.FreeHGlobal(memory);
+            return e.Message;
         }
     }
 
@@ -75,40 +60,13 @@ public sealed class CredentialPasswords : IAlertPasswords
     public void Forget(string account)
     {
         if (account.Length == 0 || !OperatingSystem.IsWindows()) return;
-        if (!CredDeleteW(Target(account), CRED_TYPE_GENERIC, 0) && Marshal.GetLastPInvokeError() != ERROR_NOT_FOUND)
-            Log.Write("alerts", "the saved password couldn't be removed from Credential Manager: "
-                + new System.ComponentModel.Win32Exception(Marshal.GetLastPInvokeError()).Message);
+        try
+        {
+            Credentials.Delete(Target(account), Credentials.Generic);
+        }
+        catch (System.ComponentModel.Win32Exception e)
+        {
+            Log.Write("alerts", "the saved password couldn't be removed from Credential Manager: " + e.Message);
+        }
     }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct CREDENTIALW
-    {
-        public int Flags;
-        public int Type;
-        public string TargetName;
-        public string? Comment;
-        public long LastWritten;
-        public int CredentialBlobSize;
-        public nint CredentialBlob;
-        public int Persist;
-        public int AttributeCount;
-        public nint Attributes;
-        public string? TargetAlias;
-        public string? UserName;
-    }
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CredReadW(string target, int type, int flags, out nint credential);
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CredWriteW(ref CREDENTIALW credential, int flags);
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CredDeleteW(string target, int type, int flags);
-
-    [DllImport("advapi32.dll")]
-    private static extern void CredFree(nint buffer);
 }

@@ -11,8 +11,11 @@ namespace NasSync.Core.Bastion;
 /// <summary>A file or folder in a Bastion.</summary>
 public sealed class BastionEntry
 {
+    /// <summary>Its '/'-path inside the Bastion.</summary>
     public string Path { get; set; } = "";
+    /// <summary>True for a folder.</summary>
     public bool Folder { get; set; }
+    /// <summary>The content's size in bytes; 0 for a folder.</summary>
     public long Size { get; set; }
     /// <summary>Last write time of the content, UTC.</summary>
     public DateTime Modified { get; set; }

@@ -231,8 +231,7 @@ public sealed class BastionOpened(string root)
         var file = Path.Combine(root, id, ListFile);
         if (list.Count == 0) { if (File.Exists(file)) File.Delete(file); return; }
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllText(file + ".new", JsonSerializer.Serialize(list));
-        File.Move(file + ".new", file, true);
+        SharedFile.Write(file, JsonSerializer.Serialize(list));
     }
 
     private static Copy Stamp(string path, string local)
@@ -270,7 +269,9 @@ public sealed class BastionOpened(string root)
 /// <summary>What putting opened copies back did: what came back, what's still open in an app, and what stayed on this PC and why.</summary>
 public sealed class BastionPutBack
 {
+    /// <summary>Files that went back into the Bastion.</summary>
     public List<string> BroughtBack { get; } = [];
+    /// <summary>Files still open in an app, left on this PC for now.</summary>
     public List<string> InUse { get; } = [];
     /// <summary>Files that couldn't go in, "name: why".</summary>
     public List<string> Problems { get; } = [];

@@ -17,13 +17,17 @@ public sealed class BastionRecord
 /// <summary>One thing that happened to a Bastion: Kind is "in", "out", "unlocked" or "locked".</summary>
 public sealed class BastionEvent
 {
+    /// <summary>When it happened, UTC.</summary>
     public DateTime At { get; set; }
+    /// <summary>"in", "out", "unlocked" or "locked".</summary>
     public string Kind { get; set; } = "";
     /// <summary>For "in" and "out": the originals went (in), or the Bastion's copies went (out).</summary>
     public bool Moved { get; set; }
     /// <summary>Where the files came from or went to.</summary>
     public string Place { get; set; } = "";
+    /// <summary>How many files.</summary>
     public int Files { get; set; }
+    /// <summary>The files' bytes in all.</summary>
     public double Bytes { get; set; }
     /// <summary>Up to twenty of the names.</summary>
     public List<string> Names { get; set; } = [];

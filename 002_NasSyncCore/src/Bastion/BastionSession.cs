@@ -105,12 +105,7 @@ public sealed class BastionSession : IDisposable
         lock (_gate)
         {
             Open();
-            if (!_entries.ContainsKey(Join(folder, name))) return name;
-            var ext = System.IO.Path.GetExtension(name);
-            var stem = ext.Length == name.Length ? name : name[..^ext.Length];
-            if (stem == name) ext = "";
-            for (var n = 2; ; n++)
-                if (!_entries.ContainsKey(Join(folder, $"{stem} {n}{ext}"))) return $"{stem} {n}{ext}";
+            return UniqueNameLocked(name, folder);
         }
     }
 

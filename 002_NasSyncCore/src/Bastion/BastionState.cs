@@ -78,8 +78,7 @@ public sealed class BastionState(string file)
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            File.WriteAllText(file + ".new", JsonSerializer.Serialize(all));
-            File.Move(file + ".new", file, true);
+            SharedFile.Write(file, JsonSerializer.Serialize(all));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }

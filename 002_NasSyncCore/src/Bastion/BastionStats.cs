@@ -7,9 +7,13 @@ namespace NasSync.Core.Bastion;
 /// <summary>The contents of an open Bastion at one moment.</summary>
 public sealed class BastionStats
 {
+    /// <summary>When it was measured, UTC.</summary>
     public DateTime At { get; init; }
+    /// <summary>Bytes of all its files outside the Trash.</summary>
     public double Bytes { get; init; }
+    /// <summary>Files outside the Trash.</summary>
     public int Files { get; init; }
+    /// <summary>Folders outside the Trash.</summary>
     public int Folders { get; init; }
     /// <summary>Free bytes on the drive holding it.</summary>
     public double Free { get; init; }

@@ -112,9 +112,7 @@ public static class BastionVault
 
     private static void WriteHeader(string bundle, Header h)
     {
-        var path = Path.Combine(bundle, HeaderFile);
-        File.WriteAllText(path + ".new", JsonSerializer.Serialize(h, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(path + ".new", path, true);
+        SharedFile.Write(Path.Combine(bundle, HeaderFile), JsonSerializer.Serialize(h, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>What bastion.json holds.</summary>

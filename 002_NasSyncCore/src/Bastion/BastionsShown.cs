@@ -21,10 +21,15 @@ public sealed class BastionsShown
     /// <summary>What the window shows about one Bastion.</summary>
     public sealed class Shown
     {
+        /// <summary>The Bastion's id.</summary>
         public string Id { get; set; } = "";
+        /// <summary>Its state in words.</summary>
         public string Words { get; set; } = "";
+        /// <summary>The tone of its light.</summary>
         public Tone Tone { get; set; }
+        /// <summary>Whether it is open.</summary>
         public bool Open { get; set; }
+        /// <summary>Whether the window has something under way for it.</summary>
         public bool Busy { get; set; }
     }
 
@@ -35,8 +40,7 @@ public sealed class BastionsShown
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            File.WriteAllText(file + ".new", JsonSerializer.Serialize(this));
-            File.Move(file + ".new", file, true);
+            SharedFile.Write(file, JsonSerializer.Serialize(this));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }

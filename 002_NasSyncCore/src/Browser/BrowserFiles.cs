@@ -4,7 +4,6 @@
  * a NAS share has none, so it goes into a "NAS Sync Trash" folder at the top of the share, under
  * the same path it had below the share, which is how Put Back knows where it came from.
  */
-using System.Runtime.InteropServices;
 using NasSync.Core.Sync;
 
 namespace NasSync.Core.Browser;
@@ -192,13 +191,9 @@ public static partial class BrowserFiles
         try
         {
             if (OperatingSystem.IsWindows())
-                return GetDiskFreeSpaceExW(path.TrimEnd('\\') + '\\', out var free, out _, out _) ? (long)free : null;
+                return DriveMount.GetDiskFreeSpaceExW(path.TrimEnd('\\') + '\\', out long free, out _, out _) ? free : null;
             return new DriveInfo(path).AvailableFreeSpace;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return null; }
     }
-
-    [LibraryImport("kernel32.dll", StringMarshalling = StringMarshalling.Utf16, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool GetDiskFreeSpaceExW(string directory, out ulong freeToCaller, out ulong total, out ulong totalFree);
 }

@@ -15,8 +15,7 @@ public sealed record BrowserVolume(string Root, bool Network)
     {
         var network = PathX.IsNetwork(path);
         // \\?\C:\x and \\?\UNC\host\share\x are the long forms of C:\x and \\host\share\x.
-        if (path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) path = @"\\" + path[8..];
-        else if (path.StartsWith(@"\\?\", StringComparison.Ordinal)) path = path[4..];
+        path = PathX.Display(path);
         if (path.StartsWith(@"\\", StringComparison.Ordinal))
             // \\host\share is the volume of everything below it.
             return new(@"\\" + string.Join('\\', path[2..].Split('\\', StringSplitOptions.RemoveEmptyEntries).Take(2)), network);

@@ -131,8 +131,8 @@ public sealed class TransferWorker(List<TransferWorker.Op> ops, bool move, bool 
             Report("copying");
             return true;
         }
-        catch (OperationCanceledException) { TryDelete(part); return false; }
-        catch { TryDelete(part); throw; }
+        catch (OperationCanceledException) { PartialFile.Remove(part); return false; }
+        catch { PartialFile.Remove(part); throw; }
     }
 
     /// <summary>Holds while paused; throws once stopped.</summary>
@@ -172,11 +172,5 @@ public sealed class TransferWorker(List<TransferWorker.Op> ops, bool move, bool 
     {
         if (Directory.Exists(path)) Directory.Delete(path, true);
         else File.Delete(path);
-    }
-
-    private static void TryDelete(string path)
-    {
-        try { File.Delete(path); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 }

@@ -458,8 +458,7 @@ public sealed class Licenses
         try
         {
             Directory.CreateDirectory(_o.Folder);
-            File.WriteAllText(path + ".new", f.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
-            SharedFile.Replace(path + ".new", path);
+            SharedFile.Write(path, f.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             _read = null;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

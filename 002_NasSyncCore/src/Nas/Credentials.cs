@@ -18,6 +18,12 @@ public static partial class Credentials
     /// <summary>CRED_PERSIST_ENTERPRISE: kept for the account, as "Remember my credentials" keeps it.</summary>
     internal const int PersistEnterprise = 3;
 
+    /// <summary>CRED_TYPE_GENERIC: a credential only programs read.</summary>
+    internal const int Generic = 1;
+
+    /// <summary>CRED_PERSIST_LOCAL_MACHINE: kept for this user on this PC.</summary>
+    internal const int PersistLocalMachine = 2;
+
     private const int ErrorNotFound = 1168;
 
     /// <summary>The account Windows saved a sign-in for the host under, or null when there is none.</summary>
@@ -39,9 +45,12 @@ public static partial class Credentials
     /// Forgets the sign-in saved for the host. Nothing saved is no error; anything else Windows
     /// refuses throws <see cref="Win32Exception"/>.
     /// </summary>
-    public static void Delete(string host)
+    public static void Delete(string host) => Delete(host.Trim(), DomainPassword);
+
+    /// <summary>Forgets the credential of this name and type; nothing saved is no error, anything else throws <see cref="Win32Exception"/>.</summary>
+    internal static void Delete(string target, int type)
     {
-        if (!CredDeleteW(host.Trim(), DomainPassword, 0) && Marshal.GetLastPInvokeError() is var error && error != ErrorNotFound)
+        if (!CredDeleteW(target, type, 0) && Marshal.GetLastPInvokeError() is var error && error != ErrorNotFound)
             throw new Win32Exception(error);
     }
 
@@ -74,19 +83,23 @@ public static partial class Credentials
     }
 
     /// <summary>Saves a file-sharing sign-in for the host, as Windows' sign-in window does.</summary>
-    internal static void Save(string host, string user, string password)
+    internal static void Save(string host, string user, string password) =>
+        Write(host.Trim(), user, password, DomainPassword, PersistEnterprise);
+
+    /// <summary>Saves a credential of this name, type and persistence; what Windows refuses throws <see cref="Win32Exception"/>.</summary>
+    internal static void Write(string target, string user, string password, int type, int persist)
     {
         nint blob = Marshal.StringToCoTaskMemUni(password);
         try
         {
             var cred = new CREDENTIALW
             {
-                Type = DomainPassword,
-                TargetName = Marshal.StringToCoTaskMemUni(host.Trim()),
+                Type = type,
+                TargetName = Marshal.StringToCoTaskMemUni(target),
                 UserName = Marshal.StringToCoTaskMemUni(user),
                 CredentialBlob = blob,
                 CredentialBlobSize = password.Length * 2,
-                Persist = PersistEnterprise,
+                Persist = persist,
             };
             try
             {
@@ -109,7 +122,7 @@ public static partial class Credentials
 
     /// <summary>CREDENTIALW, with its strings as pointers.</summary>
     [StructLayout(LayoutKind.Sequential)]
-    private struct CREDENTIALW
+    internal struct CREDENTIALW
     {
         public int Flags;
         public int Type;
@@ -127,7 +140,7 @@ public static partial class Credentials
 
     [LibraryImport("advapi32.dll", EntryPoint = "CredReadW", SetLastError = true, StringMarshalling = StringMarshalling.Utf16)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool CredReadW(string target, int type, int flags, out nint credential);
+    internal static partial bool CredReadW(string target, int type, int flags, out nint credential);
 
     [LibraryImport("advapi32.dll", EntryPoint = "CredWriteW", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -138,5 +151,5 @@ public static partial class Credentials
     private static partial bool CredDeleteW(string target, int type, int flags);
 
     [LibraryImport("advapi32.dll")]
-    private static partial void CredFree(nint buffer);
+    internal static partial void CredFree(nint buffer);
 }

@@ -149,8 +149,7 @@ public static partial class FillSpill
                 SharedFile.Append(file, JsonSerializer.Serialize(run, Json) + "\n");
                 var lines = (SharedFile.ReadIfThere(file) ?? "").Split('\n').Where(l => l.Length > 0).ToList();
                 if (lines.Count <= RunsLimit) return;
-                File.WriteAllText(file + ".new", string.Join('\n', lines.Skip(lines.Count - RunsKept)) + "\n");
-                SharedFile.Replace(file + ".new", file);
+                SharedFile.Write(file, string.Join('\n', lines.Skip(lines.Count - RunsKept)) + "\n");
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

@@ -179,8 +179,7 @@ public static partial class FillSpill
     public static (Pair Own, string SheIs, bool Shares)? SpillClash(Pair p, IEnumerable<Pair> all)
     {
         if (p.Limit.Length == 0) return null;
-        static bool Meet(string a, string b) =>
-            a.Trim().Length > 0 && b.Trim().Length > 0 && (WholeFolders.In(a.Trim(), b.Trim()) is not null || WholeFolders.In(b.Trim(), a.Trim()) is not null);
+        static bool Meet(string a, string b) => PairCheck.Meet(a.Trim(), b.Trim());
         foreach (var q in all.Where(q => q.Id != p.Id && q.Enabled))
         {
             if (Meet(p.Local, q.Local)) return (q, "uses the same PC folder, or one inside or around it", true);

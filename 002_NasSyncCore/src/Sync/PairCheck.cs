@@ -141,6 +141,6 @@ public static class PairCheck
     }
 
     // Whether one folder is the other or inside it; an empty path meets nothing.
-    private static bool Meet(string a, string b) =>
+    internal static bool Meet(string a, string b) =>
         a.Length > 0 && b.Length > 0 && (WholeFolders.In(a, b) ?? WholeFolders.In(b, a)) is not null;
 }

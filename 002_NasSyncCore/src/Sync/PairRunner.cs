@@ -86,11 +86,15 @@ public sealed class PairRunner
         : files.Has(id, PairStates.Emptied) && !files.Has(id, "emptied-choice") ? PairStates.Emptied
         : files.State(id);
 
+    /// <summary>Where each pair's own files (state, logs, issues) are kept.</summary>
     public PairFiles Files { get; }
+    /// <summary>The mass-change guard the runs are checked against.</summary>
     public SafetyCheck Safety { get; }
     /// <summary>The command that starts the engine, as <see cref="EngineCommand.ThisProgram"/> writes it.</summary>
     public string Engine { get; }
+    /// <summary>The folder the engine keeps each pair's record of the last sync in.</summary>
     public string ArchiveDir { get; }
+    /// <summary>The log every pair's runs are told of in, one line each.</summary>
     public string MainLog { get; }
 
     /// <summary>This runner runs the notes, whose log and figures are their own.</summary>
@@ -99,13 +103,17 @@ public sealed class PairRunner
     public TimeSpan SettleWait { get; set; }
     /// <summary>The date conflict copies are named with; today when null.</summary>
     public string? Today { get; set; }
+    /// <summary>The earlier versions kept of replaced and deleted files; none kept when null.</summary>
     public VersionHistory? Versions { get; set; }
+    /// <summary>File Protection, which checks a pair before it runs; no check when null.</summary>
     public Protection? Protect { get; set; }
     /// <summary>The clock runs are timed by; the system's when null.</summary>
     public Func<DateTime>? Times { get; set; }
     /// <summary>Who else uses the same NAS, so copies to it are paced.</summary>
     public NasUse? Use { get; set; }
+    /// <summary>This PC's folders and drives; <see cref="Sync.Machine.This"/> when null.</summary>
     public Machine? Machine { get; set; }
+    /// <summary>Where each run's figures are kept; none kept when null.</summary>
     public RunStats? Stats { get; set; }
 
     /// <summary>Asks for the share a path is on to be connected.</summary>
@@ -816,7 +824,7 @@ public sealed class PairRunner
         utc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
     /// <summary>One line more in a log.</summary>
-    private static void Write(string log, string line) => Append(log, line + "\n");
+    internal static void Write(string log, string line) => Append(log, line + "\n");
 
     private static void Append(string log, string text)
     {

@@ -4,7 +4,6 @@
  * (removable media, or a disk on a USB, FireWire or SD/MMC bus), asked of Windows through the
  * volume's storage descriptor (IOCTL_STORAGE_QUERY_PROPERTY).
  */
-using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
 namespace NasSync.Core.Sync;
@@ -40,13 +39,13 @@ public static class PcDrives
             return false;
         }
         // Opening the volume with no access rights is enough to ask for its descriptor.
-        using SafeFileHandle volume = CreateFileW($@"\\.\{char.ToUpperInvariant(letter)}:", 0,
+        using SafeFileHandle volume = DriveMount.CreateFileW($@"\\.\{char.ToUpperInvariant(letter)}:", 0,
             FILE_SHARE_READ | FILE_SHARE_WRITE, 0, OPEN_EXISTING, 0, 0);
         if (volume.IsInvalid) return false;
         // PropertyId 0 (StorageDeviceProperty), QueryType 0 (PropertyStandardQuery).
         var query = new byte[12];
         var answer = new byte[1024];
-        if (!DeviceIoControl(volume, IOCTL_STORAGE_QUERY_PROPERTY, query, query.Length, answer, answer.Length, out int got, 0)
+        if (!DriveMount.DeviceIoControl(volume, IOCTL_STORAGE_QUERY_PROPERTY, query, query.Length, answer, answer.Length, out int got, 0)
             || got < 29)
             return false;
         // STORAGE_DEVICE_DESCRIPTOR: Version, Size (uint each), DeviceType, DeviceTypeModifier,
@@ -78,12 +77,4 @@ public static class PcDrives
         }
         return drives;
     }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFileW(string name, uint access, uint share, nint security, uint disposition, uint flags, nint template);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeviceIoControl(SafeFileHandle device, uint code, byte[] input, int inputSize,
-        byte[] output, int outputSize, out int returned, nint overlapped);
 }

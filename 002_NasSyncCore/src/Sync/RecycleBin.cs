@@ -26,8 +26,7 @@ public static class RecycleBin
     public static string? Send(string path, nint owner = 0)
     {
         // The shell takes plain paths: the long-path prefix comes off.
-        string plain = path.StartsWith(@"\\?\UNC\", StringComparison.Ordinal) ? @"\\" + path[8..]
-            : path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path[4..] : path;
+        string plain = PathX.Display(path);
         if (!File.Exists(plain) && !Directory.Exists(plain)) return "it isn't there any more";
         // A share has no Recycle Bin: the shell would delete it for good.
         if (PathX.IsNetwork(plain)) return "a network folder has no Recycle Bin";

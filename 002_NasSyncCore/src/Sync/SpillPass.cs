@@ -95,7 +95,7 @@ internal static class SpillPass
             spilled.Add(f);
             live.Files++;
             live.Spilled += f.Size;
-            Append(FillSpill.SpillLog, FillSpill.SpilledLine(DateTime.UtcNow, p.DisplayName, f.Size, f.Rel));
+            PairRunner.Write(FillSpill.SpillLog, FillSpill.SpilledLine(DateTime.UtcNow, p.DisplayName, f.Size, f.Rel));
         }
         To(live, "");
 
@@ -249,16 +249,5 @@ internal static class SpillPass
     {
         live.Step = step;
         live.StepSinceUtc = DateTime.UtcNow;
-    }
-
-    /// <summary>One line more in the spill log.</summary>
-    private static void Append(string log, string line)
-    {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(log)!);
-            SharedFile.Append(log, line + "\n");
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 }

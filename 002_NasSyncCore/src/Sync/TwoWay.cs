@@ -165,7 +165,7 @@ public static class TwoWay
     {
         try
         {
-            return GetDiskFreeSpaceExW(Existing(path).TrimEnd('\\') + '\\', out ulong free, out _, out _) ? (long)free : null;
+            return DriveMount.GetDiskFreeSpaceExW(Existing(path).TrimEnd('\\') + '\\', out long free, out _, out _) ? free : null;
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
         {
@@ -194,11 +194,6 @@ public static class TwoWay
         while (at is not null && !Directory.Exists(at)) at = PathX.Parent(at);
         return at ?? path;
     }
-
-    /// <summary>kernel32: the space free on the volume holding a folder, local or on a share.</summary>
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetDiskFreeSpaceExW(string directory, out ulong freeToCaller, out ulong total, out ulong totalFree);
 
     /// <summary>kernel32: the mount point of the volume a path is on.</summary>
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
