@@ -92,8 +92,21 @@ static class Program
     /// </summary>
     private static void RunHeadless()
     {
-        var options = new AgentOptions
+        using var service = new AgentService(Options(manageStartAtSignIn: false), null);
+        service.Start();
+        var pipe = new AgentPipeServer(AgentPipe.NameForCurrentUser(), service.Handle);
+        pipe.RunAsync(CancellationToken.None).GetAwaiter().GetResult();
+        service.Stop();
+    }
+
+    /// <summary>
+    /// The agent service's options, the same for the tray and the headless agent but for whether it
+    /// looks after the start at sign-in.
+    /// </summary>
+    internal static AgentOptions Options(bool manageStartAtSignIn) =>
+        new()
         {
+            ManageStartAtSignIn = manageStartAtSignIn,
             WatchFolders = true,
             MeasureUsage = true,
             UpdateProtection = true,
@@ -102,10 +115,4 @@ static class Program
             DesktopFolder = DesktopShortcuts.Desktop,
             Space = SpaceHistory.Default,
         };
-        using var service = new AgentService(options, null);
-        service.Start();
-        var pipe = new AgentPipeServer(AgentPipe.NameForCurrentUser(), service.Handle);
-        pipe.RunAsync(CancellationToken.None).GetAwaiter().GetResult();
-        service.Stop();
-    }
 }

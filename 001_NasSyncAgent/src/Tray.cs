@@ -74,18 +74,7 @@ sealed class Tray : ApplicationContext, IAgentEvents
         Redraw(Tone.Off, false);
         _icon.Visible = true;
 
-        var options = new AgentOptions
-        {
-            ManageStartAtSignIn = true,
-            WatchFolders = true,
-            MeasureUsage = true,
-            UpdateProtection = true,
-            License = Licenses.Current,
-            AlertsFolder = AlertCenter.DefaultFolder,
-            DesktopFolder = DesktopShortcuts.Desktop,
-            Space = SpaceHistory.Default,
-        };
-        _service = new AgentService(options, this);
+        _service = new AgentService(Program.Options(manageStartAtSignIn: true), this);
         _service.Start();
         SystemEvents.PowerModeChanged += PowerChanged;
 
@@ -150,6 +139,15 @@ sealed class Tray : ApplicationContext, IAgentEvents
         }
     }
 
+    /// <summary>The status and its overview the service last handed over.</summary>
+    private (AgentStatus? Status, Overview? Overview) Latest()
+    {
+        using (_gate.EnterScope())
+        {
+            return (_status, _overview);
+        }
+    }
+
     /// <summary>Shows a pop-up on the window's thread, remembering the page it leads to.</summary>
     private void PopUp(string title, string message, string page) => _ui.Post(_ =>
     {
@@ -198,13 +196,7 @@ sealed class Tray : ApplicationContext, IAgentEvents
         {
             return;
         }
-        AgentStatus? status;
-        Overview? overview;
-        using (_gate.EnterScope())
-        {
-            status = _status;
-            overview = _overview;
-        }
+        var (status, overview) = Latest();
         var busy = TrayMenu.Busy(status);
         if (busy)
         {
@@ -363,13 +355,7 @@ sealed class Tray : ApplicationContext, IAgentEvents
         var safety = _service.Job.Runner.Safety;
         var protect = _service.Job.Runner.Protect ?? _protect;
         var license = Licenses.Current.Info();
-        AgentStatus? status;
-        Overview? overview;
-        using (_gate.EnterScope())
-        {
-            status = _status;
-            overview = _overview;
-        }
+        var (status, overview) = Latest();
         var bastions = Bastions(settings, license.Basic);
         overview ??= Lights.Compute(settings, files, status, p => _service.Conflicts(p.Id), ProtectFacts.Read(protect), null, license.Basic, safety,
             null, bastions.Count > 0 ? TrayMenu.BastionLight(bastions) : null);

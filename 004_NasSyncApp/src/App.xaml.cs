@@ -31,6 +31,9 @@ public partial class App : Application
     /// </summary>
     public static MainWindow? Window { get; private set; }
 
+    /// <summary>
+    /// Loads App.xaml and sends an error nothing caught on the window's thread to Faults.
+    /// </summary>
     public App()
     {
         InitializeComponent();

@@ -1,8 +1,8 @@
 /*
  * The look at a settings file before it is imported (Settings, Backup, Import). SettingsBackup.Plan
- * has already worked out what the import would do; this shows it, one card per part in the order
- * of SettingsBackup.Parts as the export summary does (BackupUi.ConfirmExportAsync): each item with
- * whether it is new, replaces what is there (and what that is now), or is the same. Import goes
+ * has already worked out what the import would do; this shows it in the export summary's dialog
+ * (BackupUi.Sheet), one card (BackupUi.PartCard) per part in the order of SettingsBackup.Parts:
+ * each item with whether it is new, replaces what is there (and what that is now), or is the same. Import goes
  * on only with the primary button; nothing is changed here.
  */
 using Microsoft.UI.Text;
@@ -28,50 +28,17 @@ internal static class ImportDialog
         {
             var group = plan.Items.Where(i => i.Part == key).ToList();
             if (group.Count == 0) continue;
-            var panel = new StackPanel { Spacing = 10 };
             var changes = group.Count(i => i.Change != ImportChange.NoChange);
-            panel.Children.Add(Mac.Spread(BackupUi.Header(key),
-                Mac.Secondary(changes == 0 ? "no change" : StatusRules.Count(changes, "change"), "MacCaption")));
-            panel.Children.Add(Mac.Divider());
-            foreach (var item in group) panel.Children.Add(Row(item));
-            manifest.Children.Add(new Border
-            {
-                Padding = new Thickness(14), CornerRadius = new CornerRadius(10),
-                Background = Mac.B("MacCard"), BorderBrush = Mac.Edge(0.16), BorderThickness = new Thickness(1), Child = panel,
-            });
+            manifest.Children.Add(BackupUi.PartCard(key, changes == 0 ? "no change" : StatusRules.Count(changes, "change"),
+                group.Select(Row)));
         }
 
         // The note under the list: what the import leaves as it is.
         var note = Mac.Secondary("Your settings are saved to a copy first, so this import can be undone. "
             + "Passwords and your license key stay as they are.", "MacCallout", true);
 
-        var scrolling = new Grid { RowSpacing = 16, Width = 532 };
-        scrolling.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        scrolling.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        scrolling.Children.Add(new ScrollViewer { Content = manifest, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        Grid.SetRow(note, 1);
-        scrolling.Children.Add(note);
-
-        var head = new Grid { ColumnSpacing = 14 };
-        head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        head.Children.Add(Mac.Feature("NasSync", 52));
-        var titleText = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
-        titleText.Children.Add(Mac.Text("Import Settings", "MacTitle2"));
-        titleText.Children.Add(Mac.Secondary(Summary(plan, file), "MacBody", true));
-        Grid.SetColumn(titleText, 1);
-        head.Children.Add(titleText);
-
-        var d = new ContentDialog
-        {
-            Title = head, Content = scrolling, PrimaryButtonText = "Import", CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary, XamlRoot = Ui.DialogRoot, RequestedTheme = Ui.Theme,
-            IsPrimaryButtonEnabled = plan.Added + plan.Replaced > 0,
-            Resources = { ["ContentDialogMaxWidth"] = 581d },
-        };
-        Ui.Tall(d, 640);
-        AutomationProperties.SetAutomationId(d, "ImportSummary");
-        AutomationProperties.SetName(d, "Import Settings");
+        var d = BackupUi.Sheet("Import Settings", Mac.Secondary(Summary(plan, file), "MacBody", true), manifest, note, "Import", "ImportSummary");
+        d.IsPrimaryButtonEnabled = plan.Added + plan.Replaced > 0;
         return await Ui.Present(d, area: Ui.Area(24, 16)) == ContentDialogResult.Primary;
     }
 

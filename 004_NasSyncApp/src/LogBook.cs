@@ -107,13 +107,13 @@ internal sealed class LogBook<T> where T : class
     {
         if (following && Following) return "Following new lines";
         if (_stale) return "Paused · many new lines; Jump to End reads the log again";
-        return _heldLines > 0 ? $"Paused · {_heldLines:N0} new line{(_heldLines == 1 ? "" : "s")} below" : "Paused";
+        return _heldLines > 0 ? "Paused · " + StatusRules.Count(_heldLines, "new line") + " below" : "Paused";
     }
 
     /// <summary>The footer's words; open names the button that shows the whole file.</summary>
     public string Footer(string open) => Cut
         ? $"The last {_mainCount:N0} lines of the log. {open} shows all of it."
-        : $"{_mainCount:N0} line{(_mainCount == 1 ? "" : "s")}";
+        : StatusRules.Count(_mainCount, "line");
 
     /// <summary>Holds changes back until Follow.</summary>
     public void Pause() => Following = false;

@@ -59,6 +59,7 @@ public static class Mac
         /// <summary>The main action's words, such as "Mount Now".</summary>
         public string Action { get; set; } = "";
 
+        /// <summary>Whether the main action can be clicked.</summary>
         public bool ActionEnabled { get; set; } = true;
 
         /// <summary>The toggle's words, such as "Stop Mounting".</summary>
@@ -67,12 +68,16 @@ public static class Mac
         /// <summary>True when the toggle turns the job on, which makes it the prominent one.</summary>
         public bool ToggleIsEnable { get; set; }
 
+        /// <summary>What the main action does.</summary>
         public Action? OnAction { get; set; }
 
+        /// <summary>What the toggle does.</summary>
         public Action? OnToggle { get; set; }
 
+        /// <summary>Opens the section's log.</summary>
         public Action? OnLog { get; set; }
 
+        /// <summary>Cancels the running job.</summary>
         public Action? OnCancel { get; set; }
     }
 
@@ -174,6 +179,9 @@ public static class Mac
         _ => C("MacSecondaryText"),
     };
 
+    /// <summary>
+    /// A brush of the tone's colour.
+    /// </summary>
     public static SolidColorBrush ToneBrush(Tone tone) => new(ToneColor(tone));
 
     /// <summary>
@@ -980,12 +988,10 @@ public static class Mac
         if (automationId.Length == 0) automationId = id;
         var list = segments.ToList();
         var grid = new Grid { ColumnSpacing = 2 };
-        var buttons = new List<Button>();
         for (var i = 0; i < list.Count; i++)
         {
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var (words, glyph) = list[i];
-            var index = i;
             var button = new Button
             {
                 Style = Ui.StyleOf("MacPlainButton"), HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -993,32 +999,48 @@ public static class Mac
                 Content = glyph.Length > 0 ? Line(Icon(glyph, 12), Text(words, "MacCallout")) : Text(words, "MacCallout"),
             };
             AutomationProperties.SetName(button, words);
-            button.Click += (_, _) =>
+            Grid.SetColumn(button, i);
+            grid.Children.Add(button);
+        }
+
+        var box = SegmentBox(grid, selected, chosen, (_, _) => { }, automationId);
+        box.HorizontalAlignment = HorizontalAlignment.Left;
+        if (width > 0) box.Width = width;
+        return box;
+    }
+
+    /// <summary>
+    /// A segmented picker's frame round the panel of its buttons, one a segment, the chosen one
+    /// raised: clicking another raises it and calls <paramref name="chosen"/> with its index.
+    /// <paramref name="dress"/> puts on the button at an index what else shows whether it is chosen.
+    /// </summary>
+    public static Border SegmentBox(Panel panel, int selected, Action<int> chosen, Action<int, bool> dress, string automationId)
+    {
+        var buttons = panel.Children.OfType<Button>().ToList();
+        for (var i = 0; i < buttons.Count; i++)
+        {
+            var index = i;
+            buttons[i].Click += (_, _) =>
             {
                 if (index == selected) return;
                 selected = index;
                 Paint();
                 chosen(index);
             };
-            Grid.SetColumn(button, i);
-            grid.Children.Add(button);
-            buttons.Add(button);
         }
 
         Paint();
-        var box = new Border
-        {
-            Child = grid, Padding = new Thickness(2), CornerRadius = new CornerRadius(7), Background = Wash(0.06),
-            HorizontalAlignment = HorizontalAlignment.Left,
-        };
-        if (width > 0) box.Width = width;
+        var box = new Border { Child = panel, Padding = new Thickness(2), CornerRadius = new CornerRadius(7), Background = Wash(0.06) };
         if (automationId.Length > 0) AutomationProperties.SetAutomationId(box, automationId);
         return box;
 
         void Paint()
         {
             for (var i = 0; i < buttons.Count; i++)
+            {
                 buttons[i].Background = i == selected ? B("MacButtonFill") : new SolidColorBrush(Colors.Transparent);
+                dress(i, i == selected);
+            }
         }
     }
 
@@ -1062,24 +1084,25 @@ public static class Mac
     {
         var menu = Menu();
         foreach (var item in items) menu.Items.Add(item);
-        var button = new Button { Style = Ui.StyleOf("MacButton") };
-        button.Content = Line(Text(text), Chevron(button, 8, 4));
-        button.Click += (_, _) => menu.ShowAt(button, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft });
-        AutomationProperties.SetName(button, text);
-        if (tip != null) ToolTipService.SetToolTip(button, tip);
-        return button;
+        return MenuButton(text, "MacBody", "MacButton", menu, tip);
     }
 
     /// <summary>
     /// Words with a chevron that open a menu, as a menu title in the text.
     /// </summary>
-    public static Button MenuWords(string text, MenuFlyout menu, string tip)
+    public static Button MenuWords(string text, MenuFlyout menu, string tip) => MenuButton(text, "MacHeadline", "MacPlainButton", menu, tip);
+
+    /// <summary>
+    /// A button of that style showing the words in that text style and a chevron, opening the menu
+    /// under it.
+    /// </summary>
+    private static Button MenuButton(string text, string textStyle, string style, MenuFlyout menu, string? tip)
     {
-        var button = new Button { Style = Ui.StyleOf("MacPlainButton") };
-        button.Content = Line(Text(text, "MacHeadline"), Chevron(button, 8, 4));
+        var button = new Button { Style = Ui.StyleOf(style) };
+        button.Content = Line(Text(text, textStyle), Chevron(button, 8, 4));
         button.Click += (_, _) => menu.ShowAt(button, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft });
-        ToolTipService.SetToolTip(button, tip);
         AutomationProperties.SetName(button, text);
+        if (tip != null) ToolTipService.SetToolTip(button, tip);
         return button;
     }
 

@@ -86,6 +86,10 @@ public sealed class MainWindow : Window
     private string _licenseKey = "";
     private bool _warming;
 
+    /// <summary>
+    /// Builds the window: the title row with the licence status, the update banners, the sidebar
+    /// and the place the pages show in.
+    /// </summary>
     public MainWindow()
     {
         Title = "NAS Sync";
@@ -97,7 +101,7 @@ public sealed class MainWindow : Window
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         _root.Background = Mac.B("MacWindow");
-        _root.RequestedTheme = Ui.Requested(AppState.Current.Settings.Appearance);
+        _root.RequestedTheme = Ui.Theme;
 
         // The title row: the name on the left, the licence status on the right.
         _titleBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -407,7 +411,7 @@ public sealed class MainWindow : Window
     /// </summary>
     private void Changed()
     {
-        var theme = Ui.Requested(AppState.Current.Settings.Appearance);
+        var theme = Ui.Theme;
         if (_root.RequestedTheme != theme)
         {
             _root.RequestedTheme = theme;

@@ -125,10 +125,7 @@ public static class Ui
     /// <summary>
     /// Text in one of WinUI's text styles.
     /// </summary>
-    public static TextBlock Text(string text, string style, bool wrap) => new()
-    {
-        Text = text, Style = StyleOf(style), TextWrapping = wrap ? TextWrapping.WrapWholeWords : TextWrapping.NoWrap,
-    };
+    public static TextBlock Text(string text, string style, bool wrap) => Mac.Text(text, style, null, wrap);
 
     /// <summary>
     /// A glyph before the content, both at the top of one line.

@@ -544,8 +544,7 @@ internal sealed partial class AddPairSheet
         // The other pair's locations are removed from a copy only; the saved settings are changed
         // only after the add is confirmed.
         Apart.Leave(viewed, _theirs);
-        // The final check also tests the limit against the settings the add would actually
-        // produce.
+        // The final check runs against the settings the add would actually produce.
         if (PairCheck.Problems(Read(), viewed).FirstOrDefault() is { } danger)
         {
             SetError(danger);

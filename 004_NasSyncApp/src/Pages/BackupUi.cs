@@ -2,9 +2,9 @@
  * Builds the controls for picking and confirming a settings export. Header pairs a part's Icon
  * with its title. Item and ConfirmExportAsync both use TitleLine and DetailLine, so a checkbox and
  * its summary row show the same text. ConfirmExportAsync walks SettingsBackup.Parts in order and
- * gives each part that has chosen items a card with its Header. It puts those cards in a scroll
- * area with a fixed note beneath, shows them in a ContentDialog, and returns true only for the
- * primary button.
+ * gives each part that has chosen items a card with its Header (PartCard). It puts those cards in a
+ * scroll area with a fixed note beneath, shows them in a ContentDialog (Sheet), and returns true
+ * only for the primary button. The import's summary (ImportDialog) is built from the same two.
  */
 namespace NasSync.App.Pages;
 
@@ -98,11 +98,7 @@ internal static class BackupUi {
             var group = chosen.Where(i => i.Part == key).ToList();
             // A part with nothing chosen gets no card at all.
             if (group.Count == 0) continue;
-            StackPanel panel = new() { Spacing = 10 };
-            // The right side shows the part's own count from StatusRules.Count on the group size,
-            // while the dialog heading counts all of chosen.
-            panel.Children.Add(Mac.Spread(Header(key), Mac.Secondary(StatusRules.Count(group.Count, "item"), "MacCaption", false)));
-            panel.Children.Add(new Border { Height = 1, Background = Mac.B("MacStroke") });
+            List<UIElement> rows = [];
             foreach (var item in group) {
                 Grid row = new() { ColumnSpacing = 8 };
                 // A fixed 14-wide column holds the check glyph; the star column gives the title
@@ -121,11 +117,11 @@ internal static class BackupUi {
                 if (item.Detail.Length > 0) body.Children.Add(DetailLine(item));
                 Grid.SetColumn(body, 1);
                 row.Children.Add(body);
-                panel.Children.Add(row);
+                rows.Add(row);
             }
-            manifest.Children.Add(new Border {
-                Padding = new Thickness(14), CornerRadius = new CornerRadius(10),
-                Background = Mac.B("MacCard"), BorderBrush = Mac.Edge(0.16), BorderThickness = new Thickness(1), Child = panel });
+            // The right side shows the part's own count from StatusRules.Count on the group size,
+            // while the dialog heading counts all of chosen.
+            manifest.Children.Add(PartCard(key, StatusRules.Count(group.Count, "item"), rows));
         }
 
         // The note under the list: an icon beside the line saying what is left out.
@@ -140,6 +136,33 @@ internal static class BackupUi {
         Grid.SetColumn(noteText, 1);
         note.Children.Add(noteText);
 
+        var summary = Mac.Secondary(StatusRules.Count(chosen.Count, "item") + " will be saved to one settings file.", "MacBody", true);
+        summary.FontWeight = FontWeights.Normal;
+        ContentDialog d = Sheet("Export Settings", summary, manifest, note, "Choose Where to Save", "ExportSummary");
+        // Only the primary result counts as going on; Cancel or any other result gives false.
+        return await Ui.Present(d, true, false, default(Ui.Place), false, null, null, Ui.Area(24, 16)) == ContentDialogResult.Primary;
+    }
+
+    /// <summary>
+    /// One part's card in a summary of settings: its header with <paramref name="count"/> at the
+    /// right, a line, then the rows.
+    /// </summary>
+    internal static Border PartCard(string part, string count, IEnumerable<UIElement> rows) {
+        StackPanel panel = new() { Spacing = 10 };
+        panel.Children.Add(Mac.Spread(Header(part), Mac.Secondary(count, "MacCaption", false)));
+        panel.Children.Add(new Border { Height = 1, Background = Mac.B("MacStroke") });
+        foreach (var row in rows) panel.Children.Add(row);
+        return new Border {
+            Padding = new Thickness(14), CornerRadius = new CornerRadius(10),
+            Background = Mac.B("MacCard"), BorderBrush = Mac.Edge(0.16), BorderThickness = new Thickness(1), Child = panel };
+    }
+
+    /// <summary>
+    /// The dialog that sums up an export or an import of settings: the title and the summary
+    /// beside the logo, the part cards above the note, and the primary button beside Cancel. The
+    /// title is its accessible name.
+    /// </summary>
+    internal static ContentDialog Sheet(string title, TextBlock summary, StackPanel manifest, FrameworkElement note, string primary, string automationId) {
         // The list scrolls on its own so the dialog's buttons stay on screen; the note sits
         // beneath it, outside the scroll.
         Grid scrolling = new() { RowSpacing = 16, Width = 532 };
@@ -152,16 +175,14 @@ internal static class BackupUi {
         Grid.SetRow(note, 1);
         scrolling.Children.Add(note);
 
-        // The settings header at a dialog's scale — the logo with what is about to be saved
+        // The settings header at a dialog's scale — the logo with the title and the summary
         // beside it.
         Grid head = new() { ColumnSpacing = 14 };
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         head.Children.Add(Mac.Feature("NasSync", 52));
         StackPanel titleText = new() { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
-        titleText.Children.Add(Mac.Text("Export Settings", "MacTitle2"));
-        var summary = Mac.Secondary(StatusRules.Count(chosen.Count, "item") + " will be saved to one settings file.", "MacBody", true);
-        summary.FontWeight = FontWeights.Normal;
+        titleText.Children.Add(Mac.Text(title, "MacTitle2"));
         titleText.Children.Add(summary);
         Grid.SetColumn(titleText, 1);
         head.Children.Add(titleText);
@@ -169,13 +190,12 @@ internal static class BackupUi {
         // The ContentDialogMaxWidth resource raises the width cap the dialog reads, so the fixed
         // 532-wide content is not squeezed.
         ContentDialog d = new() {
-            Title = head, Content = scrolling, PrimaryButtonText = "Choose Where to Save", CloseButtonText = "Cancel",
+            Title = head, Content = scrolling, PrimaryButtonText = primary, CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary, XamlRoot = Ui.DialogRoot, RequestedTheme = Ui.Theme,
             Resources = { ["ContentDialogMaxWidth"] = 581d } };
         Ui.Tall(d, 640);
-        AutomationProperties.SetAutomationId(d, "ExportSummary");
-        AutomationProperties.SetName(d, "Export Settings");
-        // Only the primary result counts as going on; Cancel or any other result gives false.
-        return await Ui.Present(d, true, false, default(Ui.Place), false, null, null, Ui.Area(24, 16)) == ContentDialogResult.Primary;
+        AutomationProperties.SetAutomationId(d, automationId);
+        AutomationProperties.SetName(d, title);
+        return d;
     }
 }

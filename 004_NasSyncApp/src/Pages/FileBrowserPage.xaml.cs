@@ -296,10 +296,8 @@ public sealed partial class FileBrowserPage : Page, IShownPage
         Action<int> chosen, string automationId = "")
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        var buttons = new List<Button>();
         for (var i = 0; i < segments.Count; i++)
         {
-            var index = i;
             var button = new Button
             {
                 Style = Ui.StyleOf("MacPlainButton"), MinWidth = 32, Height = 24, Padding = new Thickness(8, 2, 8, 2),
@@ -308,34 +306,12 @@ public sealed partial class FileBrowserPage : Page, IShownPage
             ToolTipService.SetToolTip(button, segments[i].Tip);
             AutomationProperties.SetName(button, segments[i].Tip);
             if (automationId.Length > 0) AutomationProperties.SetAutomationId(button, automationId + i);
-            button.Click += (_, _) =>
-            {
-                if (index == selected) return;
-                selected = index;
-                Paint();
-                chosen(index);
-            };
             row.Children.Add(button);
-            buttons.Add(button);
         }
-        Paint();
-        var box = new Border
-        {
-            Child = row, Padding = new Thickness(2), CornerRadius = new CornerRadius(7), Background = Mac.Wash(0.06),
-            VerticalAlignment = VerticalAlignment.Center,
-        };
-        if (automationId.Length > 0) AutomationProperties.SetAutomationId(box, automationId);
+        var box = Mac.SegmentBox(row, selected, chosen,
+            (i, on) => ((Button)row.Children[i]).Content = segments[i].Draw(Mac.B(on ? "MacText" : "MacSecondaryText")), automationId);
+        box.VerticalAlignment = VerticalAlignment.Center;
         return box;
-
-        void Paint()
-        {
-            for (var i = 0; i < buttons.Count; i++)
-            {
-                var on = i == selected;
-                buttons[i].Background = on ? Mac.B("MacButtonFill") : new SolidColorBrush(Microsoft.UI.Colors.Transparent);
-                buttons[i].Content = segments[i].Draw(Mac.B(on ? "MacText" : "MacSecondaryText"));
-            }
-        }
     }
 
     /// <summary>What a finished job couldn't do, one line per item.</summary>
