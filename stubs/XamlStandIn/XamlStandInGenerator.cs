@@ -234,6 +234,10 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
         List<(string Name, string Type, string Modifier)> fields, List<(string Element, string Type, string Event, string Handler)> hooks)
     {
         var full = Full(rootType);
+        // Event handlers set on the root itself: hooked up below, and taken out of the XAML first,
+        // since XamlReader.Load takes no event handlers.
+        var rootHooks = root.Attributes().Where(a => a.Name.NamespaceName.Length == 0 && FindEvent(rootType, a.Name.LocalName) != null).ToList();
+        rootHooks.Remove();
         code.AppendLine("        var loaded = (" + full + ")global::Microsoft.UI.Xaml.Markup.XamlReader.Load(" + Literal(root.ToString()) + ");");
 
         // A window is no FrameworkElement: its names are found through its content.
@@ -289,8 +293,7 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
             code.AppendLine("        this." + property + " = loaded." + property + ";");
         }
 
-        // Event handlers set on the root itself.
-        foreach (var attribute in root.Attributes().Where(a => a.Name.NamespaceName.Length == 0 && FindEvent(rootType, a.Name.LocalName) != null))
+        foreach (var attribute in rootHooks)
         {
             code.AppendLine("        this." + attribute.Name.LocalName + " += this." + attribute.Value + ";");
         }

@@ -4,11 +4,14 @@
  * AgentPipeServer on a pipe name of the test's own. ping answers with the version, reload makes the
  * agent read its settings again, sync-now answers for a pair it doesn't know and while File Sync
  * is off, an unknown command is refused, and stop is answered and ends the server, after which the
- * stopped agent's status file reads back through AgentStatus.Load.
+ * stopped agent's status file reads back through AgentStatus.Load. The agent runs behind the licence
+ * gate (a new install's trial), with the refusing licence server of stubs/.
  */
 using NasSync.Core;
 using NasSync.Core.Agent;
+using NasSync.Core.Licensing;
 using NasSync.Core.Status;
+using NasSync.Stubs;
 
 namespace NasSync.Tests;
 
@@ -39,6 +42,7 @@ public sealed class AgentPipeTests : IDisposable
             StatusFile = StatusFile,
             WatchNetwork = false,
             Tick = TimeSpan.FromMilliseconds(100),
+            License = new Licenses(new LicenseOptions { Folder = _folder, Enabled = true, Server = new RefusingLicenseServer() }),
         });
         _service.Start();
         Until(() => _service.Settings.Appearance == Appearances.Dark);

@@ -11,7 +11,7 @@ namespace NasSync.Tests;
 /// <summary>SettingsBackup's import plan.</summary>
 public class BackupTests
 {
-    private static PairFiles Files() => new(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nassync-backup-" + Guid.NewGuid().ToString("N"))).FullName);
+    private static PairFiles Files() => new(DataFolder.NewTemporary("backup"));
 
     /// <summary>The job: an exported pair new here is planned as added and applied; the
     /// appearance the file changes is planned as changed; a part the file lacks isn't held.</summary>

@@ -1,7 +1,8 @@
 /*
  * The Bastion vault on a temporary folder: files go in encrypted and come out the same with the
  * right password, a wrong password is refused, a second opening is held off, damage is found, and
- * a new password replaces the old one.
+ * a new password replaces the old one; the trash keeps where things came from and puts them back;
+ * and a Bastion takes only a name its rules allow.
  */
 using NasSync.Core.Bastion;
 using NasSync.Core.Browser;
@@ -10,7 +11,7 @@ namespace NasSync.Tests;
 
 public sealed class BastionVaultTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("nassync-bastion-").FullName;
+    private readonly string _root = DataFolder.NewTemporary("bastion");
     private string Bundle => BastionVault.PathFor(_root, "Work");
 
     public void Dispose() => Directory.Delete(_root, true);
@@ -98,11 +99,12 @@ public sealed class BastionVaultTests : IDisposable
         Assert.NotNull(s.Find("Papers/Tax/big.bin"));
     }
 
+    /// <summary>A Bastion's name is one Windows can hold (the rule of Names.WindowsProblem), with no space around it and no dot first.</summary>
     [Theory]
     [InlineData("Work", true)]
-    [InlineData("CON", false)]
     [InlineData("a:b", false)]
-    [InlineData("Work.", false)]
+    [InlineData(" Work", false)]
+    [InlineData(".Work", false)]
     public void ABastionTakesOnlyANameWindowsCanHold(string name, bool fine)
         => Assert.Equal(fine, BastionWords.NameProblem(name) == null);
 }

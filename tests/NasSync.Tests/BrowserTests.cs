@@ -1,6 +1,7 @@
 /*
  * The file browser's own work on a temporary folder: listing with and without hidden items, copying
- * and moving through TransferWorker with a name clash answered each way, and a target it refuses.
+ * and moving through TransferWorker with a name clash answered each way, a target it refuses, and
+ * the name a copy takes.
  */
 using NasSync.Core.Browser;
 
@@ -8,7 +9,7 @@ namespace NasSync.Tests;
 
 public sealed class BrowserTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("nassync-browser-").FullName;
+    private readonly string _root = DataFolder.NewTemporary("browser");
 
     public void Dispose() => Directory.Delete(_root, true);
 

@@ -89,7 +89,7 @@ public class EngineOptionsTests
     [Fact]
     public void ProfileAddsIgnoresAndLeavesFromItsLines()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        var dir = DataFolder.NewTemporary("options");
         File.WriteAllText(Path.Combine(dir, "pair.prf"), "# ignore = Name *.doc\ninclude more\nignore = Name *.tmp\r\nleave = Path Users/*/NTUSER.DAT\n");
         File.WriteAllText(Path.Combine(dir, "more.prf"), "ignore = BelowPath cache\n");
 

@@ -29,7 +29,7 @@ public class EngineRecordTests
     [Fact]
     public void ARecordReadsBackAsItWasWritten()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ne0");
+        var path = Path.Combine(DataFolder.NewTemporary("record"), "ne0");
 
         Assert.True(ArchiveFile.Save(Tree(), path));
         var back = ArchiveFile.Load(path);
@@ -51,7 +51,7 @@ public class EngineRecordTests
     [InlineData("special")]
     public void ADamagedRecordIsRefused(string damage)
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ne0");
+        var path = Path.Combine(DataFolder.NewTemporary("record"), "ne0");
         var tree = Tree();
         if (damage == "special") tree.Kids!["dev"] = new ANode(Kind.Special);
         ArchiveFile.Save(tree, path);

@@ -12,8 +12,6 @@ namespace NasSync.Tests;
 /// <summary>FillSpill's rules.</summary>
 public class FillSpillTests
 {
-    private static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nassync-spill-" + Guid.NewGuid().ToString("N"))).FullName;
-
     /// <summary>A moved folder covers what is in it, in any case, but not its neighbours or its parent.</summary>
     [Theory]
     [InlineData("Photos/2020/a.jpg", true)]
@@ -29,7 +27,7 @@ public class FillSpillTests
     [Fact]
     public void NotingMovedPathsKeepsOneListOfThem()
     {
-        var files = new PairFiles(Temp());
+        var files = new PairFiles(DataFolder.NewTemporary("spill"));
 
         Assert.True(FillSpill.NoteMoved(files, "p", "A/b"));
         Assert.True(FillSpill.NoteMoved(files, "p", "a/B/c.txt"));
@@ -75,7 +73,7 @@ public class FillSpillTests
     [InlineData("abc", null, null)]
     public void TwoFilesCompareByTheirBytes(string a, string? b, bool? same)
     {
-        var dir = Temp();
+        var dir = DataFolder.NewTemporary("spill");
         var one = Path.Combine(dir, "one");
         var two = Path.Combine(dir, "two");
         File.WriteAllText(one, a);
@@ -104,7 +102,7 @@ public class FillSpillTests
     [Fact]
     public void ASpillsDaysReadBackAsTheWindowShowsThem()
     {
-        var files = new PairFiles(Temp());
+        var files = new PairFiles(DataFolder.NewTemporary("spill"));
         var today = DateOnly.FromDateTime(DateTime.Now);
         FillSpill.AddDay(files, "p", today.AddDays(-2), 100, 0, 0, 900);
         FillSpill.AddDay(files, "p", today, 50, 300, 2, 700);
@@ -137,7 +135,7 @@ public class FillSpillTests
     [Fact]
     public void SpillRunsReadBackForThePairsAsked()
     {
-        var file = FillSpill.RunsFile(Temp());
+        var file = FillSpill.RunsFile(DataFolder.NewTemporary("spill"));
         FillSpill.SaveRun(file, new SpillRunStat(DateTimeOffset.FromUnixTimeSeconds(2000), 10, 2, 300, 0, 0, "b"));
         FillSpill.SaveRun(file, new SpillRunStat(DateTimeOffset.FromUnixTimeSeconds(1000), 5, 1, 100, 50, 1, "a"));
         FillSpill.SaveRun(file, new SpillRunStat(DateTimeOffset.FromUnixTimeSeconds(1500), 5, 1, 100, 0, 0, "c"));

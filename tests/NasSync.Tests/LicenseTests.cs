@@ -1,7 +1,8 @@
 /*
  * Tests of the licence gate: a new install's seven-day trial and its end, the one free pair NAS
  * Sync Basic syncs (Licenses.FreePairId, CantBeFree), a key the licence server refuses (through
- * the refusing stand-in in stubs/), and the trial's start kept against a removed licence file.
+ * the refusing stand-in in stubs/), the trial's start kept against a removed licence file, the
+ * gate telling of the trial's end once, and a pasted key cleaned.
  */
 using NasSync.Core;
 using NasSync.Core.Licensing;
@@ -24,13 +25,11 @@ public class LicenseTests
         TrialCopy = trialCopy,
     });
 
-    private static string Folder() => Directory.CreateTempSubdirectory("nassync-license-").FullName;
-
     [Fact]
     public void ANewInstallIsInItsTrialForSevenDaysThenBasic()
     {
         DateTime now = Installed;
-        Licenses l = New(Folder(), () => now);
+        Licenses l = New(DataFolder.NewTemporary("license"), () => now);
         l.StartTrialIfNeeded();
         Assert.Equal((LicenseKind.Trial, 7, true), (l.Info().State, l.Info().DaysLeft, l.IsPro));
 
@@ -83,7 +82,7 @@ public class LicenseTests
     public void TheRefusingServerLeavesAKeyUnactivated()
     {
         DateTime now = Installed;
-        Licenses l = New(Folder(), () => now);
+        Licenses l = New(DataFolder.NewTemporary("license"), () => now);
         l.StartTrialIfNeeded();
 
         string? error = l.Activate("  ABCD-1234\n-EFGH  ");
@@ -101,8 +100,8 @@ public class LicenseTests
     [Fact]
     public void TheTrialIsntRestartedByRemovingTheLicenseFile()
     {
-        string folder = Folder();
-        string copy = Path.Combine(Folder(), ".nassync-trial");
+        string folder = DataFolder.NewTemporary("license");
+        string copy = Path.Combine(DataFolder.NewTemporary("license"), ".nassync-trial");
         DateTime now = Installed;
         New(folder, () => now, copy).StartTrialIfNeeded();
 
@@ -118,7 +117,7 @@ public class LicenseTests
     public void TheGateTellsOfTheTrialsEndOnce()
     {
         DateTime now = Installed;
-        Licenses l = New(Folder(), () => now);
+        Licenses l = New(DataFolder.NewTemporary("license"), () => now);
         l.StartTrialIfNeeded();
         var told = new List<string>();
 

@@ -1,7 +1,8 @@
 /*
  * Tests of how PairRunner hands a pair to the engine: the arguments it builds for each kind of
  * pair, read back the way the engine process reads them (EngineHost.Options, then
- * SyncOptions.Parse), and the exit code a run ends with.
+ * SyncOptions.Parse); a pair with a folder missing waiting as unavailable; a run the last process
+ * left going closed as stopped; and the exit code a run ends with.
  */
 using NasSync.Core;
 using NasSync.Core.Sync;
@@ -95,7 +96,7 @@ public class PairRunnerTests
 
     private static (PairRunner Runner, Told Told, string Dir) Runner()
     {
-        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nassync-runner-" + Guid.NewGuid().ToString("N"))).FullName;
+        var dir = DataFolder.NewTemporary("runner");
         var told = new Told();
         var runner = new PairRunner(new PairFiles(Path.Combine(dir, "Pairs")), new SafetyCheck(Path.Combine(dir, "Safety")),
             "\"" + Path.Combine(dir, "no engine") + "\" --engine", Path.Combine(dir, "Records"), Path.Combine(dir, "sync.log"), told);

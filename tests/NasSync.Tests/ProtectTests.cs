@@ -2,9 +2,9 @@
  * Tests of the File Protection rules the jobs rest on: a check moves a file whose hash is listed
  * into the sealed quarantine and records the finding, Put Back unseals the same bytes and allows
  * the hash, an allowed hash is left alone, a damaged or foreign copy in quarantine stays there,
- * and Delete ends a finding once. The files are remembered as already read, so the check decides
- * them by their hashes without reading them again (reading goes through the engine's Windows
- * paths).
+ * Delete ends a finding once, and a root that isn't there is counted as not listed. The files are
+ * remembered as already read, so the check decides them by their hashes without reading them again
+ * (reading goes through the engine's Windows paths).
  */
 using System.Security.Cryptography;
 using NasSync.Core.Protect;

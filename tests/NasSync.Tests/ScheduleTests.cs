@@ -14,7 +14,7 @@ public class ScheduleTests
     // A Monday, in this PC's time.
     private static readonly DateTime Monday = new(2026, 3, 2, 12, 0, 0, DateTimeKind.Local);
 
-    private static PairFiles Files() => new(Directory.CreateTempSubdirectory("nassync-schedule-").FullName);
+    private static PairFiles Files() => new(DataFolder.NewTemporary("schedule"));
 
     [Fact]
     public void APairIsDueOnceItsIntervalHasPassedSinceItsLastRun()

@@ -18,9 +18,10 @@ public class TrayMenuTests
 
     private static Overview Running(bool agent = true) => new(Fine, Fine, Fine, Fine, [], agent);
 
+    /// <summary>The facts of these settings, under a new install's trial unless a test gives another licence.</summary>
     private static TrayFacts Facts(AppSettings s, AgentStatus? agent = null, LicenseInfo? license = null) => new()
     {
-        Settings = s, Overview = Running(agent != null), Agent = agent, License = license!,
+        Settings = s, Overview = Running(agent != null), Agent = agent, License = license ?? new LicenseInfo { State = LicenseKind.Trial, DaysLeft = 7 },
     };
 
     private static TrayLine Named(IEnumerable<TrayLine> lines, string start) => lines.Single(l => l.Text.StartsWith(start, StringComparison.Ordinal));
