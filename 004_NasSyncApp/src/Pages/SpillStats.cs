@@ -38,6 +38,9 @@ internal static class SpillStats
     // cloud folder agreeing with the NAS.
     public static Dictionary<string, (int Files, long Bytes)> CloudOnly { get; private set; } = [];
 
+    // What each pair's last spill handed to the NAS, in words; pairs that never spilled have no key.
+    public static Dictionary<string, string> Handed { get; private set; } = [];
+
     // Per-run stats for the limited pairs.
     public static List<SpillRunStat> Runs { get; private set; } = [];
 
@@ -98,15 +101,17 @@ internal static class SpillStats
             Waits = pairs.Select(p => (p.Id, Wait: FillSpill.Wait(st.Files, p.Id)))
                 .Where(x => x.Wait != null)
                 .ToDictionary(x => x.Id, x => x.Wait!);
-            foreach (var p in st.Settings.FileSync.Pairs)
-                p.StorageStatus = FillSpill.LastMove(st.Files, p.Id) is { } last
-                    ? $"{Words.StorageWarning} {last.Files} files ({SpillData.Text(last.Bytes)}) {Words.Ago(last.At.UtcDateTime)}" : null;
+            Handed = st.Settings.FileSync.Pairs.Select(p => (p.Id, Last: FillSpill.LastMove(st.Files, p.Id)))
+                .Where(x => x.Last != null)
+                .ToDictionary(x => x.Id, x => $"{Words.StorageWarning} {x.Last!.Value.Files} files ({SpillData.Text(x.Last.Value.Bytes)})");
             CloudOnly = pairs.Select(p => (p.Id, Stat: FillSpill.CloudOnly(st.Files, p.Id)))
                 .Where(x => x.Stat != null)
                 .ToDictionary(x => x.Id, x => x.Stat!.Value);
             Runs = FillSpill.Runs(
                 FillSpill.RunsFile(Path.Combine(AppPaths.DataFolder, "Stats")), pairs.Select(p => p.Id));
         }
+        // Settings read again hold new pairs, so each gets its storage status even when the rebuild was skipped.
+        foreach (var p in st.Settings.FileSync.Pairs) p.StorageStatus = Handed.GetValueOrDefault(p.Id);
         // This runs even when the rebuild was skipped, because the log's own stamp decides whether
         // it is re-read.
         ReadLog();
