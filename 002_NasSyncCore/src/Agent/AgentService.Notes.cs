@@ -34,7 +34,7 @@ public sealed partial class AgentService
         }
         PairRunner runner = _notes.Runner;
         bool waits = PowerPaused(s).Length > 0 || UpdateWaits(now);
-        bool due = NextRun(runner, id, s.Notes.IntervalSeconds) <= now;
+        bool due = NextRun(runner, id, s.Notes.IntervalSeconds) <= DateTime.UtcNow;
         bool byChange = !asked && !due && !again && (changed || early) && !HeldBack(NotesSync.PairFor(s));
         if (!asked && (waits || !(due || again || byChange)))
             return;
