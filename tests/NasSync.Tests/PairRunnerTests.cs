@@ -2,7 +2,7 @@
  * Tests of how PairRunner hands a pair to the engine: the arguments it builds for each kind of
  * pair, read back the way the engine process reads them (EngineHost.Options, then
  * SyncOptions.Parse); a pair with a folder missing waiting as unavailable; a run the last process
- * left going closed as stopped; and the exit code a run ends with.
+ * left going closed as stopped; a run's figures kept under its pair's id; and the exit code a run ends with.
  */
 using NasSync.Core;
 using NasSync.Core.Sync;
@@ -94,12 +94,12 @@ public class PairRunnerTests
         public void StateChanged(Pair pair, string from, string to, string title, string message) => Changes.Add($"{from} -> {to}");
     }
 
-    private static (PairRunner Runner, Told Told, string Dir) Runner()
+    private static (PairRunner Runner, Told Told, string Dir) Runner(string? engine = null)
     {
         var dir = DataFolder.NewTemporary("runner");
         var told = new Told();
         var runner = new PairRunner(new PairFiles(Path.Combine(dir, "Pairs")), new SafetyCheck(Path.Combine(dir, "Safety")),
-            "\"" + Path.Combine(dir, "no engine") + "\" --engine", Path.Combine(dir, "Records"), Path.Combine(dir, "sync.log"), told);
+            engine ?? "\"" + Path.Combine(dir, "no engine") + "\" --engine", Path.Combine(dir, "Records"), Path.Combine(dir, "sync.log"), told);
         return (runner, told, dir);
     }
 
@@ -119,6 +119,22 @@ public class PairRunnerTests
         Assert.Equal("", runner.Files.Phase(p.Id));
         Assert.Contains("[Docs] a folder is unavailable (" + p.Nas + "). Skipping.", File.ReadAllText(runner.MainLog));
         Assert.False(File.Exists(runner.Files.RunLog(p.Id)));
+    }
+
+    /// <summary>A run's figures are kept under its pair's id, where the busy hours look them up.</summary>
+    [Fact]
+    public void ARunsFiguresAreFoundByItsPairsId()
+    {
+        var engine = Path.Combine(DataFolder.NewTemporary("engine"), "engine.sh");
+        File.WriteAllText(engine, "echo 'r {\"FilesCopied\":1,\"BytesCopied\":5}'\n");
+        var (runner, _, dir) = Runner("/bin/sh " + engine);
+        runner.Stats = new RunStats(Path.Combine(dir, "filesync.csv"));
+        var p = new Pair { Name = "Docs", Local = Directory.CreateDirectory(Path.Combine(dir, "pc")).FullName,
+            Nas = Directory.CreateDirectory(Path.Combine(dir, "nas")).FullName, Mode = PairModes.Both };
+
+        runner.Run(p, new AppSettings(), CancellationToken.None, null);
+
+        Assert.Equal(1, Assert.Single(BusyPairs.HoursFromStats(runner.Stats.Since(DateTime.MinValue)!, p.Id)).Runs);
     }
 
     /// <summary>A run the last process left going joins the main log as a stopped one, and the pair no longer reads as running.</summary>

@@ -474,7 +474,7 @@ public sealed class PairRunner
         Files.SetLast(id, rc, Now);
         Line(log, p, string.Create(CultureInfo.InvariantCulture, $"finished (exit {rc}, {seconds:0.0} s)"));
         if (result is not null)
-            Stats?.Record(new RunRecord(started, seconds, result.FilesCopied, result.Deleted.Count, result.BytesCopied, rc, p.DisplayName));
+            Stats?.Record(new RunRecord(started, seconds, result.FilesCopied, result.Deleted.Count, result.BytesCopied, rc, p.Id));
 
         if (stopped)
         {

@@ -31,7 +31,7 @@ public sealed record RunRecord(
 
     // One comma-separated line per run, under the invariant convention: the
     // start as epoch seconds, elapsed seconds with two decimals, files,
-    // deletes, bytes, exit code, the pair's name and FullBytes.
+    // deletes, bytes, exit code, the pair's id and FullBytes.
     public string Line()
     {
         CultureInfo c = CultureInfo.InvariantCulture;
@@ -46,7 +46,7 @@ public sealed record RunRecord(
 
     // Null where a line doesn't carry a sane record — a truncated tail, a stray
     // line from a manual edit: the caller drops what doesn't parse. A six-field
-    // line has no pair name and no whole-folder size.
+    // line has no pair id and no whole-folder size.
     public static RunRecord? Parse(string line)
     {
         int Int(string x) => int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : 0;
