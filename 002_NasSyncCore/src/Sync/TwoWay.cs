@@ -191,7 +191,7 @@ public static class TwoWay
     private static string Existing(string path)
     {
         string? at = path;
-        while (at is not null && !Directory.Exists(at)) at = PathX.Parent(at);
+        while (at is not null && !Directory.Exists(at)) at = PathX.Parent(at) is var up && up != at ? up : null;
         return at ?? path;
     }
 
