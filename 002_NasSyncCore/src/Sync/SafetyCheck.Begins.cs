@@ -25,10 +25,9 @@ public sealed partial class SafetyCheck
         [
             "locky", "zepto", "odin", "thor", "aesir", "osiris", "cerber", "cerber2", "cerber3",
             "wcry", "wncry", "wnry", "wncryt", "crypt", "crypz", "cryp1", "cryptolocker", "crypted",
-            "encrypted", "enc1", "locked", "lockbit", "ryk", "ryuk", "conti", "djvu", "phobos",
-            "makop", "sodinokibi", "revil", "petya", "globeimposter", "dharma", "wallet", "onion",
-            "micro", "vvv", "ecc", "ezz", "exx", "xyz", "zzz", "aaa", "abc", "ccc", "xxx", "ttt",
-            "mp3", "vault", "crinf", "r5a", "xrnt", "xtbl", "bleep", "good", "locklock", "ha3",
+            "encrypted", "enc1", "locked", "lockbit", "ryk", "ryuk", "conti", "phobos",
+            "makop", "sodinokibi", "revil", "petya", "globeimposter", "dharma", "onion",
+            "vvv", "ezz", "exx", "crinf", "r5a", "xrnt", "xtbl", "bleep", "locklock", "ha3",
         ];
         // Notes the attackers leave in every folder; matched anywhere in a path, without regard to case.
         RansomNotes = SearchValues.Create(
