@@ -265,13 +265,14 @@ public static class SafetyRestore
     /// <summary>
     /// Carries out the plan for a paused pair: each deleted or damaged file is put back from
     /// the side that has a good copy, and each new file with a ransomware-like name goes to the
-    /// Recycle Bin. The restore is noted first, so the pause can't be let through meanwhile, and
-    /// what it did is written to the log. A stop ends it between two files.
+    /// Recycle Bin, or on a share to its NAS Sync Trash. The restore is noted first, so the pause
+    /// can't be let through meanwhile, and what it did is written to the log. A stop ends it
+    /// between two files.
     /// </summary>
     public static RestoreResult Run(Pair p, SafetyCheck safety, SafetySettings s, string log, CancellationToken ct,
         Func<string, string?>? toRecycleBin = null, string vault = "", Machine? machine = null, PairFiles? files = null)
     {
-        toRecycleBin ??= path => RecycleBin.Send(path);
+        toRecycleBin ??= Browser.BrowserFiles.OutOfTheWay;
         var key = PairRunner.SafetyKey(p.Id);
         using var hold = Begin(safety, key, out var why);
         if (hold is null) return new RestoreResult(0, 0, 1, why);
@@ -371,9 +372,9 @@ public static class SafetyRestore
         //  Failures of the copy and the rename are reported, not thrown.
         if (File.Exists(dst))
         {
-            //  The wrong copy goes to the Recycle Bin and not just out of the way, so restoring one
-            //  that wasn't wrong after all leaves the file in the Bin. And if it can't go there it
-            //  isn't moved at all.
+            //  The wrong copy goes to the Recycle Bin (on a share, its NAS Sync Trash) and not just out
+            //  of the way, so restoring one that wasn't wrong after all leaves the file there. And if
+            //  it can't go there it isn't moved at all.
             if (toRecycleBin(dst) is { } vaultErr)
             {
                 // When the current copy can't be recycled, it stays put and the copied temp is
