@@ -52,8 +52,8 @@ public sealed class TransferWorker(List<TransferWorker.Op> ops, bool move, bool 
             var name = Path.GetFileName(op.Src.TrimEnd('\\', '/'));
             try
             {
-                if (Inside(op.Dest, op.Src)) throw new IOException("It can't go inside itself.");
                 if (string.Equals(op.Src, op.Dest, StringComparison.OrdinalIgnoreCase)) throw new IOException("It's already there.");
+                if (Inside(op.Dest, op.Src)) throw new IOException("It can't go inside itself.");
                 if (move && BrowserVolume.Same(op.Src, op.Dest)) Rename(op);
                 else if (Copy(op) && move) Remove(op.Src);
                 if (move && !control.Cancelled) AfterPutBack?.Invoke(op.Src);
