@@ -203,13 +203,9 @@ public static class UpdateCheck
                 {
                     continue;
                 }
-                if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var unix))
+                if (Stamp(value) is { } stamp)
                 {
-                    return unix;
-                }
-                if (DateTimeOffset.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at))
-                {
-                    return at.ToUnixTimeSeconds();
+                    return stamp;
                 }
             }
             return entry.LastWriteTime.ToUnixTimeSeconds();
@@ -218,6 +214,20 @@ public static class UpdateCheck
         {
             return null;
         }
+    }
+
+    /// <summary>A <c>BuildDate</c> stamp (ISO 8601 or Unix seconds) in Unix seconds, or null when it reads as neither.</summary>
+    internal static double? Stamp(string value)
+    {
+        if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var unix))
+        {
+            return unix;
+        }
+        if (DateTimeOffset.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at))
+        {
+            return at.ToUnixTimeSeconds();
+        }
+        return null;
     }
 
     /// <summary>Whether an attribute constructor is that of

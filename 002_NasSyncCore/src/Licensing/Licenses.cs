@@ -8,6 +8,7 @@
  * each change of state once, and BasicSkip logs each list of waiting pairs once.
  */
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -489,9 +490,16 @@ public sealed class Licenses
         }
     }
 
-    /// <summary>When this build was made, as Unix seconds: the time its core library was written; 0 when that can't be read.</summary>
+    /// <summary>When this build was made, as Unix seconds: the BuildDate its core library was stamped with, read as
+    /// a package's is (<see cref="UpdateCheck.PackageBuildDate"/>), else the time the library was written; 0 when
+    /// neither can be read.</summary>
     private static double BuiltAt()
     {
+        if (typeof(Licenses).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "BuildDate")?.Value is { } value
+            && UpdateCheck.Stamp(value) is { } stamp)
+        {
+            return stamp;
+        }
         string file = typeof(Licenses).Assembly.Location;
         return file.Length > 0 && File.Exists(file) ? Unix(File.GetLastWriteTimeUtc(file)) : 0;
     }
