@@ -3,13 +3,15 @@
  * them: an agent service started on its own settings and status files answers through an
  * AgentPipeServer on a pipe name of the test's own. ping answers with the version, reload makes the
  * agent read its settings again, sync-now answers for a pair it doesn't know and while File Sync
- * is off, an unknown command is refused, and stop is answered and ends the server, after which the
- * stopped agent's status file reads back through AgentStatus.Load. The agent runs behind the licence
- * gate (a new install's trial), with the refusing licence server of stubs/.
+ * is off, signed-in lifts a host's refused sign-in, an unknown command is refused, and stop is
+ * answered and ends the server, after which the stopped agent's status file reads back through
+ * AgentStatus.Load. The agent runs behind the licence gate (a new install's trial), with the
+ * refusing licence server of stubs/.
  */
 using NasSync.Core;
 using NasSync.Core.Agent;
 using NasSync.Core.Licensing;
+using NasSync.Core.Nas;
 using NasSync.Core.Status;
 using NasSync.Stubs;
 
@@ -112,6 +114,18 @@ public sealed class AgentPipeTests : IDisposable
 
         Assert.True(reply?.Ok);
         Assert.Equal(answer, reply.Answer);
+    }
+
+    [Fact]
+    public async Task SignedInLiftsARefusedSignIn()
+    {
+        var service = Start(new AppSettings());
+        service.Keeper.SetSignInNeeded("nas", ShareKeeper.Explain(ShareKeeper.ErrorLogonFailure));
+
+        var reply = await Send("signed-in", "nas");
+
+        Assert.True(reply?.Ok);
+        Assert.Null(service.Keeper.SignInNeeded("nas"));
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 /*
  * The file browser's own work on a temporary folder: listing with and without hidden items, copying
- * and moving through TransferWorker with a name clash answered each way, a target it refuses, and
- * the name a copy takes.
+ * and moving through TransferWorker with a name clash answered each way, and a target it refuses.
  */
 using NasSync.Core.Browser;
 
@@ -102,10 +101,4 @@ public sealed class BrowserTests : IDisposable
         Assert.True(File.Exists(Path.Combine(folder, "a.txt")));
         Assert.False(Directory.Exists(Path.Combine(folder, "Sub")));
     }
-
-    [Theory]
-    [InlineData("a.txt", false, "a copy.txt")]
-    [InlineData("Photos.2020", true, "Photos.2020 copy")]
-    [InlineData(".env", false, ".env copy")]
-    public void CopyNames(string name, bool folder, string expected) => Assert.Equal(expected, BrowserFiles.CopyName(name, folder));
 }

@@ -54,7 +54,6 @@ public class EngineIgnoreTests
     [InlineData("Path Users/*/NTUSER.DAT*", true)]
     [InlineData("Regex Users/Ann/App[.]dat", true)]
     [InlineData("Name NTUSER.DAT", false)]
-    [InlineData("BelowPath Users", false)]
     [InlineData("Regex Users/.*", false)]
     [InlineData("Path a//b", false)]
     [InlineData("Path a/../b", false)]

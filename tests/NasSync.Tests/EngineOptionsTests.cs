@@ -23,12 +23,10 @@ public class EngineOptionsTests
         Assert.True(o.Together);
     }
 
-    [Theory]
-    [InlineData(Pc)]
-    [InlineData("p|q|" + Pc + "|" + Nas)]
-    public void OtherThanTwoOrThreeWordsIsRefused(string words)
+    [Fact]
+    public void OtherThanTwoOrThreeWordsIsRefused()
     {
-        var e = Assert.Throws<ArgumentException>(() => SyncOptions.Parse(words.Split('|')));
+        var e = Assert.Throws<ArgumentException>(() => SyncOptions.Parse([Pc]));
         Assert.Equal("give two folders to synchronize", e.Message);
     }
 

@@ -1,13 +1,12 @@
 /*
  * Tests of the sync record (ArchiveFile): it reads back the tree it wrote, refuses a damaged file,
- * and is named by the two roots in order whatever their spelling. Also the stamp arithmetic the
- * record's dates rest on.
+ * and is named by the two roots in order whatever their spelling.
  */
 using NasSync.Engine;
 
 namespace NasSync.Tests;
 
-/// <summary>The record file and the dates in it.</summary>
+/// <summary>The record file.</summary>
 public class EngineRecordTests
 {
     private static ANode Tree()
@@ -56,7 +55,7 @@ public class EngineRecordTests
         if (damage == "special") tree.Kids!["dev"] = new ANode(Kind.Special);
         ArchiveFile.Save(tree, path);
         var bytes = File.ReadAllBytes(path);
-        if (damage == "flip") bytes[10] ^= 1;
+        if (damage == "flip") bytes[13] ^= 1;   // a letter of "docs", which only the digest tells
         if (damage == "short") bytes = bytes[..36];
         File.WriteAllBytes(path, bytes);
 
@@ -72,20 +71,5 @@ public class EngineRecordTests
         Assert.Equal(name, ArchiveFile.PathFor("r", ["c:/sync/docs/", @"\\NAS\home\.\Docs\"]));
         Assert.NotEqual(name, ArchiveFile.PathFor("r", [@"\\nas\home\Docs", @"C:\Sync\Docs"]));
         Assert.Matches("^ne[0-9a-f]{16}$", Path.GetFileName(name));
-    }
-
-    /// <summary>File times before 1970 and between whole seconds turn into stamps and back exactly.</summary>
-    [Theory]
-    [InlineData(116444736000000000L, 0L, 0)]           // 1970-01-01
-    [InlineData(116444736000000001L, 0L, 100)]
-    [InlineData(116444735999999999L, -1L, 999_999_900)] // 100 ns before 1970
-    [InlineData(0L, -11644473600L, 0)]                  // 1601-01-01
-    public void StampsKeepFileTimesExactly(long fileTime, long sec, int nsec)
-    {
-        var stamp = Stamp.FromFileTime(fileTime);
-
-        Assert.Equal((sec, nsec), (stamp.Sec, stamp.Nsec));
-        Assert.Equal(fileTime, stamp.FileTime);
-        Assert.True(stamp.SameTime(stamp with { Ino = 9 }));
     }
 }

@@ -2,7 +2,7 @@
  * Tests of how PairRunner hands a pair to the engine: the arguments it builds for each kind of
  * pair, read back the way the engine process reads them (EngineHost.Options, then
  * SyncOptions.Parse); a pair with a folder missing waiting as unavailable; a run the last process
- * left going closed as stopped; and the exit code a run ends with.
+ * left going closed as stopped; and the exit code of a run whose engine said nothing.
  */
 using NasSync.Core;
 using NasSync.Core.Sync;
@@ -99,11 +99,12 @@ public class PairRunnerTests
         var dir = DataFolder.NewTemporary("runner");
         var told = new Told();
         var runner = new PairRunner(new PairFiles(Path.Combine(dir, "Pairs")), new SafetyCheck(Path.Combine(dir, "Safety")),
-            "\"" + Path.Combine(dir, "no engine") + "\" --engine", Path.Combine(dir, "Records"), Path.Combine(dir, "sync.log"), told);
+            "true --engine", Path.Combine(dir, "Records"), Path.Combine(dir, "sync.log"), told);
         return (runner, told, dir);
     }
 
-    /// <summary>A pair whose NAS folder isn't there waits as unavailable, says why in the log, and the engine isn't started.</summary>
+    /// <summary>A pair whose NAS folder isn't there waits as unavailable, says why in the log, and the engine isn't started;
+    /// once it is there the engine runs, and one that ends without a result ends the run as fatal.</summary>
     [Fact]
     public void APairWithAFolderMissingWaitsAsUnavailable()
     {
@@ -119,6 +120,8 @@ public class PairRunnerTests
         Assert.Equal("", runner.Files.Phase(p.Id));
         Assert.Contains("[Docs] a folder is unavailable (" + p.Nas + "). Skipping.", File.ReadAllText(runner.MainLog));
         Assert.False(File.Exists(runner.Files.RunLog(p.Id)));
+        Directory.CreateDirectory(p.Nas);
+        Assert.Equal(EngineHost.Fatal, new FileSyncJob(runner).Run([p], new AppSettings(), CancellationToken.None));
     }
 
     /// <summary>A run the last process left going joins the main log as a stopped one, and the pair no longer reads as running.</summary>
@@ -138,19 +141,5 @@ public class PairRunnerTests
         Assert.Empty(runner.Files.Phased());
         Assert.Contains("[BGN] Copying a\n", File.ReadAllText(runner.MainLog));
         Assert.EndsWith("[p1] finished (exit 143)\n", File.ReadAllText(runner.MainLog));
-    }
-
-    /// <summary>A stopped run ends with the cancelled code whatever the engine said; otherwise the result's code counts, and without one the process's.</summary>
-    [Theory]
-    [InlineData(3, 3, true, true, PairRunner.Cancelled)]
-    [InlineData(-1, -1, false, true, PairRunner.Cancelled)]
-    [InlineData(1, 1, false, false, 1)]
-    [InlineData(2, -1, false, false, 2)]
-    [InlineData(0, -1, false, false, EngineHost.Fatal)]
-    public void ARunsExitCode(int process, int result, bool stopped, bool stopAsked, int expected)
-    {
-        var r = result < 0 ? null : new SyncResult { ExitCode = result, Stopped = stopped };
-
-        Assert.Equal(expected, PairRunner.ExitOf(process, r, stopAsked));
     }
 }

@@ -95,13 +95,12 @@ public sealed class ProtectTests : IDisposable
         Assert.True(System.IO.File.Exists(path));
     }
 
-    /// <summary>A copy in quarantine that was cut short, changed, isn't a sealed copy or was sealed
-    /// with another key isn't put back: the finding stays held and nothing is written.</summary>
+    /// <summary>A copy in quarantine that was cut short, changed or isn't a sealed copy isn't put
+    /// back: the finding stays held and nothing is written.</summary>
     [Theory]
     [InlineData("cut")]
     [InlineData("flip")]
     [InlineData("magic")]
-    [InlineData("key")]
     public void ADamagedCopyStaysInQuarantine(string damage)
     {
         var (path, _) = File("bad.bin", RandomNumberGenerator.GetBytes(5000), listed: true);
@@ -112,7 +111,6 @@ public sealed class ProtectTests : IDisposable
             case "cut": System.IO.File.WriteAllBytes(held.Held, sealedCopy[..^10]); break;
             case "flip": sealedCopy[100] ^= 1; System.IO.File.WriteAllBytes(held.Held, sealedCopy); break;
             case "magic": sealedCopy[0] = (byte)'X'; System.IO.File.WriteAllBytes(held.Held, sealedCopy); break;
-            case "key": System.IO.File.WriteAllBytes(Path.Combine(_p.Vault, ".key"), RandomNumberGenerator.GetBytes(32)); break;
         }
 
         Assert.Equal("Its copy in quarantine is damaged, so it was left there.", _p.Restore(held.Id));

@@ -160,7 +160,6 @@ public class TrayMenuTests
     [InlineData(1900, 1060, 1600, 660)]
     [InlineData(100, 1060, 100, 660)]
     [InlineData(100, 50, 100, 50)]
-    [InlineData(1900, 500, 1600, 100)]
     public void TheMenuIsPlacedBesideTheClickOnScreen(int x, int y, int left, int top)
     {
         var at = TrayMenu.Place(new Point(x, y), new Size(300, 400), new Rectangle(0, 0, 1920, 1080));

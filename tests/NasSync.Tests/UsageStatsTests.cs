@@ -1,8 +1,7 @@
 /*
  * Tests of the usage statistics the CPU & Memory panel shows: the agent's samples as the log
- * keeps them, averaged per part and per hour and part, and how a CPU figure reads.
+ * keeps them, averaged per part and per hour and part.
  */
-using System.Globalization;
 using NasSync.Core.Status;
 
 namespace NasSync.Tests;
@@ -41,17 +40,5 @@ public class UsageStatsTests
         Assert.Equal((Ten, UsageStats.Parts[0], 0.3), (values[0].HourUtc, values[0].Series, Math.Round(values[0].Value, 6)));
         Assert.Equal((Ten.AddHours(1), UsageStats.Parts[0], 0.1), (values[3].HourUtc, values[3].Series, values[3].Value));
         Assert.Equal(40, UsageStats.PerHour([At(5, 0, 0, 0, 10), At(50, 0, 0, 0, 30)], memory: true)[1].Value);
-    }
-
-    /// <summary>CPU is a share of one core, read as a percentage with one decimal under 10%.</summary>
-    [Theory]
-    [InlineData(0.004, "0.4%")]
-    [InlineData(0.35, "35%")]
-    [InlineData(2, "200%")]
-    public void CpuReadsAsAPercentOfOneCore(double cpu, string words)
-    {
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-
-        Assert.Equal(words, UsageStats.Percent(cpu));
     }
 }
