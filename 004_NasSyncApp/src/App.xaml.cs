@@ -3,16 +3,15 @@
  * for the App's whole life on the window's thread (the status ticker, the update checks, the Bastion
  * watch, the tooltip hold). An error nothing caught goes to Faults, which decides whether the App
  * carries on. The page to open first comes from the command line as "--page <key>" (the tray opens
- * the App at a page this way); without one the Overview opens. XamlGeneratedProgram is the entry
- * that Program.Main calls once Velopack and the elevation check have let it through: the XAML
- * compiler's own Main is turned off (DISABLE_XAML_GENERATED_MAIN), since Program has its own.
+ * the App at a page this way); without one the Overview opens. Program.Main starts it through
+ * XamlGeneratedProgram.XamlGeneratedMain() once Velopack and the elevation check have let it through;
+ * that entry is generated from App.xaml (DISABLE_XAML_GENERATED_MAIN): by the XAML compiler on
+ * Windows, by the stand-in in stubs/XamlStandIn elsewhere.
  */
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using NasSync.App.Pages;
 using NasSync.Core;
 using System;
-using System.Threading;
 
 namespace NasSync.App;
 
@@ -70,26 +69,5 @@ public partial class App : Application
         Faults.MakeTestErrorsIfAsked();
         // It waits for the window's root and for other dialogs by itself.
         _ = WhatsNewSheet.ShowAfterUpdateAsync();
-    }
-}
-
-/// <summary>
-/// What the XAML compiler's Main would do, for Program.Main to call.
-/// </summary>
-public static class XamlGeneratedProgram
-{
-    /// <summary>
-    /// Starts the XAML framework on this thread and runs it until the App exits.
-    /// </summary>
-    public static void XamlGeneratedMain()
-    {
-        WinRT.ComWrappersSupport.InitializeComWrappers();
-        Application.Start(_ =>
-        {
-            // Awaits in the App come back to the window's thread.
-            SynchronizationContext.SetSynchronizationContext(
-                new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-            new App();
-        });
     }
 }

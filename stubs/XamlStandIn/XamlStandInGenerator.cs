@@ -3,7 +3,8 @@
  * For each .xaml with an x:Class it writes what the XAML compiler would: the partial class with its
  * base type, a field for each x:Name, and InitializeComponent(), which loads the XAML at run time
  * with XamlReader.Load, connects each x:Name field and hooks up each event handler the XAML
- * names. For App.xaml (an Application) InitializeComponent loads Application.Resources.
+ * names. For App.xaml (an Application) InitializeComponent loads Application.Resources, and the
+ * program entry XamlGeneratedProgram.XamlGeneratedMain() is written beside it.
  * Element types are resolved through the Compilation, like the real compiler resolves them.
  */
 using System;
@@ -188,6 +189,10 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
 
         code.AppendLine("    }");
         code.AppendLine("}");
+        if (isApplication)
+        {
+            WriteProgram(code, name);
+        }
 
         spc.AddSource(name + ".g.cs", SourceText.From(code.ToString(), Encoding.UTF8));
     }
@@ -224,6 +229,32 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
         }
 
         code.AppendLine("        this.Resources = (global::Microsoft.UI.Xaml.ResourceDictionary)global::Microsoft.UI.Xaml.Markup.XamlReader.Load(" + Literal(dictionary.ToString()) + ");");
+    }
+
+    /// <summary>
+    /// App.xaml also gives the program's entry. With DISABLE_XAML_GENERATED_MAIN defined the XAML
+    /// compiler writes XamlGeneratedProgram.XamlGeneratedMain() in place of its own Main, for the
+    /// project's Main to call: it starts the XAML framework on this thread and makes the App.
+    /// </summary>
+    private static void WriteProgram(StringBuilder code, string name)
+    {
+        code.AppendLine();
+        code.AppendLine("#if DISABLE_XAML_GENERATED_MAIN");
+        code.AppendLine("internal static class XamlGeneratedProgram");
+        code.AppendLine("{");
+        code.AppendLine("    internal static void XamlGeneratedMain()");
+        code.AppendLine("    {");
+        code.AppendLine("        global::WinRT.ComWrappersSupport.InitializeComWrappers();");
+        code.AppendLine("        global::Microsoft.UI.Xaml.Application.Start(_ =>");
+        code.AppendLine("        {");
+        code.AppendLine("            // Awaits in the App come back to the window's thread.");
+        code.AppendLine("            global::System.Threading.SynchronizationContext.SetSynchronizationContext(new global::Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(");
+        code.AppendLine("                global::Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()));");
+        code.AppendLine("            new " + name + "();");
+        code.AppendLine("        });");
+        code.AppendLine("    }");
+        code.AppendLine("}");
+        code.AppendLine("#endif");
     }
 
     /// <summary>
