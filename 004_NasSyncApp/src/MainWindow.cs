@@ -58,7 +58,8 @@ public sealed class MainWindow : Window
     };
 
     /// <summary>
-    /// Keys the code passes that are no sidebar page: the page each stands for.
+    /// Keys the code, the tray and the alerts pass that are no sidebar page: the page each stands
+    /// for, which shows before its act (<see cref="ShowPage"/>).
     /// </summary>
     private static readonly Dictionary<string, string> Aliases = new()
     {
@@ -66,6 +67,20 @@ public sealed class MainWindow : Window
         ["mount"] = "shares",
         // Opens the Drive Mount page and its Add a Drive sheet.
         ["add-drive"] = "volumes",
+        ["settings"] = "overview", ["help"] = "overview", ["license"] = "overview",
+        ["attention"] = "overview", ["conflicts"] = "overview",
+        ["add-share"] = "shares", ["add-pair"] = "files", ["eject-drive"] = "volumes",
+        ["bastion-setup"] = "bastion", ["bastion-lock"] = "bastion", ["bastion-unlock"] = "bastion",
+    };
+
+    /// <summary>
+    /// The acts on a pair a key can name ("resolve:ID"), each on the pair's page: File Sync, or
+    /// Notes Sync for the id "notes".
+    /// </summary>
+    private static readonly Dictionary<string, PairAct> PairActs = new()
+    {
+        ["resolve"] = PairAct.Resolve, ["review"] = PairAct.Review, ["choose"] = PairAct.Choose,
+        ["exclude"] = PairAct.Exclude, ["log"] = PairAct.Log, ["exclusions"] = PairAct.Exclusions,
     };
 
     [DllImport("user32.dll")] private static extern uint GetDpiForWindow(nint hwnd);
@@ -180,21 +195,26 @@ public sealed class MainWindow : Window
     public event Action? PageSwitched;
 
     /// <summary>
-    /// Shows the page with this key: a sidebar page of <see cref="Shortcuts.Pages"/>, or
-    /// "add-drive" (the Drive Mount page with its Add a Drive sheet) or "mount" (the NAS Mount
-    /// page). An unknown key changes nothing.
+    /// Shows the page with this key: a sidebar page of <see cref="Shortcuts.Pages"/>, "mount" (the
+    /// NAS Mount page), or a key of the tray and the alerts that names an act ("add-drive",
+    /// "settings", "bastion-lock:ID", "resolve:ID" and the rest of <see cref="Aliases"/> and
+    /// <see cref="PairActs"/>): the page behind the act shows, then the act runs as it does inside
+    /// the App. An unknown key shows the overview.
     /// </summary>
     public void ShowPage(string key)
     {
-        var tag = Aliases.GetValueOrDefault(key, key);
+        // An act on one thing names it after a colon: a pair, a Bastion or a drive.
+        var (act, id) = key.IndexOf(':') is var colon and >= 0 ? (key[..colon], key[(colon + 1)..]) : (key, "");
+        var tag = PairActs.ContainsKey(act) ? (id == "notes" ? "notes" : "files") : Aliases.GetValueOrDefault(act, act);
+        if (Page(tag) == null)
+        {
+            Log.Write("app", "no page to show for \"" + key + "\", so the overview shows");
+            tag = "overview";
+        }
+
         if (tag != _shown)
         {
-            if (Page(tag) is not { } page)
-            {
-                Log.Write("app", "no page to show for \"" + key + "\"");
-                return;
-            }
-
+            var page = Page(tag)!;
             if (_shown.Length > 0 && _made.TryGetValue(_shown, out var old))
             {
                 (old as IShownPage)?.Hidden();
@@ -213,10 +233,44 @@ public sealed class MainWindow : Window
             WarmTheRest();
         }
 
-        if (key == "add-drive" && _made.GetValueOrDefault("volumes") is DriveMountPage drives)
+        Action? then = act switch
         {
-            _ = drives.AddDriveAsync();
+            "add-drive" => () => _ = (Page("volumes") as DriveMountPage)?.AddDriveAsync(),
+            "add-share" => () => _ = (Page("shares") as SharesPage)?.AddShareAsync(),
+            "add-pair" => () => _ = (Page("files") as FileSyncPage)?.AddPairAsync(),
+            "eject-drive" => () => _ = DriveMountPage.EjectAsync(id),
+            "settings" => () => SettingsWindow.Open(),
+            "help" => () => _ = HelpDialog.ShowAsync(),
+            "license" => LicenseUi.EnterKey,
+            "attention" => () => _ = AttentionSheet.ShowAsync(AppState.Current.Refresh),
+            "conflicts" => () => _ = ConflictsDialog.ShowAsync(),
+            "bastion-setup" => () => _ = BastionStore.SetUpAsync(),
+            "bastion-lock" => () => _ = BastionStore.Find(id) is { } b ? BastionStore.LockAsync(b) : null,
+            "bastion-unlock" => () => _ = BastionStore.Find(id) is { } b ? BastionStore.UnlockAsync(b) : null,
+            _ when PairActs.TryGetValue(act, out var pairAct) =>
+                () => _ = Resolving.Find(id) is { } p ? Resolving.ActAsync(p, pairAct, AppState.Current.Refresh) : null,
+            _ => null,
+        };
+        if (then == null)
+        {
+            return;
         }
+
+        // At the start the window isn't laid out yet, and the act's dialogs need its root: the act
+        // waits for it.
+        if (Root != null)
+        {
+            then();
+            return;
+        }
+
+        RoutedEventHandler? loaded = null;
+        loaded = (_, _) =>
+        {
+            _root.Loaded -= loaded;
+            then();
+        };
+        _root.Loaded += loaded;
     }
 
     /// <summary>
