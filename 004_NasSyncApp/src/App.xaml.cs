@@ -53,7 +53,8 @@ public partial class App : Application
     {
         var window = new MainWindow();
         Window = window;
-        window.Closed += (_, _) => Window = null;
+        // A close the window holds back (its Bastions still locking) leaves it the window.
+        window.Closed += (_, e) => Window = e.Handled ? Window : null;
 
         // Each Start wants the window's thread, whose queue its timers and posts use.
         var queue = window.DispatcherQueue;

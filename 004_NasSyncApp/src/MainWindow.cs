@@ -3,8 +3,9 @@
  * (Core's Shortcuts.Pages, in its sections, which fold) and the page shown beside it. Every page
  * is made once and kept; the one shown is told Shown, the one left Hidden, and the rest are drawn
  * ahead (Warm) while the window is idle. The window's keys come from Shortcuts (the main window's
- * scope). Minimizing holds back page redraws (AppState.SetMinimized), and closing locks the open
- * Bastions and closes the other windows, so the App can quit. Its place is kept by WindowKeeper.
+ * scope). Minimizing holds back page redraws (AppState.SetMinimized), and closing waits for the open
+ * Bastions to lock (staying open when one doesn't), then closes the other windows, so the App can
+ * quit. Its place is kept by WindowKeeper.
  */
 global using IShownPage = NasSync.App.MainWindow.IShownPage;
 
@@ -100,6 +101,10 @@ public sealed class MainWindow : Window
     private string _shown = "";
     private string _licenseKey = "";
     private bool _warming;
+    /// <summary>
+    /// The open Bastions are locking for the window's close, or have locked and let it go ahead.
+    /// </summary>
+    private bool _locking, _locked;
 
     /// <summary>
     /// Builds the window: the title row with the licence status, the update banners, the sidebar
@@ -171,7 +176,29 @@ public sealed class MainWindow : Window
                     || AppWindow.Presenter is OverlappedPresenter { State: OverlappedPresenterState.Minimized });
             }
         };
-        Closed += (_, _) => Quit();
+        Closed += async (_, e) =>
+        {
+            // The open Bastions lock before the App quits, as before an update's install: the close
+            // waits for them, and the window stays open when one doesn't lock.
+            if (!_locked && (BastionStore.OpenCount > 0 || BastionStore.AnyBusy))
+            {
+                e.Handled = true;
+                if (!_locking)
+                {
+                    _locking = true;
+                    _locked = await BastionStore.LockForCloseAsync();
+                    _locking = false;
+                    if (_locked)
+                    {
+                        Close();
+                    }
+                }
+
+                return;
+            }
+
+            Quit();
+        };
     }
 
     /// <summary>
@@ -542,7 +569,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// The window is closing: the page shown lets go, the open Bastions lock, and the other windows
+    /// The window is closing, its Bastions locked: the page shown lets go, and the other windows
     /// close with it, so the App can quit.
     /// </summary>
     private void Quit()
@@ -555,7 +582,6 @@ public sealed class MainWindow : Window
         AppState.Current.Changed -= Changed;
         Updater.Current.Changed -= DrawBanners;
         AppState.Current.Stop();
-        BastionStore.LockAll("the App closed");
         LogWindow.CloseAll();
         SettingsWindow.CloseIfOpen();
     }
