@@ -517,7 +517,8 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// The update banners: an update to install, the update site blocked, or the update just made.
+    /// The update banners: an update to install (or to renew for), the update site blocked, or the
+    /// update just made.
     /// </summary>
     private void DrawBanners()
     {
@@ -528,7 +529,10 @@ public sealed class MainWindow : Window
             var busy = u.Progress is not null;
             _banners.Children.Add(Banner(Ui.Blue, "\uE896",
                 busy ? u.Message : "NAS Sync " + version + " is available." + (u.Message.Length > 0 ? " " + u.Message : ""),
-                Mac.Button("Install Update", () => _ = u.InstallAsync(), "MacProminentButton", !busy),
+                // A release past the licence's updates is had by renewing them first, as in the Support tab of Settings.
+                u.NeedsRenewal
+                    ? Mac.Button("Renew to Get " + version, LicenseUi.RenewUpdates, "MacProminentButton", !busy)
+                    : Mac.Button("Install Update", () => _ = u.InstallAsync(), "MacProminentButton", !busy),
                 Mac.Button("Later", u.Later, "MacButton", !busy),
                 Mac.Button("Skip This Version", u.Skip, "MacButton", !busy)));
         }
