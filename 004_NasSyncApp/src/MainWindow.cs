@@ -301,7 +301,8 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// The page for a tag, made (and kept, collapsed) at the first asking; null for an unknown tag.
+    /// The page for a tag, made (and kept, collapsed) at the first asking, in a scroller when it has
+    /// none; null for an unknown tag.
     /// </summary>
     private Page? Page(string tag)
     {
@@ -326,6 +327,13 @@ public sealed class MainWindow : Window
         if (page == null)
         {
             return null;
+        }
+
+        // A page that doesn't scroll itself (a bare panel, as Bastion and Notes Sync have) scrolls
+        // here, so what doesn't fit the window can still be reached.
+        if (page.Content is StackPanel body)
+        {
+            page.Content = new ScrollViewer { Content = body };
         }
 
         page.Visibility = Visibility.Collapsed;
