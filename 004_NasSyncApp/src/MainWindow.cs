@@ -96,6 +96,7 @@ public sealed class MainWindow : Window
     private readonly StackPanel _banners = new() { Spacing = 0 };
     private readonly StackPanel _sidebar = new() { Spacing = 2, Padding = new Thickness(10, 6, 10, 10) };
     private readonly Grid _pages = new();
+    private readonly Border _pageFrame = new() { BorderThickness = new Thickness(1, 1, 0, 0), CornerRadius = new CornerRadius(8, 0, 0, 0) };
     private readonly Dictionary<string, Page> _made = new();
     private readonly Dictionary<string, Button> _rows = new();
     private string _shown = "";
@@ -120,7 +121,6 @@ public sealed class MainWindow : Window
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        _root.Background = Mac.B("MacWindow");
         _root.RequestedTheme = Ui.Theme;
 
         // The title row: the name on the left, the licence status on the right.
@@ -144,17 +144,14 @@ public sealed class MainWindow : Window
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         body.Children.Add(new ScrollViewer { Content = _sidebar, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        var pageFrame = new Border
-        {
-            Child = _pages, Background = Mac.B("MacPage"), BorderBrush = Mac.B("MacStroke"),
-            BorderThickness = new Thickness(1, 1, 0, 0), CornerRadius = new CornerRadius(8, 0, 0, 0),
-        };
-        Grid.SetColumn(pageFrame, 1);
-        body.Children.Add(pageFrame);
+        _pageFrame.Child = _pages;
+        Grid.SetColumn(_pageFrame, 1);
+        body.Children.Add(_pageFrame);
         Grid.SetRow(body, 2);
         _root.Children.Add(body);
         Content = _root;
 
+        DrawColours();
         DrawSidebar();
         AddKeys();
         DrawLicense();
@@ -496,7 +493,8 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// Follows the settings (the appearance) and the licence after every status refresh.
+    /// Follows the settings (the appearance) and the licence after every status refresh. A new
+    /// appearance draws again what was drawn in the old one's colours.
     /// </summary>
     private void Changed()
     {
@@ -504,9 +502,23 @@ public sealed class MainWindow : Window
         if (_root.RequestedTheme != theme)
         {
             _root.RequestedTheme = theme;
+            DrawColours();
+            DrawSidebar();
+            DrawBanners();
+            _licenseKey = "";
         }
 
         DrawLicense();
+    }
+
+    /// <summary>
+    /// The window's background and the page frame, in the appearance's colours.
+    /// </summary>
+    private void DrawColours()
+    {
+        _root.Background = Mac.B("MacWindow");
+        _pageFrame.Background = Mac.B("MacPage");
+        _pageFrame.BorderBrush = Mac.B("MacStroke");
     }
 
     /// <summary>
