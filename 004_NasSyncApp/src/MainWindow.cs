@@ -3,8 +3,9 @@
  * (Core's Shortcuts.Pages, in its sections, which fold) and the page shown beside it. Every page
  * is made once and kept; the one shown is told Shown, the one left Hidden, and the rest are drawn
  * ahead (Warm) while the window is idle. The window's keys come from Shortcuts (the main window's
- * scope). Minimizing holds back page redraws (AppState.SetMinimized), and closing locks the open
- * Bastions and closes the other windows, so the App can quit. Its place is kept by WindowKeeper.
+ * scope). Minimizing holds back page redraws (AppState.SetMinimized), and closing waits for the open
+ * Bastions to lock (staying open when one doesn't), then closes the other windows, so the App can
+ * quit. Its place is kept by WindowKeeper.
  */
 global using IShownPage = NasSync.App.MainWindow.IShownPage;
 
@@ -58,7 +59,8 @@ public sealed class MainWindow : Window
     };
 
     /// <summary>
-    /// Keys the code passes that are no sidebar page: the page each stands for.
+    /// Keys the code, the tray and the alerts pass that are no sidebar page: the page each stands
+    /// for, which shows before its act (<see cref="ShowPage"/>).
     /// </summary>
     private static readonly Dictionary<string, string> Aliases = new()
     {
@@ -66,6 +68,20 @@ public sealed class MainWindow : Window
         ["mount"] = "shares",
         // Opens the Drive Mount page and its Add a Drive sheet.
         ["add-drive"] = "volumes",
+        ["settings"] = "overview", ["help"] = "overview", ["license"] = "overview",
+        ["attention"] = "overview", ["conflicts"] = "overview",
+        ["add-share"] = "shares", ["add-pair"] = "files", ["eject-drive"] = "volumes",
+        ["bastion-setup"] = "bastion", ["bastion-lock"] = "bastion", ["bastion-unlock"] = "bastion",
+    };
+
+    /// <summary>
+    /// The acts on a pair a key can name ("resolve:ID"), each on the pair's page: File Sync, or
+    /// Notes Sync for the id "notes".
+    /// </summary>
+    private static readonly Dictionary<string, PairAct> PairActs = new()
+    {
+        ["resolve"] = PairAct.Resolve, ["review"] = PairAct.Review, ["choose"] = PairAct.Choose,
+        ["exclude"] = PairAct.Exclude, ["log"] = PairAct.Log, ["exclusions"] = PairAct.Exclusions,
     };
 
     [DllImport("user32.dll")] private static extern uint GetDpiForWindow(nint hwnd);
@@ -80,11 +96,16 @@ public sealed class MainWindow : Window
     private readonly StackPanel _banners = new() { Spacing = 0 };
     private readonly StackPanel _sidebar = new() { Spacing = 2, Padding = new Thickness(10, 6, 10, 10) };
     private readonly Grid _pages = new();
+    private readonly Border _pageFrame = new() { BorderThickness = new Thickness(1, 1, 0, 0), CornerRadius = new CornerRadius(8, 0, 0, 0) };
     private readonly Dictionary<string, Page> _made = new();
     private readonly Dictionary<string, Button> _rows = new();
     private string _shown = "";
     private string _licenseKey = "";
     private bool _warming;
+    /// <summary>
+    /// The open Bastions are locking for the window's close, or have locked and let it go ahead.
+    /// </summary>
+    private bool _locking, _locked;
 
     /// <summary>
     /// Builds the window: the title row with the licence status, the update banners, the sidebar
@@ -100,7 +121,6 @@ public sealed class MainWindow : Window
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        _root.Background = Mac.B("MacWindow");
         _root.RequestedTheme = Ui.Theme;
 
         // The title row: the name on the left, the licence status on the right.
@@ -124,17 +144,14 @@ public sealed class MainWindow : Window
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         body.Children.Add(new ScrollViewer { Content = _sidebar, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        var pageFrame = new Border
-        {
-            Child = _pages, Background = Mac.B("MacPage"), BorderBrush = Mac.B("MacStroke"),
-            BorderThickness = new Thickness(1, 1, 0, 0), CornerRadius = new CornerRadius(8, 0, 0, 0),
-        };
-        Grid.SetColumn(pageFrame, 1);
-        body.Children.Add(pageFrame);
+        _pageFrame.Child = _pages;
+        Grid.SetColumn(_pageFrame, 1);
+        body.Children.Add(_pageFrame);
         Grid.SetRow(body, 2);
         _root.Children.Add(body);
         Content = _root;
 
+        DrawColours();
         DrawSidebar();
         AddKeys();
         DrawLicense();
@@ -156,7 +173,29 @@ public sealed class MainWindow : Window
                     || AppWindow.Presenter is OverlappedPresenter { State: OverlappedPresenterState.Minimized });
             }
         };
-        Closed += (_, _) => Quit();
+        Closed += async (_, e) =>
+        {
+            // The open Bastions lock before the App quits, as before an update's install: the close
+            // waits for them, and the window stays open when one doesn't lock.
+            if (!_locked && (BastionStore.OpenCount > 0 || BastionStore.AnyBusy))
+            {
+                e.Handled = true;
+                if (!_locking)
+                {
+                    _locking = true;
+                    _locked = await BastionStore.LockForCloseAsync();
+                    _locking = false;
+                    if (_locked)
+                    {
+                        Close();
+                    }
+                }
+
+                return;
+            }
+
+            Quit();
+        };
     }
 
     /// <summary>
@@ -180,21 +219,26 @@ public sealed class MainWindow : Window
     public event Action? PageSwitched;
 
     /// <summary>
-    /// Shows the page with this key: a sidebar page of <see cref="Shortcuts.Pages"/>, or
-    /// "add-drive" (the Drive Mount page with its Add a Drive sheet) or "mount" (the NAS Mount
-    /// page). An unknown key changes nothing.
+    /// Shows the page with this key: a sidebar page of <see cref="Shortcuts.Pages"/>, "mount" (the
+    /// NAS Mount page), or a key of the tray and the alerts that names an act ("add-drive",
+    /// "settings", "bastion-lock:ID", "resolve:ID" and the rest of <see cref="Aliases"/> and
+    /// <see cref="PairActs"/>): the page behind the act shows, then the act runs as it does inside
+    /// the App. An unknown key shows the overview.
     /// </summary>
     public void ShowPage(string key)
     {
-        var tag = Aliases.GetValueOrDefault(key, key);
+        // An act on one thing names it after a colon: a pair, a Bastion or a drive.
+        var (act, id) = key.IndexOf(':') is var colon and >= 0 ? (key[..colon], key[(colon + 1)..]) : (key, "");
+        var tag = PairActs.ContainsKey(act) ? (id == "notes" ? "notes" : "files") : Aliases.GetValueOrDefault(act, act);
+        if (Page(tag) == null)
+        {
+            Log.Write("app", "no page to show for \"" + key + "\", so the overview shows");
+            tag = "overview";
+        }
+
         if (tag != _shown)
         {
-            if (Page(tag) is not { } page)
-            {
-                Log.Write("app", "no page to show for \"" + key + "\"");
-                return;
-            }
-
+            var page = Page(tag)!;
             if (_shown.Length > 0 && _made.TryGetValue(_shown, out var old))
             {
                 (old as IShownPage)?.Hidden();
@@ -213,14 +257,49 @@ public sealed class MainWindow : Window
             WarmTheRest();
         }
 
-        if (key == "add-drive" && _made.GetValueOrDefault("volumes") is DriveMountPage drives)
+        Action? then = act switch
         {
-            _ = drives.AddDriveAsync();
+            "add-drive" => () => _ = (Page("volumes") as DriveMountPage)?.AddDriveAsync(),
+            "add-share" => () => _ = (Page("shares") as SharesPage)?.AddShareAsync(),
+            "add-pair" => () => _ = (Page("files") as FileSyncPage)?.AddPairAsync(),
+            "eject-drive" => () => _ = DriveMountPage.EjectAsync(id),
+            "settings" => () => SettingsWindow.Open(),
+            "help" => () => _ = HelpDialog.ShowAsync(),
+            "license" => LicenseUi.EnterKey,
+            "attention" => () => _ = AttentionSheet.ShowAsync(AppState.Current.Refresh),
+            "conflicts" => () => _ = ConflictsDialog.ShowAsync(),
+            "bastion-setup" => () => _ = BastionStore.SetUpAsync(),
+            "bastion-lock" => () => _ = BastionStore.Find(id) is { } b ? BastionStore.LockAsync(b) : null,
+            "bastion-unlock" => () => _ = BastionStore.Find(id) is { } b ? BastionStore.UnlockAsync(b) : null,
+            _ when PairActs.TryGetValue(act, out var pairAct) =>
+                () => _ = Resolving.Find(id) is { } p ? Resolving.ActAsync(p, pairAct, AppState.Current.Refresh) : null,
+            _ => null,
+        };
+        if (then == null)
+        {
+            return;
         }
+
+        // At the start the window isn't laid out yet, and the act's dialogs need its root: the act
+        // waits for it.
+        if (Root != null)
+        {
+            then();
+            return;
+        }
+
+        RoutedEventHandler? loaded = null;
+        loaded = (_, _) =>
+        {
+            _root.Loaded -= loaded;
+            then();
+        };
+        _root.Loaded += loaded;
     }
 
     /// <summary>
-    /// The page for a tag, made (and kept, collapsed) at the first asking; null for an unknown tag.
+    /// The page for a tag, made (and kept, collapsed) at the first asking, in a scroller when it has
+    /// none; null for an unknown tag.
     /// </summary>
     private Page? Page(string tag)
     {
@@ -245,6 +324,13 @@ public sealed class MainWindow : Window
         if (page == null)
         {
             return null;
+        }
+
+        // A page that doesn't scroll itself (a bare panel, as Bastion and Notes Sync have) scrolls
+        // here, so what doesn't fit the window can still be reached.
+        if (page.Content is StackPanel body)
+        {
+            page.Content = new ScrollViewer { Content = body };
         }
 
         page.Visibility = Visibility.Collapsed;
@@ -407,7 +493,8 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// Follows the settings (the appearance) and the licence after every status refresh.
+    /// Follows the settings (the appearance) and the licence after every status refresh. A new
+    /// appearance draws again what was drawn in the old one's colours.
     /// </summary>
     private void Changed()
     {
@@ -415,9 +502,23 @@ public sealed class MainWindow : Window
         if (_root.RequestedTheme != theme)
         {
             _root.RequestedTheme = theme;
+            DrawColours();
+            DrawSidebar();
+            DrawBanners();
+            _licenseKey = "";
         }
 
         DrawLicense();
+    }
+
+    /// <summary>
+    /// The window's background and the page frame, in the appearance's colours.
+    /// </summary>
+    private void DrawColours()
+    {
+        _root.Background = Mac.B("MacWindow");
+        _pageFrame.Background = Mac.B("MacPage");
+        _pageFrame.BorderBrush = Mac.B("MacStroke");
     }
 
     /// <summary>
@@ -436,7 +537,8 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// The update banners: an update to install, the update site blocked, or the update just made.
+    /// The update banners: an update to install (or to renew for), the update site blocked, or the
+    /// update just made.
     /// </summary>
     private void DrawBanners()
     {
@@ -447,7 +549,10 @@ public sealed class MainWindow : Window
             var busy = u.Progress is not null;
             _banners.Children.Add(Banner(Ui.Blue, "\uE896",
                 busy ? u.Message : "NAS Sync " + version + " is available." + (u.Message.Length > 0 ? " " + u.Message : ""),
-                Mac.Button("Install Update", () => _ = u.InstallAsync(), "MacProminentButton", !busy),
+                // A release past the licence's updates is had by renewing them first, as in the Support tab of Settings.
+                u.NeedsRenewal
+                    ? Mac.Button("Renew to Get " + version, LicenseUi.RenewUpdates, "MacProminentButton", !busy)
+                    : Mac.Button("Install Update", () => _ = u.InstallAsync(), "MacProminentButton", !busy),
                 Mac.Button("Later", u.Later, "MacButton", !busy),
                 Mac.Button("Skip This Version", u.Skip, "MacButton", !busy)));
         }
@@ -488,7 +593,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// The window is closing: the page shown lets go, the open Bastions lock, and the other windows
+    /// The window is closing, its Bastions locked: the page shown lets go, and the other windows
     /// close with it, so the App can quit.
     /// </summary>
     private void Quit()
@@ -501,7 +606,6 @@ public sealed class MainWindow : Window
         AppState.Current.Changed -= Changed;
         Updater.Current.Changed -= DrawBanners;
         AppState.Current.Stop();
-        BastionStore.LockAll("the App closed");
         LogWindow.CloseAll();
         SettingsWindow.CloseIfOpen();
     }
