@@ -1,8 +1,6 @@
 #!/usr/bin/env bash
-# The agent's jobs, run through the program itself: the published Windows build of NasSync.Agent
-# under Wine, with folders in a temporary folder (Wine sees / as Z:). Each case checks what the run
-# left on disk and in the logs; the last line counts them as "wine: N passed, N failed".
-#   bash tests/agent-under-wine.sh [out/agent/NasSync.Agent.exe]
+# The agent's jobs through the program itself: its published Windows build under Wine (which sees
+# / as Z:), on temporary folders. Each case checks what the run left on disk and in the logs.
 set -u
 agent=$(realpath "${1:-out/agent/NasSync.Agent.exe}")
 work=$(mktemp -d)
@@ -17,9 +15,6 @@ check() {
     if eval "$2"; then passed=$((passed + 1)); echo "ok: $1"
     else failed=$((failed + 1)); echo "FAILED: $1"; fi
 }
-# Waits up to a minute for a condition.
-until_true() { for _ in $(seq 60); do eval "$1" && return 0; sleep 1; done; return 1; }
-
 # 1. --engine A B, the end of stdin being the end of the run: kept open while it lasts.
 engine() { wine "$agent" --engine "$(win "$work/a")" "$(win "$work/b")" < <(sleep 120) > "$work/engine.out" 2>&1; echo $?; }
 mkdir -p "$work/a" "$work/b"
@@ -40,35 +35,31 @@ headless() {
     local data=$1
     NASSYNC_DATA_DIR=$(win "$data") wine "$agent" --headless > "$data/agent.out" 2>&1 &
     local pid=$!
-    until_true "$2"; local seen=$?
+    local seen=1
+    for _ in $(seq 60); do eval "$2" && { seen=0; break; }; sleep 1; done
     NASSYNC_DATA_DIR=$(win "$data") wine "$agent" --stop; local stopped=$?
     for _ in $(seq 30); do kill -0 $pid 2>/dev/null || break; sleep 1; done
     ! kill -0 $pid 2>/dev/null && [ $seen = 0 ] && [ $stopped = 0 ]
 }
-# Writes a data folder's settings.json with these pairs (id, local, NAS) and more settings.
-settings() {
-    local data=$1 pairs=$2 more=$3
-    mkdir -p "$data"
-    printf '{"configured": true, "fileSync": {"pairs": [%s]}%s}' "$pairs" "$more" > "$data/settings.json"
-}
+# Writes a data folder's settings.json with these settings besides "configured".
+settings() { mkdir -p "$1"; printf '{"configured": true, %s}' "$2" > "$1/settings.json"; }
 # A folder as a JSON string, and a pair of two folders as JSON (the folders are made).
 json() { printf '"%s"' "$(win "$1" | sed 's/\\/\\\\/g')"; }
 pair() { mkdir -p "$2" "$3"; printf '{"id": "%s", "local": %s, "nas": %s}' "$1" "$(json "$2")" "$(json "$3")"; }
 
 # 2. --headless syncs its pair at start; --stop answers 0 and the agent is gone.
-settings "$work/d2" "$(pair p1 "$work/h/pc" "$work/h/nas")" ""
+settings "$work/d2" "\"fileSync\": {\"pairs\": [$(pair p1 "$work/h/pc" "$work/h/nas")]}"
 echo pc > "$work/h/pc/pc.txt"
 check "headless: the pair syncs at start, then --stop ends the agent" 'headless "$work/d2" "[ -f \"$work/h/nas/pc.txt\" ]"'
 
 # 3. Notes Sync with a vault and a NAS folder syncs by itself at start.
 mkdir -p "$work/vault" "$work/notes"; echo note > "$work/vault/note.md"
-settings "$work/d3" "" ", \"notes\": {\"vault\": $(json "$work/vault"), \"nas\": $(json "$work/notes")}"
+settings "$work/d3" "\"notes\": {\"vault\": $(json "$work/vault"), \"nas\": $(json "$work/notes")}"
 check "headless: Notes Sync syncs at start" 'headless "$work/d3" "[ -f \"$work/notes/note.md\" ]"'
 
-# 4. Under Basic (the trial began eight days ago) only the free pair syncs. Last: the trial's
-# copy in the Wine user's folder keeps the earlier start from here on.
-settings "$work/d4" "$(pair p1 "$work/c/pc1" "$work/c/nas1"),$(pair p2 "$work/c/pc2" "$work/c/nas2")" ""
-sed -i 's/"fileSync": {/"fileSync": {"freePair": "p2", /' "$work/d4/settings.json"
+# 4. Under Basic (the trial began eight days ago) only the free pair syncs. Last, as the trial's
+# copy in the Wine prefix keeps that start.
+settings "$work/d4" "\"fileSync\": {\"freePair\": \"p2\", \"pairs\": [$(pair p1 "$work/c/pc1" "$work/c/nas1"), $(pair p2 "$work/c/pc2" "$work/c/nas2")]}"
 echo "{\"trial\": $(( $(date +%s) - 8 * 86400 ))}" > "$work/d4/license.json"
 echo one > "$work/c/pc1/one.txt"; echo two > "$work/c/pc2/two.txt"
 check "Basic: only the free pair syncs" \
