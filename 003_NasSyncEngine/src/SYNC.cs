@@ -7,6 +7,7 @@
  * parsed conflict and backup choices.
  */
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace NasSync.Engine;
 
@@ -133,7 +134,7 @@ public sealed class SyncOptions
                 case "-ignorearchives": o.IgnoreRecord = true; break;
                 case "-together": o.Together = true; break;
                 case "-lowpriority": o.LowPriority = true; break;
-                case "-moved": ReadMoved(Value(), o.Moved); break;
+                case "-moved": ReadMoved(Value(), o); break;
                 case "-mine": o.Mine = ReadMine(Value()); break;
                 case "-confirmbigdel=false": o.ConfirmBigDel = false; break;
                 case "-confirmbigdel=true": o.ConfirmBigDel = true; break;
@@ -230,12 +231,15 @@ public sealed class SyncOptions
         o.Leave.Add(spec);
     }
 
-    private static void ReadMoved(string path, List<string> moved)
+    private static void ReadMoved(string path, SyncOptions o)
     {
         try
         {
             // Lines are split on LF with a trailing CR removed, and blank lines are dropped.
-            moved.AddRange(File.ReadAllText(path).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0));
+            o.Moved.AddRange(File.ReadAllText(path).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0));
+            // Each moved path, a folder with all it holds, is left out of the scan on both sides as
+            // an ignore of that exact path, so its absence on this PC doesn't read as a deletion.
+            foreach (var m in o.Moved) o.Ignores.Add("Regex " + Regex.Escape(m.Replace('\\', '/')));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
