@@ -2806,7 +2806,10 @@ public sealed partial class AgentService : IDisposable
             ProcessId = Environment.ProcessId,
             Version = AppInfo.Version,
             RunningPairs = running,
-            Progress = running.Where(_progress.ContainsKey).ToDictionary(id => id, id => _progress[id]),
+            Progress = running
+                .Select(id => (Id: id, Text: _progress.GetValueOrDefault(id)))
+                .Where(x => x.Text != null)
+                .ToDictionary(x => x.Id, x => x.Text!),
             Live = live,
             Spills = _job.Runner.Spills(),
             Waiting = waiting,
