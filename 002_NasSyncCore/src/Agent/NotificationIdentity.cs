@@ -76,7 +76,7 @@ public static partial class NotificationIdentity
     public static void Remove()
     {
         // The false argument turns an already absent key into a no-op instead of an error.
-        try { Registry.CurrentUser.DeleteSubKey(KeyPath(RealId), false); }
+        try { Registry.CurrentUser.DeleteSubKey(KeyPath(AppId), false); }
         catch (Exception e) when (e is UnauthorizedAccessException or IOException or SecurityException)
         { Log.Write("app", $"the notifications' app ID couldn't be removed: {e.Message}"); }
     }
