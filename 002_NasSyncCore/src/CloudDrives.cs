@@ -190,8 +190,9 @@ public static partial class CloudDrives
 				// Only a top-level object is read. Each property whose value is an object with a
 				// non-empty "path" string adds one Dropbox root. A missing, unreadable or
 				// malformed file adds nothing.
-				if (File.Exists(info) &&
-					JsonDocument.Parse(File.ReadAllText(info)).RootElement is { ValueKind: JsonValueKind.Object } json)
+				if (!File.Exists(info)) continue;
+				using var document = JsonDocument.Parse(File.ReadAllText(info));
+				if (document.RootElement is { ValueKind: JsonValueKind.Object } json)
 					foreach (var account in json.EnumerateObject())
 						if (account.Value is { ValueKind: JsonValueKind.Object } &&
 							account.Value.TryGetProperty("path", out var path) &&
