@@ -148,11 +148,11 @@ public static class DesktopShortcuts
         {
             var (pointsAt, pictured) = Parts(found);
             // The shortcut is left alone only when all three hold: same target ignoring case and a
-            // trailing backslash, same icon path, and a file name that starts with the wanted
-            // name, so "Photos (2).lnk" still counts as named "Photos".
+            // trailing backslash, same icon path, and a file name that is the wanted name, alone
+            // or numbered, so "Photos (2).lnk" still counts as named "Photos".
             if (string.Equals(pointsAt.TrimEnd('\\'), target.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
                 && (icon is null || string.Equals(pictured, icon, StringComparison.OrdinalIgnoreCase))
-                && Path.GetFileNameWithoutExtension(found).StartsWith(name, StringComparison.OrdinalIgnoreCase))
+                && NamedAs(Path.GetFileNameWithoutExtension(found), name))
                 return null;
             File.Delete(found); // renamed, moved, or re-pictured: made afresh below
         }
@@ -264,6 +264,13 @@ public static class DesktopShortcuts
         { return ("", ""); }
         finally { Marshal.FinalReleaseComObject(shortcut); }
     }
+
+    // True when the file name is the name itself or the name with a " (n)" number after it.
+    private static bool NamedAs(string stem, string name) =>
+        stem.Equals(name, StringComparison.OrdinalIgnoreCase)
+        || (stem.Length > name.Length + 3 && stem.EndsWith(')')
+            && stem.StartsWith(name + " (", StringComparison.OrdinalIgnoreCase)
+            && stem[(name.Length + 2)..^1].All(char.IsDigit));
 
     // The shortcut's description, or null if it can't be read.
     private static string? Read(string file)
