@@ -98,10 +98,10 @@ public static partial class SettingsStore
             if (asked.Id.Length > 0
                 && Bastion.BastionWords.NameProblem(asked.Name) is null
                 && System.IO.Path.IsPathFullyQualified(asked.PcFolder)
-                && !asked.PcFolder.Contains("\\..\\", StringComparison.Ordinal)
+                && !HasParentSegment(asked.PcFolder)
                 && (asked.NasFolder.Length <= 0
                     || System.IO.Path.IsPathFullyQualified(asked.NasFolder)
-                    && !asked.NasFolder.Contains("\\..\\", StringComparison.Ordinal))
+                    && !HasParentSegment(asked.NasFolder))
                 && !kept.Any(x => x.Id == asked.Id || string.Equals(x.Name, asked.Name, StringComparison.OrdinalIgnoreCase)))
             {
                 // a lock time Lock doesn't offer is one it won't honour
@@ -111,6 +111,9 @@ public static partial class SettingsStore
         }
         return kept;
     }
+
+    // Whether any segment of the folder, split on either slash, is a parent-directory step.
+    private static bool HasParentSegment(string folder) => folder.Split('\\', '/').Contains("..");
 
     // Keep only the answers this build accepts. An older file could have stored an
     // unknown one (for example a value added by a newer build); that would leave the
