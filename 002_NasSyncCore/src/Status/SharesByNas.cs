@@ -66,7 +66,7 @@ public static class SharesByNas
         // shares reads "2 of 3 shares mounted on 2 NASes".
         return rows.Sum(r => r.Connected).ToString("N0", CultureInfo.CurrentCulture)
             + " of " + StatusRules.Count(mounted, "share") + " mounted on " + Count(rows.Count)
-            + (rows.Sum(r => r.Total) > 0 ? " · " + Words.Gb(free) + " free" : "");
+            + (rows.Sum(r => r.Total) > 0 ? " · " + Words.Size(free) + " free" : "");
     }
 
     /// <summary>"73%", for how much of a bar is filled.</summary>
