@@ -287,7 +287,7 @@ public static class BusyPairs
             return string.Join('/', parts.Take(tooling + 1));
         // A trailing slash marks a folder and keeps its last part; otherwise the file name is
         // dropped, so `a/b/c/d/e/f.txt` gives `a/b/c/d`.
-        return string.Join('/', (path.EndsWith('/') ? parts : parts.SkipLast(1)).Take(4));
+        return string.Join('/', (path.EndsWith('/') || path.EndsWith('\\') ? parts : parts.SkipLast(1)).Take(4));
     }
 
     // One line per folder changed in this run: `<epoch>\t<folder>\t<events>\t<bytes>`. A folder
