@@ -437,7 +437,7 @@ public sealed class Delta(string root)
                 // rest. Null means the file was unreadable or the run was cancelled.
                 full ??= Hashes(path, Checking, run.Stop);
                 if (full == null) return run.Stop.IsCancellationRequested ? Outcome.Busy : Outcome.Engine;
-                if (!full.AsSpan().SequenceEqual(o.Hashes) && Unchanged(path, st0)) continue;
+                if (!full.AsSpan().SequenceEqual(o.Hashes) || !Unchanged(path, st0)) continue;
 
                 FileOps.MakeFolders(dest, PathX.Parent(dp));
                 // The old copy is moved to the new name on the NAS itself, so no file data is
