@@ -188,7 +188,7 @@ public static partial class FailureReason
             if (!Ends(end)) { at++; continue; }
             var line = why.LastIndexOf('\n', at) + 1;     // Drive-letter root or UNC root at the head of this line's own name
             var root = at;
-            for (var s = line; s <= at; s++)
+            for (var s = at; s >= line; s--)
                 if ((s == line || !char.IsLetterOrDigit(why[s - 1]))
                     && ((char.IsAsciiLetter(why[s]) && string.CompareOrdinal(why, s + 1, ":\\", 0, 2) == 0)
                         || string.CompareOrdinal(why, s, @"\\", 0, 2) == 0)) { root = s; break; }
