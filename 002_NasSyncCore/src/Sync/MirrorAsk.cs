@@ -137,7 +137,7 @@ public static class MirrorAsk
             var from_ = Side(from, Lose);
             if (from_ is null) return null;
             if (from_.NoPc || from_.NoOther)
-                return new MirrorFound(from == 1 && !TwoWay.IsThere(other) ? MirrorLook.DestinationEmpty : MirrorLook.UnreadSource);
+                return new MirrorFound(MirrorLook.UnreadSource);
 
             // Item2 of each unread source entry is taken as a folder key, and the source side's
             // cloud-only folders join them; any remaining file that PathSync.Under places beneath
