@@ -813,7 +813,13 @@ public sealed class PairFiles
             // and any .new file left beside a target.
             foreach (var path in Directory.EnumerateFiles(Folder, id + ".*"))
             {
-                File.Delete(path);
+                try
+                {
+                    File.Delete(path);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                }
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
