@@ -176,6 +176,7 @@ public abstract class CopyTarget : IDisposable
             // Known length of an existing file, so Begin and Finish skip setting a length it
             // already has.
             _length = mode == FileMode.Open ? RandomAccess.GetLength(_file) : 0;
+            _end = _length;
         }
 
         public override Microsoft.Win32.SafeHandles.SafeFileHandle Handle => _file;
@@ -190,7 +191,7 @@ public abstract class CopyTarget : IDisposable
         {
             _filled += bytes;
             // Real end of the data, unaffected by the sector padding SendTheRest adds.
-            _end = _at + _filled;
+            _end = Math.Max(_end, _at + _filled);
             if (_filled == NasFlow.Piece)
             {
                 Send(NasFlow.Piece);
