@@ -159,6 +159,7 @@ public sealed class Glob(string pattern)
                     if (i >= s.Length) return false;
 
                     char c = s[i];
+                    if (i == 0 && c == '.' && Token.Neg) return false;
                     bool matched = false;
                     foreach (var (Lo, Hi) in Token.Ranges!)
                     {

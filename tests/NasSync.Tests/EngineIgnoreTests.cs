@@ -25,6 +25,7 @@ public class EngineIgnoreTests
     [InlineData("Regex a|b", "ab", "ab", false)]             // every alternative is anchored
     [InlineData("Name [!a]x", "bx", "bx", true)]
     [InlineData("Name [!a]x", "ax", "ax", false)]
+    [InlineData("Name [!a]x", ".x", ".x", false)]             // a negated set never matches a leading dot either
     public void PatternsMatchTheirKind(string spec, string key, string relKey, bool matches)
     {
         var set = new IgnoreSet();
