@@ -41,7 +41,7 @@ public sealed class NasFlow
     /// </summary>
     private readonly Stack<NasPiece> _free = new();
 
-    /// <summary>Protects <see cref="Busy"/> variable.</summary>
+    /// <summary>Protects <see cref="Busy"/> variable and the counts Note and NoteRead keep.</summary>
     private readonly Lock _lock = new();
 
     /// <summary>
@@ -171,14 +171,20 @@ public sealed class NasFlow
 
     internal void Note(int onTheWay)
     {
-        Most = Math.Max(Most, onTheWay);
-        Sent++;
+        using (_lock.EnterScope())
+        {
+            Most = Math.Max(Most, onTheWay);
+            Sent++;
+        }
     }
 
     internal void NoteRead(int onTheWay)
     {
-        MostRead = Math.Max(MostRead, onTheWay);
-        Asked++;
+        using (_lock.EnterScope())
+        {
+            MostRead = Math.Max(MostRead, onTheWay);
+            Asked++;
+        }
     }
 
     internal NasPiece Take()
