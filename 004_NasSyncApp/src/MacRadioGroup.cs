@@ -43,6 +43,7 @@ public sealed class MacRadioGroup : UserControl
             button.Checked += delegate { if (!_quiet) SelectedIndex = index; };
             _rows.Children.Add(button);
         }
+        if (_selected >= Items.Count) SelectedIndex = -1;
     }
 
     public int SelectedIndex
