@@ -812,9 +812,12 @@ internal static class AddShareDialog
             // partway through; the finally unlocks them on every path.
             hostBox.IsEnabled = userBox.IsEnabled = false;
             SetLink(Link.Busy, "Checking…");
+            int gen = asked;
             try
             {
-                if (!await Task.Run(() => new WindowsNet().Reachable(h)))
+                var reached = await Task.Run(() => new WindowsNet().Reachable(h));
+                if (gen != asked) return;
+                if (!reached)
                 {
                     SetLink(Link.Failed, $"Can't reach {h} on port 445 (SMB). Check the address, that the NAS is on, and that this PC is on its network.");
                     return;
@@ -829,7 +832,7 @@ internal static class AddShareDialog
                     SetLink(Link.Connected, $"Connected to {h}. Choose a share below.");
                     return;
                 }
-                chosenHost = chosenUser = "";
+                if (asked == gen + 1) chosenHost = chosenUser = "";
             }
             finally
             {
