@@ -207,6 +207,7 @@ internal sealed class BastionFileList : UserControl
             folder = "";
         }
         _folder = folder;
+        ShowHeader();
         ShowTools();
         Reload(select);
     }
@@ -527,8 +528,8 @@ internal sealed class BastionFileList : UserControl
         _header.Children.Clear();
         _header.ColumnDefinitions.Clear();
         Columns(_header);
-        // Uses the folder at the time the header is built, which means the constructor and each
-        // sort click.
+        // Uses the folder at the time the header is built, which means the constructor, each Go
+        // and each sort click.
         bool trash = _folder == ".Trash";
         (int set, string key, string text)[] cols =
         [
@@ -658,7 +659,7 @@ internal sealed class BastionFileList : UserControl
         {
             List<BastionEntry> items = e.Items.OfType<Row>().Select(r => r.Entry).ToList();
             // An empty drag, or any drag from inside the Trash, is cancelled.
-            if (items.Count == 0 || _folder == ".Trash")
+            if (items.Count == 0 || _folder == ".Trash" || InTrash)
             {
                 e.Cancel = true;
                 return;
