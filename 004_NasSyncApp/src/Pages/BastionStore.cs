@@ -2490,6 +2490,11 @@ internal static class BastionStore
         fresh.Password = "";
         again.Password = "";
 
+        if (Busy(b.Id) != null)
+        {
+            await Problem("The password wasn't changed", "\"" + b.Name + "\" is busy right now. Try again once it's finished.");
+            return;
+        }
         SetBusy(b.Id, "Changing its password…");
 
         var problem = await Task.Run(() =>
