@@ -418,9 +418,9 @@ internal sealed class BrowserActions
                 if (scanned is { } bytes) list.Add(("Size", Words.Size(bytes) + " (Storage's last scan)"));
                 else if (folder)
                 { // A recursive walk of a big folder can take long, so it stops after eight seconds
-                    // quick turns false when the deadline cuts the walk short, and the text then
-                    // reads as a lower bound.
-                    long total = 0; int seen = 0; var quick = true;
+                    // quick turns false when the deadline or an error cuts the walk short, and the
+                    // text then reads as a lower bound.
+                    long total = 0; int seen = 0; var quick = true; string? walkProblem = null;
                     var tick = Environment.TickCount64;
                     try
                     {
@@ -435,10 +435,11 @@ internal sealed class BrowserActions
                             if (Environment.TickCount64 - tick > 8000) { quick = false; break; }
                         }
                     }
-                    catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException) { quick = false; walkProblem = e.Message; }
                     // A walk stopped at 1,234 entries reads "more than <size> in 1,234+ items"; a
                     // finished walk drops "more than" and "+".
                     list.Add(("Size", (quick ? "" : "more than ") + Words.Size(total) + " in " + seen.ToString("N0", culture) + (quick ? "" : "+") + " items"));
+                    if (walkProblem is not null) list.Add(("Problem", walkProblem));
                 }
                 else if (fi is FileInfo file) list.Add(("Size", Words.Size(file.Length) + $" ({file.Length.ToString("N0", culture)} bytes)"));
                 // A known place shows as device › place; otherwise the parent folder path is
