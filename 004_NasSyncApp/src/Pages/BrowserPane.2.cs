@@ -193,7 +193,7 @@ internal sealed class BrowserPane
     /// <summary>
     /// Raising the generation makes in-flight reads and slow timers discard themselves.
     /// </summary>
-    public void Stop() { _generation++; _watch.Stop(); Loading = false; }
+    public void Stop() { _generation++; _watch.Stop(); var wasLoading = Loading || Slow; Loading = false; Slow = false; if (wasLoading) LoadingChanged?.Invoke(); }
 
     /// <summary>The OS said something changed: one quiet re-read, at most once a second (windows send them in bursts).</summary>
     private void Poke(string p) => State.Post(() =>
