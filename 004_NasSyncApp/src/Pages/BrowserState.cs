@@ -261,9 +261,9 @@ internal sealed partial class BrowserState
             failures = await Task.Factory.StartNew(() => body(job.Cancel.Token), CancellationToken.None,
                 TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
+        catch (Exception ex)
         {
-            // A cancellation counts as no failure; an IO or access error becomes a single failure
+            // A cancellation counts as no failure; any other error becomes a single failure
             // holding its message.
             failures = ex is OperationCanceledException ? new List<string>() : new List<string> { ex.Message };
         }
