@@ -117,9 +117,9 @@ internal static class Dash
             int n = items.Count;
             // Counts how many minWidth columns, each followed by a gap, fit in the width plus one
             // trailing gap: width 400, minWidth 120 and gap 10 give floor(410 / 130) = 3. An
-            // infinite width means one column per item. With no items, a finite width reaches
-            // Math.Clamp with a max of 0 below its min of 1, which Math.Clamp rejects.
-            int wide = double.IsInfinity(width) ? n : Math.Clamp((int)Math.Floor((width + gap) / (minWidth + gap)), 1, n);
+            // infinite width means one column per item. With no items, a finite width gives
+            // Math.Clamp a max of 1, so the range never falls below its min of 1.
+            int wide = double.IsInfinity(width) ? n : Math.Clamp((int)Math.Floor((width + gap) / (minWidth + gap)), 1, Math.Max(1, n));
             // Balances the rows: rows = ceil(n / wide), then wide = ceil(n / rows). For 5 tiles
             // that fit 4 across, that gives 2 rows and 3 columns, so the rows hold 3 and 2 tiles
             // instead of 4 and 1.
