@@ -960,7 +960,7 @@ public sealed partial class DriveMountPage : Page, IShownPage
                 : ("", "");
             // A refusal that isn't about something using the drive is said in its own words,
             // not as "it's in use".
-            var reason = who.Length > 0 || why == "busy" ? "" : why.TrimEnd('.');
+            var reason = who.Length > 0 || why == "busy" || why.StartsWith("busy=", StringComparison.Ordinal) ? "" : why.TrimEnd('.');
             Log.Write("app", c.Name + " couldn't be ejected: " + why +
                              (who.Length > 0 ? " (" + who + (program.Length > 0 ? ", " + program : "") + ")" : ""));
             Say(who.Length > 0
@@ -1141,6 +1141,11 @@ public sealed partial class DriveMountPage : Page, IShownPage
                 // change and read after the change is awaited.
                 if (letter is not null && old.Length > 0)
                     moved = DriveMount.MovePairs(x, old, letter, deviceId: id);
+                // Pairs still waiting at the recorded letter move with it too.
+                if (letter is not null && c.Letter is { Length: > 0 } rec &&
+                    !string.Equals(rec, old, StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(rec, letter, StringComparison.OrdinalIgnoreCase))
+                    moved += DriveMount.MovePairs(x, rec, letter, deviceId: id);
             });
             Log.Write("app", $"{c.Name}: drive letter {(was.Length > 0 ? was : "none")} → {letter ?? "none"}" +
                              (moved > 0 ? $", {moved} File Sync pair(s) moved with it" : ""));
