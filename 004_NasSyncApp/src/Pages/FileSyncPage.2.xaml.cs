@@ -358,7 +358,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
             Background = Mac.Tint(g.Tint, 0.16),
             BorderBrush = Mac.Tint(g.Tint, 0.4),
             BorderThickness = new(0, 0, 0, open ? 1 : 0),
-            CornerRadius = new(0, 8, 0, open ? 0 : 8),
+            CornerRadius = new(0, 8, open ? 0 : 8, 0),
         };
         header.ColumnDefinitions.Add(new()
         {
