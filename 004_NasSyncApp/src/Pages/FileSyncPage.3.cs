@@ -61,6 +61,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
             InstantWords.Schedule(s.Settings),
             s.Settings.FileSync.Pairs.Count,
             s.Settings.FileSync.Pairs.Any(p => p.Enabled),
+            s.Settings.Nas.All().Count > 0,
             s.AgentRunning,
             _message,
             s.Settings.PairSort,
