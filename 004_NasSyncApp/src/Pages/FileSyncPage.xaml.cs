@@ -116,7 +116,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         var free = basic ? s.FileSync.Pairs.FirstOrDefault(p => !s.FileSync.Touched(p.Mode)) : null;
         // The key joins every value the banners are drawn from, including each restore result's
         // problem flag and text, so any change in those gives _banners.Show a different key.
-        var key = $"{basic}|{free?.DisplayName}|{string.Join(",", guarded.Select(p => p.Id))}|{string.Join(",", protect.Select(x => x.p.Id))}|{string.Join(",", emptied.Select(p => p.Id))}|{string.Join(",", restored.Select(x => $"{x.p.Id}/{(x.r!.Value.Problem ? "1" : "0")}/{x.r!.Value.Text}"))}";
+        var key = $"{basic}|{free?.DisplayName}|{string.Join(",", guarded.Select(p => $"{p.Id}/{st.Safety.PauseReason(PairRunner.SafetyKey(p.Id))}"))}|{string.Join(",", protect.Select(x => $"{x.p.Id}/{st.Files.Read(x.p.Id, PairRunner.WriteFaultKey)}"))}|{string.Join(",", emptied.Select(p => $"{p.Id}/{st.Files.Read(p.Id, "emptied")?.Split('|')[0] == "pc"}"))}|{string.Join(",", restored.Select(x => $"{x.p.Id}/{(x.r!.Value.Problem ? "1" : "0")}/{x.r!.Value.Text}"))}";
         _banners.Host.Visibility = guarded.Count + protect.Count + emptied.Count + restored.Count > 0 || basic ? Visibility.Visible : Visibility.Collapsed;
         _banners.Show(key, () =>
         {
