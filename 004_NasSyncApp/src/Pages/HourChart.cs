@@ -164,7 +164,7 @@ internal sealed class HourChart : UserControl
         // unchanged. Minutes since the epoch are divided by 10, so 12:34 and 12:39 UTC match but
         // 12:40 does not.
         var fingerprint = string.Join(
-            "|", string.Join(",", _values), (int)w, _legendShown,
+            "|", string.Join(",", _values), (int)w, _legendShown, _help,
             (long)now.Subtract(DateTime.UnixEpoch).TotalMinutes / 10);
         if (!force && fingerprint == _drawn)
         {
