@@ -328,7 +328,7 @@ public sealed partial class NotesSyncPage : Page, IShownPage
         var pause = n.Configured ? PairRunner.StateNow(st.Files, st.Safety, "notes") : "";
         var safetyKey = PairRunner.SafetyKey("notes");
         var restore = n.Configured ? RestoreResult(st) : null;
-        var key = string.Join("|", st.Basic, n.Configured, n.Vault, n.Nas, pause, st.Safety.PauseReason(safetyKey),
+        var key = string.Join("|", st.Basic, n.Configured, n.Enabled, n.Vault, n.Nas, pause, st.Safety.PauseReason(safetyKey),
             st.Safety.PausedSince(safetyKey), st.Files.Read("notes", "emptied"), restore);
         if (key == _bannerKey) return;
         _bannerKey = key;
