@@ -458,7 +458,7 @@ internal sealed class PerfPanel : UserControl
         double ph = ChartHeight - Top - Bottom;
         _plot = (Top, Top + ph);   // the dashed line's reach, which outlives the drawing
         // A run counts when it ended inside the period, even if it started before it.
-        var shown = _runs.Where(r => r.EndUtc > start).ToList();
+        var shown = _runs.Where(r => r.EndUtc > start && (_metric != "throughput" || r.Throughput is not null)).ToList();
         _empty.Visibility = shown.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         _legend.Visibility = Visibility.Collapsed;
         var span = PerfRanges.Label(_hours);
