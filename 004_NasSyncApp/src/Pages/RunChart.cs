@@ -142,6 +142,7 @@ internal sealed class RunChart : UserControl
         _canvas.Children.Clear();
         _bars.Clear();
         _hover = -1;
+        _band.Visibility = Visibility.Collapsed;
         _caption.Text = Caption;
 
         var start = end.AddHours(-24);
