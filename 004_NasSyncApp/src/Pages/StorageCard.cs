@@ -126,9 +126,10 @@ internal static class StorageCard
 
     /// <summary>
     /// Which card has <paramref name="path"/> under it, the root it was found
-    /// against, and the folders below that root.
+    /// against, and the folders below that root. The Drives card is tried only when
+    /// <paramref name="drives"/> is set.
     /// </summary>
-    public static (string Host, string Unc, string[] Below)? Locate(AppState st, string path)
+    public static (string Host, string Unc, string[] Below)? Locate(AppState st, string path, bool drives = false)
     {
         // Forward slashes become backslashes and trailing separators are dropped, so
         // "//nas/media/Photos/" and "\\nas\media\Photos" are compared alike.
@@ -139,9 +140,9 @@ internal static class StorageCard
         int best = -1;
         // Each share is tried under two roots: its UNC path and its status's Drive path. An empty
         // Drive path is skipped by the length test.
-        foreach (string host in Hosts(st.Settings))
+        foreach (string host in drives ? Hosts(st.Settings).Append(DrivesHost) : Hosts(st.Settings))
             foreach (Mounted s in MountedOn(st, host))
-                foreach (string root in new[] { s.Unc.Replace('/', '\\').TrimEnd('\\'), s.Look.Drive })
+                foreach (string root in new[] { s.Unc.Replace('/', '\\').TrimEnd('\\'), s.Look.Drive.TrimEnd('\\') })
                     if (root.Length > best && root.Length > 0
                         && (string.Equals(p, root, StringComparison.OrdinalIgnoreCase) || p.StartsWith(root + '\\', StringComparison.OrdinalIgnoreCase)))
                     {
@@ -160,7 +161,7 @@ internal static class StorageCard
     public static long? ScannedSize(string path)
     {
         // Returns null when no card's root covers the path, before the store is touched.
-        if (Locate(AppState.Current, path) is not (_, var unc, var rest)) return null;
+        if (Locate(AppState.Current, path, drives: true) is not (_, var unc, var rest)) return null;
         // _recent starts at DateTime.MinValue, so the first call always reads the store; after
         // that, the store is read again only when the cached copy is more than two seconds old.
         if (DateTime.UtcNow - _recent.At > TimeSpan.FromSeconds(2)) _recent = (DateTime.UtcNow, StorageStore.Default.All());
