@@ -295,9 +295,10 @@ public sealed partial class SettingsWindow : Window
         // nothing is built yet, so no section is drawn with the old theme's brushes.
         if (_root.RequestedTheme != appTheme)
         {
-            // The theme change triggers a redraw of its own.
+            // A change of the actual theme triggers a redraw of its own; otherwise build now.
+            var before = _root.ActualTheme;
             _root.RequestedTheme = appTheme;
-            return;
+            if (_root.ActualTheme != before) return;
         }
 
         // On the NAS tab, a changed saved sign-in or a host asked again redraws it.
@@ -673,7 +674,7 @@ public sealed partial class SettingsWindow : Window
 
         // Looked up in Credential Manager on each build; an account of only spaces counts as
         // nothing saved and skips the lookup.
-        bool saved = d.User.Trim().Length > 0 && !string.IsNullOrEmpty(CredentialPasswords.Current.Read(d.User));
+        bool saved = d.User.Trim().Length > 0 && !string.IsNullOrEmpty(CredentialPasswords.Current.Read(d.User.Trim()));
         var password = new PasswordBox
         {
             Password = d.Password,
