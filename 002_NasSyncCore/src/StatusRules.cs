@@ -229,7 +229,7 @@ public static class StatusRules
     /// The Mounts section's light: the nothing-yet states, the plain NAS, and the count of wanted
     /// mounts that made it (or why not).
     /// </summary>
-    public static Light Mount(bool configured, bool enabled, bool running,
+    public static Light Mount(bool configured, bool enabled, bool checking,
                               int total, int connected, int unreachable, bool plain = false,
                               bool nasWithoutShares = false)
     {
@@ -263,11 +263,11 @@ public static class StatusRules
                 ? new Light(enabled ? "No shares yet" : "Auto-mount off", Tone.Off)
                 : new Light("Not set up", Tone.Off);
         var atRest = AtRest();
-        return running ? Working("Checking…", atRest) : atRest;
+        return checking ? Working("Checking…", atRest) : atRest;
     }
 
     /// <summary>The Drives section's light, word for word the overview's Drives summary.</summary>
-    public static Light Drives(bool enabled, bool running,
+    public static Light Drives(bool enabled, bool checking,
                                int total, int connected, int ready, int held, int locked, int failing)
     {
         Light AtRest()
@@ -294,7 +294,7 @@ public static class StatusRules
         }
 
         var atRest = AtRest();
-        return running ? Working("Checking…", atRest) : atRest;
+        return checking ? Working("Checking…", atRest) : atRest;
     }
 
     /// <summary>

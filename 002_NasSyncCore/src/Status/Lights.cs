@@ -198,7 +198,7 @@ public static partial class Lights
         return api;
     }
 
-    public static Light DrivesLight(AppSettings s, AgentStatus? agent, bool running = false)
+    public static Light DrivesLight(AppSettings s, AgentStatus? agent, bool checking = false)
     {
         var chosen = s.DriveMount.Drives;
         // Chosen drives with no agent report are Not checked. With no drives chosen, a null agent
@@ -208,7 +208,7 @@ public static partial class Lights
         var mine = agent?.Drives.Where(x => chosen.Any(c => c.Id == x.Id)).ToList() ?? new();
         // Passes the chosen count, then the counts of present (not absent), connected, held,
         // unreadable and failing drives.
-        return StatusRules.Drives(s.DriveMount.On, running, chosen.Count,
+        return StatusRules.Drives(s.DriveMount.On, checking, chosen.Count,
             mine.Count(x => x.State != "absent"), mine.Count(x => x.State == "connected"),
             mine.Count(x => x.State is "held"), mine.Count(x => x.State == "unreadable"),
             mine.Count(x => x.Failing));
