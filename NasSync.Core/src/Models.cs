@@ -100,23 +100,23 @@ public sealed class Pair
         // copy, and the current value stays unless the save changed it. Example: with was.Name
         // "A", becomes.Name "A" and current "B", the result keeps "B"; if becomes.Name is "C", the
         // result is "C" whatever the current value.
-        Enabled = ahe(Enabled, was.Enabled, becomes.Enabled);
-        Name = ahe(Name, was.Name, becomes.Name);
-        Local = ahe(Local, was.Local, becomes.Local);
-        Nas = ahe(Nas, was.Nas, becomes.Nas);
-        Mode = ahe(Mode, was.Mode, becomes.Mode);
-        Priority = ahe(Priority, was.Priority, becomes.Priority);
-        Hours = ahe(Hours, was.Hours, becomes.Hours);
-        IntervalSeconds = ahe(IntervalSeconds, was.IntervalSeconds, becomes.IntervalSeconds);
+        Enabled = TakeIfChanged(Enabled, was.Enabled, becomes.Enabled);
+        Name = TakeIfChanged(Name, was.Name, becomes.Name);
+        Local = TakeIfChanged(Local, was.Local, becomes.Local);
+        Nas = TakeIfChanged(Nas, was.Nas, becomes.Nas);
+        Mode = TakeIfChanged(Mode, was.Mode, becomes.Mode);
+        Priority = TakeIfChanged(Priority, was.Priority, becomes.Priority);
+        Hours = TakeIfChanged(Hours, was.Hours, becomes.Hours);
+        IntervalSeconds = TakeIfChanged(IntervalSeconds, was.IntervalSeconds, becomes.IntervalSeconds);
         // Lists compare element by element in order, so the same days in a new order count as a
         // change. A changed list is copied with ToList, so this pair never shares the other pair's
         // list; an unchanged one keeps the current instance.
         Days = was.Days.SequenceEqual(becomes.Days) ? Days : becomes.Days.ToList();
         Excludes = was.Excludes.SequenceEqual(becomes.Excludes) ? Excludes : becomes.Excludes.ToList();
-        Protect = ahe(Protect, was.Protect, becomes.Protect);
-        InstantSync = ahe(InstantSync, was.InstantSync, becomes.InstantSync);
-        BusyInsight = ahe(BusyInsight, was.BusyInsight, becomes.BusyInsight);
-        Limit = ahe(Limit, was.Limit, becomes.Limit);
+        Protect = TakeIfChanged(Protect, was.Protect, becomes.Protect);
+        InstantSync = TakeIfChanged(InstantSync, was.InstantSync, becomes.InstantSync);
+        BusyInsight = TakeIfChanged(BusyInsight, was.BusyInsight, becomes.BusyInsight);
+        Limit = TakeIfChanged(Limit, was.Limit, becomes.Limit);
     }
     /// <summary>A short random id for a new pair.</summary>
     public static string NewId() => Guid.NewGuid().ToString("N")[..8];
@@ -132,8 +132,8 @@ public sealed class Pair
         return i >= 0 ? t[(i + 1)..] : t;
     }
 
-    /// <summary>PowerShell-style `If (yours -ne was) { yours } else { ours }`.</summary>
-    internal static T ahe<T>(T now, T was, T becomes) => EqualityComparer<T>.Default.Equals(was, becomes) ? now : becomes;
+    /// <summary>The current value, unless this save changed it from was to becomes.</summary>
+    internal static T TakeIfChanged<T>(T now, T was, T becomes) => EqualityComparer<T>.Default.Equals(was, becomes) ? now : becomes;
 }
 
 /// <summary>A sync pair's direction, as used throughout. (#8)</summary>
