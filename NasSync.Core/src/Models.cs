@@ -22,7 +22,7 @@ public sealed class Pair
     /// one. Take never copies Id, so merging keeps the pair's identity.
     /// </summary>
     public string Id { get; set; } = NewId();
-    /// <summary>Turn an old saved pair off without losing it. (#47)</summary>
+    /// <summary>Turn an old saved pair off without losing it.</summary>
     public bool Enabled { get; set; } = true;
     /// <summary>
     /// When this is blank or only whitespace, DisplayName falls back to the local folder's own
@@ -38,23 +38,23 @@ public sealed class Pair
     public string Mode { get; set; } = PairModes.Both;
     public string Priority { get; set; } = "normal";
     /// <summary>When this pair's bandwidth limit (`Limit`) is lifted, as "start-end" 24h clock hours
-    /// like "22-6" — empty for all hours. (#42)</summary>
+    /// like "22-6" — empty for all hours.</summary>
     public string Hours { get; set; } = "";
     /// <summary>Which days of the week (0 = Sunday … 6 = Saturday) the bandwidth limit applies — empty
-    /// for every day. (#42)</summary>
+    /// for every day.</summary>
     public List<int> Days { get; set; } = new();
-    /// <summary>File types or patterns never synced. (#46)</summary>
+    /// <summary>File types or patterns never synced.</summary>
     public List<string> Excludes { get; set; } = new();
-    /// <summary>Keep what this pair already copied alive (#54).</summary>
+    /// <summary>Keep what this pair already copied alive.</summary>
     public bool Protect { get; set; } = true;
-    /// <summary>Free instant sync — this pair's private switch (#68).</summary>
+    /// <summary>Free instant sync — this pair's private switch.</summary>
     public bool InstantSync { get; set; } = true;
     public bool BusyInsight { get; set; } = true;
     /// <summary>Bandwidth limit: the day and happy-hour GB values as "day:hour", ending in ":paused"
     /// while paused.</summary>
     public string Limit { get; set; } = "";
 
-    /// <summary>Seconds between this pair's own syncs (#69); a manual Sync now works anytime.</summary>
+    /// <summary>Seconds between this pair's own syncs; a manual Sync now works anytime.</summary>
     public int IntervalSeconds { get; set; }
     /// <summary>
     /// True for every mode except those ToPcSide matches. So "to-pc" and "to-pc-keep" give false,
@@ -91,9 +91,9 @@ public sealed class Pair
     /// <summary>The custom name, or the local folder's own name.</summary>
     [JsonIgnore] public string DisplayName => string.IsNullOrWhiteSpace(Name) ? FolderName(Local) : Name.Trim();
 
-    /// <summary>Sync configs are journaled like the inbox (#5): a change made while this app holds
+    /// <summary>Sync configs are journaled like the inbox: a change made while this app holds
     /// unsaved state must not erase one made elsewhere. A field moves only when this save changed it;
-    /// a collection moves only when its content differs. (#54,#55)</summary>
+    /// a collection moves only when its content differs.</summary>
     public void Take(Pair was, Pair becomes)
     {
         // Each field is a three-way merge: was is this save's starting copy, becomes is its edited
@@ -136,7 +136,7 @@ public sealed class Pair
     internal static T TakeIfChanged<T>(T now, T was, T becomes) => EqualityComparer<T>.Default.Equals(was, becomes) ? now : becomes;
 }
 
-/// <summary>A sync pair's direction, as used throughout. (#8)</summary>
+/// <summary>A sync pair's direction, as used throughout.</summary>
 public static class PairModes
 {
     public const string Both = "both";
@@ -226,9 +226,9 @@ public sealed class FileSyncSettings
     /// This is the section-wide interval; each Pair keeps its own IntervalSeconds separately.
     /// </summary>
     public int IntervalSeconds { get; set; } = 300;
-    /// <summary>The default for a pair that keeps none of its own. (#68, #86)</summary>
+    /// <summary>The default for a pair that keeps none of its own.</summary>
     public bool InstantSync { get; set; } = true;
-    /// <summary>Folder syncs running at once; 0 is the words "Unlimited". (#55)</summary>
+    /// <summary>Folder syncs running at once; 0 is the words "Unlimited".</summary>
     public int ParallelPairs { get; set; } = 4;
     /// <summary>
     /// 0 is placed last and stands for Unlimited, matching the meaning ParallelPairs gives it.
@@ -266,7 +266,7 @@ public sealed class NotesSettings
     [JsonIgnore] public bool Configured => Vault.Trim().Length > 0 && Nas.Trim().Length > 0;
 }
 
-/// <summary>Safety catches. (#6)</summary>
+/// <summary>Safety catches.</summary>
 public sealed class SafetySettings
 {
     public bool Enabled { get; set; } = true;
@@ -280,7 +280,7 @@ public sealed class SafetySettings
     public int Percent { get; set; } = 30;
     public int MinimumFiles { get; set; } = 50;
 
-    /// <summary>How long old copies are kept, in days. (#159)</summary>
+    /// <summary>How long old copies are kept, in days.</summary>
     public int VersionsDays { get; set; } = 30;
 }
 
@@ -295,16 +295,16 @@ public sealed class ProtectSettings
     /// <summary>The catch-ups to offer, in whole minutes.</summary>
     public static readonly int[] RansomChoices = { 5, 10, 25, 50 };
 
-    /// <summary>Second line: catch-up window in minutes. (#53)</summary>
+    /// <summary>Second line: catch-up window in minutes.</summary>
     public int RansomMin { get; set; } = 10;
 }
 
-/// <summary>Master switch for alerts. (#166)</summary>
+/// <summary>Master switch for alerts.</summary>
 public sealed class NotificationSettings
 {
     public bool Enabled { get; set; } = true;
 }
-/// <summary>Events that can interrupt you. (#126, #151)</summary>
+/// <summary>Events that can interrupt you.</summary>
 public sealed class AlertSettings
 {
     public bool EmailOn { get; set; } = false;
@@ -316,22 +316,22 @@ public sealed class AlertSettings
     public int SmtpPort { get; set; } = 465;
     public string SmtpSecurity { get; set; } = "ssl";
     public string SmtpUser { get; set; } = "";
-    /// <summary>Allow a plaintext SMTP connection (no encryption). (#151)</summary>
+    /// <summary>Allow a plaintext SMTP connection (no encryption).</summary>
     public bool SmtpInsecure { get; set; } = false;
-    /// <summary>Per-event switches; a missing key means on. (#126)</summary>
+    /// <summary>Per-event switches; a missing key means on.</summary>
     public Dictionary<string, bool> Events { get; set; } = new();
     /// <summary>
     /// A missing key yields true and a stored key yields its own value, so an event name never
     /// recorded is emailed by default.
     /// </summary>
     public bool EmailFor(string ev) => !Events.TryGetValue(ev, out bool on) || on;
-    /// <summary>Hours unreachable before the email, guarding flaky Wi-Fi. (#141)</summary>
+    /// <summary>Hours unreachable before the email, guarding flaky Wi-Fi.</summary>
     public static readonly int[] UnreachChoices = { 1, 2, 4, 8, 12, 24, 48 };
     public int UnreachHours { get; set; } = 4;
-    /// <summary>Free space percent for space-low. (#141)</summary>
+    /// <summary>Free space percent for space-low.</summary>
     public static readonly int[] SpaceChoices = { 5, 10, 15, 20, 25 };
     public int SpacePercent { get; set; } = 10;
-    /// <summary>Quiet hours: from, to, and whether urgent ones still go. (#141)</summary>
+    /// <summary>Quiet hours: from, to, and whether urgent ones still go.</summary>
     public bool QuietOn { get; set; } = false;
     /// <summary>
     /// The defaults 22 and 7 give a window that runs past midnight, so From may be larger than To.
@@ -339,9 +339,9 @@ public sealed class AlertSettings
     public int QuietFrom { get; set; } = 22;
     public int QuietTo { get; set; } = 7;
     public bool QuietUrgent { get; set; } = true;
-    /// <summary>All clear after trouble. (#141)</summary>
+    /// <summary>All clear after trouble.</summary>
     public bool AllClear { get; set; } = true;
-    /// <summary>Weekly summary: off, in the Inbox, or also by email. (#141)</summary>
+    /// <summary>Weekly summary: off, in the Inbox, or also by email.</summary>
     public static readonly string[] WeeklyChoices = { "off", "notify", "email" };
     /// <summary>
     /// Meant to hold one of WeeklyChoices; the default shows the summary in the Inbox only, with no
@@ -349,7 +349,7 @@ public sealed class AlertSettings
     /// </summary>
     public string Weekly { get; set; } = "notify";
 }
-/// <summary>Storage-folder scheduling. (#178)</summary>
+/// <summary>Storage-folder scheduling.</summary>
 public sealed class StorageSettings
 {
     public bool ScheduleOn { get; set; } = true;
@@ -366,7 +366,7 @@ public sealed class StorageSettings
     /// </summary>
     public bool IsOff(string unc) => Off.Any(x => string.Equals(x, unc, StringComparison.OrdinalIgnoreCase));
 }
-/// <summary>The whole setup — App/config.json (#5), pure data.</summary>
+/// <summary>The whole setup — App/config.json, pure data.</summary>
 public sealed class AppSettings
 {
     /// <summary>
@@ -383,18 +383,18 @@ public sealed class AppSettings
     public StorageSettings Storage { get; set; } = new();
     public DriveMountSettings DriveMount { get; set; } = new();
     public List<BastionInfo> Bastions { get; set; } = new();
-    /// <summary>Start with Windows, signed in. (#1,#198)</summary>
+    /// <summary>Start with Windows, signed in.</summary>
     public bool StartAtSignIn { get; set; } = true;
-    /// <summary>Check once a day for a new version and offer it in Settings. (#1,#6)</summary>
+    /// <summary>Check once a day for a new version and offer it in Settings.</summary>
     public bool AutoUpdateCheck { get; set; } = true;
 
-    /// <summary>"system", "light", or "dark". (#26)</summary>
+    /// <summary>"system", "light", or "dark".</summary>
     public string Appearance { get; set; } = Appearances.System;
-    /// <summary>The pair list's order; "manual" uses PairOrder. (#30)</summary>
+    /// <summary>The pair list's order; "manual" uses PairOrder.</summary>
     public string PairSort { get; set; } = PairSorts.Name;
-    /// <summary>Pair ids, for sort "manual". (#30)</summary>
+    /// <summary>Pair ids, for sort "manual".</summary>
     public List<string> PairOrder { get; set; } = new();
-    /// <summary>The NAS list's remembered order; "" is the normal order. (#30)</summary>
+    /// <summary>The NAS list's remembered order; "" is the normal order.</summary>
     public List<string> ShareOrder { get; set; } = new();
 
     /// <summary>
@@ -408,7 +408,7 @@ public sealed class AppSettings
     /// </summary>
     public Pair? FindPair(string id) => FileSync.Pairs.FirstOrDefault(p => p.Id == id);
 
-    /// <summary>The pair list in the current display order. (#30)</summary>
+    /// <summary>The pair list in the current display order.</summary>
     public List<Pair> Sorted(IEnumerable<Pair> pairs) => PairSorts.Sorted(pairs, PairSort, PairOrder);
 
     /// <summary>A host-prefixed, lower-cased share key for the manual order list. A shared name is not
@@ -445,7 +445,7 @@ public static class Appearances
     public static readonly string[] All = { System, Light, Dark };
 }
 
-/// <summary>How the pair list is ordered. (#30)</summary>
+/// <summary>How the pair list is ordered.</summary>
 public static class PairSorts
 {
     public const string Name = "name";
@@ -466,7 +466,7 @@ public static class PairSorts
 
 /// <summary>Sort like a person reads: case aside, digit runs by value, so "Folder 2" comes before
 /// "Folder 10". Implemented here rather than delegated to a registered sorting table, so the order is
-/// identical on every Windows and .NET version and needs no admin setup. (#30)</summary>
+/// identical on every Windows and .NET version and needs no admin setup.</summary>
 public sealed class NaturalOrder : IComparer<string>
 {
     /// <summary>
@@ -486,7 +486,7 @@ public sealed class NaturalOrder : IComparer<string>
             if (char.IsDigit(x[i]) && char.IsDigit(y[j]))
             {
                 // A run of digits, leading zeros aside, compares by how many digits remain and then
-                // digit by digit. (#30)
+                // digit by digit.
                 int i0 = i, j0 = j;
                 while (i < x.Length && char.IsDigit(x[i])) i++;
                 while (j < y.Length && char.IsDigit(y[j])) j++;
