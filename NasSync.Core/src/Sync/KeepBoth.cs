@@ -196,7 +196,7 @@ internal sealed class KeepBoth(PairFiles files, string id, string src, string ds
     }
 
     /// <param name="from">Also recognised for what it is, every time the source still holds it — a first overwrite
-    /// is not guaranteed to be the later one (PC 1.14.70: two edits in one tick and the copy was guessed late from the timestamp).</param>
+    /// is not guaranteed to be the later one (two edits in one tick can make the copy look the later one by its timestamp).</param>
     private string Aside(string rel, string from)
     {
         // ...or misses its first self and parks the same text a second time — (kept …) (kept …) (kept …) — or calls
