@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using RO = System.Text.RegularExpressions.RegexOptions;
 
 namespace NasSync.Core;
 
@@ -24,8 +23,8 @@ namespace NasSync.Core;
 /// </summary>
 public static class LogLines
 {
-    private const RO O = RO.CultureInvariant;
-    private const RO I = RO.IgnoreCase | RO.CultureInvariant;
+    private const RegexOptions Invariant = RegexOptions.CultureInvariant;
+    private const RegexOptions InvariantIgnoreCase = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
     private const StringComparison Exact = StringComparison.Ordinal;
 
     /// <summary>
@@ -496,7 +495,7 @@ public static class LogLines
         // S and Literals read only constants, because Shapes is built while the class's statics
         // are initialised and a static field declared below it would still be null then.
         var (lead, needle) = Literals(pattern);
-        return new(lead, needle, new Regex(pattern, O), kind);
+        return new(lead, needle, new Regex(pattern, Invariant), kind);
     }
 
     /// <summary>
@@ -595,10 +594,10 @@ public static class LogLines
     /// characters), 'HH:mm:ss.fff ' (13), and a weekday, month, padded day, time, a word and a
     /// four-digit year followed by ': '.
     /// </summary>
-    private static readonly Regex Time = new(@"^(?:[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}:[0-9]{2}:[0-9]{2} |[0-9]{2}:[0-9]{2}:[0-9]{2}\.[0-9]{3} |[A-Z][a-z]{2} [A-Z][a-z]{2} [ 0-9][0-9] [0-9]{2}:[0-9]{2}:[0-9]{2} [^ :]+ [0-9]{4}: )", O);
+    private static readonly Regex Time = new(@"^(?:[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}:[0-9]{2}:[0-9]{2} |[0-9]{2}:[0-9]{2}:[0-9]{2}\.[0-9]{3} |[A-Z][a-z]{2} [A-Z][a-z]{2} [ 0-9][0-9] [0-9]{2}:[0-9]{2}:[0-9]{2} [^ :]+ [0-9]{4}: )", Invariant);
 
     // A file that was busy or changed while it was copied.
-    private static readonly Regex Busy = new("in use by another program|has something in it open|used by another process|modified during synchronization|Destination updated during synchronization", I);
+    private static readonly Regex Busy = new("in use by another program|has something in it open|used by another process|modified during synchronization|Destination updated during synchronization", InvariantIgnoreCase);
 
     // The app's own sentences, tried in order.
     private static readonly Shape[] Shapes =
@@ -741,34 +740,34 @@ public static class LogLines
     private static readonly Regex Exit = new("^finished \\(exit ([0-9]+)", RegexOptions.CultureInvariant);
 
     // 'N failed', 'N skipped' in a run's summary.
-    private static readonly Regex FailedCount = new("([0-9]+) failed", O);
+    private static readonly Regex FailedCount = new("([0-9]+) failed", Invariant);
     /// <summary>
     /// Both counts read the first 'N failed' or 'N skipped' in a line.
     /// </summary>
-    private static readonly Regex SkippedCount = new("([0-9]+) skipped", O);
+    private static readonly Regex SkippedCount = new("([0-9]+) skipped", Invariant);
 
     // Zero counts and phrases that only look like trouble, taken out before the word tests.
-    private static readonly Regex Zero = new(@"\b0 (failed|errors?|skipped|conflicts?)\b|\b0 moved to quarantine\b|\b0 couldn['’]t be moved\b|no conflict copy|ransomware-like names|waiting for (this|these) drives?", O);
-    private static readonly Regex WarnFirst = new(@"\(see the warnings in NAS Sync\)|changed while they were copied, so the next sync takes them|are ignored as chosen", O);
+    private static readonly Regex Zero = new(@"\b0 (failed|errors?|skipped|conflicts?)\b|\b0 moved to quarantine\b|\b0 couldn['’]t be moved\b|no conflict copy|ransomware-like names|waiting for (this|these) drives?", Invariant);
+    private static readonly Regex WarnFirst = new(@"\(see the warnings in NAS Sync\)|changed while they were copied, so the next sync takes them|are ignored as chosen", Invariant);
     /// <summary>
     /// Word boundaries limit most entries to whole words, but stems such as 'quarantin' and
     /// '\bcrash' match longer forms like 'quarantined' and 'crashed' too.
     /// </summary>
-    private static readonly Regex Bad = new(@"\berrors?\b|\bfailed\b|\bfail(ure|s|ing)?\b|\bfatal\b|couldn['’]t|could not|can['’]t\b|\bcannot\b|permission denied|not permitted|operation not|access (is )?denied|\bis denied\b|paused by safety|paused for safety|stopped for safety|paused by file protection|quarantin|malware|ransomware|no space|not enough (free )?space|disk (is )?full|timed out|\baborted\b|\bcrash|hardware problem|connection to the NAS was lost|not all of [0-9]+ folder", I);
+    private static readonly Regex Bad = new(@"\berrors?\b|\bfailed\b|\bfail(ure|s|ing)?\b|\bfatal\b|couldn['’]t|could not|can['’]t\b|\bcannot\b|permission denied|not permitted|operation not|access (is )?denied|\bis denied\b|paused by safety|paused for safety|stopped for safety|paused by file protection|quarantin|malware|ransomware|no space|not enough (free )?space|disk (is )?full|timed out|\baborted\b|\bcrash|hardware problem|connection to the NAS was lost|not all of [0-9]+ folder", InvariantIgnoreCase);
     /// <summary>
     /// Consulted only after Bad has matched, to lower a failure that is retried.
     /// </summary>
-    private static readonly Regex Retried = new(@"next try|\btrying\b|\bretry|try again in|again in [0-9]|\btried again\b|\btries again\b", I);
+    private static readonly Regex Retried = new(@"next try|\btrying\b|\bretry|try again in|again in [0-9]|\btried again\b|\btries again\b", InvariantIgnoreCase);
     /// <summary>
     /// Anchored, so a line counts only when it opens with one of these words.
     /// </summary>
-    private static readonly Regex GoodStart = new(@"^(mounted|connected|reconnected|resumed|unlocked|installed|updated|restored)\b", I);
-    private static readonly Regex WarnWords = new(@"\bskipp(ed|ing)\b|\bconflicts?\b|\bpaused\b|\bpausing\b|\bcancell?ed\b|disconnected|no answer|didn['’]t answer|unavailable|already running|<=\?=>|\bwarning\b|not mounted|not connected|\bstopped\b|\bwaiting\b|(not|isn['’]t) encrypted|isn['’]t answering|\boffline\b|unreachable|\bmissing\b|not installed|partially transferred", I);
-    private static readonly Regex Good = new(@"\bup to date\b|everything is in sync|\bfinished\b|\bcompleted?\b", I);
+    private static readonly Regex GoodStart = new(@"^(mounted|connected|reconnected|resumed|unlocked|installed|updated|restored)\b", InvariantIgnoreCase);
+    private static readonly Regex WarnWords = new(@"\bskipp(ed|ing)\b|\bconflicts?\b|\bpaused\b|\bpausing\b|\bcancell?ed\b|disconnected|no answer|didn['’]t answer|unavailable|already running|<=\?=>|\bwarning\b|not mounted|not connected|\bstopped\b|\bwaiting\b|(not|isn['’]t) encrypted|isn['’]t answering|\boffline\b|unreachable|\bmissing\b|not installed|partially transferred", InvariantIgnoreCase);
+    private static readonly Regex Good = new(@"\bup to date\b|everything is in sync|\bfinished\b|\bcompleted?\b", InvariantIgnoreCase);
     /// <summary>
     /// Case-sensitive and anchored: the engine's progress messages, which are neither good nor bad.
     /// </summary>
-    private static readonly Regex Quiet = new(@"^(No updates to propagate|Nothing to do|Looking for changes|Reconciling changes|Propagating updates|Contacting server|Connected \[|Waiting for changes from server|Update detection|UNISON [0-9]|Unison [0-9])", O);
+    private static readonly Regex Quiet = new(@"^(No updates to propagate|Nothing to do|Looking for changes|Reconciling changes|Propagating updates|Contacting server|Connected \[|Waiting for changes from server|Update detection|UNISON [0-9]|Unison [0-9])", Invariant);
 
     /// <summary>
     /// Lead is empty when the pattern opens with an operator, and Needle is empty when no required
