@@ -1,5 +1,5 @@
 /*
- * Walks one or both sides: it builds a root Folder per side, then lets Trav.Run call the lambda
+ * Walks one or both sides: it builds a root Folder per side, then lets SharedWalk.Run call the lambda
  * for each folder on up to `threads` threads. The lambda reads the folder, filters its entries,
  * passes its files to `found` and returns its subfolders. `gate` guards `over`, `noRoot`, `unread`
  * and every call to `found`, so `found` never runs twice at once. Once Run returns, `over` is set,
@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Threading;
 using NasSync.Core.Storage;
 using NasSync.Engine;
-using Trav = NasSync.Core.Storage.SharedWalk;
 
 namespace NasSync.Core.Sync;
 
@@ -54,7 +53,7 @@ internal static class SyncedFiles
             if (f.Key.Length == 0) noRoot[f.Side] = true;
             else unread.Add((f.Side, f.Key));
         }
-        var out2 = Trav.Run(roots, threads, f =>
+        var stuck = SharedWalk.Run(roots, threads, f =>
         {
             var (s, path, rel, key) = f;
             var list = FolderEntries.Read(path, out int err);
@@ -96,10 +95,10 @@ internal static class SyncedFiles
             lock (gate)
                 if (over) return [];
                 else found(files);
-            // These folders go back to Trav.Run as this folder's children.
+            // These folders go back to SharedWalk.Run as this folder's children.
             return folders;
         }, ct, tick, null, stuckAfter ?? TimeSpan.FromSeconds(60), "NAS Sync count");
         // Folders the walk did not get to are reported like unreadable ones.
-        lock (gate) { over = true; foreach (var f in out2) Miss(f); return ct.IsCancellationRequested ? default : new(noRoot[0], noRoot[1], [.. unread]); }
+        lock (gate) { over = true; foreach (var f in stuck) Miss(f); return ct.IsCancellationRequested ? default : new(noRoot[0], noRoot[1], [.. unread]); }
     }
 }
