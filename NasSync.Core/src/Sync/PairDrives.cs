@@ -79,7 +79,7 @@ public static class PairDrives
         // Builds one side's note line and records the first side whose letter now holds a
         // different share or drive. It yields "" for a path with no letter or on the Windows
         // drive.
-        string arr(string side, string path)
+        string NoteLine(string side, string path)
         {
             if (Letter(path, m) is not { } letter) return "";
             var noted = Noted(files, p.Id, side, path);
@@ -100,7 +100,7 @@ public static class PairDrives
             // a share, a drive, nothing or something unreadable; the old note is then dropped.
             return "";
         }
-        var written = arr("pc", p.Local.Trim()) + arr("nas", p.Nas.Trim());
+        var written = NoteLine("pc", p.Local.Trim()) + NoteLine("nas", p.Nas.Trim());
         // On a mismatch the stored notes are left as they were for the caller to resolve. Notes
         // that match what is stored are not rewritten.
         if (other is not null || (files.Read(p.Id, NotedFile) ?? "") == written.Trim()) return other;
@@ -151,13 +151,13 @@ public static class PairDrives
         if (has(at)) return new(Where.Here, letter);
         // The scan skips this letter and the Windows drive. Take(2) is enough to tell a single
         // holder from several.
-        var on2 = m.Letters().Where(l => !string.Equals(l, letter, StringComparison.OrdinalIgnoreCase)
+        var holders = m.Letters().Where(l => !string.Equals(l, letter, StringComparison.OrdinalIgnoreCase)
                                          && Letter(l, m) != null && has(m.At(l))).Take(2).ToList();
         var gone = at.Has == LetterHas.Nothing;
         // For example, a drive noted on N:, with N: empty and the drive only at P:, gives
         // Elsewhere "P:" with Free set. If the drive is at both P: and Q:, an empty N: reads Away
         // instead.
-        return on2 is [_] ? new(Where.Elsewhere, on2[0], gone)
+        return holders is [_] ? new(Where.Elsewhere, holders[0], gone)
             : gone ? new(Where.Away, "", true)
             : new(at.Has == LetterHas.Unreadable ? Where.Unknown : Where.Another, letter);
     }

@@ -1103,7 +1103,7 @@ public sealed partial class SafetyCheck
     private static (string Been, string Now) NotListed(Dictionary<string, string> was, string shown, string now)
     {
         // Paths whose shown line differed from the baseline were part of what the user saw.
-        var out2 = new HashSet<string>(StringComparer.Ordinal);
+        var seenChanged = new HashSet<string>(StringComparer.Ordinal);
         var been = new StringBuilder();
         foreach (var line in Lines(shown))
             if (Entry(line) is (var path, var value))
@@ -1111,15 +1111,15 @@ public sealed partial class SafetyCheck
                 // A shown line kept as "been" matched the baseline at the time the list was shown.
                 if (was.TryGetValue(path, out var off) && SameFile(off, value))
                     been.Append(line + '\n');
-                else out2.Add(path);
+                else seenChanged.Add(path);
             }
         // When every shown line matched, the current listing is used as it is.
-        if (out2.Count == 0) return (been.ToString(), now);
-        var nov = new StringBuilder();
+        if (seenChanged.Count == 0) return (been.ToString(), now);
+        var nowLeft = new StringBuilder();
         foreach (var line in Lines(now))
-            if (Entry(line) is (var path, _) && !out2.Contains(path))
-                nov.Append(line + '\n');
-        return (been.ToString(), nov.ToString());
+            if (Entry(line) is (var path, _) && !seenChanged.Contains(path))
+                nowLeft.Append(line + '\n');
+        return (been.ToString(), nowLeft.ToString());
     }
 
     /// <summary>Whether a change between two listings would pause the pair.</summary>
@@ -2310,9 +2310,9 @@ public sealed partial class SafetyCheck
             }))
             return null;
 
-        // more2 holds lines to add back, instead holds replacement values, without holds paths to
+        // addBack holds lines to add back, instead holds replacement values, without holds paths to
         // drop, and put holds copies expected to exist.
-        var more2 = new Dictionary<string, string>(StringComparer.Ordinal);
+        var addBack = new Dictionary<string, string>(StringComparer.Ordinal);
         var instead = new Dictionary<string, string>(StringComparer.Ordinal);
         var without = new HashSet<string>(StringComparer.Ordinal);
         var put = new Dictionary<string, Act>(StringComparer.Ordinal);
@@ -2321,7 +2321,7 @@ public sealed partial class SafetyCheck
             var key = KeyOf(path);
             // A file that vanished with no act of the sync is added back, so its deletion is still
             // judged.
-            if (acts.Last(key) is not { } act) more2[path] = value;
+            if (acts.Last(key) is not { } act) addBack[path] = value;
             else if (act.Kind == 'P') put[key] = act;
         }
         foreach (var (path, was, value) in changed)
@@ -2361,29 +2361,29 @@ public sealed partial class SafetyCheck
                         instead[here.Path] = Undated(act.Size);
                 }
                 else if (sawAt.ContainsKey(key) || act.At <= upTo && act.At > own.Seen(side))
-                    more2["./" + act.Path] = Undated(act.Size);
+                    addBack["./" + act.Path] = Undated(act.Size);
             }
         }
 
         // Example: 1000 lines now, 3 left out, 2 added back gives a total of 999.
-        var all = total ?? lines - without.Count + more2.Count;
+        var all = total ?? lines - without.Count + addBack.Count;
         // Fewer than 1 in 20 outside changes count as slight. With 1000 lines, 49 are slight and
         // 50 are not.
-        var slight = (more2.Count + instead.Count) * 20L < all;
+        var slight = (addBack.Count + instead.Count) * 20L < all;
         // The counts are taken before slight changes are cleared, so a reason can still be judged
         // on them. Only the returned listing accepts them.
-        var found = new Meanwhile(more2.Count, instead.Count, without.Count, differs, all, null)
+        var found = new Meanwhile(addBack.Count, instead.Count, without.Count, differs, all, null)
         {
             Disks = [.. instead.Keys.Where(p => VirtualDisks.CouldBe(p))]
         };
         if (slight)
         {
-            more2.Clear();
+            addBack.Clear();
             instead.Clear();
         }
         // A Listing is attached only when something really has to be added, replaced or dropped.
-        return more2.Count + instead.Count + without.Count != 0
-            ? found with { Listing = With(now, more2, instead, without) }
+        return addBack.Count + instead.Count + without.Count != 0
+            ? found with { Listing = With(now, addBack, instead, without) }
             : found;
     }
 
