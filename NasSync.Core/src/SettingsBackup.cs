@@ -1555,14 +1555,14 @@ public static class SettingsBackup
     {
         // When SpillClash finds a clash for this pair among all, the text names the pair it
         // reports first and the words it gives for why.
-        string about = FillSpill.SpillClash(x, all) is var (own, sheIs, both)
-            ? $", Fill & Spill waits (the \"{own.DisplayName}\" pair {sheIs})" : "";
+        string about = FillSpill.SpillClash(x, all) is var (waitsOn, why, _)
+            ? $", Fill & Spill waits (the \"{waitsOn.DisplayName}\" pair {why})" : "";
         foreach (Pair other in all.Where(q => q.Id != x.Id && q.Limit.Length > 0))
         {
             // Each other pair with a Limit is tested alone against this pair. The third element
             // picks the reason: overlapping PC folders, or this pair copying into the other's
             // spill target.
-            if (FillSpill.SpillClash(other, new[] { other, x }) is var (mine, her, shares))
+            if (FillSpill.SpillClash(other, new[] { other, x }) is var (_, _, shares))
             {
                 about += $", the \"{other.DisplayName}\" pair's Fill & Spill waits " +
                     (shares ? "(the two pairs' PC folders overlap)" : "(this pair copies files where it spills)");

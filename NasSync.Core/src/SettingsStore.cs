@@ -323,12 +323,12 @@ public static partial class SettingsStore
         // The Pairs, Safety and Alerts folders sit next to the settings file. They are found from
         // its full path, so a relative path still resolves.
         var folder = Path.GetDirectoryName(Path.GetFullPath(path))!;
-        var inBack = new Sync.PairFiles(Path.Combine(folder, "Pairs"));
-        var was = new Sync.SafetyCheck(Path.Combine(folder, "Safety"));
-        Sync.PairMemory.Changing(before, s, inBack, was); // under the lock
+        var files = new Sync.PairFiles(Path.Combine(folder, "Pairs"));
+        var safety = new Sync.SafetyCheck(Path.Combine(folder, "Safety"));
+        Sync.PairMemory.Changing(before, s, files, safety); // under the lock
         // Write comes after Changing, so the file is saved only when Changing returns normally.
         Write(s, path);
-        Sync.Attention.Changed(before, s, inBack, was, Alerts.AlertCenter.ForgetIn(Path.Combine(folder, "Alerts")));
+        Sync.Attention.Changed(before, s, files, safety, Alerts.AlertCenter.ForgetIn(Path.Combine(folder, "Alerts")));
         return s;
     });
 

@@ -275,14 +275,14 @@ public static class Resolve
     {
         // The pattern builder gets each item's path with its folder flag. It is called once for
         // each way below, and the same list is passed each time.
-        var its = items.Select(i => (i.Issue.Path, i.Folder)).ToList();
+        var paths = items.Select(i => (i.Issue.Path, i.Folder)).ToList();
         // The folders choice only makes sense when some file sits inside a parent folder.
         // Top-level items and folders don't count toward this.
         var hasChild = items.Any(i => !i.Folder && !i.Top && i.Parent.Length > 0);
         var none = !items.Any(i => i.Folder);
         var allFolders = items.All(i => i.Folder);
 
-        var (only, first) = Sync.Attention.ExcludePatterns(its, Sync.ExcludeHow.Items);
+        var (only, first) = Sync.Attention.ExcludePatterns(paths, Sync.ExcludeHow.Items);
         var list = new List<ExcludeChoice>();
         // The items choice is added first whenever it yields patterns, so index 0, which First and
         // TooMany treat as the default, is usually this choice.
@@ -290,7 +290,7 @@ public static class Resolve
             items.Count > 1 ? "Only these " + Count(items) : allFolders ? "Only this folder" : "Only this file", only, first));
         if (hasChild)
         {
-            var (folders, f2) = Sync.Attention.ExcludePatterns(its, Sync.ExcludeHow.Folders);
+            var (folders, f2) = Sync.Attention.ExcludePatterns(paths, Sync.ExcludeHow.Folders);
             // The label depends on how many folder patterns came back and on whether any items are
             // folders. For example, three files in two folders give "The 2 folders they're in".
             // When folders are mixed in, the label adds "and the folders".
@@ -298,7 +298,7 @@ public static class Resolve
                 list.Add(new(Sync.ExcludeHow.Folders, folders.Count == 1 ? "The folder " + (items.Count == 1 ? "it's" : "they're") + " in"
                     : none ? "The " + N(folders.Count) + " folders they're in" : "The folders they're in, and the folders", folders, f2));
         }
-        var (names, f3) = Sync.Attention.ExcludePatterns(its, Sync.ExcludeHow.Names);
+        var (names, f3) = Sync.Attention.ExcludePatterns(paths, Sync.ExcludeHow.Names);
         if (names.Count > 0)
         {
             // The items' own names are meant when all of them are folders, or when some file has

@@ -199,9 +199,9 @@ public static class BusyPairs
         // first anchors the learning period, and it keeps both windows from reaching back before
         // the earliest recorded hour.
         var first = past.Min(h => h.Hour);
-        PairActivity last1(int hours)
+        PairActivity LastHours(int hours)
         {
-            // The window covers the current hour plus the hours − 1 before it, so last1(24) spans
+            // The window covers the current hour plus the hours − 1 before it, so LastHours(24) spans
             // 23 full hours plus the partial current one.
             var from = System.Math.Max(first, cur - (hours - 1) * 3600L);
             var b = past.Where(h => h.Hour >= from).ToList();
@@ -218,8 +218,8 @@ public static class BusyPairs
         }
         var verdict = new BusyVerdict
         {
-            Day = last1(24),
-            Week = last1(168),
+            Day = LastHours(24),
+            Week = LastHours(168),
             UsualPerHour = usual
         };
         // Span is measured from the start of the earliest bucket. Under 48 hours, both windows are

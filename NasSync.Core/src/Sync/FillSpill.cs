@@ -154,8 +154,8 @@ public static partial class FillSpill
     }
 
     /// <summary>Why a pair's spill waits on another pair, as the card says it.</summary>
-    public static string SpillWaitText(string other, string sheIs, bool shares) =>
-        $"Fill & Spill waits: the \"{other}\" pair {sheIs}" + (shares ? "." : ", where this pair spills.");
+    public static string SpillWaitText(string other, string why, bool shares) =>
+        $"Fill & Spill waits: the \"{other}\" pair {why}" + (shares ? "." : ", where this pair spills.");
 
     /// <summary>Why two pairs can't share a NAS folder when one of them spills there, or null when neither has a limit.</summary>
     public static string? ShareProblem(Pair p, Pair other) =>
@@ -176,7 +176,7 @@ public static partial class FillSpill
     /// this one's or inside or around it (Shares), or one that copies files into the NAS folder
     /// this pair spills to. Null when the pair has no limit or nothing is in its way.
     /// </summary>
-    public static (Pair Own, string SheIs, bool Shares)? SpillClash(Pair p, IEnumerable<Pair> all)
+    public static (Pair Other, string Why, bool Shares)? SpillClash(Pair p, IEnumerable<Pair> all)
     {
         if (p.Limit.Length == 0) return null;
         static bool Meet(string a, string b) => PairCheck.Meet(a.Trim(), b.Trim());
@@ -205,7 +205,7 @@ public static partial class FillSpill
     public static string Short(Pair p, IReadOnlyList<Pair> pairs, long? used, SpillWait? wait)
     {
         if (p.LimitPaused) return "paused";
-        if (SpillClash(p, pairs) is var (own, sheIs, _)) return $"waits: the \"{own.DisplayName}\" pair {sheIs}";
+        if (SpillClash(p, pairs) is var (other, why, _)) return $"waits: the \"{other.DisplayName}\" pair {why}";
         if (wait is not null) return "waits: " + wait.Why;
         if (p.LimitGB is not var (day, _)) return "no limit";
         return used is { } u ? $"{Status.Words.Size(u)} of {day} GB on this PC" : $"up to {day} GB on this PC";

@@ -87,9 +87,9 @@ public static class PairCheck
         // off with clashes.
         if (clashes && list.Count == 0)
         {
-            string? their = PairClash.Problem(p, s, m);
-            if (their is not null)
-                list.Add(their);
+            string? clash = PairClash.Problem(p, s, m);
+            if (clash is not null)
+                list.Add(clash);
         }
         if (!PairModes.IsValid(p.Mode))
             list.Add("Choose a direction.");
