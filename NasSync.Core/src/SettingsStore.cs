@@ -141,21 +141,21 @@ public static partial class SettingsStore
         if (!ProtectSettings.RansomChoices.Contains(s.Protect.RansomMin)) s.Protect.RansomMin = 10;
         s.Notifications ??= new NotificationSettings();
         s.Alerts ??= new AlertSettings();
-        var al = s.Alerts;
-        al.EmailTo = (al.EmailTo ?? "").Trim();
-        al.SmtpHost = (al.SmtpHost ?? "").Trim();
-        al.SmtpUser = (al.SmtpUser ?? "").Trim();
+        var alerts = s.Alerts;
+        alerts.EmailTo = (alerts.EmailTo ?? "").Trim();
+        alerts.SmtpHost = (alerts.SmtpHost ?? "").Trim();
+        alerts.SmtpUser = (alerts.SmtpUser ?? "").Trim();
         // Ports outside 1 to 65535, including 0, become 465. Any security word except starttls
         // becomes ssl, including null or starttls in another case.
-        al.SmtpPort = al.SmtpPort is > 0 and <= 65535 ? al.SmtpPort : 465;
-        al.SmtpSecurity = al.SmtpSecurity == "starttls" ? "starttls" : "ssl";
-        al.Events ??= [];
-        al.UnreachHours = AlertSettings.UnreachChoices.Contains(al.UnreachHours) ? al.UnreachHours : 4;
-        al.SpacePercent = AlertSettings.SpaceChoices.Contains(al.SpacePercent) ? al.SpacePercent : 10;
+        alerts.SmtpPort = alerts.SmtpPort is > 0 and <= 65535 ? alerts.SmtpPort : 465;
+        alerts.SmtpSecurity = alerts.SmtpSecurity == "starttls" ? "starttls" : "ssl";
+        alerts.Events ??= [];
+        alerts.UnreachHours = AlertSettings.UnreachChoices.Contains(alerts.UnreachHours) ? alerts.UnreachHours : 4;
+        alerts.SpacePercent = AlertSettings.SpaceChoices.Contains(alerts.SpacePercent) ? alerts.SpacePercent : 10;
         // Each hour is clamped into 0 to 23 on its own: -1 becomes 0 and 30 becomes 23.
-        al.QuietFrom = Math.Clamp(al.QuietFrom, 0, 23);
-        al.QuietTo = Math.Clamp(al.QuietTo, 0, 23);
-        al.Weekly = AlertSettings.WeeklyChoices.Contains(al.Weekly) ? al.Weekly : "notify";
+        alerts.QuietFrom = Math.Clamp(alerts.QuietFrom, 0, 23);
+        alerts.QuietTo = Math.Clamp(alerts.QuietTo, 0, 23);
+        alerts.Weekly = AlertSettings.WeeklyChoices.Contains(alerts.Weekly) ? alerts.Weekly : "notify";
         s.Storage ??= new StorageSettings();
         // Off entries are deduplicated ignoring case, while PairOrder and ShareOrder below keep
         // case-sensitive entries.

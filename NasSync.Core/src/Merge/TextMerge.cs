@@ -147,10 +147,10 @@ public sealed class TextMerge
             if (part.Hunk < 0) { lines.Add((_newRaw[part.NewLine], false)); continue; }
 
             var block = _blocks[part.Hunk];
-            var pick_ = pick(part.Hunk);
-            if (pick_ != MergePick.New)
+            var chosen = pick(part.Hunk);
+            if (chosen != MergePick.New)
                 for (var i = 0; i < block.OldCount; i++) lines.Add((_oldRaw[block.OldStart + i], true));
-            if (pick_ != MergePick.Version)
+            if (chosen != MergePick.Version)
                 for (var i = 0; i < block.NewCount; i++) lines.Add((_newRaw[block.NewStart + i], false));
         }
 

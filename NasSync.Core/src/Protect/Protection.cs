@@ -2180,37 +2180,37 @@ public sealed partial class Protection
         {
             return "The folder it was in isn't available right now (" + host + "). Choose Put Back To a Folder to pick another.";
         }
-        var dest1 = Path.GetDirectoryName(wanted) ?? "";
+        var destFolder = Path.GetDirectoryName(wanted) ?? "";
         var stem = Path.GetFileNameWithoutExtension(wanted);
         var ext = Path.GetExtension(wanted);
         var dest = wanted;
         for (var n = 2; File.Exists(dest) || Directory.Exists(dest); n++)
         {
-            dest = Path.Combine(dest1, $"{stem} {n}{ext}");
+            dest = Path.Combine(destFolder, $"{stem} {n}{ext}");
         }
         try
         {
             if (folder is null)
             {
-                Directory.CreateDirectory(dest1);
+                Directory.CreateDirectory(destFolder);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
-        if (!Directory.Exists(dest1))
+        if (!Directory.Exists(destFolder))
         {
-            return "Its folder isn't there (" + dest1 + "). Choose Put Back To a Folder to pick another.";
+            return "Its folder isn't there (" + destFolder + "). Choose Put Back To a Folder to pick another.";
         }
         var key = VaultKey();
         if (key is null)
         {
             return "The quarantine can't be opened.";
         }
-        var partial = Path.Combine(dest1, ".nassync-partial-" + Guid.NewGuid().ToString("N"));
+        var partial = Path.Combine(destFolder, ".nassync-partial-" + Guid.NewGuid().ToString("N"));
         var digest = Unseal(f.Held, partial, key);
         if (digest is null)
         {
             TryDelete(partial);
-            return "It couldn't be written to " + dest1 + ".";
+            return "It couldn't be written to " + destFolder + ".";
         }
         if (digest != f.Sha256)
         {
@@ -2229,7 +2229,7 @@ public sealed partial class Protection
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             PartialFile.Remove(partial);
-            return "It couldn't be written to " + dest1 + ".";
+            return "It couldn't be written to " + destFolder + ".";
         }
         TryDelete(f.Held);
         Allow(f.Sha256); // so the next check doesn't quarantine it again

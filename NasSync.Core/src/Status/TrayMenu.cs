@@ -86,28 +86,28 @@ public static class TrayMenu
         // The order here is the menu's order from top to bottom, with a separator after each part.
         List<TrayLine> lines = [];
         Shares(f, lines);
-        lines.Add(Line);
+        lines.Add(Separator);
         // Drives and Spill may add nothing, and the separator after them is added only when they
         // did, so two separators never sit next to each other from them.
         if (Drives(f, lines))
         {
-            lines.Add(Line);
+            lines.Add(Separator);
         }
         FileSync(f, lines);
-        lines.Add(Line);
+        lines.Add(Separator);
         if (Spill(f, lines))
         {
-            lines.Add(Line);
+            lines.Add(Separator);
         }
         Notes(f, lines);
-        lines.Add(Line);
+        lines.Add(Separator);
         Bastions(f, lines);
         // License adds its own separator before its rows, so Bastion and licence rows are split
         // only when licence rows exist.
         License(f, lines);
-        lines.Add(Line);
+        lines.Add(Separator);
         Everyday(f, lines);
-        lines.Add(Line);
+        lines.Add(Separator);
         lines.Add(new TrayLine { Text = "Quit NAS Sync", Act = TrayAct.Quit });
         return lines;
     }
@@ -194,7 +194,7 @@ public static class TrayMenu
     /// <summary>
     /// The same separator instance is added at every separator position in the menu.
     /// </summary>
-    private static readonly TrayLine Line = new() { Separator = true };
+    private static readonly TrayLine Separator = new() { Separator = true };
 
     // ------------------------------------------------------------------
     // NAS shares — the agent's view of them is absent while it isn't running.
@@ -370,7 +370,7 @@ public static class TrayMenu
                 Sub =
                 [
                     ..acts,
-                    ..(acts.Count > 0 ? new[] { Line } : []),
+                    ..(acts.Count > 0 ? new[] { Separator } : []),
                     new TrayLine { Text = "Open PC Folder", Act = TrayAct.Folder, Arg = p.Local, Enabled = p.Local.Length > 0 },
                     new TrayLine { Text = "Open Destination Folder", Act = TrayAct.Folder, Arg = p.Nas, Enabled = p.Nas.Length > 0 }
                 ]
@@ -623,7 +623,7 @@ public static class TrayMenu
         // unchanged.
         if (rows.Length > 0)
         {
-            lines.Add(Line);
+            lines.Add(Separator);
             lines.AddRange(rows);
         }
     }

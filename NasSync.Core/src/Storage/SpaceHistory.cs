@@ -421,18 +421,18 @@ public sealed class SpaceHistory(string folder)
             if (!byDay.TryGetValue(d, out SpaceSample hi) || s.T >= hi.T)
                 byDay[d] = s;
         }
-        var days_ = byDay.Keys.Order().ToList();
+        var sortedDays = byDay.Keys.Order().ToList();
         var bars = new List<(DateTime Day, double UsedKB)>();
         // Each bar needs the day before, so bars start at the second day, and a day without
         // samples makes the next bar span the gap.
-        for (int i = 1; i < days_.Count; i++)
+        for (int i = 1; i < sortedDays.Count; i++)
         {
             // For 500e9 free then 480e9 the bar is 20e9. After a swap from 4e12 with 1e12 free to
             // 8e12 with 4.9e12 free, used went from 3e12 to 3.1e12, so the bar is 1e11. Free space
             // that rose gives a negative bar.
-            SpaceSample prev = byDay[days_[i - 1]], cur = byDay[days_[i]];
+            SpaceSample prev = byDay[sortedDays[i - 1]], cur = byDay[sortedDays[i]];
             // a grown disk through the same name is a disk swapped out, not space used
-            bars.Add((days_[i], cur.Total > prev.Total * 1.05
+            bars.Add((sortedDays[i], cur.Total > prev.Total * 1.05
                 ? cur.Total - cur.Avail - (prev.Total - prev.Avail)
                 : prev.Avail - cur.Avail));
         }

@@ -27,18 +27,18 @@ public sealed class StorageNode
     public List<string> DiskPath(IEnumerable<string> path)
     {
         var n = this;
-        var outp = new List<string>();
+        var segments = new List<string>();
         foreach (var p in path)
         {
             var c = n.Children.FirstOrDefault(x => x.Name == p);
             // An unknown name is still emitted but the walk stays on the current node. For the
             // path A, x, B with x missing, the output is A, x, B and B is looked up under A.
-            if (c == null) { outp.Add(p); continue; }
+            if (c == null) { segments.Add(p); continue; }
             // Nodes of kind Type are descended into but add no segment to the output.
-            if (c.Kind != StorageKind.Type) outp.Add(p);
+            if (c.Kind != StorageKind.Type) segments.Add(p);
             n = c;
         }
-        return outp;
+        return segments;
     }
 }
 

@@ -143,7 +143,7 @@ public static class PathSync
     public static List<string> Resolve(IEnumerable<string> paths, Func<int, string, bool> isFolder)
     {
         Dictionary<string, bool> known = new(StringComparer.Ordinal);
-        bool F(string a)
+        bool FolderOnBoth(string a)
         {
             string key = Key(a);
             if (!known.TryGetValue(key, out bool folder))
@@ -155,9 +155,9 @@ public static class PathSync
             }
             return folder;
         }
-        // Each path becomes its shallowest ancestor that fails F, or stays itself when all pass:
-        // for a/b/c, with a a folder on both sides and a/b not, the result is a/b.
-        return Covering(paths.Select(p => Ancestors(p).FirstOrDefault(a => !F(a)) ?? p));
+        // Each path becomes its shallowest ancestor that fails FolderOnBoth, or stays itself when
+        // all pass: for a/b/c, with a a folder on both sides and a/b not, the result is a/b.
+        return Covering(paths.Select(p => Ancestors(p).FirstOrDefault(a => !FolderOnBoth(a)) ?? p));
     }
 
     // A cloud drive's stand-in for a file it keeps elsewhere: the name with a
