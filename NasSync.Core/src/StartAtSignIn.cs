@@ -236,7 +236,7 @@ public static class StartAtSignIn
 
             // The temporary name is the destination with ".tmp" appended.
             var temporary = path + ".tmp";
-            ((IPersistFile)(object)link).Save(temporary, true);
+            ((IPersistFile)link).Save(temporary, true);
             // Overwrites any existing shortcut in one move; if Save or Move throws, the handler in
             // Apply turns it into a failure message.
             File.Move(temporary, path, true);

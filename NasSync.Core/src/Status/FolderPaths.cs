@@ -342,16 +342,15 @@ public static class FolderPaths
     double nameWidth = nameWide( name );
     // Only Whole is measured here, which is the first way with Before, After and Tail.
     double folderWidth = folderWide( folder.Whole );
-    double name_ = nameWidth, folder_ = folderWidth;
-    if ( name_ + folder_ <= room )
+    if ( nameWidth + folderWidth <= room )
       return ( name, folder.Whole );
 
     // Both bounds are measured with Before but without After or Tail, and are capped at the whole
     // width.
-    double kept = Math.Min( folder_, folderWide( folder.Before + folder.Ways.LastKept ) );
-    double narrowest = Math.Min( folder_, folderWide( folder.Before + folder.Ways.Ways[ ^1 ] ) );
+    double kept = Math.Min( folderWidth, folderWide( folder.Before + folder.Ways.LastKept ) );
+    double narrowest = Math.Min( folderWidth, folderWide( folder.Before + folder.Ways.Ways[ ^1 ] ) );
     (double nameOffer, double folderOffer) =
-      NameAndFolderWidths( room, name_, folder_, kept, narrowest,
+      NameAndFolderWidths( room, nameWidth, folderWidth, kept, narrowest,
                            offer => folderWide( Fit( folder, offer, folderWide ) ) );
     // A name offer of one unit or less shows only "…", so NameCut is never asked for a near-zero
     // width.

@@ -163,8 +163,7 @@ public static class Folders
         Func<string, bool>? answers = null) where T : struct
     {
         T? answer = null;
-        var timeSpan = limit ?? RespondLimit;
-        var ms = timeSpan.TotalMilliseconds;
+        var ms = (limit ?? RespondLimit).TotalMilliseconds;
         var walk = new Walk(stop);
         var done = new ManualResetEventSlim();
         new Thread(() =>

@@ -105,7 +105,7 @@ public static class NotesSync
         return (when, (code, state) switch
         {
             (0, _) => "",
-            (143, _) => " (cancelled)",
+            (PairRunner.Cancelled, _) => " (cancelled)",
             (_, "unavailable" or "guarded" or "emptied" or "protect") => " (paused)",
             (_, "unencrypted") => "",
             (1, _) => " (some files skipped)",

@@ -234,8 +234,7 @@ public sealed class PairRunner
             Files.SetPhase(id, "locating");
             Line(log, p, "starting " + PairModes.Describe(p.Mode).ToLowerInvariant()
                 + (paths is { Count: > 0 } ? ", " + PathSync.Summary(paths) : ""));
-            int rc = RunChecked(p, s, ct, paths, log, live, started);
-            return rc;
+            return RunChecked(p, s, ct, paths, log, live, started);
         }
         finally
         {
