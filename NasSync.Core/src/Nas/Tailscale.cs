@@ -466,8 +466,8 @@ public static class Tailscale
             peers.Sort((a, b) => NameOrder(a.Label, b.Label));
             bool magic = root.TryGetProperty("CurrentTailnet", out System.Text.Json.JsonElement ct)
                 && ct.ValueKind == System.Text.Json.JsonValueKind.Object
-                && ct.TryGetProperty("MagicDNSEnabled", out System.Text.Json.JsonElement mg)
-                && mg.ValueKind == System.Text.Json.JsonValueKind.True;
+                && ct.TryGetProperty("MagicDNSEnabled", out System.Text.Json.JsonElement magicDns)
+                && magicDns.ValueKind == System.Text.Json.JsonValueKind.True;
             return new Status
             {
                 State = state,
@@ -521,7 +521,7 @@ public static class Tailscale
     /// Missing or non-array fields give an empty list, and non-string items are dropped, so the
     /// null-forgiving GetString cannot see a non-string.
     /// </summary>
-    private static List<string> Strs(System.Text.Json.JsonElement e, string name)
+    private static List<string> Strings(System.Text.Json.JsonElement e, string name)
     {
         return e.TryGetProperty(name, out System.Text.Json.JsonElement v)
             && v.ValueKind == System.Text.Json.JsonValueKind.Array
@@ -539,8 +539,8 @@ public static class Tailscale
             Str(e, "HostName") ?? "",
             Str(e, "DNSName") ?? "",
             Str(e, "OS") ?? "",
-            Strs(e, "TailscaleIPs"),
-            Strs(e, "PrimaryRoutes"),
+            Strings(e, "TailscaleIPs"),
+            Strings(e, "PrimaryRoutes"),
             e.TryGetProperty("Online", out System.Text.Json.JsonElement o) && o.ValueKind == System.Text.Json.JsonValueKind.True);
     }
 
@@ -857,8 +857,8 @@ public static class Tailscale
             c.Status = st is null ? null : ParseStatus(st);
             if (c.Status is not null)
             {
-                string? pr = RunTool("debug", "prefs");
-                c.RouteAll = pr is null ? null : ParseRouteAll(pr);
+                string? prefs = RunTool("debug", "prefs");
+                c.RouteAll = prefs is null ? null : ParseRouteAll(prefs);
             }
         }
         return c;

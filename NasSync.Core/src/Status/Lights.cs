@@ -189,13 +189,13 @@ public static partial class Lights
         // syncing without ending. The attention list uses the concluded readings instead.
         var attention = StatusRules.Attention(sections.Select(x => (x.Name, x.Conclude)));
         // The conflict count shown adds the Notes conflicts to the pairs' total.
-        var api = new Overview(filesLight, mount, protectLight, overall, attention, running)
+        var overview = new Overview(filesLight, mount, protectLight, overall, attention, running)
         {
             Notes = notesLight, FillSpill = fillSpill, Conflicts = conflictTotal + notesConflicts, Drives = drives
         };
         // The sections, for the error banner to name.
-        api.Sections = new ZList<(string Name, Light Conclude)>(sections.Select(x => (x.Name, x.Conclude)).ToList());
-        return api;
+        overview.Sections = new ZList<(string Name, Light Conclude)>(sections.Select(x => (x.Name, x.Conclude)).ToList());
+        return overview;
     }
 
     public static Light DrivesLight(AppSettings s, AgentStatus? agent, bool checking = false)

@@ -109,7 +109,7 @@ internal sealed class MoveKeeper
     {
         // A far file is replaceable if its exact size and stamp were listed as mine; otherwise
         // only `_blocks` can still claim it, and with no `_blocks` the answer is false.
-        if (Mine != null && (!_mine.TryGetValue(rel, out var sent) || !sent.Any(s => s.IsIt(there))))
+        if (Mine != null && (!_mine.TryGetValue(rel, out var sent) || !sent.Any(s => s.Matches(there))))
             return _blocks?.IsOurs(_pair.Id, rel, there) ?? false;
         return true;
     }
@@ -517,7 +517,7 @@ internal sealed class MoveKeeper
         // A planned entry that matches the far file and also looks like the local file counts only
         // if the record tree confirms it.
         if ((_old?.TryGetValue(f.Rel, out sent) ?? false)
-            && sent.Any(s => s.IsIt(d) && (!s.Planned || !KeepBoth.LooksLike(d, f.Size, f.MTime) || InRecord(f, d))))
+            && sent.Any(s => s.Matches(d) && (!s.Planned || !KeepBoth.LooksLike(d, f.Size, f.MTime) || InRecord(f, d))))
             return true;
         if (_old == null && _synced && InRecord(f, d))
             return true;

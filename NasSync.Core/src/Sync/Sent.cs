@@ -6,5 +6,5 @@ namespace NasSync.Core.Sync;
 /// <summary>One file of the plan, exactly as the other side is meant to end up.</summary>
 internal readonly record struct Sent(long Size, long MTime, bool Planned = false)
 {
-    public bool IsIt(Engine.FileOps.Entry e) => KeepBoth.LooksLike(e, Size, MTime);
+    public bool Matches(Engine.FileOps.Entry e) => KeepBoth.LooksLike(e, Size, MTime);
 }
