@@ -102,19 +102,18 @@ public static class FileOps
     public static DateTime? ChangedAt(string path)
     {
         // Null when the times can't be read, so callers never compare against a made-up time.
-        if (Native.Times(path) is not (var write, var data, var change))
+        if (Native.Times(path) is not (var changeTime, var lastWrite, var created))
         {
             return null;
         }
-        return Changed((write, data, change));
+        return Changed((changeTime, lastWrite, created));
     }
 
-    private static DateTime Changed((long Write, long Data, long Change) t)
+    private static DateTime Changed((long ChangeTime, long LastWrite, long Created) t)
     {
         // The first time is used when it is positive; otherwise the larger of the other two, never
         // below zero. Example: (0, 5, 7) gives 7, and (0, -1, -2) gives 0, the file-time epoch.
-        var entry = t.Write > 0 ? t.Write : Math.Max(Math.Max(t.Data, t.Change), 0);
-        return DateTime.FromFileTimeUtc(entry);
+        return DateTime.FromFileTimeUtc(t.ChangeTime > 0 ? t.ChangeTime : Math.Max(Math.Max(t.LastWrite, t.Created), 0));
     }
 
     /// <summary>
@@ -132,13 +131,13 @@ public static class FileOps
         }
         // Any difference in the change time means the file moved on since it was seen, and it is
         // left undated.
-        if (Native.Times(handle) is not (var write, var data, var change) || Changed((write, data, change)) != changed)
+        if (Native.Times(handle) is not (var changeTime, var lastWrite, var created) || Changed((changeTime, lastWrite, created)) != changed)
         {
             return null;
         }
         // The stamp is taken from the second time the handle reports and the length through the
         // handle; both are compared with what the earlier Entry recorded.
-        if (!Stamp.FromFileTime(data).SameTime(was.Stamp) || RandomAccess.GetLength(handle) != was.Size)
+        if (!Stamp.FromFileTime(lastWrite).SameTime(was.Stamp) || RandomAccess.GetLength(handle) != was.Size)
         {
             return null;
         }
