@@ -346,18 +346,18 @@ public sealed class SyncEngine
         // Failed items and failures inside folder copies are listed together; the sync is called
         // complete only when both are empty, so skips and partial transfers don't make it
         // incomplete.
-        var nFailed = _failedItems.Select(i => i.Show).Concat(_treeFailures).ToList();
-        var all = nFailed.Count == 0;
+        var failed = _failedItems.Select(i => i.Show).Concat(_treeFailures).ToList();
+        var all = failed.Count == 0;
         // Example: with 1 transferred, no partials, 2 skipped and nothing failed, the text reads
         // "1 item transferred, 2 skipped, 0 failed".
         var text =
             $"{_transferred} item{(_transferred == 1 ? "" : "s")} transferred, " +
             (_partial.Count > 0 ? $"{_partial.Count} partially transferred, " : "") +
-            $"{_skipped.Count} skipped, {nFailed.Count} failed";
+            $"{_skipped.Count} skipped, {failed.Count} failed";
         _out.Err($"Synchronization {(all ? "complete" : "incomplete")} at {Clock()}  ({text})");
         foreach (var (show, why) in _skipped) _out.Err($"  skipped: {show} ({why})");
         foreach (var show in _partial) _out.Err("  partially transferred: " + show);
-        foreach (var show in nFailed) _out.Err("  failed: " + show);
+        foreach (var show in failed) _out.Err("  failed: " + show);
     }
 
     /// <summary>
@@ -2470,7 +2470,7 @@ public sealed class SyncEngine
             _dirty = true;
             return;
         }
-        var rk = PathX.JoinKey(parentKey, key);
+        var relKey = PathX.JoinKey(parentKey, key);
         var r = parent.Kids?.GetValueOrDefault(key);
         // With Together, a record entry is forgotten whenever the two sides aren't both present,
         // readable and of the same kind, so the entry is decided as if new.
@@ -2501,7 +2501,7 @@ public sealed class SyncEngine
                 Parent = parent,
                 Nodes = nodes!,
                 Rel = [pA, pB],
-                RelKey = rk,
+                RelKey = relKey,
                 ParentRel = [relA, relB],
                 ParentKey = parentKey,
                 Show = show,
@@ -2542,7 +2542,7 @@ public sealed class SyncEngine
                 parent.Kids![key] = dir;
                 _dirty = true;
             }
-            Walk(a, b, dir, pA, pB, rk);
+            Walk(a, b, dir, pA, pB, relKey);
             return;
         }
         // A folder on one side only, that holds something never synced, isn't deleted whole:
@@ -2557,7 +2557,7 @@ public sealed class SyncEngine
             var missing = 1 - has;
             if (o.Force != has && !o.NoDeletion.Contains(has)
                 && (r is not null || o.Force == missing)
-                && Left(has, has == 0 ? pA : pB, rk) is not null)
+                && Left(has, has == 0 ? pA : pB, relKey) is not null)
             {
                 var there = (a ?? b)!;
                 // Unless the missing side is forced, the folder is made there now, during
@@ -2583,7 +2583,7 @@ public sealed class SyncEngine
                 // An empty folder takes the missing side's place, so the walk decides on each kid
                 // on its own.
                 var empty = new SNode(there.Name, key, Kind.Dir) { Kids = new Dictionary<string, SNode>(StringComparer.Ordinal) };
-                Walk(a ?? empty, b ?? empty, r, pA, pB, rk);
+                Walk(a ?? empty, b ?? empty, r, pA, pB, relKey);
                 return;
             }
         }
@@ -2592,8 +2592,8 @@ public sealed class SyncEngine
         {
             // A failure while comparing, such as a fingerprint that can't be read, makes an error
             // item.
-            changeA = ChangeOf(a, r, 0, pathA, rk);
-            changeB = ChangeOf(b, r, 1, pathB, rk);
+            changeA = ChangeOf(a, r, 0, pathA, relKey);
+            changeB = ChangeOf(b, r, 1, pathB, relKey);
         }
         catch (EngineException x)
         {
@@ -2605,9 +2605,9 @@ public sealed class SyncEngine
         // without a conflict.
         if (r is { Kind: Kind.Dir })
         {
-            if (changeB == Change.Changed && a is not { Kind: Kind.Dir } && OnlyLost(b!, r, 1, pathB, rk))
+            if (changeB == Change.Changed && a is not { Kind: Kind.Dir } && OnlyLost(b!, r, 1, pathB, relKey))
                 changeB = Change.None;
-            else if (changeA == Change.Changed && b is not { Kind: Kind.Dir } && OnlyLost(a!, r, 0, pathA, rk))
+            else if (changeA == Change.Changed && b is not { Kind: Kind.Dir } && OnlyLost(a!, r, 0, pathA, relKey))
                 changeA = Change.None;
         }
         if (changeA == Change.None && changeB == Change.None) return;
@@ -2707,7 +2707,7 @@ public sealed class SyncEngine
             Add(ActionKind.Skip, 0, "would delete a file with nodeletion or nodeletionpartial set", 1, labels, "<=?=>");
             return;
         }
-        if (dst.Kind == Kind.Dir && Left(t, t == 0 ? pA : pB, rk) is { } left)
+        if (dst.Kind == Kind.Dir && Left(t, t == 0 ? pA : pB, relKey) is { } left)
         {
             Add(ActionKind.Skip, 0, StaysFor(show, left), 1, labels, "<=?=>");
             return;
@@ -2721,7 +2721,7 @@ public sealed class SyncEngine
         }
         // A file on the second root that this sync didn't put there itself is left alone.
         if (t == 1 && changeB != Change.None && dst.Kind == Kind.File && o.Mine is { } mine
-            && (!mine.TryGetValue(rk, out var seen) || !seen.Any(m => m.Item1 == dst.Size && Similar(m.Item2, dst.Stamp.Sec))))
+            && (!mine.TryGetValue(relKey, out var seen) || !seen.Any(m => m.Item1 == dst.Size && Similar(m.Item2, dst.Stamp.Sec))))
         {
             // Mine gives, per record key, pairs compared as size and seconds; a changed file on B
             // matching none of them within a second is skipped.
