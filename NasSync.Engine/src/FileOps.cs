@@ -173,10 +173,10 @@ public static class FileOps
     /// </summary>
     public static bool IsLinkAt(string path)
     {
-        var fixed_ = PathX.Extended(path);
+        var extended = PathX.Extended(path);
         // The reparse tag is preferred; only when it can't be read does the link-target check
         // decide.
-        return Native.ReparseTag(fixed_) is { } tag ? Scanner.IsLinkTag(tag) : IsLink(fixed_);
+        return Native.ReparseTag(extended) is { } tag ? Scanner.IsLinkTag(tag) : IsLink(extended);
     }
 
     /// <summary>
@@ -382,18 +382,18 @@ public static class FileOps
     /// </summary>
     public static FP Fingerprint(string path, CancellationToken ct, NasFlow? flow = null, long size = 0, Action? step = null)
     {
-        CopySource open;
+        CopySource source;
         try
         {
             // Errors while opening become Unreadable failures, so a locked or denied file is
             // skipped for the next run.
-            open = CopySource.Open(path, flow, size, ct);
+            source = CopySource.Open(path, flow, size, ct);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             throw Unreadable(e, path);
         }
-        using (open)
+        using (source)
         using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
         {
             // The pooled buffer may be larger than asked for; only its first BufferSize bytes are
@@ -413,7 +413,7 @@ public static class FileOps
                     int read;
                     try
                     {
-                        read = open.Read(buffer.AsSpan(0, BufferSize));
+                        read = source.Read(buffer.AsSpan(0, BufferSize));
                     }
                     catch (IOException e)
                     {
@@ -613,31 +613,31 @@ public static class FileOps
     }
 
     /// <summary>Copies a file's data from <paramref name="src"/> to <paramref name="dst"/>, chunk by chunk.</summary>
-    public static void CopyData(string src, string dst, long size, NasFlow? comes, NasFlow? goes, CancellationToken ct)
+    public static void CopyData(string src, string dst, long size, NasFlow? sourceFlow, NasFlow? targetFlow, CancellationToken ct)
     {
-        CopySource read;
+        CopySource source;
         try
         {
             // Each stage wraps its errors with its own op (open, create, read or write) and the
             // path it concerns, so the message tells which side failed.
-            read = CopySource.Open(src, comes, size, ct);
+            source = CopySource.Open(src, sourceFlow, size, ct);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             throw Fail(e, "open", src);
         }
-        using (read)
+        using (source)
         {
-            CopyTarget write;
+            CopyTarget target;
             try
             {
-                write = CopyTarget.Create(dst, goes, size, ct);
+                target = CopyTarget.Create(dst, targetFlow, size, ct);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 throw Fail(e, "create", dst);
             }
-            using (write)
+            using (target)
             {
                 while (true)
                 {
@@ -647,11 +647,11 @@ public static class FileOps
                     }
                     // The target hands out the buffer to fill, and Wrote tells it how many bytes
                     // of it are valid; each read goes straight into that buffer.
-                    var buffer = write.Next();
-                    int read0;
+                    var buffer = target.Next();
+                    int count;
                     try
                     {
-                        read0 = read.Read(buffer);
+                        count = source.Read(buffer);
                     }
                     catch (IOException e)
                     {
@@ -663,13 +663,13 @@ public static class FileOps
                     }
                     // A zero read ends the copy; a shorter read before that is passed on as its
                     // count.
-                    if (read0 == 0)
+                    if (count == 0)
                     {
                         break;
                     }
                     try
                     {
-                        write.Wrote(read0);
+                        target.Wrote(count);
                     }
                     catch (IOException e)
                     {
@@ -684,7 +684,7 @@ public static class FileOps
                 {
                     // Finish runs only after the source is exhausted; its errors are reported as
                     // write failures on dst.
-                    write.Finish(goes != null, null);
+                    target.Finish(targetFlow != null, null);
                 }
                 catch (IOException e)
                 {
