@@ -137,11 +137,11 @@ public sealed class Glob(string pattern)
     {
         for (; t < _tokens.Length; t++)
         {
-            var Token = _tokens[t];
-            switch (Token.Type)
+            var token = _tokens[t];
+            switch (token.Type)
             {
                 case T.Char:
-                    if (i >= s.Length || s[i] != Token.C) return false;
+                    if (i >= s.Length || s[i] != token.C) return false;
 
                     i++;
                     break;
@@ -159,9 +159,9 @@ public sealed class Glob(string pattern)
                     if (i >= s.Length) return false;
 
                     char c = s[i];
-                    if (i == 0 && c == '.' && Token.Neg) return false;
+                    if (i == 0 && c == '.' && token.Neg) return false;
                     bool matched = false;
-                    foreach (var (Lo, Hi) in Token.Ranges!)
+                    foreach (var (Lo, Hi) in token.Ranges!)
                     {
                         if (c >= Lo && c <= Hi)
                         {
@@ -171,7 +171,7 @@ public sealed class Glob(string pattern)
                     }
 
                     // A plain set needs a hit and a negated one needs a miss.
-                    if (matched == Token.Neg) return false;
+                    if (matched == token.Neg) return false;
 
                     i++;
                     break;
