@@ -194,7 +194,7 @@ public static class FileOps
     public static bool Exists(string path)
     {
         // True only when the stat succeeded; links aren't followed.
-        return Native.Stat(path).Item1;
+        return Native.Stat(path).Found;
     }
 
     /// <summary>The Windows code out of an exception (0 when it has none).</summary>

@@ -1616,8 +1616,8 @@ public sealed class SyncEngine
         // this folder.
         if (node.Kind != Kind.Dir || o.Moved.Count == 0) return;
         _moved ??= o.Moved
-            .Select(m => (Names.Fold(m.Replace('\\', '/')), m))
-            .OrderBy(m => m.Item1, StringComparer.Ordinal)
+            .Select(m => (Key: Names.Fold(m.Replace('\\', '/')), Path: m))
+            .OrderBy(m => m.Key, StringComparer.Ordinal)
             .ToList();
         // The trailing slash keeps a sibling from matching: folder a takes in a/x but not ab/x.
         var prefix = it.RelKey + "/";
@@ -2721,7 +2721,7 @@ public sealed class SyncEngine
         }
         // A file on the second root that this sync didn't put there itself is left alone.
         if (t == 1 && changeB != Change.None && dst.Kind == Kind.File && o.Mine is { } mine
-            && (!mine.TryGetValue(relKey, out var seen) || !seen.Any(m => m.Item1 == dst.Size && Similar(m.Item2, dst.Stamp.Sec))))
+            && (!mine.TryGetValue(relKey, out var seen) || !seen.Any(m => m.Size == dst.Size && Similar(m.Time, dst.Stamp.Sec))))
         {
             // Mine gives, per record key, pairs compared as size and seconds; a changed file on B
             // matching none of them within a second is skipped.

@@ -74,7 +74,7 @@ public sealed class SyncOptions
     public BackupConfig? Backup { get; set; } // to be backed up before something is replaced, else null
     public IgnoreSet Ignores { get; } = new();
     public List<string> Moved { get; } = [];
-    public Dictionary<string, List<(long, long)>>? Mine { get; set; } // what may be replaced: size and time of each version, by path; else null
+    public Dictionary<string, List<(long Size, long Time)>>? Mine { get; set; } // what may be replaced: size and time of each version, by path; else null
     public List<string> Leave { get; } = [];
     public string ArchiveDir { get; set; } = "";
     public int Retry { get; set; }
@@ -248,9 +248,9 @@ public sealed class SyncOptions
     }
 
     /// <summary>Lines of size, time and path, separated by tabs; lines that don't parse are skipped.</summary>
-    private static Dictionary<string, List<(long, long)>> ReadMine(string path)
+    private static Dictionary<string, List<(long Size, long Time)>> ReadMine(string path)
     {
-        var mine = new Dictionary<string, List<(long, long)>>(StringComparer.Ordinal);
+        var mine = new Dictionary<string, List<(long Size, long Time)>>(StringComparer.Ordinal);
         try
         {
             foreach (var line in File.ReadAllText(path).Split('\n'))
