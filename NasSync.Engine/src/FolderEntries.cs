@@ -21,7 +21,7 @@ public static class FolderEntries
     {
         // Each entry is mapped one for one in the scanner's order; names, kinds, sizes and stamps
         // are copied unchanged.
-        return Scanner.List(path, out error)?.ConvertAll(e => new FolderEntry(e.Name, e.Kind, e.Size, (FileAttributes)(int)e.Attributes, e.Stamp));
+        return Scanner.List(path, out error)?.ConvertAll(e => new FolderEntry(e.Name, e.Kind, e.Size, (FileAttributes)e.Attributes, e.Stamp));
     }
 
     /// <summary>Whether a listing's error code is a «not found».</summary>

@@ -211,7 +211,7 @@ internal sealed class Scanner
         // The "*" pattern lists every entry, including "." and "..". A handle of -1 means the
         // listing could not start.
         var handle = Native.FindFirstFileEx(PathX.Join(path, "*"), 1 /* BASIC_INFO */, &data, 0, 0, 2 /* LARGE_FETCH */);
-        if (handle == (nint)(-1))
+        if (handle == -1)
         {
             var e = Marshal.GetLastPInvokeError();
             if (e == Native.ERROR_FILE_NOT_FOUND) // "*" matched nothing — an empty folder (or one holding only dot entries, which are stripped below)
