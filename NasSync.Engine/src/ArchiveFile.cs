@@ -29,8 +29,8 @@ namespace NasSync.Engine;
 public static class ArchiveFile
 {
     /// <summary>
-    /// The first four bytes of every archive. Load compares body[..4] against it and the Reader
-    /// starts at offset 4, so the magic's length and that offset must stay equal.
+    /// The first four bytes of every archive. Load compares the body's first Magic.Length bytes
+    /// against it and the Reader starts just past it.
     /// </summary>
     private static readonly byte[] Magic = "NSE1"u8.ToArray();
 
@@ -74,10 +74,10 @@ public static class ArchiveFile
         // The digest covers the magic and all node bytes, that is everything but the last 32
         // bytes. A flipped bit anywhere fails here, before parsing starts.
         if (!SHA256.HashData(body).AsSpan().SequenceEqual(b.AsSpan(b.Length - 32))) return null;
-        if (!body[..4].SequenceEqual(Magic)) return null;
+        if (!body[..Magic.Length].SequenceEqual(Magic)) return null;
         // The reader starts just past the magic and stops where the digest begins, so it can never
         // read the digest as node data.
-        var r = new Reader(b, 4, b.Length - 32);
+        var r = new Reader(b, Magic.Length, b.Length - 32);
         var node = r.Node();
         // One sticky flag stands for every parse failure, so a single check after the recursive
         // walk is enough.

@@ -38,8 +38,8 @@ public static class FileOps
         // The reparse-point bit (0x400) alone isn't enough: only a reparse point with a link
         // target counts as a link. Any other entry falls through to the directory bit (0x10) or to
         // file.
-        var kind = (data.FileAttributes & 0x400) != 0 && IsLink(path) ? Kind.Link :
-            (data.FileAttributes & 0x10) != 0 ? Kind.Dir : Kind.File;
+        var kind = (data.FileAttributes & Native.FILE_ATTRIBUTE_REPARSE_POINT) != 0 && IsLink(path) ? Kind.Link :
+            (data.FileAttributes & Native.FILE_ATTRIBUTE_DIRECTORY) != 0 ? Kind.Dir : Kind.File;
         // Size is built from the two 32-bit halves and kept only for files; folders and links
         // report 0.
         var size = kind == Kind.File ? (long)data.FileSizeHigh << 32 | data.FileSizeLow : 0;
@@ -67,7 +67,7 @@ public static class FileOps
         // from passing as being under "...\Data"; case is ignored.
         if (bottom.Length <= top.Length || !bottom.StartsWith(top + "\\", StringComparison.OrdinalIgnoreCase))
         {
-            throw Fail(3, "mkdir", bottom); // the path is outside the root, or the root itself
+            throw Fail(Native.ERROR_PATH_NOT_FOUND, "mkdir", bottom); // the path is outside the root, or the root itself
         }
         // Parents are created first, recursively, stopping before the root. Each call repeats the
         // checks above, so a parent that already exists returns at once.
@@ -213,7 +213,7 @@ public static class FileOps
     {
         var code = Win32Code(e);
         // 32 and 33 are the sharing and lock violations named above.
-        return code == 32 || code == 33;
+        return code == Native.ERROR_SHARING_VIOLATION || code == 33;
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public static class FileOps
         // A denial counts as in use when the folder can still be opened for deletion, or when that
         // open hits a sharing violation. The last P/Invoke error must be read right after the
         // open, before another call overwrites it.
-        return !handle.IsInvalid || Marshal.GetLastPInvokeError() == 32;
+        return !handle.IsInvalid || Marshal.GetLastPInvokeError() == Native.ERROR_SHARING_VIOLATION;
     }
 
     /// <summary>Removes an empty folder, retrying a DIRECTORY_NOT_EMPTY (145) a few times, as a handle may not have been let go yet.</summary>
@@ -268,7 +268,7 @@ public static class FileOps
             using var handle = Native.OpenToDelete(path);
             // An open that succeeds, or that fails for another reason such as not found, ends the
             // check at once with false.
-            if (!handle.IsInvalid || Marshal.GetLastPInvokeError() is not (32 or 33))
+            if (!handle.IsInvalid || Marshal.GetLastPInvokeError() is not (Native.ERROR_SHARING_VIOLATION or 33))
             {
                 return false;
             }
@@ -535,8 +535,8 @@ public static class FileOps
             }
             throw new EngineException($"{Native.ErrorText(code)} [stat({PathX.Display(path)})]");
         }
-        var isFolder = (data.FileAttributes & 0x10) != 0;
-        var isLink = (data.FileAttributes & 0x400) != 0;
+        var isFolder = (data.FileAttributes & Native.FILE_ATTRIBUTE_DIRECTORY) != 0;
+        var isLink = (data.FileAttributes & Native.FILE_ATTRIBUTE_REPARSE_POINT) != 0;
         // The read-only bit is cleared first so that deletion isn't refused because of it. The
         // finally block puts it back if the path stayed.
         var wasReadOnly = (data.FileAttributes & 1) != 0 && ClearReadOnly(path);

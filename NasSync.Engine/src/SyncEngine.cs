@@ -477,7 +477,7 @@ public sealed class SyncEngine
                 // A missing root is fatal where the record knew something there, or where the
                 // other root would be made like it.
                 if (known || MissingSide(side))
-                    throw new FatalException(PathX.Display(_roots[side]) + ": " + Native.ErrorText(3));
+                    throw new FatalException(PathX.Display(_roots[side]) + ": " + Native.ErrorText(Native.ERROR_PATH_NOT_FOUND));
             }
             // A missing root that gets past the check above may be made when something is first
             // copied to it; EnsureRoot reads this flag.
@@ -1435,7 +1435,7 @@ public sealed class SyncEngine
         // one made here isn't made again.
         if (FileOps.Exists(_roots[side])) return;
         if (!_makeRoot[side])
-            throw new EngineException(Native.ErrorText(3) + " [" + PathX.Display(_roots[side]) + "]", false);
+            throw new EngineException(Native.ErrorText(Native.ERROR_PATH_NOT_FOUND) + " [" + PathX.Display(_roots[side]) + "]", false);
         try
         {
             Directory.CreateDirectory(_roots[side]);
@@ -1451,7 +1451,7 @@ public sealed class SyncEngine
     {
         // True only when the root can be stat'ed and is a folder.
         var (ok, _, data) = Native.Stat(_roots[side]);
-        return ok && (data.FileAttributes & (uint)FileAttributes.Directory) != 0;
+        return ok && (data.FileAttributes & Native.FILE_ATTRIBUTE_DIRECTORY) != 0;
     }
 
     /// <summary>
