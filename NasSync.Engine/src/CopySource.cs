@@ -90,9 +90,6 @@ public abstract class CopySource : IDisposable
 
     private sealed class NasSource : CopySource
     {
-        private const int Piece = 128 * 1024;
-        private const FileOptions NoBuffering = (FileOptions)0x20000000;   // FILE_FLAG_NO_BUFFERING
-
         private readonly string _path;
         private readonly NasFlow _flow;
         private readonly CancellationToken _ct;
@@ -174,7 +171,7 @@ public abstract class CopySource : IDisposable
         private Microsoft.Win32.SafeHandles.SafeFileHandle Open()
             => File.OpenHandle(_path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete,
-                FileOptions.Asynchronous | (_cached ? FileOptions.RandomAccess : NoBuffering));
+                FileOptions.Asynchronous | (_cached ? FileOptions.RandomAccess : NasFlow.NoBuffering));
 
         private Microsoft.Win32.SafeHandles.SafeFileHandle OpenCached()
         {
@@ -207,7 +204,7 @@ public abstract class CopySource : IDisposable
                 // The last piece may come back as a short read.
                 _onTheWay.Enqueue(new(_flow.Read(_file, piece.Memory, _next, _ct), piece, _next));
                 _flow.NoteRead(_onTheWay.Count);
-                _next += Piece;
+                _next += NasFlow.Piece;
             }
         }
 
@@ -238,7 +235,7 @@ public abstract class CopySource : IDisposable
             _proved = true;
             _onTheWay.Dequeue();
             (_piece, _from, _to) = (asked.Piece, 0, size);
-            _atEnd = size < Piece;
+            _atEnd = size < NasFlow.Piece;
         }
 
         /// <summary>Drops every outstanding read, gives their pieces
