@@ -38,8 +38,8 @@ public static class FileOps
         // The reparse-point bit (0x400) alone isn't enough: only a reparse point with a link
         // target counts as a link. Any other entry falls through to the directory bit (0x10) or to
         // file.
-        var kind = (data.FileAttributes & 0x400) != 0 && IsLink(path) ? Kind.Link :
-            (data.FileAttributes & 0x10) != 0 ? Kind.Dir : Kind.File;
+        var kind = (data.FileAttributes & Native.FILE_ATTRIBUTE_REPARSE_POINT) != 0 && IsLink(path) ? Kind.Link :
+            (data.FileAttributes & Native.FILE_ATTRIBUTE_DIRECTORY) != 0 ? Kind.Dir : Kind.File;
         // Size is built from the two 32-bit halves and kept only for files; folders and links
         // report 0.
         var size = kind == Kind.File ? (long)data.FileSizeHigh << 32 | data.FileSizeLow : 0;
@@ -67,7 +67,7 @@ public static class FileOps
         // from passing as being under "...\Data"; case is ignored.
         if (bottom.Length <= top.Length || !bottom.StartsWith(top + "\\", StringComparison.OrdinalIgnoreCase))
         {
-            throw Fail(3, "mkdir", bottom); // the path is outside the root, or the root itself
+            throw Fail(Native.ERROR_PATH_NOT_FOUND, "mkdir", bottom); // the path is outside the root, or the root itself
         }
         // Parents are created first, recursively, stopping before the root. Each call repeats the
         // checks above, so a parent that already exists returns at once.
@@ -102,19 +102,18 @@ public static class FileOps
     public static DateTime? ChangedAt(string path)
     {
         // Null when the times can't be read, so callers never compare against a made-up time.
-        if (Native.Times(path) is not (var write, var data, var change))
+        if (Native.Times(path) is not (var changeTime, var lastWrite, var created))
         {
             return null;
         }
-        return Changed((write, data, change));
+        return Changed((changeTime, lastWrite, created));
     }
 
-    private static DateTime Changed((long Write, long Data, long Change) t)
+    private static DateTime Changed((long ChangeTime, long LastWrite, long Created) t)
     {
         // The first time is used when it is positive; otherwise the larger of the other two, never
         // below zero. Example: (0, 5, 7) gives 7, and (0, -1, -2) gives 0, the file-time epoch.
-        var entry = t.Write > 0 ? t.Write : Math.Max(Math.Max(t.Data, t.Change), 0);
-        return DateTime.FromFileTimeUtc(entry);
+        return DateTime.FromFileTimeUtc(t.ChangeTime > 0 ? t.ChangeTime : Math.Max(Math.Max(t.LastWrite, t.Created), 0));
     }
 
     /// <summary>
@@ -132,13 +131,13 @@ public static class FileOps
         }
         // Any difference in the change time means the file moved on since it was seen, and it is
         // left undated.
-        if (Native.Times(handle) is not (var write, var data, var change) || Changed((write, data, change)) != changed)
+        if (Native.Times(handle) is not (var changeTime, var lastWrite, var created) || Changed((changeTime, lastWrite, created)) != changed)
         {
             return null;
         }
         // The stamp is taken from the second time the handle reports and the length through the
         // handle; both are compared with what the earlier Entry recorded.
-        if (!Stamp.FromFileTime(data).SameTime(was.Stamp) || RandomAccess.GetLength(handle) != was.Size)
+        if (!Stamp.FromFileTime(lastWrite).SameTime(was.Stamp) || RandomAccess.GetLength(handle) != was.Size)
         {
             return null;
         }
@@ -174,10 +173,10 @@ public static class FileOps
     /// </summary>
     public static bool IsLinkAt(string path)
     {
-        var fixed_ = PathX.Extended(path);
+        var extended = PathX.Extended(path);
         // The reparse tag is preferred; only when it can't be read does the link-target check
         // decide.
-        return Native.ReparseTag(fixed_) is { } tag ? Scanner.IsLinkTag(tag) : IsLink(fixed_);
+        return Native.ReparseTag(extended) is { } tag ? Scanner.IsLinkTag(tag) : IsLink(extended);
     }
 
     /// <summary>
@@ -195,7 +194,7 @@ public static class FileOps
     public static bool Exists(string path)
     {
         // True only when the stat succeeded; links aren't followed.
-        return Native.Stat(path).Item1;
+        return Native.Stat(path).Found;
     }
 
     /// <summary>The Windows code out of an exception (0 when it has none).</summary>
@@ -214,7 +213,7 @@ public static class FileOps
     {
         var code = Win32Code(e);
         // 32 and 33 are the sharing and lock violations named above.
-        return code == 32 || code == 33;
+        return code == Native.ERROR_SHARING_VIOLATION || code == 33;
     }
 
     /// <summary>
@@ -236,7 +235,7 @@ public static class FileOps
         // A denial counts as in use when the folder can still be opened for deletion, or when that
         // open hits a sharing violation. The last P/Invoke error must be read right after the
         // open, before another call overwrites it.
-        return !handle.IsInvalid || Marshal.GetLastPInvokeError() == 32;
+        return !handle.IsInvalid || Marshal.GetLastPInvokeError() == Native.ERROR_SHARING_VIOLATION;
     }
 
     /// <summary>Removes an empty folder, retrying a DIRECTORY_NOT_EMPTY (145) a few times, as a handle may not have been let go yet.</summary>
@@ -269,7 +268,7 @@ public static class FileOps
             using var handle = Native.OpenToDelete(path);
             // An open that succeeds, or that fails for another reason such as not found, ends the
             // check at once with false.
-            if (!handle.IsInvalid || Marshal.GetLastPInvokeError() is not (32 or 33))
+            if (!handle.IsInvalid || Marshal.GetLastPInvokeError() is not (Native.ERROR_SHARING_VIOLATION or 33))
             {
                 return false;
             }
@@ -383,18 +382,18 @@ public static class FileOps
     /// </summary>
     public static FP Fingerprint(string path, CancellationToken ct, NasFlow? flow = null, long size = 0, Action? step = null)
     {
-        CopySource open;
+        CopySource source;
         try
         {
             // Errors while opening become Unreadable failures, so a locked or denied file is
             // skipped for the next run.
-            open = CopySource.Open(path, flow, size, ct);
+            source = CopySource.Open(path, flow, size, ct);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             throw Unreadable(e, path);
         }
-        using (open)
+        using (source)
         using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
         {
             // The pooled buffer may be larger than asked for; only its first BufferSize bytes are
@@ -414,7 +413,7 @@ public static class FileOps
                     int read;
                     try
                     {
-                        read = open.Read(buffer.AsSpan(0, BufferSize));
+                        read = source.Read(buffer.AsSpan(0, BufferSize));
                     }
                     catch (IOException e)
                     {
@@ -536,8 +535,8 @@ public static class FileOps
             }
             throw new EngineException($"{Native.ErrorText(code)} [stat({PathX.Display(path)})]");
         }
-        var isFolder = (data.FileAttributes & 0x10) != 0;
-        var isLink = (data.FileAttributes & 0x400) != 0;
+        var isFolder = (data.FileAttributes & Native.FILE_ATTRIBUTE_DIRECTORY) != 0;
+        var isLink = (data.FileAttributes & Native.FILE_ATTRIBUTE_REPARSE_POINT) != 0;
         // The read-only bit is cleared first so that deletion isn't refused because of it. The
         // finally block puts it back if the path stayed.
         var wasReadOnly = (data.FileAttributes & 1) != 0 && ClearReadOnly(path);
@@ -614,31 +613,31 @@ public static class FileOps
     }
 
     /// <summary>Copies a file's data from <paramref name="src"/> to <paramref name="dst"/>, chunk by chunk.</summary>
-    public static void CopyData(string src, string dst, long size, NasFlow? comes, NasFlow? goes, CancellationToken ct)
+    public static void CopyData(string src, string dst, long size, NasFlow? sourceFlow, NasFlow? targetFlow, CancellationToken ct)
     {
-        CopySource read;
+        CopySource source;
         try
         {
             // Each stage wraps its errors with its own op (open, create, read or write) and the
             // path it concerns, so the message tells which side failed.
-            read = CopySource.Open(src, comes, size, ct);
+            source = CopySource.Open(src, sourceFlow, size, ct);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             throw Fail(e, "open", src);
         }
-        using (read)
+        using (source)
         {
-            CopyTarget write;
+            CopyTarget target;
             try
             {
-                write = CopyTarget.Create(dst, goes, size, ct);
+                target = CopyTarget.Create(dst, targetFlow, size, ct);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 throw Fail(e, "create", dst);
             }
-            using (write)
+            using (target)
             {
                 while (true)
                 {
@@ -648,11 +647,11 @@ public static class FileOps
                     }
                     // The target hands out the buffer to fill, and Wrote tells it how many bytes
                     // of it are valid; each read goes straight into that buffer.
-                    var buffer = write.Next();
-                    int read0;
+                    var buffer = target.Next();
+                    int count;
                     try
                     {
-                        read0 = read.Read(buffer);
+                        count = source.Read(buffer);
                     }
                     catch (IOException e)
                     {
@@ -664,13 +663,13 @@ public static class FileOps
                     }
                     // A zero read ends the copy; a shorter read before that is passed on as its
                     // count.
-                    if (read0 == 0)
+                    if (count == 0)
                     {
                         break;
                     }
                     try
                     {
-                        write.Wrote(read0);
+                        target.Wrote(count);
                     }
                     catch (IOException e)
                     {
@@ -685,7 +684,7 @@ public static class FileOps
                 {
                     // Finish runs only after the source is exhausted; its errors are reported as
                     // write failures on dst.
-                    write.Finish(goes != null, null);
+                    target.Finish(targetFlow != null, null);
                 }
                 catch (IOException e)
                 {
