@@ -9,8 +9,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using McUi = Microsoft.UI;
-using McGrid = Microsoft.UI.Xaml.Controls.Grid;
 
 namespace NasSync.App.Pages;
 
@@ -48,7 +46,7 @@ internal sealed class DashPanel : UserControl
         AutomationProperties.SetAutomationId(this, id);
 
         var stack = new StackPanel { Spacing = 14 };
-        var head = new McGrid { ColumnSpacing = 10 };
+        var head = new Grid { ColumnSpacing = 10 };
         // The star column takes the free width; the link and the chevron size to their content at
         // the right.
         head.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
@@ -57,7 +55,7 @@ internal sealed class DashPanel : UserControl
 
         // A transparent brush, unlike none, lets taps anywhere in the area hit-test, including the
         // gaps between icon and text.
-        var anchor = new McGrid { ColumnSpacing = 10, Background = new SolidColorBrush(McUi.Colors.Transparent) };
+        var anchor = new Grid { ColumnSpacing = 10, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
         anchor.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         anchor.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         anchor.Children.Add(new Border { Width = 30, VerticalAlignment = VerticalAlignment.Top, Child = icon });

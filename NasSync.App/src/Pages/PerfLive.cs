@@ -19,8 +19,7 @@ using Microsoft.UI.Xaml.Shapes;
 using NasSync.Core.Status;
 using NasSync.Core.Sync;
 using Windows.Foundation;
-using Colorx = Windows.UI.Color;
-using Typo = Microsoft.UI.Xaml.Documents.Typography;
+using Color = Windows.UI.Color;
 
 namespace NasSync.App.Pages;
 
@@ -36,7 +35,7 @@ internal sealed class PerfLive : UserControl
     /// gradients; colour b goes to the tiles and ends the gradients. The notes flag chooses between
     /// the notes run and the file pairs.
     /// </summary>
-    public PerfLive(bool notes, Colorx a, Colorx b)
+    public PerfLive(bool notes, Color a, Color b)
     {
         _notes = notes; _a = a; _b = b;
         var stack = new StackPanel { Spacing = 10 };
@@ -68,7 +67,7 @@ internal sealed class PerfLive : UserControl
         head.Children.Add(_wordsRoom);
         _next.VerticalAlignment = VerticalAlignment.Center;
         _next.TextAlignment = TextAlignment.Right;
-        Typo.SetNumeralAlignment(_next, FontNumeralAlignment.Tabular);
+        Typography.SetNumeralAlignment(_next, FontNumeralAlignment.Tabular);
         AutomationProperties.SetAutomationId(_next, "PerfLiveNext");
         Grid.SetColumn(_next, 3);
         head.Children.Add(_next);
@@ -176,8 +175,8 @@ internal sealed class PerfLive : UserControl
         ShowProgress(on, item);
         ShowTiles(on, speed, copied, files, runs);
         // Alpha 20 of 255 while running and 10 when idle; the border below uses 77 and 38.
-        _box.Background = Ui.Brush(Colorx.FromArgb((byte)(on ? 20 : 10), _a.R, _a.G, _a.B));  // gently tinted on a run, in the section's own colour
-        _box.BorderBrush = Ui.Brush(Colorx.FromArgb((byte)(on ? 77 : 38), _a.R, _a.G, _a.B));
+        _box.Background = Ui.Brush(Color.FromArgb((byte)(on ? 20 : 10), _a.R, _a.G, _a.B));  // gently tinted on a run, in the section's own colour
+        _box.BorderBrush = Ui.Brush(Color.FromArgb((byte)(on ? 77 : 38), _a.R, _a.G, _a.B));
         DrawGraph(false);
     }
 
@@ -244,8 +243,8 @@ internal sealed class PerfLive : UserControl
         var pts = points.Select(s => new Point(hgn(s.At), hg(s.Speed))).ToList();
         // A clear fade down to nothing under the line, from the section's colour to the second one.
         var grad = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
-        grad.GradientStops.Add(new GradientStop { Color = Colorx.FromArgb(102, _a.R, _a.G, _a.B), Offset = 0 });
-        grad.GradientStops.Add(new GradientStop { Color = Colorx.FromArgb(8, _b.R, _b.G, _b.B), Offset = 1 });
+        grad.GradientStops.Add(new GradientStop { Color = Color.FromArgb(102, _a.R, _a.G, _a.B), Offset = 0 });
+        grad.GradientStops.Add(new GradientStop { Color = Color.FromArgb(8, _b.R, _b.G, _b.B), Offset = 1 });
         // This curve is given the zero line's y for the filled area under the line; the stroke
         // below uses the same points without it.
         _graph.Children.Add(new Microsoft.UI.Xaml.Shapes.Path { Data = ChartInk.Curve(pts, hg(0)), Fill = grad });
@@ -257,7 +256,7 @@ internal sealed class PerfLive : UserControl
 
     // MARK: fields
 
-    private readonly Colorx _a, _b;
+    private readonly Color _a, _b;
     private readonly bool _notes;
 
     private const string Copying = "Copying ";
@@ -350,7 +349,7 @@ internal sealed class PerfLive : UserControl
     private static double RunningRoom()  // the widest running clock, in device-independent pixels
     {
         var wide = Mac.Secondary("", "MacCallout", false);
-        Typo.SetNumeralAlignment(wide, FontNumeralAlignment.Tabular);  // the clock's own: the reserve must lay out like the digits it holds room for
+        Typography.SetNumeralAlignment(wide, FontNumeralAlignment.Tabular);  // the clock's own: the reserve must lay out like the digits it holds room for
         double widest = 0;
         foreach (var hours in new[] { "Running " + Words.Seconds(3599), "Running " + Words.Seconds(359999) })
         {

@@ -5,7 +5,7 @@
  * colour toward white by its depth, its sibling position and its kind.
  */
 using NasSync.Core.Storage;
-using W = Windows.UI;
+using Color = Windows.UI.Color;
 
 namespace NasSync.App.Pages;
 
@@ -54,17 +54,17 @@ internal static class StorageColors
     /// <summary>
     /// Each fraction is scaled to 0-255 and rounded, and alpha is always 255.
     /// </summary>
-    public static W.Color Rgb(double r, double g, double b) => Windows.UI.Color.FromArgb(255,
+    public static Color Rgb(double r, double g, double b) => Windows.UI.Color.FromArgb(255,
         (byte)Math.Round(r * 255), (byte)Math.Round(g * 255), (byte)Math.Round(b * 255));
 
     /// <summary>The same colour from an (R, G, B) tuple of fractions.</summary>
-    public static W.Color Rgb((double R, double G, double B) c) => Rgb(c.R, c.G, c.B);
+    public static Color Rgb((double R, double G, double B) c) => Rgb(c.R, c.G, c.B);
 
     /// <summary>
     /// Moves each channel toward 255 by f, where 0 keeps the colour and 1 gives white; R 100 at f
     /// 0.5 gives 100 + 155 × 0.5 = 177.5, rounded to 178.
     /// </summary>
-    public static W.Color Lighter(W.Color c, double f) => Windows.UI.Color.FromArgb(255,
+    public static Color Lighter(Color c, double f) => Windows.UI.Color.FromArgb(255,
         (byte)Math.Round(c.R + (255 - c.R) * f), (byte)Math.Round(c.G + (255 - c.G) * f), (byte)Math.Round(c.B + (255 - c.B) * f));
 
     /// <summary>
@@ -73,7 +73,7 @@ internal static class StorageColors
     /// node is lightened with depth, a little more for every second sibling and for own
     /// files, up to 0.6.
     /// </summary>
-    public static W.Color Shade(W.Color top, int depth, int sibling, StorageKind kind)
+    public static Color Shade(Color top, int depth, int sibling, StorageKind kind)
     {
         if (kind is StorageKind.Other) return Lighter(Rgb(FileKinds.OtherColor), 0.12 * (depth - 1));
         // Depth 1 adds nothing. Depth 3, an odd sibling index and own files give 0.26 + 0.07 + 0.1
