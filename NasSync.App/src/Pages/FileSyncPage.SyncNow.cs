@@ -33,12 +33,12 @@ public sealed partial class FileSyncPage : Page, IShownPage
         List<Pair> list = st.Settings.FileSync.Pairs.Where(p => Included(st, p)).ToList();
         // The reply may be null; the ?. turns that into a null verdict, which SyncWords.All still
         // receives.
-        AgentReply result2 = await AppState.SendAsync("sync-now");
-        string verdict = result2?.Answer;
+        AgentReply reply = await AppState.SendAsync("sync-now");
+        string verdict = reply?.Answer;
         string text = SyncWords.All(verdict, [.. list.Select(p => p.DisplayName)]);
         // Only "started" and "joined" get a follow-up; any other answer, null included, only shows
         // the text.
-        if (result2?.Answer is "started" or "joined")
+        if (reply?.Answer is "started" or "joined")
         {
             HashSet<string> ids = list.Select(p => p.Id).ToHashSet();
             // The callback is given a fresh AppState and keeps only the pairs in this snapshot
@@ -99,12 +99,9 @@ internal sealed class NowLine : Panel
 
     public NowLine(TextBlock step, TextBlock detail, TextBlock speed)
     {
-        TextBlock textBlock = step;
-        TextBlock step2 = detail;
-        TextBlock speed2 = speed;
-        _step = textBlock;
-        _detail = step2;
-        _speed = speed2;
+        _step = step;
+        _detail = detail;
+        _speed = speed;
         _kept = new TextBlock
         {
             Text = "0000.0 MB/s",
@@ -217,12 +214,10 @@ internal sealed class NowLine : Panel
         _kept.Measure(availableSize);
         _widest.Measure(availableSize);
         _detail.Measure(availableSize);
-        Size desiredSize = _step.DesiredSize;
-        Size desiredSize2 = _speed.DesiredSize;
-        Size desiredSize3 = _detail.DesiredSize;
-        Size size = desiredSize2;
-        Size size2 = desiredSize;
-        double room = NowBox.Room(available.Width, size2.Width, Speed());
+        Size step = _step.DesiredSize;
+        Size speed = _speed.DesiredSize;
+        Size detail = _detail.DesiredSize;
+        double room = NowBox.Room(available.Width, step.Width, Speed());
         // With infinite width nothing can overflow, so the rate stays on the first line.
         _speedUnder = !double.IsInfinity(available.Width) && SpeedUnder(available.Width);
         if (_speedUnder)
@@ -230,11 +225,11 @@ internal sealed class NowLine : Panel
             _beside = false;
             _detail.Measure(new Size(NowBox.BesideSpeed(available.Width, _kept.DesiredSize.Width), double.PositiveInfinity));
             // Two rows: the step, a 3-unit gap, then the taller of the rate and the detail.
-            return new Size(available.Width, size2.Height + 3.0 + Math.Max(size.Height, _detail.DesiredSize.Height));
+            return new Size(available.Width, step.Height + Under + Math.Max(speed.Height, _detail.DesiredSize.Height));
         }
         // Whole words stay beside the step only if their natural width plus one fits the room.
         // Fitted words follow NameUnder.
-        _beside = (_whole ? (desiredSize3.Width + 1.0 <= room) : (!NameUnder(available.Width)));
+        _beside = (_whole ? (detail.Width + 1.0 <= room) : (!NameUnder(available.Width)));
         if (_beside)
         {
             if (!_whole)
@@ -243,44 +238,41 @@ internal sealed class NowLine : Panel
             }
             // With infinite width the panel asks for step + 8 gap + detail + NowBox.Rest of the
             // rate width. For example, step 120 and detail 200 give 328 plus that rest.
-            return new Size((!double.IsInfinity(available.Width)) ? available.Width : (size2.Width + 8.0 + desiredSize3.Width + NowBox.Rest(Speed())), Math.Max(Math.Max(size2.Height, size.Height), _detail.DesiredSize.Height));
+            return new Size((!double.IsInfinity(available.Width)) ? available.Width : (step.Width + 8.0 + detail.Width + NowBox.Rest(Speed())), Math.Max(Math.Max(step.Height, speed.Height), _detail.DesiredSize.Height));
         }
         _detail.Measure(new Size(available.Width, double.PositiveInfinity));
-        return new Size(available.Width, Math.Max(size2.Height, size.Height) + 3.0 + _detail.DesiredSize.Height);
+        return new Size(available.Width, Math.Max(step.Height, speed.Height) + Under + _detail.DesiredSize.Height);
     }
 
     protected override Size ArrangeOverride(Size final)
     {
-        Size desiredSize = _step.DesiredSize;
-        Size desiredSize2 = _speed.DesiredSize;
-        Size desiredSize3 = _kept.DesiredSize;
-        Size desiredSize4 = _widest.DesiredSize;
-        Size size = desiredSize3;
-        Size size2 = desiredSize2;
-        Size size3 = desiredSize;
+        Size step = _step.DesiredSize;
+        Size speed = _speed.DesiredSize;
+        Size kept = _kept.DesiredSize;
+        Size widest = _widest.DesiredSize;
         if (_speedUnder)
         {
             // The second row starts below the step plus the 3-unit gap. There the rate and the
             // sample rate sit at the right edge, and the detail takes the room to their left.
-            double y = size3.Height + 3.0;
-            _step.Arrange(new Rect(0.0, 0.0, size3.Width, size3.Height));
-            _widest.Arrange(new Rect(0.0, 0.0, desiredSize4.Width, size3.Height));
-            _speed.Arrange(new Rect(Math.Max(0.0, final.Width - size2.Width), y, size2.Width, size2.Height));
-            _kept.Arrange(new Rect(Math.Max(0.0, final.Width - size.Width), y, size.Width, size.Height));
-            _detail.Arrange(new Rect(0.0, y, NowBox.BesideSpeed(final.Width, size.Width), _detail.DesiredSize.Height));
+            double y = step.Height + Under;
+            _step.Arrange(new Rect(0.0, 0.0, step.Width, step.Height));
+            _widest.Arrange(new Rect(0.0, 0.0, widest.Width, step.Height));
+            _speed.Arrange(new Rect(Math.Max(0.0, final.Width - speed.Width), y, speed.Width, speed.Height));
+            _kept.Arrange(new Rect(Math.Max(0.0, final.Width - kept.Width), y, kept.Width, kept.Height));
+            _detail.Arrange(new Rect(0.0, y, NowBox.BesideSpeed(final.Width, kept.Width), _detail.DesiredSize.Height));
             return final;
         }
         // Beside, every block spans the full height. Under, the first row is as tall as the taller
         // of the step and the rate.
-        double num = (_beside ? final.Height : Math.Max(size3.Height, size2.Height));
-        _step.Arrange(new Rect(0.0, 0.0, size3.Width, num));
+        double firstRowHeight = (_beside ? final.Height : Math.Max(step.Height, speed.Height));
+        _step.Arrange(new Rect(0.0, 0.0, step.Width, firstRowHeight));
         // Math.Max keeps a rate wider than the panel at x = 0 instead of a negative position.
-        _speed.Arrange(new Rect(Math.Max(0.0, final.Width - size2.Width), 0.0, size2.Width, num));
-        _kept.Arrange(new Rect(Math.Max(0.0, final.Width - size.Width), 0.0, size.Width, num));
-        _widest.Arrange(new Rect(0.0, 0.0, desiredSize4.Width, num));
+        _speed.Arrange(new Rect(Math.Max(0.0, final.Width - speed.Width), 0.0, speed.Width, firstRowHeight));
+        _kept.Arrange(new Rect(Math.Max(0.0, final.Width - kept.Width), 0.0, kept.Width, firstRowHeight));
+        _widest.Arrange(new Rect(0.0, 0.0, widest.Width, firstRowHeight));
         // Beside, the detail starts 8 units after the step, matching the gap counted in
         // MeasureOverride.
-        _detail.Arrange(_beside ? new Rect(size3.Width + 8.0, 0.0, NowBox.Room(final.Width, size3.Width, Speed()), num) : new Rect(0.0, num + 3.0, final.Width, _detail.DesiredSize.Height));
+        _detail.Arrange(_beside ? new Rect(step.Width + 8.0, 0.0, NowBox.Room(final.Width, step.Width, Speed()), firstRowHeight) : new Rect(0.0, firstRowHeight + Under, final.Width, _detail.DesiredSize.Height));
         return final;
     }
 
