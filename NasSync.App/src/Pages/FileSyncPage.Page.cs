@@ -384,7 +384,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
     /// </summary>
     private sealed partial class PairView
     {
-        public FileSyncPage fle = null!;
+        public FileSyncPage page = null!;
         public Pair p = null!;
         /// <summary>The status word the view was built for: live, busy, stopping, waiting, ending, last or none.</summary>
         public string now = "";

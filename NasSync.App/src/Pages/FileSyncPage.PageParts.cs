@@ -29,7 +29,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         /// </summary>
         internal void MoreClicked(object a, RoutedEventArgs b)
         {
-            PairMenu.For(global::NasSync.App.AppState.Current.Settings.FindPair(p.Id) ?? p, fle.Changed).ShowAt(more);
+            PairMenu.For(global::NasSync.App.AppState.Current.Settings.FindPair(p.Id) ?? p, page.Changed).ShowAt(more);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
                 // The runs tile turns red when any run failed and purple otherwise. The chart
                 // below gets the same runs.
                 Dash.Tint(runsTile, Mac.C(failures > 0 ? "MacRed" : "MacPurple"));
-                fle._runChart.Update(runs);
+                page._runChart.Update(runs);
         }
     }
 

@@ -39,7 +39,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
     var width = _narrow;
     var green = Mac.C("MacGreen");
     // What FillNow, the action bar and the step text work on once the view is built.
-    var view = new PairView { fle = this, p = p, now = now, busy = busy, stopping = stopping, green = green, c = CultureInfo.CurrentCulture };
+    var view = new PairView { page = this, p = p, now = now, busy = busy, stopping = stopping, green = green, c = CultureInfo.CurrentCulture };
     // The name is the pair's anchor, a little larger, with whether it syncs and to where right under it.
     var gapRow = new Grid{ColumnSpacing = 12};
     gapRow.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(40)});
