@@ -27,7 +27,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         /// Opens the pair menu at the more button. It uses the pair stored in the settings under
         /// p.Id, or p itself when no stored pair has that id.
         /// </summary>
-        internal void MoreClicked(object a, RoutedEventArgs b)
+        internal void MoreClicked(object sender, RoutedEventArgs e)
         {
             PairMenu.For(global::NasSync.App.AppState.Current.Settings.FindPair(p.Id) ?? p, page.Changed).ShowAt(more);
         }
@@ -61,7 +61,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         /// The now value picks which view fills the now area: a live run, a busy pair, or the last
         /// run. The fields below it are always filled from the summary and the run records.
         /// </summary>
-        internal void Show(global::NasSync.App.AppState st2, global::NasSync.Core.Status.PairSummary sum, global::NasSync.Core.Status.LiveRun live, System.Collections.Generic.List<global::NasSync.Core.Sync.RunRecord> runs)
+        internal void Show(global::NasSync.App.AppState st, global::NasSync.Core.Status.PairSummary sum, global::NasSync.Core.Status.LiveRun live, System.Collections.Generic.List<global::NasSync.Core.Sync.RunRecord> runs)
     {
                 global::Windows.UI.Color tone = sum.Tone == Tone.Off ? Mac.C("MacSecondaryText") : Mac.ToneColor(sum.Tone);
                 // The folder name turns green while the pair is busy or stopping; otherwise it
@@ -70,8 +70,8 @@ public sealed partial class FileSyncPage : Page, IShownPage
 
                 // The phase is read only for the live view with a live run; in every other case it
                 // is empty.
-                string phase = now == "live" && live != null ? st2.Files.Phase(p.Id) : "";
-                var last = st2.Files.Last(p.Id);
+                string phase = now == "live" && live != null ? st.Files.Phase(p.Id) : "";
+                var last = st.Files.Last(p.Id);
 
                 if (stepTitle != null && stepDetail != null)
                 {
@@ -131,7 +131,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
                     nowTitle.Text = "Last run " + Words.Ago(r.EndUtc);
                     nowCaption.Text = FileSyncPage.RunWords(r);
                     // A null result shows as empty text, and the line collapses.
-                    var waiting = global::NasSync.Core.Status.PairReasons.InUse(st2.Files.BusyWaiting(p.Id));
+                    var waiting = global::NasSync.Core.Status.PairReasons.InUse(st.Files.BusyWaiting(p.Id));
                     nowInUse.Text = waiting ?? "";
                     nowInUse.Visibility = nowInUse.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
                 }
@@ -284,7 +284,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         /// Selects the first pair in bad and sets the page's focus flag before Rechoose runs. This
         /// relies on bad being non-empty, which holds because the button exists only then.
         /// </summary>
-        internal void AttentionClicked(object a, Microsoft.UI.Xaml.RoutedEventArgs b)
+        internal void AttentionClicked(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
         {
             FileSyncPage.Choose(bad[0].Id);
             page._focusCursor = true;
