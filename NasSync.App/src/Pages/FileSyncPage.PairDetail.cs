@@ -26,7 +26,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
     /// waiting, ending and last; any other value falls through to the idle cases, including the
     /// default run box that says paused or no runs.
     /// </summary>
-    private UIElement PairDetail(Pair p, AppSettings s, string now, PairSummary made) {
+    private UIElement PairDetail(Pair p, AppSettings s, string now, PairSummary sum) {
     var b = AppState.Current;
     // busy groups live and busy, and halted groups waiting and ending. These flags drive the
     // status cell, the green accent on the run box and the choice between Stop Sync and Sync Now.
@@ -34,17 +34,17 @@ public sealed partial class FileSyncPage : Page, IShownPage
     var stopping = (now == "stopping");
     bool halted = now == "waiting" || now == "ending";
     var panel = new StackPanel{Spacing = 14};
-    // width is true in the narrow layout. The status cell then moves under the name and aligns
+    // narrow is true in the narrow layout. The status cell then moves under the name and aligns
     // left, taking a star column instead of sitting right-aligned in column 2.
-    var width = _narrow;
+    var narrow = _narrow;
     var green = Mac.C("MacGreen");
     // What FillNow, the action bar and the step text work on once the view is built.
     var view = new PairView { page = this, p = p, now = now, busy = busy, stopping = stopping, green = green, c = CultureInfo.CurrentCulture };
     // The name is the pair's anchor, a little larger, with whether it syncs and to where right under it.
-    var gapRow = new Grid{ColumnSpacing = 12};
-    gapRow.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(40)});
-    gapRow.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1.0, GridUnitType.Star)});
-    gapRow.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
+    var header = new Grid{ColumnSpacing = 12};
+    header.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(40)});
+    header.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1.0, GridUnitType.Star)});
+    header.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
     // The glyph switches on p.Enabled, so a paused pair shows a different folder icon.
     var folder = new FontIcon{Glyph = p.Enabled ? "\uE8D5" : "\uE8B7", FontSize = 30, VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Center};
     var title = Mac.Text(p.DisplayName, "MacTitle3", null, true);
@@ -55,7 +55,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
     // encryption and whether the NAS settings require encryption for it. Otherwise the bare icon
     // is added.
     var host = EncryptionUi.PairHost(p);
-    gapRow.Children.Add(host != null ? EncryptionUi.WithLock(folder, EncryptionUi.HostEncryption(host),
+    header.Children.Add(host != null ? EncryptionUi.WithLock(folder, EncryptionUi.HostEncryption(host),
         s.Nas.RequiresEncryption(host), host) : folder);
     var namePanel = new StackPanel{Spacing = 5, VerticalAlignment = VerticalAlignment.Center};
     namePanel.Children.Add(title);
@@ -63,17 +63,17 @@ public sealed partial class FileSyncPage : Page, IShownPage
     // name the destination the same way.
     namePanel.Children.Add(Tags(p, PairMenu.DestKind(p, s), s));
     Grid.SetColumn(namePanel, 1);
-    gapRow.Children.Add(namePanel);
+    header.Children.Add(namePanel);
     var status = new Grid{ColumnSpacing = 8, VerticalAlignment = VerticalAlignment.Center,
-        HorizontalAlignment = width ? HorizontalAlignment.Left : HorizontalAlignment.Right};
+        HorizontalAlignment = narrow ? HorizontalAlignment.Left : HorizontalAlignment.Right};
     status.ColumnDefinitions.Add(new ColumnDefinition{Width = GridLength.Auto});
-    status.ColumnDefinitions.Add(new ColumnDefinition{Width = width ? new GridLength(1.0, GridUnitType.Star) : GridLength.Auto});
+    status.ColumnDefinitions.Add(new ColumnDefinition{Width = narrow ? new GridLength(1.0, GridUnitType.Star) : GridLength.Auto});
     int stepsWide;
     TextAlignment stepAlign;
     // The step column is 180 wide and right-aligned in the wide layout, or 160 wide and
     // left-aligned in the narrow one. The same width is used for both the running and the stopping
     // stack, so the cell does not jump between states.
-    if (!width) { stepsWide = 180; stepAlign = TextAlignment.Right; }
+    if (!narrow) { stepsWide = 180; stepAlign = TextAlignment.Right; }
     else { stepsWide = 160; stepAlign = TextAlignment.Left; }
     // These stay null unless the matching branch below creates them, so any later use has to check
     // for null.
@@ -118,10 +118,10 @@ public sealed partial class FileSyncPage : Page, IShownPage
     }
     else if (halted)
     {
-        // Both waiting and ending show made.Words beside the same icon. Only the tooltip tells the
+        // Both waiting and ending show sum.Words beside the same icon. Only the tooltip tells the
         // two apart: ending means an earlier stopped run must end first, and waiting means the
         // concurrent-pairs limit is reached.
-        Place(Mac.Icon("\uE823", 13), Mac.Secondary(made.Words, "MacBody", width));
+        Place(Mac.Icon("\uE823", 13), Mac.Secondary(sum.Words, "MacBody", narrow));
         ToolTipService.SetToolTip(status, now == "ending"
             ? "This pair's last sync was stopped while it waited for something that doesn't answer. This one starts as "
               + "soon as that one has ended."
@@ -133,16 +133,16 @@ public sealed partial class FileSyncPage : Page, IShownPage
         // The idle cell is an 8 by 8 dot and an empty text. Column spacing shrinks from 8 to 5 so
         // the dot sits close to its words.
         idleDot = new Ellipse{ Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
-        idleWords = Mac.Secondary("", "MacBody", width);
+        idleWords = Mac.Secondary("", "MacBody", narrow);
         AutomationProperties.SetAutomationId(idleWords, "PairStatus");
         status.ColumnSpacing = 5;
         Place(idleDot, idleWords);
     }
     // In the narrow layout the status becomes a third line under the name and tags. Otherwise it
     // goes into column 2 of the header grid.
-    if (width) namePanel.Children.Add(status);
-    else { Grid.SetColumn(status, 2); gapRow.Children.Add(status); }
-    panel.Children.Add(gapRow);
+    if (narrow) namePanel.Children.Add(status);
+    else { Grid.SetColumn(status, 2); header.Children.Add(status); }
+    panel.Children.Add(header);
 
     var facts = new StackPanel{Spacing = 7};
     // Only the two folder facts pass true as the last argument. Each also gets an Open action with
@@ -161,14 +161,14 @@ public sealed partial class FileSyncPage : Page, IShownPage
 
     // A reason panel appears only when the summary carries a Reason, and it is drawn in the
     // summary's Tone.
-    if (made.Reason is { } why) panel.Children.Add(WhyPanel(p, why, made.Tone));
+    if (sum.Reason is { } why) panel.Children.Add(WhyPanel(p, why, sum.Tone));
     // The denied note is added only for a positive count; zero adds nothing.
     var ownedDenied = WholeFolderUi.Denied(p);
     if (ownedDenied > 0)
         panel.Children.Add(WholeFolderUi.DeniedNote(p, ownedDenied, Changed));
 
     // What is happening now, or the one fact about the pair's most recent run.
-    var now5 = new StackPanel{Spacing = 7};
+    var nowStack = new StackPanel{Spacing = 7};
     // Each case creates only the blocks it shows. A block a case does not use stays null, and the
     // default case creates none of them.
     TextBlock? nowTitle = null, nowDetailText = null, nowSpeed = null, nowCaption = null, nowInUse = null;
@@ -186,43 +186,43 @@ public sealed partial class FileSyncPage : Page, IShownPage
         AutomationProperties.SetAutomationId(nowDetailText, "PairNowDetail");
         AutomationProperties.SetAutomationId(nowSpeed, "PairSpeed");
         nowLine = new NowLine(nowTitle, nowDetailText, nowSpeed);
-        now5.Children.Add(nowLine);
+        nowStack.Children.Add(nowLine);
         // The bar covers 0 to 100, starts collapsed and is labelled as the current file's
         // progress, so it appears only once something makes it visible.
         nowBar = new MacBar(false) { Minimum = 0, Maximum = 100,
             Foreground = new SolidColorBrush(green), Visibility = Visibility.Collapsed };
         AutomationProperties.SetName(nowBar, "This file's progress");
-        now5.Children.Add(nowBar);
+        nowStack.Children.Add(nowBar);
         // Fitted returns a wrapper and hands out nowSent. The caption block is taken from the
         // wrapper's Child, which is cast to TextBlock here.
         var fit = Mac.Fitted("MacCaption", Mac.Cut.Middle, out nowSent, Mac.B("MacSecondaryText"));
         nowCaption = (TextBlock)fit.Child!;
-        now5.Children.Add(fit);
+        nowStack.Children.Add(fit);
         break;
     }
     // A scan or copy going with nothing to say yet: textual, unlike the progress line.
     case "busy":
         nowTitle = Mac.Text("", "MacHeadline");
         nowCaption = Mac.Secondary("", "MacCaption", true);
-        now5.Children.Add(nowTitle);
-        now5.Children.Add(nowCaption);
+        nowStack.Children.Add(nowTitle);
+        nowStack.Children.Add(nowCaption);
         break;
     // Already being ended, whatever is said of it.
     case "stopping":
         // Stopping shows the summary's Words and Detail directly, with no empty blocks left to
         // fill.
-        nowTitle = Mac.Text(made.Words, "MacHeadline");
-        now5.Children.Add(nowTitle);
-        now5.Children.Add(Mac.Secondary(made.Detail, "MacCaption", true));
+        nowTitle = Mac.Text(sum.Words, "MacHeadline");
+        nowStack.Children.Add(nowTitle);
+        nowStack.Children.Add(Mac.Secondary(sum.Detail, "MacCaption", true));
         break;
     // Held back: wait for a chance, or for a previous attempt to be ended.
     case "waiting" or "ending":
         var row = new StackPanel{Orientation = Orientation.Horizontal, Spacing = 6};
         row.Children.Add(Mac.Icon("\uE823", 14, Mac.B("MacText")));
-        nowTitle = Mac.Text(made.Words, "MacHeadline");
+        nowTitle = Mac.Text(sum.Words, "MacHeadline");
         row.Children.Add(nowTitle);
-        now5.Children.Add(row);
-        now5.Children.Add(Mac.Secondary(made.Detail, "MacCaption", true));
+        nowStack.Children.Add(row);
+        nowStack.Children.Add(Mac.Secondary(sum.Detail, "MacCaption", true));
         break;
     // That run's own result, named in what it sent, or saying why there isn't one.
     case "last":
@@ -233,20 +233,20 @@ public sealed partial class FileSyncPage : Page, IShownPage
         nowTitle = Mac.Text("", "MacHeadline");
         marked.Children.Add(nowIcon);
         marked.Children.Add(nowTitle);
-        now5.Children.Add(marked);
+        nowStack.Children.Add(marked);
         nowCaption = Mac.Secondary("", "MacCaption", true);
-        now5.Children.Add(nowCaption);
+        nowStack.Children.Add(nowCaption);
         nowInUse = Mac.Secondary("", "MacCaption", true);
         AutomationProperties.SetAutomationId(nowInUse, "PairInUse");
-        now5.Children.Add(nowInUse);
+        nowStack.Children.Add(nowInUse);
         break;
     default:
         // A paused pair says so whatever its history. The Sync Now hint is added only when both
         // the pair and File Sync are enabled, matching the button's own conditions below.
-        now5.Children.Add(Mac.Text(!p.Enabled ? "Paused: nothing syncs until you resume it" : "No runs in the last 24 hours",
+        nowStack.Children.Add(Mac.Text(!p.Enabled ? "Paused: nothing syncs until you resume it" : "No runs in the last 24 hours",
             "MacHeadline"));
         if (p.Enabled && s.FileSync.Enabled)
-            now5.Children.Add(Mac.Secondary("Sync Now runs it right away.", "MacCaption", false));
+            nowStack.Children.Add(Mac.Secondary("Sync Now runs it right away.", "MacCaption", false));
         break;
     }
     // Ids are set once after the switch, so whichever case created a title or caption gets the
@@ -254,7 +254,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
     if (nowTitle != null) AutomationProperties.SetAutomationId(nowTitle, "PairNowTitle");
     if (nowCaption != null) AutomationProperties.SetAutomationId(nowCaption, "PairNowCaption");
     // The run box gets the green accent only while live or busy; stopping and halted get none.
-    var nowBox = Box(now5, busy ? green : null);
+    var nowBox = Box(nowStack, busy ? green : null);
     AutomationProperties.SetAutomationId(nowBox, "PairNow");
     panel.Children.Add(nowBox);
 
@@ -347,7 +347,6 @@ public sealed partial class FileSyncPage : Page, IShownPage
     barRow.Children.Add(actions);
     barRow.SizeChanged += (_, e) => { try { view.RowSizeChanged(barRow, e); } catch {} };
     panel.Children.Add(barRow);
-    var culture = CultureInfo.CurrentCulture;
     view.folder = folder; view.status = status; view.stepTitle = stepTitle; view.stepDetail = stepDetail;
     view.idleDot = idleDot; view.idleWords = idleWords; view.nowTitle = nowTitle; view.nowSpeed = nowSpeed;
     view.nowLine = nowLine; view.nowBar = nowBar; view.nowSent = nowSent; view.nowCaption = nowCaption;
