@@ -148,22 +148,22 @@ public sealed partial class FileSyncPage : Page, IShownPage
             Foreground = sel ? onFill : p.Enabled
                 ? Mac.B("MacText") : Mac.B("MacSecondaryText")
         });
-        var words2 = new TextBlock {
+        var statusText = new TextBlock {
             Text = status, Style = Ui.StyleOf("MacCaption"),
             TextTrimming = TextTrimming.None,
             TextWrapping = TextWrapping.WrapWholeWords,
         };
         // Chosen rows use white at alpha 230. A syncing row that is not stopping uses green. All
         // others use secondary text.
-        words2.Foreground = sel ? new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)) :
+        statusText.Foreground = sel ? new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)) :
             syncing && !sum.Stopping ? Mac.ForText(Mac.C("MacGreen"))
             : Mac.B("MacSecondaryText");
         if (syncing && !sum.Stopping)
         {
             // A hidden copy of the widest status sits under the real one, so the row keeps
             // its height while the status rewords.
-            words2.TextWrapping = TextWrapping.WrapWholeWords;
-            words2.MaxLines = 2;
+            statusText.TextWrapping = TextWrapping.WrapWholeWords;
+            statusText.MaxLines = 2;
             var widest = new TextBlock {
                 Text = WidestStatus(st, p, sum), Style = Ui.StyleOf("MacCaption"),
                 TextWrapping = TextWrapping.WrapWholeWords, MaxLines = 2, Opacity = 0,
@@ -176,13 +176,13 @@ public sealed partial class FileSyncPage : Page, IShownPage
             // MaxLines 2 caps both.
             var sizing = new Grid();
             sizing.Children.Add(widest);
-            sizing.Children.Add(words2);
+            sizing.Children.Add(statusText);
             words.Children.Add(sizing);
             // The indexer replaces any earlier entry for this pair, so the dictionary holds the
             // latest row's sizing copy.
             _rowWidest[p.Id] = widest;
         }
-        else words.Children.Add(words2);
+        else words.Children.Add(statusText);
         // The optional brief line takes the tone's text colour, or near-white on a chosen row.
         if (sum.Brief != null)
             words.Children.Add(new TextBlock {
@@ -275,7 +275,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
         // Both dictionaries are keyed by id and overwritten on each build, so they always hold the
         // newest row.
         _rowButtons[p.Id] = btn;
-        _rowWords[p.Id] = words2;
+        _rowWords[p.Id] = statusText;
         return btn;
     }
 
