@@ -237,8 +237,7 @@ public sealed partial class FileSyncPage : Page, IShownPage
                 {
                     // A later render may have replaced the panel before this runs, which leaves
                     // the row detached. _settling is set to 1500 ms past the current TickCount64.
-                    bool dead = row.XamlRoot is null;
-                    if (!dead)
+                    if (row.XamlRoot is not null)
                     {
                         row.Focus(FocusState.Programmatic);
                         _settling = Environment.TickCount64 + 1500;
