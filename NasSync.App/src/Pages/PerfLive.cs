@@ -206,13 +206,13 @@ internal sealed class PerfLive : UserControl
         double top = Math.Max(1, points.Count > 0 ? points.Max(s => s.Speed) : 0) * 1.15, range = ChartScale.Nice(top, 3).Item2;
         double pw = width - Left - Right, ph = GraphHeight - Top - Bottom;
         // Maps a speed to a y: 0 lands on the plot's floor at 8 + 82 = 90, and the top lands at 8.
-        double hg(double v) => Top + ph * (1 - v / top);
+        double Y(double v) => Top + ph * (1 - v / top);
         var format = CultureInfo.CurrentCulture;
         // The small tolerance keeps the last gridline when repeated additions of the step
         // overshoot the top by a rounding error.
         for (double v = 0; v <= top + 1e-9; v += range)
         {
-            var y = Math.Round(hg(v)) + 0.5;  // a 1px rule blends across two rows when its edge lands on a boundary, and comes out two grey pixels wide
+            var y = Math.Round(Y(v)) + 0.5;  // a 1px rule blends across two rows when its edge lands on a boundary, and comes out two grey pixels wide
             _graph.Children.Add(new Line { X1 = Left, X2 = Left + pw, Y1 = y, Y2 = y, StrokeThickness = 0.5, Stroke = Mac.Tint(Mac.C("MacSecondaryText"), 0.5), StrokeDashArray = [2, 3] });
             var label = Mac.Secondary(v.ToString("0.###", format) + " MB/s", "MacCaption", false);
             label.Width = 54; label.TextAlignment = TextAlignment.Right;
@@ -227,7 +227,7 @@ internal sealed class PerfLive : UserControl
         double span = Math.Max(1, (points[^1].At - t0).TotalSeconds);
         // Maps a time to an x: the first point lands on the left margin and the last on the right
         // edge of the plot.
-        double hgn(DateTime t) => Left + pw * (t - t0).TotalSeconds / span;
+        double X(DateTime t) => Left + pw * (t - t0).TotalSeconds / span;
         // The axis as four words whatever the width: the outermost label at each edge's full size and
         // anchor; one dropped if the words meet, never code-shortened.
         var tags = new List<(TextBlock Label, double X, AxisWords.By By)>();
@@ -236,18 +236,18 @@ internal sealed class PerfLive : UserControl
         for (var i = 0; i < 4; i++)
         {
             var t = t0.AddSeconds(span * i / 3);
-            tags.Add((AxisWords.Label(t.ToLocalTime().ToString("T", format)), hgn(t), i == 0 ? AxisWords.By.After : i == 3 ? AxisWords.By.Before : AxisWords.By.Center));
+            tags.Add((AxisWords.Label(t.ToLocalTime().ToString("T", format)), X(t), i == 0 ? AxisWords.By.After : i == 3 ? AxisWords.By.Before : AxisWords.By.Center));
         }
         // The labels sit 4 px below the plot's floor, at y = 110 − 20 + 4 = 94.
         AxisWords.Put(_graph, tags, Left, Left + pw, GraphHeight - Bottom + 4);
-        var pts = points.Select(s => new Point(hgn(s.At), hg(s.Speed))).ToList();
+        var pts = points.Select(s => new Point(X(s.At), Y(s.Speed))).ToList();
         // A clear fade down to nothing under the line, from the section's colour to the second one.
         var grad = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
         grad.GradientStops.Add(new GradientStop { Color = Color.FromArgb(102, _a.R, _a.G, _a.B), Offset = 0 });
         grad.GradientStops.Add(new GradientStop { Color = Color.FromArgb(8, _b.R, _b.G, _b.B), Offset = 1 });
         // This curve is given the zero line's y for the filled area under the line; the stroke
         // below uses the same points without it.
-        _graph.Children.Add(new Microsoft.UI.Xaml.Shapes.Path { Data = ChartInk.Curve(pts, hg(0)), Fill = grad });
+        _graph.Children.Add(new Microsoft.UI.Xaml.Shapes.Path { Data = ChartInk.Curve(pts, Y(0)), Fill = grad });
         var line = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
         line.GradientStops.Add(new GradientStop { Color = _a, Offset = 0 });
         line.GradientStops.Add(new GradientStop { Color = _b, Offset = 1 });
