@@ -164,8 +164,8 @@ internal sealed class RunChart : UserControl
         var pw = width - Left - Right;
         // The floor of 1 keeps the axis top above zero when every run sent nothing.
         var max = Math.Max(1, runs.Max(r => r.Bytes));
-        var (unit, fk) = PerfText.AxisUnit("bytes", max);
-        var (top, step) = ChartScale.Nice(max * fk, 2);
+        var (unit, factor) = PerfText.AxisUnit("bytes", max);
+        var (top, step) = ChartScale.Nice(max * factor, 2);
 
         _canvas.Children.Add(_band);
         // The step/1000 slack keeps the top gridline when repeated addition overshoots slightly;
@@ -185,9 +185,9 @@ internal sealed class RunChart : UserControl
         }
 
         // X maps time across the plot width, so 12 hours after start lands at Left + pw/2. Y
-        // converts bytes into the axis unit with fk before scaling.
+        // converts bytes into the axis unit with factor before scaling.
         double X(DateTime t) => Left + pw * (t - start).TotalHours / 24;
-        double Y(double v) => Top + Plot * (1 - v * fk / top);
+        double Y(double v) => Top + Plot * (1 - v * factor / top);
         AxisWords.Put(_canvas,
             [.. PerfRanges.Ticks(start, end).Select(t => (AxisWords.Label(FileSyncPage.HourLabel(t.ToLocalTime())), Math.Round(X(t)) + 0.5, AxisWords.By.Center))], 38, width, top: 74);
 
