@@ -281,11 +281,11 @@ internal static class FillSpillUi
         // two parts.
         var (root, rest) = NasSync.Core.Sync.FillSpill.DestParts(nas, AppState.Current.Settings.Nas.Host);
         // The limit is already validated by the caller; these still parse in case a test calls this directly.
-        int.TryParse(plan.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var pGb);
+        int.TryParse(plan.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var planGb);
         // NumberStyles.None allows digits only: no sign, spaces inside, or separators. A failed
         // parse leaves 0, so for example an empty plan reads as 0 GB. The limit shown is plan
         // minus free: plan 200 and free 5 gives 195 GB.
-        int.TryParse(free.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var frGb);
+        int.TryParse(free.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var freeGb);
         // Captured by the Unchecked handler below, so unticking the box disables the primary
         // button again only when files would move.
         var moveFiles = 0;   // the preview's answer, kept for the confirm box's Enabled rule
@@ -318,7 +318,7 @@ internal static class FillSpillUi
         void Bullet(string glyph, string text) =>
             rules.Children.Add(SpillLabel(text, glyph, Mac.ForText(Mac.C("MacTeal")), Mac.B("MacText"), "MacCallout"));
         Bullet("arrow.down.to.line",
-            $"From now on, whenever {service} holds more than {pGb - frGb} GB, its oldest files (by date modified) move to {dest} until {frGb} GB is free.");
+            $"From now on, whenever {service} holds more than {planGb - freeGb} GB, its oldest files (by date modified) move to {dest} until {freeGb} GB is free.");
         Bullet("checkmark.seal",
             $"A file is removed from {service} only after {dest} has a copy with the same size and date.");
         Bullet("tray.full", $"Spilled files stay in {dest}. They don't come back to {service} unless you copy them back.");
@@ -356,7 +356,7 @@ internal static class FillSpillUi
             // PreviewSpill runs on the thread pool with the same skips as syncing and 2^30 as
             // bytes per GB. The await resumes on the UI thread, so the handler can change the
             // dialog's controls.
-            var look = await Task.Run(() => NasSync.Core.Sync.FillSpill.PreviewSpill(folder, pGb, frGb,
+            var look = await Task.Run(() => NasSync.Core.Sync.FillSpill.PreviewSpill(folder, planGb, freeGb,
                 NasSync.Core.Sync.WholeFolders.Skips(folder, "", excludes ?? Array.Empty<string>(), vault), 1_073_741_824.0));
             summary.Children.Clear();
             // An unavailable folder leaves the primary button disabled, so only Cancel closes the
@@ -376,7 +376,7 @@ internal static class FillSpillUi
             {
                 var green = Mac.ForText(Mac.C("MacGreen"));
                 summary.Children.Add(SpillLabel(
-                    $"Nothing spills right now: {service} holds {Gb(look.Used)}, below the {pGb - frGb} GB limit.",
+                    $"Nothing spills right now: {service} holds {Gb(look.Used)}, below the {planGb - freeGb} GB limit.",
                     "checkmark.circle.fill", green, green, "MacBody"));
                 dialog.IsPrimaryButtonEnabled = true;           // nothing is at risk: one button is enough
                 return;
