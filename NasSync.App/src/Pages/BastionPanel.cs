@@ -93,12 +93,12 @@ internal sealed class BastionPanel : UserControl
         _panel.Summary =
             $"{NasSync.Core.StatusRules.Count(list.Count, "Bastion")} · {Words.Gb(total)} on this PC · {(open == 0 ? "all locked" : $"{open:N0} unlocked")}";
 
-        var open2 = open > 0;
+        var anyOpen = open > 0;
         // The icon is rebuilt only when the any-open state flips, not on every redraw.
-        if (_lockOpen != open2)
+        if (_lockOpen != anyOpen)
         {
-            _lockOpen = open2;
-            _lock.Child = Dash.TileIcon(open2 ? "lock.open.fill" : "lock.fill");
+            _lockOpen = anyOpen;
+            _lock.Child = Dash.TileIcon(anyOpen ? "lock.open.fill" : "lock.fill");
         }
 
         _tiles[0].Big.Text = list.Count.ToString("N0", nf);
