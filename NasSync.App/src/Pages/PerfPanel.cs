@@ -539,20 +539,20 @@ internal sealed class PerfPanel : UserControl
             {
                 // The bucket's edges are clamped to the plot, so a bucket reaching past either end
                 // is cut at the border.
-                double x = Math.Max(Left, X(b.StartUtc)), w = Math.Min(Left + size, X(b.EndUtc));
-                double width2 = Math.Max(2, w - x - 2);   // a stacked deletion bar shares the width
+                double x = Math.Max(Left, X(b.StartUtc)), end = Math.Min(Left + size, X(b.EndUtc));
+                double barWidth = Math.Max(2, end - x - 2);   // a stacked deletion bar shares the width
                 // The new-files bar is rounded only when no deletion bar is stacked on it.
-                if (b.Files > 0) Bar(x, Y(b.Files), width2, Y(0) - Y(b.Files), Ui.Brush(Blue), rounded: b.Deletes == 0);
+                if (b.Files > 0) Bar(x, Y(b.Files), barWidth, Y(0) - Y(b.Files), Ui.Brush(Blue), rounded: b.Deletes == 0);
                 if (b.Deletes > 0)
                 {
                     // A 2 px gap separates the deletion bar from a new-files bar beneath it; with
                     // no new files it starts on the baseline.
                     int cut = b.Files > 0 ? 2 : 0;
-                    Bar(x, Y(b.Files + b.Deletes), width2, Y(b.Files) - Y(b.Files + b.Deletes) - cut,
+                    Bar(x, Y(b.Files + b.Deletes), barWidth, Y(b.Files) - Y(b.Files + b.Deletes) - cut,
                         Ui.Brush(Windows.UI.Color.FromArgb(115, Teal.R, Teal.G, Teal.B)), rounded: true);
                 }
                 // The hover target sits at the centre of the drawn bar.
-                _points.Add((x + width2 / 2, null, b));
+                _points.Add((x + barWidth / 2, null, b));
             }
         else
         {
