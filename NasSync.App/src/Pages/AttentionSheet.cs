@@ -75,9 +75,8 @@ internal static class AttentionSheet
 		public Sheet(Action changed)
 		{
 			_changed = changed;
-			var (content, panel) = ResolveSheet.Make(720, 600, "AttentionSheet", "Needs Attention");
-			_dialog = content;
-			Grid canvas = panel;
+			var (dialog, canvas) = ResolveSheet.Make(720, 600, "AttentionSheet", "Needs Attention");
+			_dialog = dialog;
 			// Row 0 sizes to the header; row 1 takes the remaining height so the rows scroll.
 			canvas.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 			canvas.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
