@@ -158,11 +158,11 @@ internal sealed class Sunburst : Grid
         for (var i = 0; i < n.Children.Count; i++)
         {
             var c = n.Children[i];
-            var span2 = span * c.Bytes / n.Bytes;
+            var childSpan = span * c.Bytes / n.Bytes;
             // The loop stops at the first child under 0.004 radians instead of skipping it. That
             // child and every sibling after it get no arc, leaving a blank gap at the end of the
             // range.
-            if (span2 < 0.004)
+            if (childSpan < 0.004)
             {
                 break;
             }
@@ -180,13 +180,13 @@ internal sealed class Sunburst : Grid
             }
 
             var p = path.Append(c.Name).ToArray();
-            _arcs.Add(new(p, c, depth, a, a + span2, colour));
+            _arcs.Add(new(p, c, depth, a, a + childSpan, colour));
             if (depth < Rings)
             {
-                Walk(c, p, depth + 1, a, span2, baseColor, topIndex, tint, shades);
+                Walk(c, p, depth + 1, a, childSpan, baseColor, topIndex, tint, shades);
             }
 
-            a += span2;
+            a += childSpan;
         }
     }
 
@@ -433,19 +433,19 @@ internal sealed class Sunburst : Grid
 
         // Centre chip: folder name above total size.
         var dia = (_r0 * 2) - 4;
-        List<(string, double, FontWeight, double)> lines2 = [];
+        List<(string, double, FontWeight, double)> centreLines = [];
         // If even three characters and an ellipsis don't fit the hole, the name is dropped; the
         // size line is always added.
         var n = Fitted(_root.Name, dia - 14, 13, FontWeights.Bold);
         if (n is not null)
         {
-            lines2.Add((n, 13, FontWeights.Bold, 1));
+            centreLines.Add((n, 13, FontWeights.Bold, 1));
         }
 
-        lines2.Add((Words.Gb(_root.Bytes), 11, FontWeights.Medium, 0.9));
+        centreLines.Add((Words.Gb(_root.Bytes), 11, FontWeights.Medium, 0.9));
         // The chip is drawn unrotated and without a shadow, 2 px above the centre; the up icon,
         // when shown, sits below it at _cy + 16.
-        layer.Children.Add(Label(lines2, new Point(_cx, _cy - 2), 0, false));
+        layer.Children.Add(Label(centreLines, new Point(_cx, _cy - 2), 0, false));
 
         if (_canGoUp)
         {
