@@ -1,6 +1,6 @@
 /*
  * TransferJob holds the live state of one job in the log, filled in while the transfer runs. The
- * Phase, Percent and Paused setters each store their value and then call Count. Fraction works out
+ * Phase, Percent and Paused setters each store their value and then call KeepClock. Fraction works out
  * the meters' fill from the reported percent, or else from bytes done over bytes due. Remaining
  * hands that fill to the CopyClock. Stop flags the shared TransferControl and cancels the job's
  * token source.
@@ -53,7 +53,7 @@ internal sealed partial class TransferJob
     public string Phase
     {
         get => _phase;
-        set { _phase = value; Count(); }
+        set { _phase = value; KeepClock(); }
     }
 
     /// <summary>The summary a Finished phase carries — one line per item the transfer could not do.</summary>
@@ -63,7 +63,7 @@ internal sealed partial class TransferJob
     public double? Percent
     {
         get => _percent;
-        set { _percent = value; Count(); }
+        set { _percent = value; KeepClock(); }
     }
 
     /// <summary>Whether the job can be stopped from the log.</summary>
@@ -81,7 +81,7 @@ internal sealed partial class TransferJob
     public bool Paused
     {
         get => Control.Paused;
-        set { Control.Paused = value; Count(); }
+        set { Control.Paused = value; KeepClock(); }
     }
 
     /// <summary>Whether the transfer has neither finished nor been cancelled.</summary>
